@@ -1,0 +1,395 @@
+#nullable disable
+using System.Collections.ObjectModel;
+using CS2Monitor.Data.Models;
+using CS2Monitor.Localization;
+using System;
+using System.Collections.Specialized;
+using System.Windows.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CS2Monitor.Extensions;
+using System.Windows;
+using System.Windows.Resources;
+
+namespace CS2Monitor.ViewModels;
+
+public partial class AccountCard : ObservableObject
+{
+    [ObservableProperty] private string _name = string.Empty;
+    [ObservableProperty] private string _steamId = string.Empty;
+    [ObservableProperty] private string _profileUrl = string.Empty;
+    [ObservableProperty] private string _vacLevel = "None";
+    [ObservableProperty] private string _timeRemaining = Loc.Get("L10N_Dash_NoActiveBan");
+    [ObservableProperty] private string _statusColor = "#63C38B";
+    [ObservableProperty] private string _banBannerTitle = Loc.Get("L10N_Detail_VacBanActive");
+    [ObservableProperty] private SolidColorBrush _banBannerBrush = DangerBrush;
+    [ObservableProperty] private string _statusText = Loc.Get("L10N_Dash_Safe");
+    [ObservableProperty] private SolidColorBrush _statusBrush = SuccessBrush;
+    [ObservableProperty] private SolidColorBrush _statusSoftBrush = SuccessSoftBrush;
+    [ObservableProperty] private SolidColorBrush _statusBorderBrush = SuccessBorderBrush;
+    [ObservableProperty] private string _levelLabel = string.Empty;
+    [ObservableProperty] private string _endDateText = string.Empty;
+    [ObservableProperty] private string _totalDurationText = string.Empty;
+    [ObservableProperty] private string _safeUpdatedText = Loc.Get("L10N_Card_LastUpdate");
+    [ObservableProperty] private string _initial = "?";
+    [ObservableProperty] private string _nextLevelLabel = string.Empty;
+    [ObservableProperty] private string _nextLevelDurationText = string.Empty;
+    [ObservableProperty] private string _publicBanText = string.Empty;
+    [ObservableProperty] private string _progressText = string.Empty;
+    [ObservableProperty] private SolidColorBrush _timelineBrush = MutedBrush;
+    [ObservableProperty] private string _cooldownTitleText = string.Empty;
+    [ObservableProperty] private string _cooldownEndText = string.Empty;
+    [ObservableProperty] private string _statusGlyph = "\uE73E";
+    [ObservableProperty] private string _statsNote = string.Empty;
+    [ObservableProperty] private string _statsSourceLabel = Loc.Get("L10N_Card_ViaLeetify");
+    [ObservableProperty] private string _premierEloText = "—";
+    [ObservableProperty] private SolidColorBrush _premierEloBrush = MutedBrush;
+    [ObservableProperty] private string _premierTierName = string.Empty;
+    [ObservableProperty] private SolidColorBrush _premierTierBrush = MutedBrush;
+    [ObservableProperty] private SolidColorBrush _premierTierSoftBrush = MutedSoftBrush;
+    [ObservableProperty] private string _winRateText = "—";
+    [ObservableProperty] private string _matchesText = "—";
+    [ObservableProperty] private string _kdText = "—";
+    [ObservableProperty] private string _reactionText = "—";
+    [ObservableProperty] private string _leetifyText = "—";
+    [ObservableProperty] private string _aimText = "—";
+    [ObservableProperty] private string _positioningText = "—";
+    [ObservableProperty] private string _utilityText = "—";
+    [ObservableProperty] private string _clutchText = "—";
+    [ObservableProperty] private string _openingText = "—";
+    public ObservableCollection<RecentMatchLine> RecentMatches { get; } = new();
+    [ObservableProperty] private string _dashboardLastMatchText = Loc.Get("L10N_Dash_NoMatchSummary");
+    [ObservableProperty] private string _steamStatusText = Loc.Get("L10N_Card_NotConnected");
+    [ObservableProperty] private SolidColorBrush _steamStatusBrush = MutedBrush;
+    [ObservableProperty] private SolidColorBrush _steamStatusSoftBrush = MutedSoftBrush;
+    [ObservableProperty] private string _steamConnectButtonText = Loc.Get("L10N_Card_ConnectSteam");
+    [ObservableProperty] private string _steamLoginShortText = "Login";
+    [ObservableProperty] private string _steamCooldownText = Loc.Get("L10N_Card_NoActiveCooldown");
+    [ObservableProperty] private string _steamCooldownLevelText = string.Empty;
+    [ObservableProperty] private string _steamPremierWinsText = "—";
+    [ObservableProperty] private string _steamPremierDrawsText = "—";
+    [ObservableProperty] private string _steamPremierLossesText = "—";
+    [ObservableProperty] private string _steamWingmanText = "—";
+    [ObservableProperty] private string _steamSkillText = string.Empty;
+    [ObservableProperty] private string _steamRankLevelText = "—";
+    [ObservableProperty] private string _steamRankNameText = string.Empty;
+    [ObservableProperty] private string _steamCompRegionText = string.Empty;
+    [ObservableProperty] private string _steamWingmanRegionText = string.Empty;
+    [ObservableProperty] private string _steamPremierRegionText = string.Empty;
+    [ObservableProperty] private string _steamRegionsText = string.Empty;
+    [ObservableProperty] private string _steamCs2LevelText = "—";
+    [ObservableProperty] private string _steamCs2LevelDetailText = string.Empty;
+    [ObservableProperty] private string _steamCs2LevelXpText = string.Empty;
+    [ObservableProperty] private string _steamLastCheckText = Loc.Get("L10N_Card_NotConnectedToSteam");
+    [ObservableProperty] private string _steamLastCheckErrorText = string.Empty;
+    [ObservableProperty] private string _steamWingmanRankText = string.Empty;
+    [ObservableProperty] private string _steamWingmanLevelText = "—";
+    [ObservableProperty] private string _steamPremierRatingText = "—";
+    [ObservableProperty] private SolidColorBrush _steamPremierTierBrush = MutedBrush;
+    [ObservableProperty] private SolidColorBrush _steamPremierTierSoftBrush = MutedSoftBrush;
+    [ObservableProperty] private string _steamPremierWatermarkText = string.Empty;
+    [ObservableProperty] private string _dashboardPremierWatermarkText = string.Empty;
+    [ObservableProperty] private string _steamPremierCaptionText = Loc.Get("L10N_Detail_PremierRating");
+    [ObservableProperty] private string _steamPremierStatusText = string.Empty;
+    [ObservableProperty] private Brush _steamPremierStatusBrush = MutedBrush;
+    [ObservableProperty] private string _steamWingmanStatusText = string.Empty;
+    [ObservableProperty] private Brush _steamWingmanStatusBrush = MutedBrush;
+    [ObservableProperty] private string _steamCompetitiveStatusText = string.Empty;
+    [ObservableProperty] private Brush _steamCompetitiveStatusBrush = MutedBrush;
+    [ObservableProperty] private string _steamProfileUnavailableText = string.Empty;
+    [ObservableProperty] private string _steamAccountNameText = "—";
+    [ObservableProperty] private string _steamLoginName = string.Empty;
+    [ObservableProperty] private string _steamCountryText = string.Empty;
+    [ObservableProperty] private string _steamCountryDisplayText = "—";
+    [ObservableProperty] private string _steamOnlineText = "—";
+    [ObservableProperty] private string _steamLevelText = "—";
+    [ObservableProperty] private string _steamFriendCodeText = string.Empty;
+    public CardDisplayOptions DisplayOptions { get; set; } = new();
+    public string GroupNameText { get; private set; } = string.Empty;
+    [ObservableProperty] private string _steamPrimeText = "—";
+    [ObservableProperty] private SolidColorBrush _steamPrimeBrush = MutedBrush;
+    [ObservableProperty] private string _steamPrimeShortText = string.Empty;
+    [ObservableProperty] private string _steamVacStateText = "—";
+    [ObservableProperty] private SolidColorBrush _steamVacStateBrush = MutedBrush;
+    [ObservableProperty] private string _steamTradeStateText = "—";
+    [ObservableProperty] private SolidColorBrush _steamTradeStateBrush = MutedBrush;
+    [ObservableProperty] private string _steamCommunityStateText = "—";
+    [ObservableProperty] private string _steamGamesText = "—";
+    [ObservableProperty] private string _steamGamesDetailText = string.Empty;
+    [ObservableProperty] private string _steamCompetitiveWinsText = "—";
+    [ObservableProperty] private string _steamCompetitiveTiesText = "—";
+    [ObservableProperty] private string _steamCompetitiveLossesText = "—";
+    [ObservableProperty] private string _steamCompMapDetailText = string.Empty;
+    [ObservableProperty] private string _steamWingmanWinsText = "—";
+    [ObservableProperty] private string _steamWingmanTiesText = "—";
+    [ObservableProperty] private string _steamWingmanLossesText = "—";
+    [ObservableProperty] private string _lastBanText = "—";
+    [ObservableProperty] private string _dashboardWingmanWinsText = "—";
+    [ObservableProperty] private string _dashboardWingmanDrawsText = "—";
+    [ObservableProperty] private string _dashboardWingmanLossesText = "—";
+    [ObservableProperty] private string _dashboardWingmanWinRateText = string.Empty;
+    [ObservableProperty] private SolidColorBrush _dashboardWingmanWinRateBrush = MutedBrush;
+    [ObservableProperty] private string _dashboardPremierValue = string.Empty;
+    [ObservableProperty] private SolidColorBrush _dashboardPremierBrush = MutedBrush;
+    [ObservableProperty] private SolidColorBrush _dashboardPremierSoftBrush = MutedSoftBrush;
+    [ObservableProperty] private string _dashboardCompWinsText = "—";
+    [ObservableProperty] private string _dashboardCompDrawsText = "—";
+    [ObservableProperty] private string _dashboardCompLossesText = "—";
+    [ObservableProperty] private string _dashboardCompWinRateText = string.Empty;
+    [ObservableProperty] private SolidColorBrush _dashboardCompWinRateBrush = MutedBrush;
+    [ObservableProperty] private string _dashboardPremierWinsText = "—";
+    [ObservableProperty] private string _dashboardPremierDrawsText = "—";
+    [ObservableProperty] private string _dashboardPremierLossesText = "—";
+    [ObservableProperty] private string _dashboardPremierWinRateText = string.Empty;
+    [ObservableProperty] private SolidColorBrush _dashboardPremierWinRateBrush = MutedBrush;
+    [ObservableProperty] private string _activeSteamTab = "GAME";
+    [ObservableProperty] private bool _steamGameTabActive = true;
+    [ObservableProperty] private string _steamSavedLoginButtonText = Loc.Get("L10N_Btn_SaveLogin");
+    private string _personaNameSeed = string.Empty;
+    [ObservableProperty] private string _personaNameInput = string.Empty;
+    [ObservableProperty] private string _steamSwitchUnavailableReason = string.Empty;
+    [ObservableProperty] private string _steamSwitchStatusText = string.Empty;
+
+    [ObservableProperty] private string _nicknameText = string.Empty;
+    [ObservableProperty] private string _noteText = string.Empty;
+    [ObservableProperty] private string _trustLabel = string.Empty;
+    [ObservableProperty] private SolidColorBrush _trustBrush = TrustNoneBrush;
+    [ObservableProperty] private string _displayColorHex = string.Empty;
+    [ObservableProperty] private SolidColorBrush _colorBrush = NoColorBrush;
+    [ObservableProperty] private string _favoriteGlyph = "\uE734";
+    [ObservableProperty] private string _tagsText = string.Empty;
+    [ObservableProperty] private string _tagEditorText = string.Empty;
+    [ObservableProperty] private string _groupEditorText = string.Empty;
+    [ObservableProperty] private string _groupColorHex = string.Empty;
+    [ObservableProperty] private string _steamGuardAccountName = string.Empty;
+    [ObservableProperty] private string _steamGuardCode = string.Empty;
+    [ObservableProperty] private string _steamGuardTimeLeftText = string.Empty;
+    [ObservableProperty] private SolidColorBrush _steamGuardTimeLeftBrush = MutedBrush;
+    public ObservableCollection<SteamConfirmation> SteamConfirmations { get; } = new();
+    [ObservableProperty] private string _steamConfirmationMessage = string.Empty;
+    private SolidColorBrush _heroAccentBrush = DetailsFrozen(Color.FromRgb(0x22, 0xD3, 0x7A));
+    private SolidColorBrush _heroBorderBrush = DetailsFrozen(Color.FromArgb(0xA6, 0x22, 0xD3, 0x7A));
+    public ObservableCollection<DetailsMapTile> CompMapTiles { get; } = new();
+    public ObservableCollection<DetailsMapTile> CompVisibleMaps { get; } = new();
+    public ObservableCollection<DetailsEventItem> DetailsEvents { get; } = new();
+
+    // ── Constructor ──────────────────────────────────────────
+
+    public AccountCard()
+    {
+        // 监听集合变化,自动刷新依赖它的派生属性。
+        BanHistory = new ObservableCollection<BanHistoryEntry>();
+        // Ban history drives HasHistory, BanCount, HasBanInfo and the last-ban texts, so every
+        // add, remove or reset must recompute them; without this handler the card would keep stale
+        // values after the history is edited.
+        BanHistory.CollectionChanged += OnBanHistoryChanged;
+        // HasRecentMatches is kept in step with the collection here rather than computed on read,
+        // so bindings see it change when matches are added or cleared.
+        RecentMatches.CollectionChanged += (_, _) => HasRecentMatches = RecentMatches.Count > 0;
+    }
+
+    private void OnBanHistoryChanged(object sender, NotifyCollectionChangedEventArgs e)
+    {
+        OnPropertyChanged(nameof(HasHistory));
+        RefreshLastBanText();
+    }
+
+    /// <summary>
+    /// Picks the most recent ban from the history, then lets a still-running cooldown or active ban
+    /// override it when it started later, and publishes the result as AuthorizedLastBanStart and
+    /// AuthorizedLastBanEnd.
+    /// </summary>
+    private void RefreshLastBanText()
+    {
+        DateTime? earliest = null;
+        DateTime? latest = null;
+        bool estimated = false;
+
+        foreach (var entry in BanHistory)
+        {
+            // Entries with no start time cannot be ordered and are ignored; an entry with a start
+            // but no end still counts, with an open end.
+            if (entry.StartAt == default) continue;
+            // The name "earliest" holds the newest start seen so far, because the comparison keeps
+            // the larger value.
+            if (earliest == null || entry.StartAt > earliest)
+            {
+                earliest = entry.StartAt;
+                // The end is taken from the same entry as the start, so the start and end pair
+                // always describe one ban.
+                latest = entry.EndAt == default ? (DateTime?)null : entry.EndAt;
+            }
+        }
+
+        // 如果 CooldownEnd 还活着（最近一次 ban 还在 cooldown 中），优先用它来补充/确认数据
+        if (BanEndAt is { } cooldownEnd && cooldownEnd > DateTime.UtcNow)
+        {
+            // Without a known start, the start is assumed to be seven days before the cooldown
+            // end. For example, an end of 10 March 12:00 gives a start of 3 March 12:00.
+            var start = BanStartAt ?? cooldownEnd.AddDays(-7);
+            // A live cooldown wins only when it starts later than the newest history entry, so an
+            // older history entry never displaces it and a newer one is kept.
+            if (earliest == null || start > earliest)
+            {
+                earliest = start;
+                latest = cooldownEnd;
+            }
+        }
+        else if (ActiveBanEndAt is { } banEnd && banEnd > DateTime.UtcNow)
+        {
+            // This branch runs only when there is no live cooldown, and it is used only when the
+            // active-ban start is known; otherwise the history result stands.
+            if (_activeBanStart is { } banStart && (earliest == null || banStart > earliest))
+            {
+                earliest = banStart;
+                latest = banEnd;
+                // Only this branch can mark the result as estimated; history entries and cooldowns
+                // always reset the flag to false.
+                estimated = _activeBanStartEstimated;
+            }
+        }
+
+        AuthorizedLastBanStart = earliest;
+        AuthorizedLastBanEnd = latest;
+        _lastBanEstimated = estimated;
+
+        // This absolute date is shown in local time, while all comparisons above are made in UTC.
+        LastBanText = earliest is { } e ? e.ToLocalTime().ToString("dd MMM yyyy · HH:mm") : "—";
+        // These properties are computed on read, so they must be raised by hand for bindings to
+        // refresh.
+        OnPropertyChanged(nameof(BanCount));
+        OnPropertyChanged(nameof(HasBanInfo));
+        OnPropertyChanged(nameof(LastBanStartedText));
+        OnPropertyChanged(nameof(LastBanDurationText));
+    }
+
+    /// <summary>
+    /// 最近一次 ban 的开始时间，用于"上次 VAC"卡面显示
+    /// </summary>
+    public DateTime? AuthorizedLastBanStart { get; private set; }
+
+    /// <summary>
+    /// 最近一次 ban 的结束时间，用于"上次 VAC"卡面显示
+    /// </summary>
+    public DateTime? AuthorizedLastBanEnd { get; private set; }
+
+    /// <summary>
+    /// 净 ban 次数（含当前活跃 ban）——卡面和 Details 共享
+    /// </summary>
+    public int BanCount => ComputeBanCount();
+
+    /// <summary>
+    /// 是否有ban信息（历史记录或当前活跃 ban）
+    /// </summary>
+    public bool HasBanInfo => BanHistory.Count > 0 ||
+        (BanEndAt is { } end && end > DateTime.UtcNow);
+
+    /// <summary>
+    /// This is true if there is any ban record or any cooldown, so one restriction section can be
+    /// shown for either.
+    /// </summary>
+    public bool HasRestrictionInfo => HasBanInfo || HasCooldownInfo;
+
+    public string LastBanStartedText
+    {
+        get
+        {
+            if (AuthorizedLastBanStart is not { } start) return "—";
+
+            // A start time in the future, for example from clock skew, is clamped to zero and
+            // reads as "just now" rather than a negative age.
+            var dt = DateTime.UtcNow - start;
+            if (dt < TimeSpan.Zero) dt = TimeSpan.Zero;
+
+            // The age steps from minutes to hours to days. From 30 days on it switches to an
+            // absolute local date: 29.9 days shows "29 days ago", while 30 days shows the date.
+            var relative = dt.TotalMinutes < 1 ? Loc.Get("L10N_Card_JustNow")
+                : dt.TotalMinutes < 60 ? Loc.Format("L10N_Card_MinutesAgo", (int)dt.TotalMinutes)
+                : dt.TotalHours < 24 ? Loc.Format("L10N_Card_HoursAgo", (int)dt.TotalHours)
+                : dt.TotalDays < 30 ? Loc.Format("L10N_Card_DaysAgo", (int)dt.TotalDays)
+                : start.ToLocalTime().ToString("dd MMM yyyy · HH:mm");
+
+            // The "~" prefix marks a start time that was estimated rather than recorded.
+            return _lastBanEstimated ? $"~ {relative}" : relative;
+        }
+    }
+
+    public string LastBanDurationText
+    {
+        get
+        {
+            // A duration is shown only when both ends are known, so an open-ended ban shows "—".
+            if (AuthorizedLastBanStart is not { } start || AuthorizedLastBanEnd is not { } end) return "—";
+
+            var span = end - start;
+            if (span < TimeSpan.Zero) span = TimeSpan.Zero;
+
+            // Each unit is truncated, not rounded. For example, 7.5 days shows "7d 12h", 90
+            // minutes shows "1h 30m" and 59 seconds shows "0m".
+            string formatted = span.TotalDays >= 1 ? $"{(int)span.TotalDays}d {span.Hours}h"
+                : span.TotalHours >= 1 ? $"{(int)span.TotalHours}h {span.Minutes}m"
+                : $"{(int)span.TotalMinutes}m";
+
+            return _lastBanEstimated ? $"~ {formatted}" : formatted;
+        }
+    }
+
+    /// <summary>
+    /// 从外部调用以刷新随时间变化的派生属性
+    /// （卡片在没有重新拉取 Steam 时也能更新）。
+    /// </summary>
+    public void NotifyHistoryClock()
+    {
+        // Recomputing matters because a cooldown or active ban that has now expired stops
+        // overriding the history, so the chosen last ban can change even without new data.
+        RefreshLastBanText();
+        OnPropertyChanged(nameof(LastBanStartedText));
+        OnPropertyChanged(nameof(LastBanDurationText));
+        // HasBanInfo and BanCount compare against the current time, so they can change while the
+        // data stays the same; raising them keeps the card in step with the clock.
+        OnPropertyChanged(nameof(HasBanInfo));
+        OnPropertyChanged(nameof(BanCount));
+    }
+
+    /// <summary>粗略估算冷却开始时间</summary>
+    private static DateTime EstimateCooldownStart(DateTime end) =>
+        CS2Monitor.Services.AccountStatusSelector.EstimateStart(end, DateTime.UtcNow);
+
+    /// <summary>
+    /// BanCount is the number of history entries plus one for a live ban, unless that live ban is
+    /// already in the history.
+    /// </summary>
+    private int ComputeBanCount()
+    {
+        var count = BanHistory.Count;
+
+        // + active ban(如果存在且尚未被 HistoryBans 记录)
+        bool isActiveBanLive = BanEndAt is { } end && end > DateTime.UtcNow;
+
+        if (isActiveBanLive)
+        {
+            // With no known start for the live ban, it cannot be matched against the history and
+            // is always added. A live ban that is also in the history with no start is therefore
+            // counted twice.
+            var activeStart = BanStartAt;
+            bool alreadyInHistory = false;
+
+            if (activeStart is { } s)
+            {
+                foreach (var entry in BanHistory)
+                {
+                    // Matching uses exact DateTime equality, so a history start that differs even
+                    // slightly from BanStartAt counts as a separate ban.
+                    if (entry.StartAt == s)
+                    {
+                        alreadyInHistory = true;
+                        break;
+                    }
+                }
+            }
+
+            if (!alreadyInHistory) count++;
+        }
+
+        return count;
+    }
+}

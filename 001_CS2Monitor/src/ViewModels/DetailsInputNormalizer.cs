@@ -1,0 +1,67 @@
+using CS2Monitor.Data.Models;
+
+namespace CS2Monitor.ViewModels;
+
+/// <summary>
+/// Input for the existing-VAC overlay; only the remaining day count is derived, from EndAt against
+/// local now.
+/// </summary>
+public sealed record ExistingVacInput(AccountCard Card, TimeSpan Duration, DateTime EndAt)
+{
+    /// <summary>
+    /// The "N days remaining" text; the day count shapes plural agreement.
+    /// </summary>
+    public string RemainingText => Localization.Loc.Quantity("L10N_Dur_DayRemaining", Math.Max(0, (int)(EndAt - DateTime.Now).TotalDays));
+}
+
+/// <summary>
+/// Picks the status resource key for a Steam import depending on whether the account was already
+/// tracked.
+/// </summary>
+public static class SteamImportStatus
+{
+    public const string AddedKey = "L10N_Steam_ImportAdded";
+
+    public const string ReimportedKey = "L10N_Steam_ImportReimported";
+
+    public static string KeyFor(bool alreadyTracked)
+        => alreadyTracked ? ReimportedKey : AddedKey;
+}
+
+/// <summary>
+/// Tracks one refresh-all pass so the counter reads Finished/Total and completion fires once, when
+/// the last account finishes.
+/// </summary>
+public sealed class RefreshAllRun
+{
+    /// <summary>The steamids the run still waits for.</summary>
+    private readonly HashSet<string> _pending;
+
+    public RefreshAllRun(IEnumerable<string> steamIds)
+    {
+        // Null input yields an empty run; blank ids are dropped and duplicates collapse, so Total
+        // counts distinct ids (e.g. "a","a"," " gives Total 1).
+        _pending = new HashSet<string>((steamIds ?? Enumerable.Empty<string>()).Where(id => !string.IsNullOrWhiteSpace(id)), StringComparer.Ordinal);
+        // Total is fixed here; later completions change only Pending and Finished.
+        Total = _pending.Count;
+    }
+
+    /// <summary>Accounts in the run at start; the observable counter's denominator.</summary>
+    public int Total { get; }
+
+    /// <summary>Accounts not yet finished.</summary>
+    public int Pending => _pending.Count;
+
+    /// <summary>Accounts finished -- the first counter number, ticking 1..Total.</summary>
+    public int Finished => Total - _pending.Count;
+
+    /// <summary>LAST-completion predicate: zero pending.</summary>
+    public bool IsComplete => _pending.Count == 0;
+
+    /// <summary>
+    /// Per-account completion transition. Returns true exactly once per account: a
+    /// steamid that is not in the run, or was already completed, returns false.
+    /// </summary>
+    public bool Complete(string steamId64)
+        => !string.IsNullOrWhiteSpace(steamId64) && _pending.Remove(steamId64);
+}

@@ -1,0 +1,131 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CS2Monitor.Data.Models;
+using CS2Monitor.Data;
+using CS2Monitor.Helpers;
+using CS2Monitor.Localization;
+using CS2Monitor.Services.Api;
+using CS2Monitor.Services.Automation;
+using CS2Monitor.Services.Steam;
+using CS2Monitor.Services.Steam.Cs2Gc;
+using CS2Monitor.Services.Update;
+using CS2Monitor.Views;
+
+namespace CS2Monitor.ViewModels;
+
+public partial class MainViewModel : ObservableObject, IDisposable
+{
+    private void ShowChangelog()
+    {
+        var window = new ChangelogWindow(UpdateVersion, UpdateChangelog);
+        // The owner is the first visible window other than the dialog itself; it stays null when
+        // no window is visible.
+        var owner = System.Windows.Application.Current?.Windows.OfType<System.Windows.Window>()
+            .FirstOrDefault(w => !ReferenceEquals(w, window) && w.Visibility == System.Windows.Visibility.Visible);
+        window.Owner = owner;
+        window.ShowDialog();
+    }
+
+    private static readonly TimeSpan CloudSyncInterval = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan CommunitySyncInterval = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan Cs2LevelPollInterval = TimeSpan.FromMinutes(5);
+    private static readonly System.Windows.Media.SolidColorBrush ValidBrush =
+        Freeze(System.Windows.Media.Color.FromRgb(95, 201, 140));
+    private static readonly System.Windows.Media.SolidColorBrush WarningBrush =
+        Freeze(System.Windows.Media.Color.FromRgb(245, 180, 90));
+    private static readonly System.Windows.Media.SolidColorBrush DangerBrush =
+        Freeze(System.Windows.Media.Color.FromRgb(227, 107, 107));
+    private static readonly TimeSpan OpenRefreshMinimumSpacing = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan RefreshAllTimeout = TimeSpan.FromSeconds(45);
+    private static readonly TimeSpan SteamCheckSpinTimeout = TimeSpan.FromSeconds(90);
+    private static readonly TimeSpan PollFailureBackoff = TimeSpan.FromMinutes(30);
+
+    [RelayCommand]
+    private async Task RefreshAllAccountsAsync()
+    {
+        // A second invocation while a run is active returns at once, so only one run and one
+        // completion source exist at a time.
+        if (IsRefreshingAll) return;
+        List<Account> accounts;
+        try
+        {
+            // A failed database read is treated as no accounts, which ends in the "nothing to
+            // refresh" message rather than an exception.
+            accounts = await _db.GetAccountsAsync();
+        }
+        catch
+        {
+            accounts = new List<Account>();
+        }
+        // Only connected accounts with a SteamID64 are refreshed; null entries are skipped.
+        var rows = accounts
+            .Where(a => a?.IsConnected == true && !string.IsNullOrWhiteSpace(a.SteamId64))
+            .ToList();
+        if (rows.Count == 0)
+        {
+            StatusMessage = Loc.Get("L10N_Dash_RefreshAllNothing");
+            return;
+        }
+
+        _refreshAllRun = new RefreshAllRun(rows.Select(row => row.SteamId64));
+        // Continuations run asynchronously so that completing this source from another thread does
+        // not resume the rest of this method inline on that thread.
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _refreshAllDone = done;
+        IsRefreshingAll = true;
+        foreach (var row in rows)
+            Accounts.FirstOrDefault(a => string.Equals(a.SteamId, row.SteamId64, StringComparison.Ordinal))?.MarkSteamCheckStarted();
+        // Recorded so that a refresh on opening within the minimum spacing of this run can be
+        // skipped.
+        _lastOpenRefreshUtc = DateTime.UtcNow;
+        StatusMessage = Loc.Format("L10N_Dash_RefreshAllStarted", _refreshAllRun.Total);
+
+        try
+        {
+            try
+            {
+                _steamAccountService.RefreshAllNow(rows);
+            }
+            catch
+            {
+            }
+
+            ForceCs2LevelPassAsync();
+
+            // Waits for the run to report completion or for 45 seconds, whichever comes first;
+            // hitting the timeout is not an error and leads to the partial-result message.
+            await Task.WhenAny(done.Task, Task.Delay(RefreshAllTimeout));
+        }
+        catch
+        {
+        }
+        finally
+        {
+            // Counts are read before the run is cleared so the summary reflects how far it got;
+            // finished below total means some accounts did not report back in time.
+            var finished = _refreshAllRun?.Finished ?? 0;
+            var total = _refreshAllRun?.Total ?? 0;
+            _refreshAllRun = null;
+            _refreshAllDone = null;
+            IsRefreshingAll = false;
+            if (total == 0) StatusMessage = Loc.Get("L10N_Dash_RefreshAllNothing");
+            else StatusMessage = finished >= total
+                ? Loc.Format("L10N_Dash_RefreshAllDone", total)
+                : Loc.Format("L10N_Dash_RefreshAllPartial", finished, total);
+        }
+    }
+
+    private async Task<(decimal? Give, decimal? Receive)> EstimateOfferAsync(SteamTradeOffer offer, CancellationToken ct)
+    {
+        var priceService = PriceService;
+        if (priceService == null)
+            return (null, null);
+
+        // Either side can be null; no price service gives (null, null).
+        var give = await PriceItemsAsync(priceService, offer.ItemsToGive, ct).ConfigureAwait(false);
+        var receive = await PriceItemsAsync(priceService, offer.ItemsToReceive, ct).ConfigureAwait(false);
+        return (give, receive);
+    }
+}
+
+public sealed record CustomDurationInput(AccountCard Card, TimeSpan Duration);
