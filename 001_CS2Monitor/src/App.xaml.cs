@@ -162,7 +162,7 @@ public partial class App : Application
     private async System.Threading.Tasks.Task<(LicenseCheckResult Result, LicenseSnapshot? Snapshot)>
         RunValidateAsync(LicenseService license)
     {
-        var validation = license.ValidateAsync(useCache: true);
+        var validation = license.ValidateAsync(refreshSnapshot: true);
         Window? waiting = null;
         try
         {

@@ -245,7 +245,7 @@ public sealed class UpdaterService
             {
                 var markerJson = await File.ReadAllTextAsync(MarkerFile).ConfigureAwait(false);
                 var marker = JsonSerializer.Deserialize<AppliedUpdateMarker>(markerJson, Json);
-                if (marker is not null && VersionsEqual(CurrentVersion(), marker.ToVersion))
+                if (marker is not null && (status.StartsWith("ROLLED_BACK", StringComparison.OrdinalIgnoreCase) || VersionsEqual(CurrentVersion(), marker.ToVersion)))
                 {
                     CleanupSuccess();
                     return;

@@ -15,7 +15,7 @@ public enum LicenseStatus
 /// </summary>
 public enum LicenseResultCode
 {
-    Valid = 0,
+    Ok = 0,
     Expired = 1,
     Suspended = 2,
     Revoked = 3,

@@ -19,7 +19,8 @@ namespace CS2Monitor.Services.Api
         /// Relative request paths in this class all start with "/", so they resolve against the
         /// host root of this address.
         /// </summary>
-        private const string BaseUrl = "https://cs2monitor-api.example";
+        private static readonly string BaseUrl =
+            Environment.GetEnvironmentVariable("CS2MONITOR_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://cs2monitor-api.example";
         private readonly HttpClient _httpClient;
         private string? _jwtToken;
         private static readonly JsonSerializerOptions JsonOptions = new()
