@@ -182,6 +182,24 @@ public sealed class LocalizationTests
         }
     }
 
+    /// <summary>
+    /// English lies under every table, so a translated base that lacks a form its language's rule
+    /// picks (Chinese _One, say) would show the English text for that count.
+    /// </summary>
+    [Fact]
+    public void ATranslatedPluralBaseHasEveryFormItsLanguageRulePicks()
+    {
+        var faults = new List<string>();
+        foreach (var (language, table) in Tables)
+        {
+            var forms = Enumerable.Range(0, 200).Select(n => Loc.PluralizeIn(language, n)).Distinct().ToList();
+            foreach (var unitBase in PluralBases().Where(b => table.ContainsKey(b + "_Other")))
+                faults.AddRange(forms.Where(f => !table.ContainsKey($"{unitBase}_{f}")).Select(f => $"{language}: {unitBase}_{f}"));
+        }
+
+        Assert.Empty(faults);
+    }
+
     [Theory]
     [InlineData("fr-CA", Loc.French, false)]
     [InlineData("zh-Hans", Loc.Chinese, false)]
