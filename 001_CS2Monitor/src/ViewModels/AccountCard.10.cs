@@ -10,16 +10,14 @@ public partial class AccountCard : ObservableObject
     /// with change notification, so bindings should target the generated name
     /// (SteamWingmanLevelText), not the field.
     /// </summary>
-    [ObservableProperty] private string _steamWingmanLevelText;
-    [ObservableProperty] private string _steamPremierRatingText;
+    [ObservableProperty] private string _steamWingmanLevelText = "—";
     [ObservableProperty] private bool _steamPremierRatingVisible;
     [ObservableProperty] private bool _steamPremierUnrankedVisible;
     [ObservableProperty] private bool _steamPremierColumnVisible;
     /// <summary>
     /// Tier brushes are SolidColorBrush, while the status brushes below accept any Brush.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _steamPremierTierBrush;
-    [ObservableProperty] private SolidColorBrush _steamPremierTierSoftBrush;
+    [ObservableProperty] private SolidColorBrush _steamPremierTierBrush = MutedBrush;
     /// <summary>
     /// Only this gradient is nullable, so bindings must handle null.
     /// </summary>
@@ -34,26 +32,9 @@ public partial class AccountCard : ObservableObject
     [ObservableProperty] private bool _dashboardCompExpired;
     [ObservableProperty] private bool _dashboardWingmanExpired;
     [ObservableProperty] private bool _dashboardPremierExpired;
-    [ObservableProperty] private string _steamPremierWatermarkText;
-    [ObservableProperty] private string _dashboardPremierWatermarkText;
-    [ObservableProperty] private string _steamPremierCaptionText;
-    [ObservableProperty] private string _steamPremierStatusText;
-    [ObservableProperty] private Brush _steamPremierStatusBrush;
-    [ObservableProperty] private string _steamWingmanStatusText;
-    [ObservableProperty] private Brush _steamWingmanStatusBrush;
-    [ObservableProperty] private string _steamCompetitiveStatusText;
-    [ObservableProperty] private Brush _steamCompetitiveStatusBrush;
     /// <summary>
     /// Loading and unavailable are independent flags; nothing here stops both being true at once.
     /// </summary>
     [ObservableProperty] private bool _steamProfileLoading;
     [ObservableProperty] private bool _steamProfileUnavailable;
-    [ObservableProperty] private string _steamProfileUnavailableText;
-    [ObservableProperty] private string _steamAccountNameText;
-    [ObservableProperty] private string _steamLoginName;
-    [ObservableProperty] private string _steamCountryText;
-    [ObservableProperty] private string _steamCountryDisplayText;
-    [ObservableProperty] private bool _steamOnline;
-    [ObservableProperty] private string _steamOnlineText;
-    [ObservableProperty] private string _steamLevelText;
 }

@@ -20,19 +20,19 @@ public partial class AccountCard : ObservableObject
     /// <summary>
     /// Bar color for the Wingman win-rate in the Dashboard card.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _dashboardWingmanWinRateBrush = null!;
+    [ObservableProperty] private SolidColorBrush _dashboardWingmanWinRateBrush = MutedBrush;
     /// <summary>
     /// Premier rank value string for the Dashboard card.
     /// </summary>
-    [ObservableProperty] private string _dashboardPremierValue = null!;
+    [ObservableProperty] private string _dashboardPremierValue = string.Empty;
     /// <summary>
     /// Premier color band foreground brush for the Dashboard card.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _dashboardPremierBrush = null!;
+    [ObservableProperty] private SolidColorBrush _dashboardPremierBrush = MutedBrush;
     /// <summary>
     /// Premier color band soft brush for the Dashboard card tint.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _dashboardPremierSoftBrush = null!;
+    [ObservableProperty] private SolidColorBrush _dashboardPremierSoftBrush = MutedSoftBrush;
     /// <summary>
     /// Premier color band GradientBrush for the Dashboard card pill badge.
     /// </summary>
@@ -46,13 +46,13 @@ public partial class AccountCard : ObservableObject
     /// <summary>Visibility for the stats container (wins, draws, losses) for Competitive in the Dashboard card.</summary>
     [ObservableProperty] private bool _dashboardCompStatsVisible;
     /// <summary>Competitive win count text in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardCompWinsText = "-";
+    [ObservableProperty] private string _dashboardCompWinsText = "—";
     /// <summary>Competitive draw count text in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardCompDrawsText = "-";
+    [ObservableProperty] private string _dashboardCompDrawsText = "—";
     /// <summary>Competitive loss count text in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardCompLossesText = "-";
+    [ObservableProperty] private string _dashboardCompLossesText = "—";
     /// <summary>Shown value for the Competitive win-rate bar in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardCompWinRateText = "--";
+    [ObservableProperty] private string _dashboardCompWinRateText = string.Empty;
     /// <summary>Win-rate value (0–100) for the Competitive win-rate bar in the Dashboard card.</summary>
     [ObservableProperty] private double _dashboardCompWinRateValue;
     /// <summary>
@@ -62,7 +62,7 @@ public partial class AccountCard : ObservableObject
     /// <summary>
     /// Bar color for the Competitive win-rate in the Dashboard card.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _dashboardCompWinRateBrush = null!;
+    [ObservableProperty] private SolidColorBrush _dashboardCompWinRateBrush = MutedBrush;
 
     /// <summary>Gamemode icon source for the Premier row in the Dashboard card.</summary>
     [ObservableProperty] private ImageSource? _dashboardPremierIcon;
@@ -75,13 +75,13 @@ public partial class AccountCard : ObservableObject
     /// <summary>Visibility for the stats container (wins, draws, losses) for Premier in the Dashboard card.</summary>
     [ObservableProperty] private bool _dashboardPremierStatsVisible;
     /// <summary>Premier win count text in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardPremierWinsText = "-";
+    [ObservableProperty] private string _dashboardPremierWinsText = "—";
     /// <summary>Premier draw count text in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardPremierDrawsText = "-";
+    [ObservableProperty] private string _dashboardPremierDrawsText = "—";
     /// <summary>Premier loss count text in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardPremierLossesText = "-";
+    [ObservableProperty] private string _dashboardPremierLossesText = "—";
     /// <summary>Shown value for the Premier win-rate bar in the Dashboard card.</summary>
-    [ObservableProperty] private string _dashboardPremierWinRateText = "--";
+    [ObservableProperty] private string _dashboardPremierWinRateText = string.Empty;
     /// <summary>Win-rate value (0–100) for the Premier win-rate bar in the Dashboard card.</summary>
     [ObservableProperty] private double _dashboardPremierWinRateValue;
     /// <summary>
@@ -91,7 +91,7 @@ public partial class AccountCard : ObservableObject
     /// <summary>
     /// Bar color for the Premier win-rate in the Dashboard card.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _dashboardPremierWinRateBrush = null!;
+    [ObservableProperty] private SolidColorBrush _dashboardPremierWinRateBrush = MutedBrush;
 
     /// <summary>Controls visibility of the Steam VAC History tab.</summary>
     [ObservableProperty]
@@ -104,21 +104,4 @@ public partial class AccountCard : ObservableObject
     /// <summary>Mirrors the active Steam tab string.</summary>
     [ObservableProperty]
     private string _activeSteamTab = "VAC";
-
-    /// <summary>Notifies all bound tab indicators when active mode changes.</summary>
-    partial void OnActiveSteamTabChanged(string value)
-    {
-        // Each flag is derived fresh from the tab string on every change, so only one tab is
-        // active at a time. Any value other than "VAC" or "Game" clears both flags and hides every
-        // tab. The comparison is ordinal and case-sensitive, so "vac" counts as unknown.
-        SteamVacTabActive = value == "VAC";
-        // Set ActiveSteamTab rather than these flags. The generated setter raises PropertyChanged
-        // for each flag, and only when its value actually flips. A flag written directly will
-        // drift out of step until the tab string next changes. Assigning the current tab string
-        // again does not run this handler, because the generated setter skips equal values. The
-        // defaults (ActiveSteamTab "VAC", SteamVacTabActive true, SteamGameTabActive false) are
-        // set by hand to match this mapping, because field initializers never call the handler. If
-        // either default changes, the other must change to match.
-        SteamGameTabActive = value == "Game";
-    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CS2Monitor.Data;
 using CS2Monitor.Data.Models;
 using CS2Monitor.Services;
 
@@ -25,7 +24,7 @@ public partial class AccountCard : ObservableObject
     [ObservableProperty] private bool _steamSwitchSupported;
 
     // Friendly reason shown when Switch is disabled.
-    [ObservableProperty] private string _steamSwitchUnavailableReason;
+    [ObservableProperty] private string _steamSwitchUnavailableReason = string.Empty;
 
     // Ban window start and end.
     [ObservableProperty] private DateTime? _banStartAt;
@@ -58,44 +57,28 @@ public partial class AccountCard : ObservableObject
     /// </summary>
     [ObservableProperty] private string _trustLabel = "Unknown";
     /// <summary>
-    /// Left unset here, so it stays null until a trust level is first applied; bindings must
-    /// tolerate a null brush.
+    /// Starts as the no-trust brush, matching TrustLevel.None until a trust level is applied.
     /// </summary>
-    [ObservableProperty] private SolidColorBrush _trustBrush;
+    [ObservableProperty] private SolidColorBrush _trustBrush = TrustNoneBrush;
 
     // Resolved canonical #RRGGBB color value for display and picker state.
-    [ObservableProperty] private string _displayColorHex;
+    [ObservableProperty] private string _displayColorHex = string.Empty;
 
     // True when DisplayColorHex is set and colorizes the card edge + banner band;
     // false for the default no-tag state.
     [ObservableProperty] private bool _hasColorTag;
 
     // Pre-baked SolidColorBrush for XAML binding on the card color strip + banner band.
-    [ObservableProperty] private SolidColorBrush _colorBrush;
+    [ObservableProperty] private SolidColorBrush _colorBrush = NoColorBrush;
 
     // Favorite badge on the card (⭐).
     [ObservableProperty] private bool _isFavorite;
-
-    // Pre-baked glyph ("⭐" or empty) for the favorite star badge.
-    [ObservableProperty] private string _favoriteGlyph = string.Empty;
-
-    // Tri-state SID64 link state.
-    [ObservableProperty] private SteamLinkStatus _steamLinkState = SteamLinkStatus.NotLinked;
 
     // Saved-login presence.
     [ObservableProperty] private bool _steamLoginSaved;
 
     // Label for the saved-login button.
-    [ObservableProperty] private string _steamSavedLoginButtonText = "→";
-
-    // ── Steam Tab tile state ───────────────────────────────────────────
-    // Per-account Steam Tab visibility — defaults True.
-    [ObservableProperty] private bool _steamTradeTabActive = true;
-    /// <summary>
-    /// Both tabs start visible, so a new card shows them until a per-account setting turns them
-    /// off.
-    /// </summary>
-    [ObservableProperty] private bool _steamCommTabActive = true;
+    [ObservableProperty] private string _steamSavedLoginButtonText = Localization.Loc.Get("L10N_Btn_SaveLogin");
 
     // Tags, group and selection state.
     [ObservableProperty] private string _tagsText = string.Empty;
@@ -133,7 +116,7 @@ public partial class AccountCard : ObservableObject
     /// Starts from the shared default brush, so the countdown has a colour before the first tick.
     /// </summary>
     [ObservableProperty]
-    private SolidColorBrush _steamGuardTimeLeftBrush = SteamCredentialStore.DefaultTimeLeftBrush;
+    private SolidColorBrush _steamGuardTimeLeftBrush = MutedBrush;
 
     /// <summary>
     /// Set only while a manual confirmation fetch runs; the message below reports the result

@@ -319,6 +319,10 @@ public partial class AccountCard : ObservableObject
         OnPropertyChanged(nameof(AcknowledgedChipVisible));
     }
 
+    /// <summary>
+    /// Generated hook that runs after RecentKdMatches changes, so the K/D caption is refreshed for
+    /// each new count, including a change to null.
+    /// </summary>
     partial void OnRecentKdMatchesChanged(int? value)
     {
         OnPropertyChanged(nameof(KdCaption));
@@ -484,10 +488,13 @@ public partial class AccountCard : ObservableObject
         NotifyRankNumbers();
     }
 
+    /// <summary>Notifies all bound tab indicators when active mode changes.</summary>
     partial void OnActiveSteamTabChanged(string value)
     {
         // The four flags are recomputed together, so only one tab can be active at a time. Any
-        // value other than these four turns all of them off.
+        // value other than these four turns all of them off. The defaults (ActiveSteamTab "VAC",
+        // SteamVacTabActive true, the other flags false) are set by hand to match this mapping,
+        // because field initializers never call the handler.
         SteamVacTabActive = value == "VAC";
         SteamGameTabActive = value == "GAME";
         SteamTradeTabActive = value == "TRADE";

@@ -11,34 +11,16 @@ public partial class AccountCard : ObservableObject
     /// property, not the field. The class must stay partial for this to work.
     /// </summary>
     [ObservableProperty]
-    private string _steamId;
+    private string _steamId = string.Empty;
 
     [ObservableProperty]
-    private string _profileUrl;
-
-    /// <summary>
-    /// This relative asset path is the fallback until another value is assigned.
-    /// </summary>
-    [ObservableProperty]
-    private string _avatarUrl = "/Assets/img/default_avatar.svg";
+    private string _profileUrl = string.Empty;
 
     [ObservableProperty]
-    private System.Windows.Media.ImageSource _avatar;
-
-    /// <summary>
-    /// The level is held as text, with "0" until a value arrives.
-    /// </summary>
-    [ObservableProperty]
-    private string _vacLevel = "0";
-
-    /// <summary>
-    /// A new card shows this prompt until a remaining time is set.
-    /// </summary>
-    [ObservableProperty]
-    private string _timeRemaining = "CLICK TO ACTIVATE";
+    private System.Windows.Media.ImageSource? _avatar;
 
     [ObservableProperty]
-    private string _statusColor = "#808080";
+    private string _statusColor = "#63C38B";
 
     [ObservableProperty]
     private bool _isVaccActive;
@@ -47,26 +29,19 @@ public partial class AccountCard : ObservableObject
     private bool _hasActiveVacBan;
 
     [ObservableProperty]
-    private string _banBannerTitle = "";
-
-    /// <summary>
-    /// Transparent brushes draw nothing, so the banner and status accents stay invisible until a
-    /// real colour is assigned.
-    /// </summary>
-    [ObservableProperty]
-    private System.Windows.Media.SolidColorBrush _banBannerBrush = System.Windows.Media.Brushes.Transparent;
+    private string _banBannerTitle = Localization.Loc.Get("L10N_Detail_VacBanActive");
 
     [ObservableProperty]
-    private string _statusText = "";
+    private string _statusText = Localization.Loc.Get("L10N_Dash_Safe");
 
     [ObservableProperty]
-    private System.Windows.Media.SolidColorBrush _statusBrush = System.Windows.Media.Brushes.Gray;
+    private System.Windows.Media.SolidColorBrush _statusBrush = SuccessBrush;
 
     [ObservableProperty]
-    private System.Windows.Media.SolidColorBrush _statusSoftBrush = System.Windows.Media.Brushes.Transparent;
+    private System.Windows.Media.SolidColorBrush _statusSoftBrush = SuccessSoftBrush;
 
     [ObservableProperty]
-    private System.Windows.Media.SolidColorBrush _statusBorderBrush = System.Windows.Media.Brushes.Transparent;
+    private System.Windows.Media.SolidColorBrush _statusBorderBrush = SuccessBorderBrush;
 
     [ObservableProperty]
     private string _levelLabel = "";
@@ -78,10 +53,10 @@ public partial class AccountCard : ObservableObject
     private string _totalDurationText = "";
 
     [ObservableProperty]
-    private string _safeUpdatedText = "";
+    private string _safeUpdatedText = Localization.Loc.Get("L10N_Card_LastUpdate");
 
     [ObservableProperty]
-    private string _initial = "";
+    private string _initial = "?";
 
     [ObservableProperty]
     private bool _showNextLevel;
@@ -117,7 +92,7 @@ public partial class AccountCard : ObservableObject
     private string _progressText = "";
 
     [ObservableProperty]
-    private System.Windows.Media.SolidColorBrush _timelineBrush = System.Windows.Media.Brushes.Transparent;
+    private System.Windows.Media.SolidColorBrush _timelineBrush = MutedBrush;
 
     [ObservableProperty]
     private bool _hasCooldownInfo;

@@ -13,52 +13,52 @@ public partial class AccountCard : ObservableObject
     /// directly notifies no binding.
     /// </summary>
     [ObservableProperty]
-    private string _steamCooldownText;
+    private string _steamCooldownText = Localization.Loc.Get("L10N_Card_NoActiveCooldown");
 
     [ObservableProperty]
     private bool _steamCooldownActive;
 
     [ObservableProperty]
-    private string _steamCooldownLevelText;
+    private string _steamCooldownLevelText = string.Empty;
 
     [ObservableProperty]
     private bool _steamCooldownAcknowledged;
 
     [ObservableProperty]
-    private string _steamPremierWinsText;
+    private string _steamPremierWinsText = "—";
 
     [ObservableProperty]
-    private string _steamPremierDrawsText;
+    private string _steamPremierDrawsText = "—";
 
     [ObservableProperty]
-    private string _steamPremierLossesText;
+    private string _steamPremierLossesText = "—";
 
     [ObservableProperty]
-    private string _steamWingmanText;
+    private string _steamWingmanText = "—";
 
     [ObservableProperty]
-    private string _steamSkillText;
+    private string _steamSkillText = string.Empty;
 
     [ObservableProperty]
-    private string _steamRankLevelText;
+    private string _steamRankLevelText = "—";
 
     [ObservableProperty]
-    private string _steamRankNameText;
+    private string _steamRankNameText = string.Empty;
 
     [ObservableProperty]
-    private string _steamCompRegionText;
+    private string _steamCompRegionText = string.Empty;
 
     [ObservableProperty]
-    private string _steamWingmanRegionText;
+    private string _steamWingmanRegionText = string.Empty;
 
     [ObservableProperty]
-    private string _steamPremierRegionText;
+    private string _steamPremierRegionText = string.Empty;
 
     [ObservableProperty]
-    private string _steamRegionsText;
+    private string _steamRegionsText = string.Empty;
 
     [ObservableProperty]
-    private string _steamCs2LevelText;
+    private string _steamCs2LevelText = "—";
 
     [ObservableProperty]
     private bool _steamCs2LevelVisible;
@@ -67,16 +67,16 @@ public partial class AccountCard : ObservableObject
     private bool _steamCs2LevelStale;
 
     [ObservableProperty]
-    private string _steamCs2LevelDetailText;
+    private string _steamCs2LevelDetailText = string.Empty;
 
     [ObservableProperty]
-    private string _steamCs2LevelXpText;
+    private string _steamCs2LevelXpText = string.Empty;
 
     [ObservableProperty]
-    private string _steamLastCheckText;
+    private string _steamLastCheckText = Localization.Loc.Get("L10N_Card_NotConnectedToSteam");
 
     [ObservableProperty]
-    private string _steamLastCheckErrorText;
+    private string _steamLastCheckErrorText = string.Empty;
 
     [ObservableProperty]
     private bool _steamBreakdownVisible;
@@ -98,23 +98,23 @@ public partial class AccountCard : ObservableObject
     /// the other.
     /// </summary>
     [ObservableProperty]
-    private ImageSource _steamSkillIcon;
+    private ImageSource? _steamSkillIcon;
 
     [ObservableProperty]
     private bool _steamSkillIconVisible;
 
     [ObservableProperty]
-    private ImageSource _steamPremierIcon;
+    private ImageSource? _steamPremierIcon;
 
     [ObservableProperty]
     private bool _steamPremierIconVisible;
 
     [ObservableProperty]
-    private ImageSource _steamWingmanIcon;
+    private ImageSource? _steamWingmanIcon;
 
     [ObservableProperty]
     private bool _steamWingmanIconVisible;
 
     [ObservableProperty]
-    private string _steamWingmanRankText;
+    private string _steamWingmanRankText = string.Empty;
 }

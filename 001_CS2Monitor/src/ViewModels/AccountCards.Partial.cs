@@ -24,23 +24,16 @@ public partial class AccountCard : ObservableObject
     private bool _hasSteamFriendCode;
 
     [ObservableProperty]
-    private string _steamGamesText = "";
+    private string _steamGamesText = "—";
 
     [ObservableProperty]
     private string _steamGamesDetailText = "";
 
     [ObservableProperty]
-    private string _steamPrimeText = "";
+    private string _steamPrimeText = "—";
 
     [ObservableProperty]
     private bool _steamPrimeActive;
-
-    /// <summary>
-    /// Starts as null! so the class compiles without a brush; a binding that reads it before one is
-    /// assigned gets null.
-    /// </summary>
-    [ObservableProperty]
-    private SolidColorBrush _steamPrimeBrush = null!;
 
     [ObservableProperty]
     private string _steamPrimeShortText = "";
@@ -49,28 +42,28 @@ public partial class AccountCard : ObservableObject
     private bool _steamPrimeVisible;
 
     [ObservableProperty]
-    private string _steamVacStateText = "";
+    private string _steamVacStateText = "—";
 
     [ObservableProperty]
-    private SolidColorBrush _steamVacStateBrush = null!;
+    private SolidColorBrush _steamVacStateBrush = MutedBrush;
 
     [ObservableProperty]
-    private string _steamTradeStateText = "";
+    private string _steamTradeStateText = "—";
 
     [ObservableProperty]
-    private SolidColorBrush _steamTradeStateBrush = null!;
+    private SolidColorBrush _steamTradeStateBrush = MutedBrush;
 
     [ObservableProperty]
-    private string _steamCommunityStateText = "";
+    private string _steamCommunityStateText = "—";
 
     [ObservableProperty]
-    private string _steamCompetitiveWinsText = "";
+    private string _steamCompetitiveWinsText = "—";
 
     [ObservableProperty]
-    private string _steamCompetitiveTiesText = "";
+    private string _steamCompetitiveTiesText = "—";
 
     [ObservableProperty]
-    private string _steamCompetitiveLossesText = "";
+    private string _steamCompetitiveLossesText = "—";
 
     /// <summary>
     /// Assigning these directly to the fields skips change notification, so the card does not
@@ -83,16 +76,16 @@ public partial class AccountCard : ObservableObject
     private string _steamCompMapDetailText = "";
 
     [ObservableProperty]
-    private string _steamWingmanWinsText = "";
+    private string _steamWingmanWinsText = "—";
 
     [ObservableProperty]
-    private string _steamWingmanTiesText = "";
+    private string _steamWingmanTiesText = "—";
 
     [ObservableProperty]
-    private string _steamWingmanLossesText = "";
+    private string _steamWingmanLossesText = "—";
 
     [ObservableProperty]
-    private string _lastBanText = "";
+    private string _lastBanText = "—";
 
     [ObservableProperty]
     private bool _dashboardRankVisible;
@@ -107,13 +100,13 @@ public partial class AccountCard : ObservableObject
     private bool _dashboardWingmanStatsVisible;
 
     [ObservableProperty]
-    private string _dashboardWingmanWinsText = "";
+    private string _dashboardWingmanWinsText = "—";
 
     [ObservableProperty]
-    private string _dashboardWingmanDrawsText = "";
+    private string _dashboardWingmanDrawsText = "—";
 
     [ObservableProperty]
-    private string _dashboardWingmanLossesText = "";
+    private string _dashboardWingmanLossesText = "—";
 
     [ObservableProperty]
     private string _dashboardWingmanWinRateText = "";
