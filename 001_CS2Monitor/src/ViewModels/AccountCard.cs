@@ -50,8 +50,6 @@ public partial class AccountCard : ObservableObject
     [ObservableProperty] private SteamLinkStatus _steamLinkState;
     private bool _personaNameInputEdited;
 
-
-
     [ObservableProperty] private bool _hasSteamConfirmations;
 
     private Account? _lastSteamAccount;

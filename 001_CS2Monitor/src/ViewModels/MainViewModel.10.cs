@@ -22,16 +22,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// Assign the generated property, not the field, or bound views are not notified.
     /// </summary>
     [ObservableProperty]
-    private int _clipboardAutoClearSeconds = 5;
+    private int _clipboardAutoClearSeconds = 25;
 
     [ObservableProperty]
     private bool _cleanLaunchTraces;
 
     [ObservableProperty]
     private bool _loginInvisible;
-
-    [ObservableProperty]
-    private bool _loginRememberPassword;
 
     [ObservableProperty]
     private bool _hasAuthenticatorCodes;
@@ -46,9 +43,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _isInventoryBusy;
 
     [ObservableProperty]
-    private string _inventoryMessage = "Выберите аккаунт CS2 и загрузите искомый предмет.";
-
-    [ObservableProperty]
     private string _inventorySearchText = "";
 
     [ObservableProperty]
@@ -56,9 +50,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private int _inventorySortIndex;
-
-    [ObservableProperty]
-    private string _inventoryPricingText = "Цены: загрузка…";
 
     [ObservableProperty]
     private string _inventoryTotalText = "";
@@ -82,9 +73,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _listHideAccountName;
 
     [ObservableProperty]
-    private bool _listShowCooldownMarker;
-
-    [ObservableProperty]
     private int _dashboardStatusFilter;
 
     [ObservableProperty]
@@ -106,34 +94,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private LocalSteamAccount? _selectedSteamImportAccount;
 
-    /// <summary>
-    /// Confirmation polling starts enabled, but trade offer polling starts disabled; both intervals
-    /// start at 60.
-    /// </summary>
-    [ObservableProperty]
-    private bool _confirmationsPollEnabled = true;
-
-    [ObservableProperty]
-    private int _confirmationsPollMinutes = 60;
-
-    [ObservableProperty]
-    private bool _tradeOffersPollEnabled;
-
-    [ObservableProperty]
-    private int _tradeOffersPollMinutes = 60;
-
-    [ObservableProperty]
-    private string _confirmationInboxMessage = "Авторизуйте SDA-файл выбранного аккаунта, чтобы увидеть подтверждения.";
-
     [ObservableProperty]
     private bool _isConfirmationInboxBusy;
 
     [ObservableProperty]
-    private string _tradeOffersMessage = "Авторизуйте SDA-файл выбранного аккаунта, чтобы увидеть входящие обмены.";
-
-    [ObservableProperty]
     private bool _isTradeOffersBusy;
-
-    [ObservableProperty]
-    private int _pendingConfirmationCount;
 }

@@ -45,15 +45,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// visible trade offers.
     /// </summary>
     [ObservableProperty] private string tradeSearchText = "";
-    [ObservableProperty] private int tradeDirectionFilterIndex;
-    [ObservableProperty] private int tradeSortIndex;
-
-    /// <summary>
-    /// A new rule starts as an allow rule of kind "contains" with an empty pattern.
-    /// </summary>
-    [ObservableProperty] private string newRuleKind = "contains";
-    [ObservableProperty] private string newRulePattern = "";
-    [ObservableProperty] private bool newRuleDeny;
 
     // The steam bar shows its running state while the status message is
     // one of the "checking" messages.
@@ -96,6 +87,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(QuickSteamValue));
     }
 
+    /// <summary>
+    /// Every change of the tag filter text rebuilds the visible cards, and an empty string is passed
+    /// through like any other value.
+    /// </summary>
     partial void OnTagFilterTextChanged(string? value)
     {
         RebuildVisibleAccounts();
@@ -106,6 +101,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RebuildHistoryAccounts();
     }
 
+    /// <summary>
+    /// Any change to the search text re-runs the account filter, including a change to an empty
+    /// string.
+    /// </summary>
     partial void OnAccountSearchTextChanged(string? value)
     {
         RebuildVisibleAccounts();

@@ -40,6 +40,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private static readonly TimeSpan SteamCheckSpinTimeout = TimeSpan.FromSeconds(90);
     private static readonly TimeSpan PollFailureBackoff = TimeSpan.FromMinutes(30);
 
+    /// <summary>"Refresh everything" quick action: refreshes every connected account, then the CS2 levels.</summary>
     [RelayCommand]
     private async Task RefreshAllAccountsAsync()
     {

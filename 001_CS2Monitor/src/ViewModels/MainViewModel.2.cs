@@ -123,9 +123,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private string updateError = string.Empty;
 
     [ObservableProperty]
-    private bool notificationsEnabled = true;
-
-    [ObservableProperty]
     private bool notifyOnBanChange = true;
 
     [ObservableProperty]
@@ -172,9 +169,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool infoShowSteamId = true;
-
-    [ObservableProperty]
-    private bool infoShowPremier = true;
 
     [ObservableProperty]
     private bool infoShowWingman = true;
@@ -242,19 +236,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     public ObservableCollection<Cs2ItemRow> Cs2RewardItems { get; } = new();
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Cs2HasInventory))]
-    private IReadOnlyList<Cs2ItemRow> cs2Inventory = Array.Empty<Cs2ItemRow>();
-
     public ObservableCollection<Cs2ItemRow> Cs2StorageUnits { get; } = new();
     public ObservableCollection<Cs2ItemRow> Cs2UnitContents { get; } = new();
     public ObservableCollection<AccountCard> Cs2Accounts { get; } = new();
 
     private IReadOnlyList<Services.Steam.Cs2Gc.Cs2EconItemData> _cs2GcInventory = Array.Empty<Services.Steam.Cs2Gc.Cs2EconItemData>();
     private readonly Dictionary<ulong, string> _cs2IconByAssetId = new();
-
-    [ObservableProperty]
-    private int clipboardAutoClearSeconds = 25;
 
     [ObservableProperty]
     private bool loginRememberPassword = true;
@@ -269,16 +256,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private string inventoryMessage = string.Empty;
 
     [ObservableProperty]
-    private string inventorySearchText = string.Empty;
-
-    [ObservableProperty]
     private string inventoryPricingText = string.Empty;
-
-    [ObservableProperty]
-    private string inventoryTotalText = string.Empty;
-
-    [ObservableProperty]
-    private string inventoryCountText = string.Empty;
 
     [ObservableProperty]
     private bool listShowCooldownMarker = true;
@@ -286,9 +264,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public ObservableCollection<AccountListRow> ListRows { get; } = new();
     public ObservableCollection<AccountCard> DashboardAccounts { get; } = new();
     private readonly HashSet<string> _collapsedGroups = new(StringComparer.OrdinalIgnoreCase);
-
-    [ObservableProperty]
-    private List<LocalSteamAccount> steamImportAccounts = new();
 
     private DateTime _lastConfirmationsPollUtc = DateTime.MinValue;
     private DateTime _lastTradePollUtc = DateTime.MinValue;
@@ -333,9 +308,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private string tradeOffersMessage = string.Empty;
-
-    [ObservableProperty]
-    private string tradeSearchText = string.Empty;
 
     [ObservableProperty]
     private string newRuleKind = string.Empty;

@@ -13,16 +13,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// event.
     /// </summary>
     [ObservableProperty]
-    private bool _infoShowPremier;
-
-    [ObservableProperty]
-    private bool _infoShowWingman;
-
-    [ObservableProperty]
-    private bool _infoShowCooldown;
-
-    [ObservableProperty]
-    private bool _infoShowWeeklyDrop;
+    private bool _infoShowPremier = true;
 
     [ObservableProperty]
     private bool _hideNotes;
@@ -35,27 +26,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool _isBulkSelectionActive;
-
-    /// <summary>
-    /// Non-nullable strings carry no initializer here, so they start null until assigned.
-    /// </summary>
-    [ObservableProperty]
-    private string _selectedBulkLabel;
-
-    [ObservableProperty]
-    private bool _gcShowWeeklyDrop;
-
-    [ObservableProperty]
-    private bool _gcShowWeeklyMission;
-
-    [ObservableProperty]
-    private bool _gcShowStorageUnits;
-
-    [ObservableProperty]
-    private bool _gcShowInventory;
-
-    [ObservableProperty]
-    private bool _autoMarkDropClaimed;
 
     /// <summary>
     /// The generator also raises PropertyChanged for HasSelectedCs2Account when the selection
@@ -72,19 +42,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _isCs2InventoryLoading;
 
     [ObservableProperty]
-    private string _cs2Status;
-
-    [ObservableProperty]
     private bool _cs2HasSnapshot;
 
     [ObservableProperty]
     private bool _cs2ProgressValid;
-
-    [ObservableProperty]
-    private string _cs2LevelText;
-
-    [ObservableProperty]
-    private string _cs2XpText;
 
     [ObservableProperty]
     private bool _cs2RewardLoaded;
@@ -93,25 +54,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _cs2RewardAvailable;
 
     [ObservableProperty]
-    private string _cs2RewardStatusText;
-
-    [ObservableProperty]
     private bool _cs2MissionValid;
 
     [ObservableProperty]
-    private string _cs2MissionName;
-
-    [ObservableProperty]
-    private string _cs2MissionProgressText;
-
-    [ObservableProperty]
-    private string _cs2MissionXpText;
-
-    [ObservableProperty]
     private bool _cs2HasOpenUnit;
-
-    [ObservableProperty]
-    private string _cs2OpenUnitName;
 
     [ObservableProperty]
     private bool _cs2UnitContentsEmpty;
@@ -122,5 +68,5 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Cs2HasInventory))]
-    private IReadOnlyList<Cs2ItemRow> _cs2Inventory;
+    private IReadOnlyList<Cs2ItemRow> _cs2Inventory = Array.Empty<Cs2ItemRow>();
 }

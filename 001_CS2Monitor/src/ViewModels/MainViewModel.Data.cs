@@ -274,57 +274,6 @@ public partial class MainViewModel
     [RelayCommand]
     public void RefreshCs2Level(AccountCard? card) => _ = RefreshCs2LevelsAsync(notify: true);
 
-    /// <summary>"Refresh everything" quick action: refreshes every stored account, then the CS2 levels.</summary>
-    [RelayCommand]
-    private async Task RefreshAllAccountsAsync()
-    {
-        // The card list is only a gate; the accounts to refresh come from the DB.
-        if (Accounts.Count == 0) return;
-        try
-        {
-            Account[] accounts;
-            try
-            {
-                accounts = (await _db.GetAccountsAsync()).ToArray();
-            }
-            catch
-            {
-                accounts = Array.Empty<Account>();
-            }
-
-            foreach (var account in accounts)
-            {
-                try
-                {
-                    _steamAccountService.RequestRefresh(account, force: true);
-                }
-                catch
-                {
-                    // Best-effort per account: one failure shouldn't abort the rest.
-                }
-                // Yields between requests so the UI thread keeps responding when there are many
-                // accounts.
-                await Task.Yield();
-            }
-
-            try
-            {
-                await RefreshCs2LevelsAsync(notify: true);
-            }
-            catch
-            {
-                // The manual click shouldn't crash.
-            }
-
-            if (IsMiniFloating)
-                RequestMiniFloatingRefresh();
-        }
-        catch
-        {
-            // Last-ditch guard so a toolbar action can never crash the process.
-        }
-    }
-
     public async Task RefreshOpenedAccountsAsync(bool force = false)
     {
         // The flag admits only one pass at a time; a call that arrives while a pass runs returns

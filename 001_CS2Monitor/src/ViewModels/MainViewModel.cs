@@ -44,26 +44,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private DateTime? _lastCheckCompletedUtc;
     [ObservableProperty] private DateTime? _licenseExpiresAt;
     [ObservableProperty] private bool _hasPendingUpdate;
-    [ObservableProperty] private bool _updateIsMandatory;
-    [ObservableProperty] private bool _updateIsApplying;
     private UpdateManifest? _pendingManifest;
     private string? _lastNotifiedVersion;
-    [ObservableProperty] private bool _hasNoHistorySearchMatches;
-    [ObservableProperty] private AccountCard? _selectedHistoryAccount;
-    [ObservableProperty] private int _historyTotalBans;
-    [ObservableProperty] private int _historyAccountsWithBans;
-    [ObservableProperty] private int _historyActiveBans;
-    [ObservableProperty] private int _historyActiveCooldowns;
-    [ObservableProperty] private bool _hasNoAccountSearchMatches;
-    [ObservableProperty] private bool _notifySurfaceWindows;
-    [ObservableProperty] private bool _hideNotes;
-    [ObservableProperty] private bool _isLoadingAccounts;
 
     private int _openRefreshRunning;
     private RefreshAllRun? _refreshAllRun;
     private TaskCompletionSource<bool>? _refreshAllDone;
-    [ObservableProperty] private bool _isRefreshingAll;
-    [ObservableProperty] private bool _isBulkSelectionActive;
 
     private CS2Monitor.Services.Steam.SteamConfirmationsService? _confirmations;
     private System.Windows.Threading.DispatcherTimer? _toastFlushTimer;
@@ -73,77 +59,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private string? _cs2GcLoadedSteamId;
     private int _cs2GcSelectionGeneration;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedCs2Account))]
-    private AccountCard? selectedCs2Account;
-
-    [ObservableProperty] private bool _isCs2Busy;
-
-    [ObservableProperty] private bool _isCs2InventoryLoading;
-
-    [ObservableProperty] private bool _cs2HasSnapshot;
-
-    [ObservableProperty] private bool _cs2ProgressValid;
-
-    [ObservableProperty] private bool _cs2RewardLoaded;
-
-    [ObservableProperty] private bool _cs2RewardAvailable;
-
-    [ObservableProperty] private bool _cs2MissionValid;
-
-    [ObservableProperty] private bool _cs2HasOpenUnit;
-
-    [ObservableProperty] private bool _cs2UnitContentsEmpty;
-
     private CS2Monitor.Services.Steam.Cs2Gc.Cs2ItemSchema? _cs2GcSchema;
-
-    [ObservableProperty] private bool _cleanLaunchTraces;
-    [ObservableProperty] private bool _loginInvisible;
-    [ObservableProperty] private bool _hasAuthenticatorCodes;
 
     private const int MaxInventoryCount = 2000;
     private const int MaxPricedNames = 300;
     private CancellationTokenSource? _inventoryPriceCts;
     private CancellationTokenSource? _inventoryFetchCts;
-
-    [ObservableProperty]
-    private AccountCard? selectedInventoryAccount;
-
-    [ObservableProperty]
-    private bool isInventoryBusy;
-
-    [ObservableProperty]
-    private bool inventoryOnlyValuable;
-
-    [ObservableProperty]
-    private int inventorySortIndex;
-
-    [ObservableProperty]
-    private int accountsViewMode;
-
-    [ObservableProperty]
-    private int accountsSort;
-
-    [ObservableProperty]
-    private bool quickFilterOnlyBanned;
-
-    [ObservableProperty]
-    private bool quickFilterOnlyCooldown;
-
-    [ObservableProperty]
-    private bool listHideAccountName;
-
-    [ObservableProperty]
-    private int dashboardStatusFilter;
-
-    [ObservableProperty]
-    private bool hasNoDashboardMatches;
-
-    [ObservableProperty]
-    private bool isSteamImportOpen;
-
-    [ObservableProperty]
-    private LocalSteamAccount? selectedSteamImportAccount;
 
     private bool _confirmationsPollRunning;
     private bool _tradePollRunning;
@@ -153,16 +74,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private List<AutoApproveRule>? _rulesCache;
 
     [ObservableProperty]
-    private bool isConfirmationInboxBusy;
-
-    [ObservableProperty]
-    private bool isTradeOffersBusy;
-
-    [ObservableProperty]
     private int pendingConfirmationCount;
-
-    [ObservableProperty]
-    private int pendingTradeOfferCount;
 
     [ObservableProperty]
     private int tradeDirectionFilterIndex;
