@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using CS2Monitor.Models;
 using Microsoft.Data.Sqlite;
 
 namespace CS2Monitor.Services;

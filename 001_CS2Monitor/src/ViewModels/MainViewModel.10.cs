@@ -1,14 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CS2Monitor.Models;
-using CS2Monitor.Services.Proxy;
-using CS2Monitor.Services.Session;
-using CS2Monitor.Services.Settings;
-using CS2Monitor.Services.Storage;
 using CS2Monitor.Services.Steam;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using CS2Monitor.Services.UiAutomation;
 using System.Windows;
 using System.Windows.Threading;
 

@@ -8,26 +8,11 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CS2Monitor.Core;
-using CS2Monitor.Data;
 using CS2Monitor.Data.Models;
-using CS2Monitor.Data.Repositories;
-using CS2Monitor.Features.Bans;
-using CS2Monitor.Features.Bans.Domain;
-using CS2Monitor.Features.Steam;
-using CS2Monitor.Features.Steam.Gc;
-using CS2Monitor.Features.Steam.Inventory;
-using CS2Monitor.Features.Steam.Trades;
-using CS2Monitor.Game;
-using CS2Monitor.Features.Monitor;
-using CS2Monitor.Features.Monitor.Notifications;
-using CS2Monitor.Infrastructure.Api;
 using CS2Monitor.Localization;
-using CS2Monitor.Models.Cs2;
 using CS2Monitor.Services;
 using CS2Monitor.ViewModels;
 using Forms = System.Windows.Forms;
-using CS2Monitor.Features.Accounts;
 
 namespace CS2Monitor.ViewModels;
 

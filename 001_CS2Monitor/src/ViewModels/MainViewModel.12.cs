@@ -1,14 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CS2Monitor.Data.Models;
-using CS2Monitor.Data;
-using CS2Monitor.Helpers;
 using CS2Monitor.Localization;
 using CS2Monitor.Services.Api;
-using CS2Monitor.Services.Automation;
 using CS2Monitor.Services.Steam;
 using CS2Monitor.Services.Steam.Cs2Gc;
-using CS2Monitor.Services.Update;
 using CS2Monitor.Views;
 
 namespace CS2Monitor.ViewModels;

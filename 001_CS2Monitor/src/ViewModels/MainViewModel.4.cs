@@ -9,8 +9,6 @@ using CS2Monitor.Localization;
 using CS2Monitor.Services;
 using CS2Monitor.Services.Api;
 using CS2Monitor.Services.Steam;
-using CS2Monitor.UI.Converters;
-using CS2Monitor.UI.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

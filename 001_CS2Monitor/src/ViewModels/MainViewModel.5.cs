@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using CS2Monitor.Services;
-using CS2Monitor.Models;
 using CS2Monitor.Data.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,7 +19,6 @@ using CS2Monitor.Localization;
 using CS2Monitor.Services.Steam;
 using CS2Monitor.Services.Steam.Cs2Gc;
 using CS2Monitor.Views;
-using CS2Monitor.Resources;
 namespace CS2Monitor.ViewModels;
 public partial class MainViewModel
 {

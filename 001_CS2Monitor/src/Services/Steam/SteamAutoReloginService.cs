@@ -1,4 +1,3 @@
-using CS2Monitor.Data.Database;
 using CS2Monitor.Localization;
 
 namespace CS2Monitor.Services.Steam;
