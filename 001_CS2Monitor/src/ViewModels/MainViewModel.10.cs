@@ -1,14 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CS2Monitor.Models;
-using CS2Monitor.Services.Proxy;
-using CS2Monitor.Services.Session;
-using CS2Monitor.Services.Settings;
-using CS2Monitor.Services.Storage;
 using CS2Monitor.Services.Steam;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using CS2Monitor.Services.UiAutomation;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -22,16 +16,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// Assign the generated property, not the field, or bound views are not notified.
     /// </summary>
     [ObservableProperty]
-    private int _clipboardAutoClearSeconds = 5;
+    private int _clipboardAutoClearSeconds = 25;
 
     [ObservableProperty]
     private bool _cleanLaunchTraces;
 
     [ObservableProperty]
     private bool _loginInvisible;
-
-    [ObservableProperty]
-    private bool _loginRememberPassword;
 
     [ObservableProperty]
     private bool _hasAuthenticatorCodes;
@@ -46,9 +37,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _isInventoryBusy;
 
     [ObservableProperty]
-    private string _inventoryMessage = "Выберите аккаунт CS2 и загрузите искомый предмет.";
-
-    [ObservableProperty]
     private string _inventorySearchText = "";
 
     [ObservableProperty]
@@ -56,9 +44,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private int _inventorySortIndex;
-
-    [ObservableProperty]
-    private string _inventoryPricingText = "Цены: загрузка…";
 
     [ObservableProperty]
     private string _inventoryTotalText = "";
@@ -82,9 +67,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _listHideAccountName;
 
     [ObservableProperty]
-    private bool _listShowCooldownMarker;
-
-    [ObservableProperty]
     private int _dashboardStatusFilter;
 
     [ObservableProperty]
@@ -106,34 +88,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private LocalSteamAccount? _selectedSteamImportAccount;
 
-    /// <summary>
-    /// Confirmation polling starts enabled, but trade offer polling starts disabled; both intervals
-    /// start at 60.
-    /// </summary>
-    [ObservableProperty]
-    private bool _confirmationsPollEnabled = true;
-
-    [ObservableProperty]
-    private int _confirmationsPollMinutes = 60;
-
-    [ObservableProperty]
-    private bool _tradeOffersPollEnabled;
-
-    [ObservableProperty]
-    private int _tradeOffersPollMinutes = 60;
-
-    [ObservableProperty]
-    private string _confirmationInboxMessage = "Авторизуйте SDA-файл выбранного аккаунта, чтобы увидеть подтверждения.";
-
     [ObservableProperty]
     private bool _isConfirmationInboxBusy;
 
     [ObservableProperty]
-    private string _tradeOffersMessage = "Авторизуйте SDA-файл выбранного аккаунта, чтобы увидеть входящие обмены.";
-
-    [ObservableProperty]
     private bool _isTradeOffersBusy;
-
-    [ObservableProperty]
-    private int _pendingConfirmationCount;
 }

@@ -8,26 +8,11 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CS2Monitor.Core;
-using CS2Monitor.Data;
 using CS2Monitor.Data.Models;
-using CS2Monitor.Data.Repositories;
-using CS2Monitor.Features.Bans;
-using CS2Monitor.Features.Bans.Domain;
-using CS2Monitor.Features.Steam;
-using CS2Monitor.Features.Steam.Gc;
-using CS2Monitor.Features.Steam.Inventory;
-using CS2Monitor.Features.Steam.Trades;
-using CS2Monitor.Game;
-using CS2Monitor.Features.Monitor;
-using CS2Monitor.Features.Monitor.Notifications;
-using CS2Monitor.Infrastructure.Api;
 using CS2Monitor.Localization;
-using CS2Monitor.Models.Cs2;
 using CS2Monitor.Services;
 using CS2Monitor.ViewModels;
 using Forms = System.Windows.Forms;
-using CS2Monitor.Features.Accounts;
 
 namespace CS2Monitor.ViewModels;
 
@@ -45,15 +30,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// visible trade offers.
     /// </summary>
     [ObservableProperty] private string tradeSearchText = "";
-    [ObservableProperty] private int tradeDirectionFilterIndex;
-    [ObservableProperty] private int tradeSortIndex;
-
-    /// <summary>
-    /// A new rule starts as an allow rule of kind "contains" with an empty pattern.
-    /// </summary>
-    [ObservableProperty] private string newRuleKind = "contains";
-    [ObservableProperty] private string newRulePattern = "";
-    [ObservableProperty] private bool newRuleDeny;
 
     // The steam bar shows its running state while the status message is
     // one of the "checking" messages.
@@ -96,6 +72,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(QuickSteamValue));
     }
 
+    /// <summary>
+    /// Every change of the tag filter text rebuilds the visible cards, and an empty string is passed
+    /// through like any other value.
+    /// </summary>
     partial void OnTagFilterTextChanged(string? value)
     {
         RebuildVisibleAccounts();
@@ -106,6 +86,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RebuildHistoryAccounts();
     }
 
+    /// <summary>
+    /// Any change to the search text re-runs the account filter, including a change to an empty
+    /// string.
+    /// </summary>
     partial void OnAccountSearchTextChanged(string? value)
     {
         RebuildVisibleAccounts();
