@@ -295,9 +295,9 @@ WHERE Id = $id;
             cmd.Parameters.AddWithValue("$premierRating", (object?)account.PremierRating ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$premierLastKnown", (object?)account.PremierLastKnownRating ?? DBNull.Value);
             // The status is written as NULL only when it is NoRating and no last known rating
-            // exists, so an unrated account with no history keeps the column empty; ReadRankStatus
+            // exists, so an unrated account with no history keeps the column empty; ReadPremierRatingStatus
             // maps NULL back to NoRating, so the round trip is lossless.
-            cmd.Parameters.AddWithValue("$premierStatus", (account.PremierRatingStatus != RankStatus.NoRating || account.PremierLastKnownRating != null) ? account.PremierRatingStatus.ToString() : DBNull.Value);
+            cmd.Parameters.AddWithValue("$premierStatus", (account.PremierRatingStatus != PremierRatingStatus.NoRating || account.PremierLastKnownRating != null) ? account.PremierRatingStatus.ToString() : DBNull.Value);
             cmd.Parameters.AddWithValue("$premierExpiredAt", (object?)account.PremierRatingExpiredAt?.ToString("O") ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$premierUpdatedAt", (object?)account.PremierRatingUpdatedAt?.ToString("O") ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$ww", (object?)account.WingmanWins ?? DBNull.Value);
@@ -337,7 +337,7 @@ WHERE Id = $id;
             cmd.Parameters.AddWithValue("$nfaLastValidated", (object?)account.NfaLastValidatedUtc?.ToString("O") ?? DBNull.Value);
             // Unknown is stored as NULL here as well, so a reader of this column must treat NULL
             // as Unknown.
-            cmd.Parameters.AddWithValue("$cmStatus", (account.CmStatus != TokenTypeStatus.Unknown) ? account.CmStatus.ToString() : DBNull.Value);
+            cmd.Parameters.AddWithValue("$cmStatus", (account.CmStatus != NfaTokenStatus.Unknown) ? account.CmStatus.ToString() : DBNull.Value);
             cmd.Parameters.AddWithValue("$cmLastValidated", (object?)account.CmLastValidatedUtc?.ToString("O") ?? DBNull.Value);
 
             await cmd.ExecuteNonQueryAsync();

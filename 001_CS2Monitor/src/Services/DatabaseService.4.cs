@@ -403,4 +403,62 @@ public sealed partial class DatabaseService
     /// <summary>Save app settings without an already open connection.</summary>
     public System.Threading.Tasks.Task SaveSettingsAsync(AppSettings settings) =>
         SaveSettingsAsync(settings, (SqliteConnection?)null);
+
+    /// <summary>
+    /// Writes the single settings row (Id = 1) with every column GetSettingsAsync reads, on the
+    /// given connection or on one of its own.
+    /// </summary>
+    private async System.Threading.Tasks.Task SaveSettingsAsync(AppSettings settings, SqliteConnection? connection)
+    {
+        var values = new (string Column, object? Value)[]
+        {
+            ("Theme", settings.Theme), ("Language", settings.Language), ("RefreshSeconds", settings.RefreshSeconds),
+            ("NotificationsEnabled", settings.NotificationsEnabled), ("NotifyOnBanChange", settings.NotifyOnBanChange),
+            ("MinimizeToTray", settings.MinimizeToTray), ("StartWithWindows", settings.StartWithWindows),
+            ("WindowLeft", settings.WindowLeft), ("WindowTop", settings.WindowTop), ("WindowWidth", settings.WindowWidth),
+            ("WindowHeight", settings.WindowHeight), ("WindowMaximized", settings.WindowMaximized),
+            ("ConfirmationsPollEnabled", settings.ConfirmationsPollEnabled), ("ConfirmationsPollMinutes", settings.ConfirmationsPollMinutes),
+            ("TradeOffersPollEnabled", settings.TradeOffersPollEnabled), ("TradeOffersPollMinutes", settings.TradeOffersPollMinutes),
+            ("ClipboardAutoClearSeconds", settings.ClipboardAutoClearSeconds), ("CleanLaunchTraces", settings.CleanLaunchTraces),
+            ("AutoMarkDropClaimed", settings.AutoMarkDropClaimed), ("GcShowWeeklyDrop", settings.GcShowWeeklyDrop),
+            ("GcShowWeeklyMission", settings.GcShowWeeklyMission), ("GcShowStorageUnits", settings.GcShowStorageUnits),
+            ("GcShowInventory", settings.GcShowInventory), ("AccountsView", settings.AccountsView), ("HideNotes", settings.HideNotes),
+            ("ListHideAccountName", settings.ListHideAccountName), ("ListShowCooldownMarker", settings.ListShowCooldownMarker),
+            ("ListShowUnreadBadge", settings.ListShowUnreadBadge), ("ListShowWeeklyDropMarker", settings.ListShowWeeklyDropMarker),
+            ("AccountsSort", settings.AccountsSort), ("QuickFilterOnlyBanned", settings.QuickFilterOnlyBanned),
+            ("QuickFilterOnlyCooldown", settings.QuickFilterOnlyCooldown), ("InfoShowVac", settings.InfoShowVac),
+            ("InfoShowSteamLevel", settings.InfoShowSteamLevel), ("InfoShowOwnedGames", settings.InfoShowOwnedGames),
+            ("InfoShowSteamId", settings.InfoShowSteamId), ("InfoShowPremier", settings.InfoShowPremier),
+            ("InfoShowWingman", settings.InfoShowWingman), ("InfoShowCooldown", settings.InfoShowCooldown),
+            ("InfoShowWeeklyDrop", settings.InfoShowWeeklyDrop), ("NotifyOnVacBan", settings.NotifyOnVacBan),
+            ("NotifyOnVacLive", settings.NotifyOnVacLive), ("NotifyOnTradeBan", settings.NotifyOnTradeBan),
+            ("NotifyOnBanRemoved", settings.NotifyOnBanRemoved), ("NotifyOnCooldownStarted", settings.NotifyOnCooldownStarted),
+            ("NotifyOnCooldownEnded", settings.NotifyOnCooldownEnded), ("NotifySurfaceCard", settings.NotifySurfaceCard),
+            ("NotifySurfaceToast", settings.NotifySurfaceToast), ("NotifySurfaceWindows", settings.NotifySurfaceWindows),
+            ("NotifyToastSeconds", settings.NotifyToastSeconds), ("NotifyCoalesceThreshold", settings.NotifyCoalesceThreshold),
+            ("LoginInvisible", settings.LoginInvisible), ("LoginDisableCloud", settings.LoginDisableCloud),
+            ("LoginDisableNews", settings.LoginDisableNews), ("LoginDisableRemotePlay", settings.LoginDisableRemotePlay),
+            ("LoginDisableWorkshop", settings.LoginDisableWorkshop), ("LoginRememberPassword", settings.LoginRememberPassword),
+            ("UpdatedAt", settings.UpdatedAt.ToString("O"))
+        };
+
+        var conn = connection ?? await OpenAsync();
+        try
+        {
+            await using var cmd = conn.CreateCommand();
+            // Column names come from the fixed list above; every value is a bound parameter.
+            cmd.CommandText = $"""
+                INSERT OR REPLACE INTO Settings (Id, {string.Join(", ", values.Select(v => v.Column))})
+                VALUES (1, {string.Join(", ", values.Select(v => "$" + v.Column))});
+                """;
+            // Booleans are stored as 1/0 and nulls as SQL NULL, the form GetSettingsAsync reads.
+            foreach (var (column, value) in values)
+                cmd.Parameters.AddWithValue("$" + column, value switch { null => DBNull.Value, bool b => b ? 1 : 0, _ => value });
+            await cmd.ExecuteNonQueryAsync();
+        }
+        finally
+        {
+            if (connection is null) await conn.DisposeAsync();
+        }
+    }
 }

@@ -5,14 +5,13 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using CS2Monitor.Models;
 using Microsoft.Data.Sqlite;
 
 namespace CS2Monitor.Services;
 
 public sealed partial class DatabaseService
 {
-    private static async Task MigrateSettingsSchemaAsync(SqliteConnection connection)
+    private static async Task MigrateSettingsAsync(SqliteConnection connection)
     {
         // Window geometry now lives in Settings; drop the old per-account copies.
         await using (var accountsTransaction = (SqliteTransaction)await connection.BeginTransactionAsync())

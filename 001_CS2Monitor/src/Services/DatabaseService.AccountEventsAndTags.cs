@@ -62,6 +62,40 @@ LIMIT $limit;
     }
 
     /// <summary>
+    /// Stores one event of an account and keeps only the account's newest MaxAccountEvents rows. An
+    /// event the account already holds under the same dedupe key is ignored, as is one without an
+    /// account or dedupe key. It takes the entry alone, so it can serve as the cards' event writer.
+    /// </summary>
+    public async Task AddAccountEventAsync(AccountEventEntry entry)
+    {
+        if (entry is null || string.IsNullOrWhiteSpace(entry.AccountSteamId64) || string.IsNullOrWhiteSpace(entry.DedupeKey)) return;
+
+        await using var conn = await OpenAsync();
+        await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync();
+
+        await InsertEventAsync(conn, tx, "AccountEvents", entry, CancellationToken.None);
+
+        await using (var prune = conn.CreateCommand())
+        {
+            prune.Transaction = tx;
+            prune.CommandText = @"
+DELETE FROM AccountEvents
+WHERE AccountSteamId64 = $acc
+  AND Id NOT IN (
+    SELECT Id FROM AccountEvents
+    WHERE AccountSteamId64 = $acc
+    ORDER BY SortAtUtc DESC, Id DESC
+    LIMIT $max);
+";
+            prune.Parameters.AddWithValue("$acc", entry.AccountSteamId64);
+            prune.Parameters.AddWithValue("$max", MaxAccountEvents);
+            await prune.ExecuteNonQueryAsync();
+        }
+
+        await tx.CommitAsync();
+    }
+
+    /// <summary>
     /// Returns the account's tag rows sorted by name without regard to case. A blank id returns an
     /// empty list.
     /// </summary>

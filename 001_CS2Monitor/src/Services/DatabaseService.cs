@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
-using CS2Monitor.Models;
 using Microsoft.Data.Sqlite;
 
 namespace CS2Monitor.Services;

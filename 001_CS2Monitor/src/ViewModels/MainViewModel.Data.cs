@@ -24,7 +24,7 @@ public partial class MainViewModel
             // The remote delete runs first; if it throws, nothing local is removed and the card
             // stays visible.
             await _apiService.DeleteAccountAsync(card.SteamId);
-            await _db.DeleteAccountAsync(card.DbId, card.SteamId);
+            await _db.DeleteAccountAsync(card.SteamId, card.DbId);
             AccountCard.ForgetEvents(card.SteamId);
             ForgetCooldownNotify?.Invoke(card.SteamId);
             _banActiveStates.Remove(card.SteamId);
