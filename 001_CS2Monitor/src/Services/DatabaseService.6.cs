@@ -11,7 +11,7 @@ namespace CS2Monitor.Services;
 
 public sealed partial class DatabaseService
 {
-    private static async Task MigrateSettingsSchemaAsync(SqliteConnection connection)
+    private static async Task MigrateSettingsAsync(SqliteConnection connection)
     {
         // Window geometry now lives in Settings; drop the old per-account copies.
         await using (var accountsTransaction = (SqliteTransaction)await connection.BeginTransactionAsync())
