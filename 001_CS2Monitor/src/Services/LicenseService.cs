@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using CS2Monitor.Contracts.Common;
 using CS2Monitor.Contracts.Dtos;
@@ -382,7 +380,7 @@ public sealed class LicenseService
             // The cached snapshot's key is the fallback when the key file is missing, empty or
             // unreadable.
             if (!File.Exists(_keyPath)) return _snapshot?.Key;
-            var stored = JsonSerializer.Deserialize<KeyStorage>(ReadLicenseFile(_keyPath), Json);
+            var stored = JsonSerializer.Deserialize<KeyStorage>(ProtectedFile.Read(_keyPath), Json);
             return string.IsNullOrWhiteSpace(stored?.Key) ? _snapshot?.Key : stored.Key;
         }
         catch { return _snapshot?.Key; }
@@ -413,7 +411,7 @@ public sealed class LicenseService
         {
             var dir = Path.GetDirectoryName(_keyPath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            WriteLicenseFile(_keyPath, JsonSerializer.Serialize(new KeyStorage { Key = key }, Json));
+            ProtectedFile.Write(_keyPath, JsonSerializer.Serialize(new KeyStorage { Key = key }, Json));
         }
         catch { }
     }
@@ -424,7 +422,7 @@ public sealed class LicenseService
         {
             // This only rewrites a key file that exists without the protected prefix. An already
             // protected file, or a missing one, is left untouched.
-            if (File.Exists(_keyPath) && !File.ReadAllText(_keyPath).StartsWith(ProtectedPrefix, StringComparison.Ordinal))
+            if (File.Exists(_keyPath) && !File.ReadAllText(_keyPath).StartsWith(ProtectedFile.Prefix, StringComparison.Ordinal))
                 StoreLicenseKey(key);
         }
         catch { }
@@ -465,7 +463,7 @@ public sealed class LicenseService
         {
             var dir = Path.GetDirectoryName(_snapshotPath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            WriteLicenseFile(_snapshotPath, JsonSerializer.Serialize(snapshot, Json));
+            ProtectedFile.Write(_snapshotPath, JsonSerializer.Serialize(snapshot, Json));
         }
         catch { }
     }
@@ -475,7 +473,7 @@ public sealed class LicenseService
         try
         {
             if (!File.Exists(_snapshotPath)) return null;
-            var snap = JsonSerializer.Deserialize<LicenseSnapshot>(ReadLicenseFile(_snapshotPath), Json);
+            var snap = JsonSerializer.Deserialize<LicenseSnapshot>(ProtectedFile.Read(_snapshotPath), Json);
             if (snap != null)
             {
                 // Dates are normalized to UTC on load, matching what SaveSnapshot writes.
@@ -485,48 +483,6 @@ public sealed class LicenseService
             return snap;
         }
         catch { return null; }
-    }
-
-    private const string ProtectedPrefix = "CS2Monitor-DPAPI-v1:";
-
-    private static string ReadLicenseFile(string path)
-    {
-        var text = File.ReadAllText(path);
-        // Files without the prefix are returned as they are, as plain JSON. The next write
-        // replaces them with the protected form.
-        if (!text.StartsWith(ProtectedPrefix, StringComparison.Ordinal)) return text; // legacy plaintext
-        byte[]? plain = null;
-        try
-        {
-            var encrypted = Convert.FromBase64String(text[ProtectedPrefix.Length..]);
-            // CurrentUser scope means only the same Windows user can decrypt the file. For anyone
-            // else the call throws, and the callers' catch blocks turn that into "no data".
-            plain = ProtectedData.Unprotect(encrypted, null, DataProtectionScope.CurrentUser);
-            return Encoding.UTF8.GetString(plain);
-        }
-        finally { if (plain != null) CryptographicOperations.ZeroMemory(plain); }
-    }
-
-    private static void WriteLicenseFile(string path, string json)
-    {
-        var plain = Encoding.UTF8.GetBytes(json);
-        // The data is written to a uniquely named temp file and then moved over the target. A
-        // reader therefore sees either the old file or the new one, never a partial write. After a
-        // successful move the temp delete finds nothing.
-        var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            var encrypted = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
-            File.WriteAllText(tmp, ProtectedPrefix + Convert.ToBase64String(encrypted));
-            File.Move(tmp, path, overwrite: true);
-        }
-        finally
-        {
-            // The plaintext JSON bytes are wiped whether or not encryption and the write
-            // succeeded.
-            CryptographicOperations.ZeroMemory(plain);
-            try { File.Delete(tmp); } catch { }
-        }
     }
 
     /// <summary>
