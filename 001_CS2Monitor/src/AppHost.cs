@@ -1,5 +1,7 @@
 using CS2Monitor.Services;
 using CS2Monitor.Services.Api;
+using CS2Monitor.Services.Steam;
+using CS2Monitor.Services.Steam.Cs2Gc;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CS2Monitor;
@@ -32,6 +34,10 @@ public static class AppHost
             services.AddSingleton<UpdaterService>();
             services.AddSingleton<CloudflareApiService>();
             services.AddSingleton<BackupService>();
+            services.AddSingleton<SteamSessionStore>();
+            services.AddSingleton<SteamLocalSessionImporter>();
+            services.AddSingleton<Cs2GcClient>();
+            services.AddSingleton<Cs2LevelService>();
             Services = services.BuildServiceProvider();
         }
     }

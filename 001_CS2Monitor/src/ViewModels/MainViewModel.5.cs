@@ -656,7 +656,7 @@ public partial class MainViewModel
                 }
             }
             var schema = _cs2GcSchema;
-            var result = await Task.Run(() => client.FetchAsync(session, schema: schema));
+            var result = await Task.Run(() => client.FetchSnapshotAsync(card.SteamId, session.AccountName, session.RefreshToken, schema, CancellationToken.None));
             if (!IsCs2SelectionStillCurrent(generation, card.SteamId))
             {
                 return;
@@ -680,7 +680,7 @@ public partial class MainViewModel
                 {
                     return;
                 }
-                var updated = await Task.Run(() => client.FetchAsync(session, schema: fresh));
+                var updated = await Task.Run(() => client.FetchSnapshotAsync(card.SteamId, session.AccountName, session.RefreshToken, fresh, CancellationToken.None));
                 if (!IsCs2SelectionStillCurrent(generation, card.SteamId))
                 {
                     return;

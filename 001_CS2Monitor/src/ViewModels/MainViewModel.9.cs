@@ -2,6 +2,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CS2Monitor.Contracts;
+using CS2Monitor.Services.Steam.Cs2Gc;
 
 namespace CS2Monitor.ViewModels;
 

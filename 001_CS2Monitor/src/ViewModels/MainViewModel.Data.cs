@@ -374,7 +374,7 @@ public partial class MainViewModel
             {
                 Cs2LevelFetchStatus.NoTokens => Loc.Get("L10N_Cs2_NeedsQrCard"),
                 Cs2LevelFetchStatus.UpToDate => Loc.Get("L10N_Main_LevelsUpToDate"),
-                Cs2LevelFetchStatus.Success => Loc.Format("L10N_Main_LevelsRefreshed", result.Levels.Count),
+                Cs2LevelFetchStatus.Ok => Loc.Format("L10N_Main_LevelsRefreshed", result.Levels.Count),
                 Cs2LevelFetchStatus.Partial => result.UnresolvedSteamIds.Count > 0
                     ? Loc.Format("L10N_Main_LevelsPartial", result.Levels.Count, result.UnresolvedSteamIds.Count, result.Error).TrimEnd()
                     : Loc.Format("L10N_Main_LevelsPartialFail", result.Error ?? Loc.Get("L10N_Main_SomeAccountsMissing")),

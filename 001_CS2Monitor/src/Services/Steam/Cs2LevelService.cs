@@ -352,7 +352,7 @@ namespace CS2Monitor.Services.Steam
                         {
                             SteamId64 = AccountIdToSteamId64(profile.account_id),
                             Level = profile.player_level,
-                            Xp = profile.player_cur_xp >= 0 ? (long)profile.player_cur_xp : null
+                            Xp = profile.player_cur_xp >= 0 ? Cs2Gc.Cs2GcClient.XpInLevel(profile.player_level, profile.player_cur_xp) : null
                         });
                     }
                 }
@@ -389,7 +389,10 @@ namespace CS2Monitor.Services.Steam
             {
                 SteamLog.Check($"CS2 level CM: connecting for {sessionSteamId64} (queueing {querySteamIds.Count} ids).");
                 client.Connect();
-                await tcsConnected.Task.WaitAsync(TimeSpan.FromSeconds(15), linked.Token);
+                // A disconnect ends the wait at once instead of after the full 15 seconds.
+                await Task.WhenAny(tcsConnected.Task, tcsDisconnected.Task).WaitAsync(TimeSpan.FromSeconds(15), linked.Token);
+                if (!tcsConnected.Task.IsCompleted)
+                    throw new InvalidOperationException("CM connection closed before logon");
                 // The account name is reduced to letters, digits, '-', '_' and '.', then cut to 32
                 // characters before it goes into the machine name. The random part is kept to 31
                 // bits, and a zero is replaced with a fixed non-zero value.
@@ -399,14 +402,13 @@ namespace CS2Monitor.Services.Steam
                 if (nonce == 0)
                     nonce = 0x5A17C0EE;
                 var obfedName = $"CS2Monitor_{safeName}_{nonce:X8}";
-                client.Send(new ClientMsgProtobuf<SteamKit2.Internal.CMsgClientLogon>(EMsg.ClientLogon)
+                var user = client.GetHandler<SteamUser>()
+                    ?? throw new InvalidOperationException("SteamUser handler missing");
+                user.LogOn(new SteamUser.LogOnDetails
                 {
-                    Body =
-                    {
-                        account_name = accountName,
-                        access_token = refreshToken,
-                        machine_name = obfedName
-                    }
+                    Username = accountName,
+                    AccessToken = refreshToken,
+                    MachineName = obfedName
                 });
                 await tcsLoggedOn.Task.WaitAsync(TimeSpan.FromSeconds(15), linked.Token);
                 if (logonError is not null)
@@ -435,17 +437,13 @@ namespace CS2Monitor.Services.Steam
                             pendingAccountId = accountId;
                             pendingSignal = sentinel;
                         }
-                        var req = new ClientGCMsgProtobuf<CMsgGCCStrike15_v2_PlayersProfileRequest>(GCMsgRequestPlayersProfile)
-                        {
-                            Body =
-                            {
-                                request_type = EPlayerProfileRequestType.k_EPlayerProfileRequestType_CurrentUser
-                            }
-                        };
-                        // The accountid list is only set for ids above 1. Otherwise the request
-                        // goes out with the CurrentUser type alone.
+                        var req = new ClientGCMsgProtobuf<CMsgGCCStrike15_v2_ClientRequestPlayersProfile>(GCMsgRequestPlayersProfile);
+                        // The request level of 32 is the one Cs2GcClient sends for the same request.
+                        req.Body.request_level = 32;
+                        // The account id is only set for ids above 1. Otherwise the request
+                        // names no account.
                         if (accountId > 1)
-                            req.Body.accountid = [accountId];
+                            req.Body.account_id = accountId;
                         gc.Send(req, AppIdCs2);
                         SteamLog.Check($"CS2 level request SENT for {sid64}.");
                         await Task.WhenAny(sentinel.Task, Task.Delay(PerAccountTimeout, linked.Token));

@@ -17,3 +17,22 @@ public sealed class Cs2LevelBatchResult
 
     public IReadOnlyList<string> UnresolvedSteamIds { get; init; } = Array.Empty<string>();
 }
+
+/// <summary>How a level refresh ended; the view model words its status line from it.</summary>
+public enum Cs2LevelFetchStatus
+{
+    Ok,
+    Partial,
+    Failed,
+    NoTokens,
+    UpToDate,
+}
+
+/// <summary>Why an account's CS2 level cannot be read, shown on its card.</summary>
+public enum Cs2LevelBlockReason
+{
+    None,
+    NoSession,
+    NoRefreshToken,
+    TokenMissingAccountName,
+}

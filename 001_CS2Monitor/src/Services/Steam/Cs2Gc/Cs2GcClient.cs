@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using ProtoBuf;
@@ -85,6 +86,26 @@ public sealed class Cs2GcClient
 
     private const long XpBase = 5000L * (1 << 16);
     private const long XpPerLevel = 5000L;
+
+    /// <summary>Downloads the item schema file the GC names; one client for the app's lifetime.</summary>
+    public HttpClient Http { get; } = new();
+
+    /// <summary>
+    /// The XP inside the current level, from the GC's player_cur_xp counter; the level service
+    /// stores the same figure.
+    /// </summary>
+    internal static int XpInLevel(int playerLevel, long curXp)
+    {
+        // The player's XP counter starts at XpBase rather than zero, so the offset from
+        // that base modulo 5000 is the XP inside the current level; for example a curXp of
+        // XpBase + 12345 gives 2345.
+        long xpInLevel = playerLevel > 0 ? (curXp - XpBase) % XpPerLevel : 0;
+        // The C# remainder keeps the sign of the dividend, so a curXp below XpBase would
+        // give a negative value; adding one level brings it back into 0..4999.
+        if (xpInLevel < 0) xpInLevel += XpPerLevel;
+        if (xpInLevel > XpPerLevel) xpInLevel %= XpPerLevel;
+        return (int)xpInLevel;
+    }
 
     /// <summary>
     /// Asks the GC for the whole picture: the CS2 inventory, the weekly reward pool, the
@@ -271,7 +292,7 @@ public sealed class Cs2GcClient
         private readonly object _gate = new();
         private readonly Dictionary<ulong, Cs2EconItemData> _inventory = new();
         private string? _casketError;
-        private readonly TaskCompletionSource _tcsConnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly TaskCompletionSource<bool> _tcsConnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly TaskCompletionSource _tcsLoggedOn = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private EResult? _logonError;
 
@@ -285,7 +306,9 @@ public sealed class Cs2GcClient
             _gc = _client.GetHandler<SteamGameCoordinator>()
                 ?? throw new InvalidOperationException("The Steam Game Coordinator handler is unavailable.");
 
-            _manager.Subscribe<SteamClient.ConnectedCallback>(_ => _tcsConnected.TrySetResult());
+            _manager.Subscribe<SteamClient.ConnectedCallback>(_ => _tcsConnected.TrySetResult(true));
+            // A connection that fails or closes before it is up ends the connect wait at once.
+            _manager.Subscribe<SteamClient.DisconnectedCallback>(_ => _tcsConnected.TrySetResult(false));
             _manager.Subscribe<SteamUser.LoggedOnCallback>(cb =>
             {
                 if (cb.Result != EResult.OK)
@@ -320,7 +343,14 @@ public sealed class Cs2GcClient
 
             _client.Connect();
 
-            try { await _tcsConnected.Task.WaitAsync(ct); }
+            try
+            {
+                if (!await _tcsConnected.Task.WaitAsync(ct))
+                {
+                    SteamLog.Auth("CS2 GC could not connect to Steam for " + _steamId64);
+                    return (false, "Could not connect to Steam. Check the connection and try again.");
+                }
+            }
             catch (OperationCanceledException)
             {
                 SteamLog.Auth("CS2 GC connect cancelled for " + _steamId64);
@@ -395,7 +425,7 @@ public sealed class Cs2GcClient
             _client.Send(cg);
         }
 
-        private void OnGcMessage(uint gcEmsg, IPacketGCMsg packet)
+        internal void OnGcMessage(uint gcEmsg, IPacketGCMsg packet)
         {
             switch (gcEmsg)
             {
@@ -766,15 +796,7 @@ public sealed class Cs2GcClient
                 snap.Progress.Valid = true;
                 snap.Progress.Level = playerLevel;
                 snap.Progress.XpPerLevel = (int)XpPerLevel;
-                // The player's XP counter starts at XpBase rather than zero, so the offset from
-                // that base modulo 5000 is the XP inside the current level; for example a curXp of
-                // XpBase + 12345 gives 2345.
-                long xpInLevel = playerLevel > 0 ? (curXp - XpBase) % XpPerLevel : 0;
-                // The C# remainder keeps the sign of the dividend, so a curXp below XpBase would
-                // give a negative value; adding one level brings it back into 0..4999.
-                if (xpInLevel < 0) xpInLevel += XpPerLevel;
-                if (xpInLevel > XpPerLevel) xpInLevel %= XpPerLevel;
-                snap.Progress.XpInLevel = (int)xpInLevel;
+                snap.Progress.XpInLevel = XpInLevel(playerLevel, curXp);
             }
 
             var loose = new List<Cs2EconItemData>();
