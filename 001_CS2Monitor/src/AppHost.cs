@@ -1,5 +1,6 @@
 using CS2Monitor.Services;
 using CS2Monitor.Services.Api;
+using CS2Monitor.Services.Steam;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CS2Monitor;
@@ -32,6 +33,11 @@ public static class AppHost
             services.AddSingleton<UpdaterService>();
             services.AddSingleton<CloudflareApiService>();
             services.AddSingleton<BackupService>();
+            services.AddSingleton<SteamMarketPriceService>();
+            services.AddSingleton<SteamCommunityProfileService>();
+            services.AddSingleton<CsStatsService>();
+            services.AddSingleton<LeetifyStatsService>();
+            services.AddSingleton<AvatarCache>();
             Services = services.BuildServiceProvider();
         }
     }
