@@ -38,6 +38,11 @@ public static class AppHost
             services.AddSingleton<SteamLocalSessionImporter>();
             services.AddSingleton<Cs2GcClient>();
             services.AddSingleton<Cs2LevelService>();
+            services.AddSingleton<SteamMarketPriceService>();
+            services.AddSingleton<SteamCommunityProfileService>();
+            services.AddSingleton<CsStatsService>();
+            services.AddSingleton<LeetifyStatsService>();
+            services.AddSingleton<AvatarCache>();
             Services = services.BuildServiceProvider();
         }
     }
