@@ -13,11 +13,15 @@ public static class ProtectedFile
 {
     public const string Prefix = "CS2Monitor-DPAPI-v1:";
 
-    public static string Read(string path)
+    public static string Read(string path) => Unprotect(File.ReadAllText(path));
+
+    /// <summary>
+    /// Turns protected text back into the plain text; text without the prefix is returned as it
+    /// is, as plain JSON.
+    /// </summary>
+    public static string Unprotect(string text)
     {
-        var text = File.ReadAllText(path);
-        // Files without the prefix are returned as they are, as plain JSON. The next write
-        // replaces them with the protected form.
+        // The next write replaces unprotected text with the protected form.
         if (!text.StartsWith(Prefix, StringComparison.Ordinal)) return text; // legacy plaintext
         byte[]? plain = null;
         try
@@ -30,6 +34,10 @@ public static class ProtectedFile
         }
         finally { if (plain != null) CryptographicOperations.ZeroMemory(plain); }
     }
+
+    /// <summary>The prefixed, protected form of a secret that is kept in text, such as a database column.</summary>
+    public static string Protect(string plainText) =>
+        Prefix + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(plainText), null, DataProtectionScope.CurrentUser));
 
     public static void Write(string path, string json)
     {

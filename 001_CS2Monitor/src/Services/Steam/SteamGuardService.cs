@@ -27,7 +27,6 @@ public sealed class SteamGuardService
 {
     private const string CodeAlphabet = "23456789BCDFGHJKMNPQRTVWXY";
     private const int StepSeconds = 30;
-    private const string ProtectedPrefix = "CS2Monitor-DPAPI-v1:";
 
     private readonly ConcurrentDictionary<string, SteamGuardMaFile> _byAccount = new(StringComparer.Ordinal);
 
@@ -49,9 +48,7 @@ public sealed class SteamGuardService
     /// Protects the raw .maFile for the current Windows user before it goes into the database,
     /// in the same prefixed form LicenseService uses for its files.
     /// </summary>
-    public static string Encrypt(string json)
-        => ProtectedPrefix + Convert.ToBase64String(
-            ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser));
+    public static string Encrypt(string json) => ProtectedFile.Protect(json);
 
     /// <summary>Seconds until the code changes: 30 at the start of a step, 1 in its last second.</summary>
     public static int SecondsRemaining(DateTimeOffset? now = null)
@@ -70,10 +67,7 @@ public sealed class SteamGuardService
         {
             // Text without the prefix is plain JSON, as LicenseService also accepts it.
             if (!string.IsNullOrEmpty(encrypted))
-                parsed = ParseMaFile(encrypted.StartsWith(ProtectedPrefix, StringComparison.Ordinal)
-                    ? Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                        Convert.FromBase64String(encrypted[ProtectedPrefix.Length..]), null, DataProtectionScope.CurrentUser))
-                    : encrypted);
+                parsed = ParseMaFile(ProtectedFile.Unprotect(encrypted));
         }
         catch { }
         if (parsed is null) Clear(steamId64);
