@@ -572,8 +572,8 @@ public partial class MainWindow : Window
         DataContext = _viewModel;
         SetupTray();
 
-        // The Steam auto-refresh period is set in seconds, here 60.
-        _viewModel.SetSteamAutoRefresh(60);
+        // The Steam auto-refresh period is set in seconds, from the stored setting.
+        _viewModel.SetSteamAutoRefresh(settings!.Current.RefreshSeconds);
 
         _timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Render)
         {

@@ -340,6 +340,41 @@ public partial class AccountCard : ObservableObject
     public bool HasStaleUpcomingEvents(DateTime nowUtc) => DetailsEvents.Any(e => e.IsUpcoming && e.SortAtUtc <= nowUtc);
 
     /// <summary>
+    /// Records what the card's state shows (its last Steam check, a public ban, the end of a
+    /// running restriction), then rebuilds the bound timeline from the shared store, newest first.
+    /// Whether an event is still ahead is worked out again against now, and the bound list is only
+    /// replaced when that or the set of events changed, since the view calls this every second.
+    /// </summary>
+    public void RefreshDetailsEvents()
+    {
+        if (_lastSteamAccount?.LastSuccessfulCheck is { } checkedAt)
+            Remember(new DetailsEventItem { Title = Services.GlobalEventRules.RoutineCheckTitle, When = FormatEventDate(checkedAt), SortAtUtc = ToUtcSortKey(checkedAt) });
+        if (PublicBanCount > 0 && _publicBanCheckedAt is { } bannedAt)
+            Remember(new DetailsEventItem { EventKind = "Public ban", Title = PublicBanText, When = FormatEventDate(bannedAt), SortAtUtc = ToUtcSortKey(bannedAt) });
+        if (ActiveBanEndAt is { } end)
+            Remember(new DetailsEventItem
+            {
+                EventKind = IsCooldownActive ? "Cooldown" : "Restriction",
+                Title = Loc.Get(IsCooldownActive ? "L10N_Ban_Cooldown" : "L10N_Card_VacBanned"),
+                Detail = EndDateText,
+                When = FormatEventDate(end),
+                SortAtUtc = ToUtcSortKey(end)
+            });
+
+        List<DetailsEventItem> stored;
+        lock (EventStoreGate)
+            stored = EventStore.TryGetValue(SteamId, out var list) ? list.ToList() : [];
+        var nowUtc = DateTime.UtcNow;
+        var items = stored.OrderByDescending(e => e.SortAtUtc).Select(e => FromEntry(ToEntry(SteamId, e), nowUtc)).ToList();
+        var signature = string.Join("\n", items.Select(e => e.DedupeKey + "|" + e.IsUpcoming));
+        if (signature == _lastDetailsEventsSignature) return;
+        _lastDetailsEventsSignature = signature;
+        DetailsEvents.Clear();
+        foreach (var item in items) DetailsEvents.Add(item);
+        OnPropertyChanged(nameof(HasDetailsEvents));
+    }
+
+    /// <summary>
     /// Folds rows loaded from storage into the per-account cache under the shared gate. Blank ids
     /// or a null sequence do nothing, and null entries are skipped. The result is always re-sorted
     /// newest first and cut to 50, so a large load never grows the cache past that.

@@ -36,6 +36,56 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private static readonly TimeSpan SteamCheckSpinTimeout = TimeSpan.FromSeconds(90);
     private static readonly TimeSpan PollFailureBackoff = TimeSpan.FromMinutes(30);
 
+    /// <summary>
+    /// The view's clock, run every RefreshIntervalSeconds and when the window is activated. While
+    /// the window is active the cards' countdowns, Steam Guard codes and counters move on; the
+    /// background jobs run on their own intervals either way. The opened accounts are checked on
+    /// the first tick, after which their checks follow the Steam refresh period.
+    /// </summary>
+    public void Tick(DateTime now, bool windowActive, bool historyVisible)
+    {
+        var nowUtc = now.ToUniversalTime();
+        if (windowActive)
+        {
+            var secondsLeft = SteamGuardService.SecondsRemaining();
+            foreach (var card in Accounts)
+            {
+                card.RefreshFromBan(now);
+                card.RefreshSteamClock(nowUtc);
+                card.ExpireSteamCheckFlag(nowUtc, SteamCheckSpinTimeout);
+                if (card.HasSteamGuard)
+                    card.UpdateSteamGuardClock(_steamGuard.CurrentCode(card.SteamId), secondsLeft);
+                if (historyVisible)
+                    card.NotifyHistoryClock();
+            }
+            RefreshStats(refreshHistory: historyVisible);
+            RefreshAuthenticatorClock();
+        }
+
+        if (_lastOpenRefreshUtc == DateTime.MinValue)
+            _ = RefreshOpenedAccountsAsync();
+        if (nowUtc - _lastCommunitySyncUtc >= CommunitySyncInterval)
+        {
+            _lastCommunitySyncUtc = nowUtc;
+            _ = RefreshCommunityProfilesAsync();
+        }
+        if (nowUtc - _lastCs2LevelPollUtc >= Cs2LevelPollInterval)
+        {
+            _lastCs2LevelPollUtc = nowUtc;
+            _ = RefreshCs2LevelsAsync(notify: false, staleOnly: true);
+        }
+    }
+
+    /// <summary>
+    /// Sets how long a successful Steam check lasts before the account is checked again, and
+    /// keeps the choice for the next start.
+    /// </summary>
+    public void SetSteamAutoRefresh(int seconds)
+    {
+        _steamAccountService.SetCheckInterval(TimeSpan.FromSeconds(seconds));
+        PersistSetting(s => s.RefreshSeconds = seconds);
+    }
+
     /// <summary>"Refresh everything" quick action: refreshes every connected account, then the CS2 levels.</summary>
     [RelayCommand]
     private async Task RefreshAllAccountsAsync()
@@ -112,6 +162,66 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>
+    /// Page-open hook: shows the stored trade offers and the trade log.
+    /// </summary>
+    public async Task OpenTradeOffersPageAsync()
+    {
+        if (IsTradeOffersBusy) return;
+        IsTradeOffersBusy = true;
+        try
+        {
+            var offers = await _db.GetTradeOffersAsync();
+            var audit = await _db.GetTradeAuditAsync();
+            TradeOffers.Clear();
+            foreach (var offer in offers) TradeOffers.Add(offer);
+            TradeAudit.Clear();
+            foreach (var entry in audit) TradeAudit.Add(entry);
+            RebuildVisibleTradeOffers();
+            TradeOffersMessage = string.Empty;
+        }
+        catch (Exception ex)
+        {
+            TradeOffersMessage = ex.Message;
+        }
+        finally
+        {
+            IsTradeOffersBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// Refills the visible offers from the stored ones: the search matches the account, the
+    /// partner, the items or the message; direction index 1 keeps received offers and 2 sent ones,
+    /// as the view lists them; sort index 1 puts the oldest first, anything else the newest. The
+    /// badge counts the offers still active on Steam (state 2).
+    /// </summary>
+    private void RebuildVisibleTradeOffers()
+    {
+        IEnumerable<TradeOfferRow> filtered = TradeOffers;
+        var search = (TradeSearchText ?? string.Empty).Trim();
+        if (search.Length > 0)
+        {
+            filtered = filtered.Where(o => AccountSearch.Contains(o.AccountName, search)
+                                           || AccountSearch.Contains(o.PartnerSteamId64, search)
+                                           || AccountSearch.Contains(o.ItemSummary, search)
+                                           || AccountSearch.Contains(o.Message, search));
+        }
+        filtered = TradeDirectionFilterIndex switch
+        {
+            1 => filtered.Where(o => o.Direction == TradeOfferDirection.Received),
+            2 => filtered.Where(o => o.Direction == TradeOfferDirection.Sent),
+            _ => filtered,
+        };
+        filtered = TradeSortIndex == 1
+            ? filtered.OrderBy(o => o.CreatedUtc)
+            : filtered.OrderByDescending(o => o.CreatedUtc);
+
+        VisibleTradeOffers.Clear();
+        foreach (var offer in filtered) VisibleTradeOffers.Add(offer);
+        PendingTradeOfferCount = TradeOffers.Count(o => o.State == 2);
+    }
+
     private async Task<(decimal? Give, decimal? Receive)> EstimateOfferAsync(SteamTradeOffer offer, CancellationToken ct)
     {
         var priceService = PriceService;
@@ -122,6 +232,22 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var give = await PriceItemsAsync(priceService, offer.ItemsToGive, ct).ConfigureAwait(false);
         var receive = await PriceItemsAsync(priceService, offer.ItemsToReceive, ct).ConfigureAwait(false);
         return (give, receive);
+    }
+
+    /// <summary>
+    /// The market value of one side of an offer, one price lookup per market name; null when none
+    /// of its items has a price.
+    /// </summary>
+    private static async Task<decimal?> PriceItemsAsync(SteamMarketPriceService prices, IEnumerable<TradeOfferItem> items, CancellationToken ct)
+    {
+        decimal? total = null;
+        foreach (var group in items.GroupBy(item => item.MarketHashName, StringComparer.Ordinal))
+        {
+            if (string.IsNullOrWhiteSpace(group.Key)) continue;
+            if (await prices.GetPriceAsync(group.Key, ct).ConfigureAwait(false) is decimal price)
+                total = (total ?? 0m) + price * group.Count();
+        }
+        return total;
     }
 }
 

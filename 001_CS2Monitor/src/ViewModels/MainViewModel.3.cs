@@ -527,4 +527,42 @@ public partial class MainViewModel : ObservableObject, IDisposable
             IsLoadingAccounts = false;
         }
     }
+
+    /// <summary>
+    /// The stored settings first, then one card per stored account with its restriction history,
+    /// all published at once. Avatars load afterwards, so the list shows without waiting for them.
+    /// </summary>
+    private async Task LoadAccountsCoreAsync()
+    {
+        ApplyPersistedSettings();
+        var rows = await _db.GetAccountsAsync();
+        var built = new List<AccountCard>();
+        foreach (var row in rows)
+        {
+            var card = new AccountCard
+            {
+                DbId = row.Id,
+                SteamId = row.SteamId64,
+                ProfileUrl = row.ProfileUrl,
+                AvatarUrl = row.AvatarUrl ?? string.Empty,
+            };
+            card.SetName(row.Name);
+            // Bans come newest first: the history lists them in the order they were added, and
+            // the newest is the card's current one.
+            var bans = await _db.GetBansForAccountAsync(row.Id);
+            foreach (var ban in Enumerable.Reverse(bans))
+                card.AddHistoryEntry(ban.StartAt, ban.EndAt, AccountCard.ComputeLevel(ban.EndAt - ban.StartAt), ban.Notes);
+            if (bans.Count > 0)
+            {
+                card.BanStartAt = bans[0].StartAt;
+                card.BanEndAt = bans[0].EndAt;
+            }
+            built.Add(card);
+        }
+
+        PublishAccounts(built, rows);
+        EnsureCs2LevelSubscribed();
+        foreach (var card in built)
+            _ = LoadAvatarAsync(card);
+    }
 }

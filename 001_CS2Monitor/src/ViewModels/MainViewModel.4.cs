@@ -625,6 +625,37 @@ public partial class MainViewModel : ObservableObject, IDisposable
         });
     }
 
+    /// <summary>
+    /// The public community profile, or null when the fetch fails or there is no profile service.
+    /// </summary>
+    private async Task<SteamCommunityProfile?> FetchPublicProfileAsync(string steamId)
+    {
+        if (AppHost.GetService(typeof(SteamCommunityProfileService)) is not SteamCommunityProfileService service)
+            return null;
+        try { return await Task.Run(() => service.FetchAsync(steamId)).ConfigureAwait(false); }
+        catch { return null; }
+    }
+
+    /// <summary>
+    /// Stores the public VAC and game ban counts of a fetched profile by the card's own rule: a
+    /// VAC-banned flag counts as one ban, and the counts are kept only when the profile says they
+    /// were checked or a VAC ban shows anyway. A missing or unavailable profile changes nothing.
+    /// </summary>
+    private async Task PersistPublicBansAsync(AccountCard card, SteamCommunityProfile? profile)
+    {
+        if (profile is null || !profile.Available) return;
+        var vac = Math.Max(profile.PublicVacBanCount, profile.VacBanned ? 1 : 0);
+        if (!profile.PublicBansChecked && vac == 0) return;
+        try
+        {
+            await _db.UpdateAccountPublicBansAsync(card.SteamId, vac, profile.PublicGameBanCount ?? 0, DateTime.UtcNow);
+        }
+        catch (Exception ex)
+        {
+            SteamLog.Write("PublicBans", $"Could not save public bans of {card.SteamId}: {ex.Message}");
+        }
+    }
+
     private async Task PersistProfilePatchAsync(AccountCard card, string displayName, string? avatarUrl, string? customUrl,
         bool announce = true)
     {

@@ -139,6 +139,30 @@ public partial class MainViewModel
     }
 
     /// <summary>
+    /// Rebuilds the shared inbox from the cards' confirmations and its badge. With
+    /// <paramref name="announce"/>, confirmations not seen before are toasted; the first publish
+    /// only learns what is already waiting, so old confirmations are not announced at start.
+    /// </summary>
+    private Task PublishConfirmationInboxAsync(IReadOnlyList<AccountCard> cards, bool announce) => RunOnDispatcherAsync(() =>
+    {
+        ConfirmationInbox.Clear();
+        var fresh = 0;
+        foreach (var card in cards)
+        {
+            foreach (var conf in card.SteamConfirmations)
+            {
+                ConfirmationInbox.Add(new ConfirmationRow(card.SteamId, card.Name, conf.TypeName, conf.Detail));
+                if (_seenConfirmationIds.Add(card.SteamId + "/" + conf.Id)) fresh++;
+            }
+        }
+        PendingConfirmationCount = ConfirmationInbox.Count;
+        ConfirmationInboxMessage = ConfirmationInbox.Count == 0 ? Loc.Get("L10N_Conf_Empty") : string.Empty;
+        if (announce && _confirmationBaselineSet && fresh > 0 && NotificationsEnabled)
+            EnqueueToast(Loc.Get("L10N_Conf_Inbox"), Loc.Format("L10N_Notify_SummaryBody", fresh));
+        _confirmationBaselineSet = true;
+    });
+
+    /// <summary>
     /// Outcomes with no entry, including Success, map to an empty message so the card shows
     /// nothing.
     /// </summary>
@@ -205,7 +229,7 @@ public partial class MainViewModel
                     EnsureCommunityProfileAsync(card);
                 }
 
-                RefreshStats(forceRefresh: true);
+                RefreshStats(refreshHistory: true);
                 RebuildHistoryAccounts();
             }
 

@@ -511,9 +511,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         if (string.IsNullOrEmpty(key)) return;
         // HashSet.Add returns false when the key is already present. The key's membership is
-        // flipped either way, and collapsed is true when the key was in the set before this call.
-        var collapsed = !_collapsedGroups.Add(key);
-        if (collapsed) _collapsedGroups.Remove(key);
+        // flipped either way, and collapsed is true when the key is in the set after this call.
+        var collapsed = _collapsedGroups.Add(key);
+        if (!collapsed) _collapsedGroups.Remove(key);
 
         var group = _groupRegistry.FirstOrDefault(g =>
             string.Equals(g.Name, key, StringComparison.OrdinalIgnoreCase));
@@ -559,6 +559,34 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             ListRows.Add(row);
         }
+    }
+
+    /// <summary>
+    /// Lists the accounts the local Steam client knows and opens the import overlay on them.
+    /// </summary>
+    public async Task ImportFromSteamLocalAsync()
+    {
+        var importer = Resolve<SteamLocalSessionImporter>();
+        var accounts = importer is null ? [] : await Task.Run(() => importer.ListAccounts());
+        SteamImportAccounts = accounts.ToList();
+        SelectedSteamImportAccount = null;
+        StatusMessage = accounts.Count == 0 ? Loc.Get("L10N_Main_NoSteamLogin") : string.Empty;
+        IsSteamImportOpen = true;
+    }
+
+    /// <summary>
+    /// Adds the account picked in the import overlay. One that is tracked already is repaired
+    /// instead: its profile name and avatar are fetched again.
+    /// </summary>
+    [RelayCommand]
+    private async Task ImportSelectedSteamAccountAsync()
+    {
+        if (SelectedSteamImportAccount is not { } local) return;
+        var tracked = Accounts.Any(a => a.SteamId == local.SteamId64.ToString(CultureInfo.InvariantCulture));
+        var card = await AddAccountDirectNoPreviewAsync(local);
+        if (card is null) return;
+        if (tracked) await RefreshAccountProfileAsync(card);
+        StatusMessage = Loc.Get(SteamImportStatus.KeyFor(tracked));
     }
 
     private async Task<AccountCard?> AddAccountDirectNoPreviewAsync(LocalSteamAccount local)

@@ -33,6 +33,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool _cs2LevelSubscribed;
     private volatile bool _disposed;
     private int _cs2LevelRefreshRunning;
+    private bool _suppressSettingsSave;
 
     [ObservableProperty] private bool _isSteamCheckRunning;
     [ObservableProperty] private bool _isBusy;
@@ -235,9 +236,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Mutates the live settings object and saves it without awaiting. Any exception from the
     /// mutation or from starting the save is swallowed, so a failed save does not interrupt the UI.
+    /// Nothing is saved while the stored settings are being copied in.
     /// </summary>
     private void PersistSetting(Action<AppSettings> mutate)
     {
+        if (_suppressSettingsSave) return;
         try
         {
             mutate(_settings.Current);
@@ -246,6 +249,83 @@ public partial class MainViewModel : ObservableObject, IDisposable
         catch
         {
         }
+    }
+
+    /// <summary>
+    /// Copies the stored settings into the view model once, at load. Saving is held off meanwhile,
+    /// so the change hooks do not write each value straight back.
+    /// </summary>
+    private void ApplyPersistedSettings()
+    {
+        var s = _settings.Current;
+        _suppressSettingsSave = true;
+        try
+        {
+            NotificationsEnabled = s.NotificationsEnabled;
+            NotifyOnBanChange = s.NotifyOnBanChange;
+            MinimizeToTray = s.MinimizeToTray;
+            NotifyOnVacBan = s.NotifyOnVacBan;
+            NotifyOnVacLive = s.NotifyOnVacLive;
+            NotifyOnTradeBan = s.NotifyOnTradeBan;
+            NotifyOnBanRemoved = s.NotifyOnBanRemoved;
+            NotifyOnCooldownStarted = s.NotifyOnCooldownStarted;
+            NotifyOnCooldownEnded = s.NotifyOnCooldownEnded;
+            NotifySurfaceCard = s.NotifySurfaceCard;
+            NotifySurfaceToast = s.NotifySurfaceToast;
+            NotifySurfaceWindows = s.NotifySurfaceWindows;
+            NotifyToastSeconds = s.NotifyToastSeconds;
+            NotifyCoalesceThreshold = s.NotifyCoalesceThreshold;
+            InfoShowVac = s.InfoShowVac;
+            InfoShowSteamLevel = s.InfoShowSteamLevel;
+            InfoShowOwnedGames = s.InfoShowOwnedGames;
+            InfoShowSteamId = s.InfoShowSteamId;
+            InfoShowPremier = s.InfoShowPremier;
+            InfoShowWingman = s.InfoShowWingman;
+            InfoShowCooldown = s.InfoShowCooldown;
+            InfoShowWeeklyDrop = s.InfoShowWeeklyDrop;
+            HideNotes = s.HideNotes;
+            ListHideAccountName = s.ListHideAccountName;
+            ListShowCooldownMarker = s.ListShowCooldownMarker;
+            AccountsViewMode = s.AccountsView;
+            AccountsSort = s.AccountsSort;
+            QuickFilterOnlyBanned = s.QuickFilterOnlyBanned;
+            QuickFilterOnlyCooldown = s.QuickFilterOnlyCooldown;
+            ConfirmationsPollEnabled = s.ConfirmationsPollEnabled;
+            ConfirmationsPollMinutes = s.ConfirmationsPollMinutes;
+            TradeOffersPollEnabled = s.TradeOffersPollEnabled;
+            TradeOffersPollMinutes = s.TradeOffersPollMinutes;
+            ApplyPersistedGcSettings();
+            ApplyPersistedIdentitySettings();
+        }
+        finally
+        {
+            _suppressSettingsSave = false;
+        }
+    }
+
+    /// <summary>
+    /// Runs the action on the UI dispatcher and completes once it has run. On the UI thread, or
+    /// with no application dispatcher, it runs on the calling thread.
+    /// </summary>
+    private async Task RunOnDispatcherAsync(Action action)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher is null || dispatcher.CheckAccess())
+        {
+            action();
+            return;
+        }
+        await dispatcher.InvokeAsync(action);
+    }
+
+    /// <summary>
+    /// A copy of the cards taken on the UI thread, for work that goes on off it.
+    /// </summary>
+    private async Task<IReadOnlyList<AccountCard>> SnapshotCardsAsync()
+    {
+        AccountCard[] cards = [];
+        await RunOnDispatcherAsync(() => cards = Accounts.ToArray());
+        return cards;
     }
 
     /// <summary>
