@@ -2,6 +2,15 @@ using CS2Monitor.Data.Models;
 
 namespace CS2Monitor.Services.Steam;
 
+/// <summary>The changes between two checks that are worth a notification.</summary>
+[Flags]
+public enum SteamAlertFlags
+{
+    None = 0,
+    CooldownChanged = 1,
+    LoginExpired = 2
+}
+
 /// <summary>
 /// Decides which alert flags are warranted by comparing an account's before and after
 /// check state.

@@ -1,6 +1,19 @@
 namespace CS2Monitor.Services.Steam;
 
 /// <summary>
+/// What one check of an account's personal game-data page came to. NoRankedData is a page that
+/// was read but carried no matchmaking data, which still proves the session works.
+/// </summary>
+public enum SteamCheckStatus
+{
+    Success,
+    NoRankedData,
+    AuthenticationRequired,
+    NetworkError,
+    ParseError
+}
+
+/// <summary>
 /// Consecutive "no value returned" results per signal of an account.
 /// </summary>
 public sealed class RankExpiryState
