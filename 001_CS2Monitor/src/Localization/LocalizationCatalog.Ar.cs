@@ -315,6 +315,8 @@ public static partial class LocalizationCatalog
         ["L10N_Steam_ReloginWrongAccount"] = "{0}: الحساب الذي سجّل الدخول غير مطابق.",
         ["L10N_Steam_SessionSaveFailed"] = "تعذّر حفظ جلسة Steam.",
         ["L10N_Steam_UnexpectedPage"] = "أرجع Steam صفحة غير متوقعة.",
+        ["L10N_Steam_Connected"] = "{0} متصل بـ Steam.",
+        ["L10N_Steam_ConnectCancelled"] = "تم إلغاء تسجيل الدخول إلى Steam.",
         ["L10N_Copy_Copied"] = "تم نسخ {0}.",
         ["L10N_Copy_FriendCode"] = "رمز الصديق",
         ["L10N_Copy_GuardCode"] = "رمز Steam Guard",

@@ -317,6 +317,8 @@ public static partial class LocalizationCatalog
         ["L10N_Steam_ReloginWrongAccount"] = "{0}: the signed-in account does not match.",
         ["L10N_Steam_SessionSaveFailed"] = "The Steam session could not be saved.",
         ["L10N_Steam_UnexpectedPage"] = "Steam returned an unexpected page.",
+        ["L10N_Steam_Connected"] = "{0} is connected to Steam.",
+        ["L10N_Steam_ConnectCancelled"] = "The Steam sign-in was cancelled.",
         ["L10N_Copy_Copied"] = "{0} copied.",
         ["L10N_Copy_FriendCode"] = "Friend code",
         ["L10N_Copy_GuardCode"] = "Steam Guard code",

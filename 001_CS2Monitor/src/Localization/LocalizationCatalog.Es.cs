@@ -315,6 +315,8 @@ public static partial class LocalizationCatalog
         ["L10N_Steam_ReloginWrongAccount"] = "{0}: la cuenta con la que se inició sesión no coincide.",
         ["L10N_Steam_SessionSaveFailed"] = "No se pudo guardar la sesión de Steam.",
         ["L10N_Steam_UnexpectedPage"] = "Steam devolvió una página inesperada.",
+        ["L10N_Steam_Connected"] = "{0} está conectado a Steam.",
+        ["L10N_Steam_ConnectCancelled"] = "Se canceló el inicio de sesión en Steam.",
         ["L10N_Copy_Copied"] = "{0} copiado.",
         ["L10N_Copy_FriendCode"] = "Código de amigo",
         ["L10N_Copy_GuardCode"] = "Código de Steam Guard",

@@ -315,6 +315,8 @@ public static partial class LocalizationCatalog
         ["L10N_Steam_ReloginWrongAccount"] = "{0} : le compte connecté ne correspond pas.",
         ["L10N_Steam_SessionSaveFailed"] = "La session Steam n'a pas pu être enregistrée.",
         ["L10N_Steam_UnexpectedPage"] = "Steam a renvoyé une page inattendue.",
+        ["L10N_Steam_Connected"] = "{0} est connecté à Steam.",
+        ["L10N_Steam_ConnectCancelled"] = "La connexion à Steam a été annulée.",
         ["L10N_Copy_Copied"] = "{0} copié.",
         ["L10N_Copy_FriendCode"] = "Code ami",
         ["L10N_Copy_GuardCode"] = "Code Steam Guard",

@@ -315,6 +315,8 @@ public static partial class LocalizationCatalog
         ["L10N_Steam_ReloginWrongAccount"] = "{0}: вошедший аккаунт не совпадает.",
         ["L10N_Steam_SessionSaveFailed"] = "Не удалось сохранить сессию Steam.",
         ["L10N_Steam_UnexpectedPage"] = "Steam вернул неожиданную страницу.",
+        ["L10N_Steam_Connected"] = "{0} подключён к Steam.",
+        ["L10N_Steam_ConnectCancelled"] = "Вход в Steam отменён.",
         ["L10N_Copy_Copied"] = "{0}: скопировано.",
         ["L10N_Copy_FriendCode"] = "Код друга",
         ["L10N_Copy_GuardCode"] = "Код Steam Guard",

@@ -315,6 +315,8 @@ public static partial class LocalizationCatalog
         ["L10N_Steam_ReloginWrongAccount"] = "{0}：登录的账号不匹配。",
         ["L10N_Steam_SessionSaveFailed"] = "无法保存 Steam 会话。",
         ["L10N_Steam_UnexpectedPage"] = "Steam 返回了意外的页面。",
+        ["L10N_Steam_Connected"] = "{0} 已连接到 Steam。",
+        ["L10N_Steam_ConnectCancelled"] = "已取消 Steam 登录。",
         ["L10N_Copy_Copied"] = "已复制{0}。",
         ["L10N_Copy_FriendCode"] = "好友代码",
         ["L10N_Copy_GuardCode"] = "Steam 令牌验证码",

@@ -461,13 +461,11 @@ public partial class MainViewModel
 
     private SteamSessionStore? Sessions => this.Resolve<SteamSessionStore>();
 
-    /// <summary>CM 会话：有本地导入器就取其修复后的会话，否则从会话存储读取。</summary>
+    /// <summary>CM 会话：有本地导入器就取其修复后的会话；没有导入器或它没有会话时从会话存储读取。</summary>
     private SteamSession? LoadCmSession(string steamId64)
     {
         var importer = this.Resolve<SteamLocalSessionImporter>();
-        return importer != null
-            ? importer.LoadRepaired(steamId64)
-            : Sessions?.TryLoad(steamId64);
+        return importer?.LoadRepaired(steamId64) ?? Sessions?.TryLoad(steamId64);
     }
 
     /// <summary>周卡页面显示与否：GC 开关与显示选项都开启时才显示。</summary>

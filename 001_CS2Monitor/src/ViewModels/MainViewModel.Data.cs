@@ -232,7 +232,7 @@ public partial class MainViewModel
         var outcome = await relogin.TryReloginAsync(card.SteamId, CancellationToken.None, force: true);
         if (SteamAutoReloginService.IsWorthReporting(outcome))
             StatusMessage = SteamAutoReloginService.Describe(outcome, card.Name);
-        if (outcome == SteamReloginOutcome.Succeeded)
+        if (outcome == SteamReloginOutcome.Success)
         {
             await _steamAccountService.OnReLoginSucceededAsync(card.SteamId);
             // Success overrides the message set from IsWorthReporting above.
