@@ -43,6 +43,12 @@ public static class AppHost
             services.AddSingleton<CsStatsService>();
             services.AddSingleton<LeetifyStatsService>();
             services.AddSingleton<AvatarCache>();
+            services.AddSingleton<SteamCredentialStore>();
+            services.AddSingleton<SteamWebLoginService>();
+            services.AddSingleton<SteamCmWebTokenService>();
+            services.AddSingleton<SteamAutoReloginService>();
+            services.AddSingleton<SteamAccountSwitcher>();
+            services.AddSingleton<SteamAccountService>();
             Services = services.BuildServiceProvider();
         }
     }
