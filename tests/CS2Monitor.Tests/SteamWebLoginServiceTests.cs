@@ -15,6 +15,7 @@ public sealed class SteamWebLoginServiceTests : IAsyncLifetime
     private const string SteamId = "76561198000000002";
     private readonly RSA _key = RSA.Create(2048);
     private SteamLoopback _steam = null!;
+    private bool _qrApproved;
 
     public async Task InitializeAsync() => _steam = await SteamLoopback.StartAsync();
 
@@ -48,9 +49,15 @@ public sealed class SteamWebLoginServiceTests : IAsyncLifetime
                 context.Response.Headers["X-eresult"] = form!["code"] == "K7Q2F" ? "1" : "65";
                 await Json(context, new { response = new { } });
             }
+            else if (path.Contains("BeginAuthSessionViaQR"))
+            {
+                await Json(context, new { response = new { client_id = "7", challenge_url = "https://s.team/q/1/7", request_id = "cmVx", interval = 5 } });
+            }
             else if (path.Contains("PollAuthSessionStatus"))
             {
-                await Json(context, new { response = new { refresh_token = "refresh", account_name = "player" } });
+                await Json(context, form!["client_id"] == "7" && !_qrApproved
+                    ? new { response = new { } }
+                    : (object)new { response = new { refresh_token = "refresh", account_name = "player" } });
             }
             else if (path.EndsWith("/jwt/finalizelogin"))
             {
@@ -110,5 +117,19 @@ public sealed class SteamWebLoginServiceTests : IAsyncLifetime
         Assert.Equal(SteamWebLoginStatus.Cancelled, (await LoginAsync(ct: new CancellationToken(true))).Status);
         var unreachable = new SteamWebLoginService(ServerStandIn.UnreachableUrl() + "/");
         Assert.Equal(SteamWebLoginStatus.NetworkError, (await unreachable.LoginAsync("player", "hunter2", null, default)).Status);
+    }
+
+    [Fact]
+    public async Task A_qr_sign_in_waits_for_the_app_then_yields_the_refresh_token()
+    {
+        Serve([1]);
+        var service = new SteamWebLoginService(_steam.Url);
+        var challenge = (await service.BeginQrLoginAsync(default))!;
+        Assert.Equal("https://s.team/q/1/7", challenge.ChallengeUrl);
+
+        Assert.Null(await service.PollQrLoginAsync(challenge, default));
+        _qrApproved = true;
+        var result = (await service.PollQrLoginAsync(challenge, default))!;
+        Assert.Equal(("refresh", "player"), (result.RefreshToken, result.AccountName));
     }
 }

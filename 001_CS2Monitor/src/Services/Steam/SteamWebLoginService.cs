@@ -29,6 +29,15 @@ public sealed class SteamWebLoginResult
     public List<SteamCookie>? Cookies { get; init; }
 }
 
+/// <summary>A QR sign-in waiting for the Steam mobile app: the link its QR code shows and what polling it needs.</summary>
+public sealed class SteamQrChallenge
+{
+    public string ChallengeUrl { get; set; } = string.Empty;
+    public string ClientId { get; set; } = string.Empty;
+    public string RequestId { get; init; } = string.Empty;
+    public TimeSpan Interval { get; init; }
+}
+
 /// <summary>
 /// Signs in to Steam over HTTPS the way Steam's own web sign-in does, with no browser: the password
 /// is encrypted with the account's RSA key, a Steam Guard code is sent when Steam asks for one, and
@@ -133,6 +142,65 @@ public sealed class SteamWebLoginService
         {
             SteamLog.Auth($"Web sign-in failed: {ex.GetType().Name} {ex.Message}");
             return Fail(SteamWebLoginStatus.NetworkError);
+        }
+    }
+
+    /// <summary>
+    /// Starts a QR sign-in as the Steam client, so the refresh token it yields can open CM
+    /// sessions and sign the local client in. Null when Steam could not be reached or refused.
+    /// </summary>
+    public async Task<SteamQrChallenge?> BeginQrLoginAsync(CancellationToken ct)
+    {
+        try
+        {
+            var begin = await CallAsync(HttpMethod.Post, "IAuthenticationService/BeginAuthSessionViaQR/v1/", new()
+            {
+                ["device_friendly_name"] = "CS2Monitor",
+                ["platform_type"] = "1"
+            }, ct);
+            return begin.Status is not null ? null : new SteamQrChallenge
+            {
+                ChallengeUrl = Text(begin.Body, "challenge_url"),
+                ClientId = Text(begin.Body, "client_id"),
+                RequestId = Text(begin.Body, "request_id"),
+                Interval = TimeSpan.FromSeconds(begin.Body.TryGetProperty("interval", out var interval) ? interval.GetDouble() : 5)
+            };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or KeyNotFoundException or InvalidOperationException
+                                       or OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            SteamLog.Auth($"QR sign-in could not start: {ex.GetType().Name} {ex.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// One poll of a QR sign-in: null while the code is not yet approved (a renewed code replaces
+    /// the challenge's link), the refresh token and account name once it is, or an error.
+    /// </summary>
+    public async Task<SteamQrLoginResult?> PollQrLoginAsync(SteamQrChallenge challenge, CancellationToken ct)
+    {
+        try
+        {
+            var poll = await CallAsync(HttpMethod.Post, "IAuthenticationService/PollAuthSessionStatus/v1/", new()
+            {
+                ["client_id"] = challenge.ClientId,
+                ["request_id"] = challenge.RequestId
+            }, ct);
+            if (poll.Status is { } failed) return new SteamQrLoginResult { Error = failed.ToString() };
+            if (poll.Body.TryGetProperty("new_challenge_url", out var url) && url.GetString() is { Length: > 0 } renewed)
+            {
+                challenge.ChallengeUrl = renewed;
+                challenge.ClientId = Text(poll.Body, "new_client_id");
+            }
+            return poll.Body.TryGetProperty("refresh_token", out var token) && token.GetString() is { Length: > 0 } refresh
+                ? new SteamQrLoginResult { RefreshToken = refresh, AccountName = Text(poll.Body, "account_name") }
+                : null;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or KeyNotFoundException or InvalidOperationException
+                                       or OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            return new SteamQrLoginResult { Error = SteamWebLoginStatus.NetworkError.ToString() };
         }
     }
 
