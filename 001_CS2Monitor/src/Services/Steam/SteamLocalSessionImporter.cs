@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using CS2Monitor.Services.SteamLocal;
