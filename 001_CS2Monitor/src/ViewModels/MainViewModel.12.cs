@@ -39,8 +39,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// The view's clock, run every RefreshIntervalSeconds and when the window is activated. While
     /// the window is active the cards' countdowns, Steam Guard codes and counters move on; the
-    /// background jobs run on their own intervals either way. The opened accounts are checked on
-    /// the first tick, after which their checks follow the Steam refresh period.
+    /// background jobs (community profiles, CS2 levels, trade offers) run on their own intervals
+    /// either way. The opened accounts are checked on the first tick, after which their checks
+    /// follow the Steam refresh period.
     /// </summary>
     public void Tick(DateTime now, bool windowActive, bool historyVisible)
     {
@@ -74,6 +75,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _lastCs2LevelPollUtc = nowUtc;
             _ = RefreshCs2LevelsAsync(notify: false, staleOnly: true);
         }
+        if (TradeOffersPollEnabled && nowUtc - _lastTradePollUtc >= TimeSpan.FromMinutes(Math.Max(1, TradeOffersPollMinutes)))
+            _ = PollTradeOffersAsync(announce: true);
     }
 
     /// <summary>
@@ -163,7 +166,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Page-open hook: shows the stored trade offers and the trade log.
+    /// Page-open hook: shows the stored trade offers and the trade log, then fetches them again
+    /// when the last fetch is older than the poll period.
     /// </summary>
     public async Task OpenTradeOffersPageAsync()
     {
@@ -171,13 +175,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         IsTradeOffersBusy = true;
         try
         {
-            var offers = await _db.GetTradeOffersAsync();
-            var audit = await _db.GetTradeAuditAsync();
-            TradeOffers.Clear();
-            foreach (var offer in offers) TradeOffers.Add(offer);
-            TradeAudit.Clear();
-            foreach (var entry in audit) TradeAudit.Add(entry);
-            RebuildVisibleTradeOffers();
+            await ShowTradeOffersAsync(announce: false);
+            if (DateTime.UtcNow - _lastTradePollUtc >= TimeSpan.FromMinutes(Math.Max(1, TradeOffersPollMinutes)))
+                await PollTradeOffersAsync(announce: false);
             TradeOffersMessage = string.Empty;
         }
         catch (Exception ex)
@@ -188,6 +188,55 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             IsTradeOffersBusy = false;
         }
+    }
+
+    /// <summary>
+    /// Fetches the offers of every connected account, valued at market prices, and shows the
+    /// stored list. An account whose fetch failed is left out for the back-off period.
+    /// </summary>
+    private async Task PollTradeOffersAsync(bool announce)
+    {
+        if (_tradePollRunning || Resolve<SteamTradeOffersService>() is not { } trades) return;
+        _tradePollRunning = true;
+        _lastTradePollUtc = DateTime.UtcNow;
+        try
+        {
+            foreach (var card in (await SnapshotCardsAsync()).Where(c => c.IsSteamConnected))
+            {
+                if (_tradeSkipUntil.TryGetValue(card.SteamId, out var until) && until > DateTime.UtcNow) continue;
+                var rows = await trades.RefreshAsync(card.SteamId, card.Name, EstimateOfferAsync, CancellationToken.None);
+                if (rows is null) _tradeSkipUntil[card.SteamId] = DateTime.UtcNow + PollFailureBackoff;
+                else _tradeSkipUntil.Remove(card.SteamId);
+            }
+            await ShowTradeOffersAsync(announce);
+        }
+        catch (Exception ex)
+        {
+            SteamLog.Write("Trades", $"Poll failed: {ex.Message}");
+        }
+        finally
+        {
+            _tradePollRunning = false;
+        }
+    }
+
+    /// <summary>
+    /// Shows the stored offers and the trade log. With <paramref name="announce"/>, received offers
+    /// still open that were not seen before are toasted; the first load only learns what is there.
+    /// </summary>
+    private async Task ShowTradeOffersAsync(bool announce)
+    {
+        var offers = await _db.GetTradeOffersAsync();
+        var audit = await _db.GetTradeAuditAsync();
+        TradeOffers.Clear();
+        foreach (var offer in offers) TradeOffers.Add(offer);
+        TradeAudit.Clear();
+        foreach (var entry in audit) TradeAudit.Add(entry);
+        RebuildVisibleTradeOffers();
+        var fresh = offers.Count(o => o.Direction == TradeOfferDirection.Received && o.State == 2 && _seenOfferIds.Add(o.OfferId));
+        if (announce && _tradeBaselineSet && fresh > 0 && NotificationsEnabled)
+            EnqueueToast(Loc.Get("L10N_Nav_TradeOffers"), Loc.Format("L10N_Notify_SummaryBody", fresh));
+        _tradeBaselineSet = true;
     }
 
     /// <summary>
