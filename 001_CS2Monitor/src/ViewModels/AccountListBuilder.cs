@@ -46,7 +46,7 @@ public static class AccountListBuilder
             FilterNonPrime => !card.SteamPrimeActive,
             FilterCooldown => card.StatusKind == AccountStatusKind.Cooldown,
             FilterSafe => !card.IsVaccActive,
-            FilterVac => card.StatusKind is AccountStatusKind.Vac
+            FilterVac => card.StatusKind is AccountStatusKind.Vac or AccountStatusKind.PublicVac or AccountStatusKind.PublicGameBan
                 or AccountStatusKind.GameBan or AccountStatusKind.OverwatchBan,
             FilterExpired => card.StatusKind == AccountStatusKind.Expired,
             _ => true,
