@@ -39,6 +39,9 @@ public static class AppHost
             services.AddSingleton<Cs2GcClient>();
             services.AddSingleton<Cs2LevelService>();
             services.AddSingleton<SteamMarketPriceService>();
+            services.AddSingleton<SteamInventoryService>();
+            services.AddSingleton<SteamCmWebTokenService>();
+            services.AddSingleton<SteamTradeOffersService>();
             services.AddSingleton<SteamCommunityProfileService>();
             services.AddSingleton<CsStatsService>();
             services.AddSingleton<LeetifyStatsService>();

@@ -55,11 +55,12 @@ VALUES
             insert.Parameters.AddWithValue("$message", row.Message ?? string.Empty);
             insert.Parameters.AddWithValue("$summary", row.ItemSummary ?? string.Empty);
             // Missing timestamps and prices are stored as SQL NULL rather than a default value,
-            // and the reads map NULL back to null.
-            insert.Parameters.AddWithValue("$created", (object?)row.CreatedUtc ?? DBNull.Value);
-            insert.Parameters.AddWithValue("$updated", (object?)row.UpdatedUtc ?? DBNull.Value);
-            insert.Parameters.AddWithValue("$expires", (object?)row.ExpiresUtc ?? DBNull.Value);
-            insert.Parameters.AddWithValue("$fetched", row.FetchedAtUtc);
+            // and the reads map NULL back to null. Dates go in the round-trip "O" form, as in the
+            // other tables, so they read back as UTC.
+            insert.Parameters.AddWithValue("$created", (object?)row.CreatedUtc?.ToString("O") ?? DBNull.Value);
+            insert.Parameters.AddWithValue("$updated", (object?)row.UpdatedUtc?.ToString("O") ?? DBNull.Value);
+            insert.Parameters.AddWithValue("$expires", (object?)row.ExpiresUtc?.ToString("O") ?? DBNull.Value);
+            insert.Parameters.AddWithValue("$fetched", row.FetchedAtUtc.ToString("O"));
             insert.Parameters.AddWithValue("$give", (object?)row.ValueGiveUsd ?? DBNull.Value);
             insert.Parameters.AddWithValue("$receive", (object?)row.ValueReceiveUsd ?? DBNull.Value);
             insert.Parameters.AddWithValue("$items", TradeOfferRow.SerializeItems(row.Items));

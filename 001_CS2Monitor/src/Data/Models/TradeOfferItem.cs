@@ -7,4 +7,7 @@ namespace CS2Monitor.Data.Models;
 public sealed class TradeOfferItem
 {
     public string MarketHashName { get; set; } = string.Empty;
+    public int Amount { get; set; } = 1;
+    /// <summary>True on the side this account gives, as TradeOfferRow.Items holds both sides.</summary>
+    public bool ToGive { get; set; }
 }

@@ -32,8 +32,13 @@ public sealed class SteamCmWebTokenService
         Timeout = TimeSpan.FromSeconds(15)
     };
 
+    private readonly string _baseUrl;
+
+    public SteamCmWebTokenService(string baseUrl = "https://api.steampowered.com") => _baseUrl = baseUrl;
+
     /// <param name="refreshToken">jwt-ref from SteamKit RefreshToken.</param>
-    public async Task<CmAccessTokenResult> MintAsync(string? refreshToken, CancellationToken ct = default)
+    /// <param name="steamId64">The account the refresh token belongs to; Steam checks it against the token.</param>
+    public async Task<CmAccessTokenResult> MintAsync(string? refreshToken, string steamId64, CancellationToken ct = default)
     {
         // Returns a failed result rather than throwing, so callers handle every outcome through
         // Error codes.
@@ -43,10 +48,10 @@ public sealed class SteamCmWebTokenService
         try
         {
             var request = new HttpRequestMessage(HttpMethod.Post,
-                "https://api.steampowered.com/IAuthenticationService/GenerateAccessTokenForApp/v1/");
+                _baseUrl + "/IAuthenticationService/GenerateAccessTokenForApp/v1/");
             request.Headers.Add("User-Agent", "SteamAuth/1.0 (CS2Monitor)");
 
-            var body = "refresh_token=" + Uri.EscapeDataString(refreshToken) + "&steamid=0&app_id=1";
+            var body = "refresh_token=" + Uri.EscapeDataString(refreshToken) + "&steamid=" + Uri.EscapeDataString(steamId64);
             request.Content = new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded");
 
             using var resp = await Http.SendAsync(request, ct).ConfigureAwait(false);

@@ -1,0 +1,113 @@
+using CS2Monitor.Data.Models;
+using CS2Monitor.Services;
+using CS2Monitor.Services.Steam;
+using Microsoft.Data.Sqlite;
+
+namespace CS2Monitor.Tests;
+
+/// <summary>
+/// Trade offers, mobile confirmations and the inventory of one account, read from loopback sites
+/// that answer as Steam's web API and community do. Sessions are plain JSON files, which the
+/// store reads like unprotected ones.
+/// </summary>
+public sealed class SteamTradeAndConfirmationTests : IDisposable
+{
+    private const string Id = "76561198000000001";
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("cs2m-trade-").FullName;
+    private readonly SteamSessionStore _sessions;
+    private readonly DatabaseService _db;
+
+    public SteamTradeAndConfirmationTests()
+    {
+        _sessions = new SteamSessionStore(Path.Combine(_dir, "sessions"));
+        _db = new DatabaseService(Path.Combine(_dir, "cs2monitor.db"));
+        Directory.CreateDirectory(Path.Combine(_dir, "sessions"));
+        File.WriteAllText(Path.Combine(_dir, "sessions", Id + ".json"),
+            $$"""{"steamId64":"{{Id}}","accountName":"alice","refreshToken":"refresh"}""");
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task Sent_and_received_offers_are_mapped_to_rows_valued_and_stored()
+    {
+        await using var site = await LoopbackSite.StartAsync(new()
+        {
+            ["/IAuthenticationService/GenerateAccessTokenForApp/v1/"] = """{"response":{"access_token":"access"}}""",
+            ["/IEconService/GetTradeOffers/v1/?access_token=access&get_sent_offers=1&get_received_offers=1&get_descriptions=1&active_only=1&language=english"] = """
+                {"response":{
+                  "trade_offers_sent":[{"tradeofferid":"11","accountid_other":5,"message":"for you","trade_offer_state":2,
+                    "items_to_give":[{"classid":"1","instanceid":"0","amount":"1"},{"classid":"1","instanceid":"0","amount":"1"}],
+                    "is_our_offer":true,"time_created":1700000000,"time_updated":1700000100,"expiration_time":1701209600}],
+                  "trade_offers_received":[{"tradeofferid":"22","accountid_other":6,"trade_offer_state":2,
+                    "items_to_give":[{"classid":"2","instanceid":"7","amount":"1"}],
+                    "items_to_receive":[{"classid":"1","instanceid":"0","amount":"3"}],
+                    "is_our_offer":false,"time_created":1700000200,"time_updated":0,"expiration_time":0}],
+                  "descriptions":[{"classid":"1","instanceid":"0","market_hash_name":"Fracture Case"},
+                                  {"classid":"2","instanceid":"7","market_hash_name":"AK-47 | Redline (Field-Tested)"}]}}
+                """,
+        });
+        var service = new SteamTradeOffersService(_sessions, _db, new SteamCmWebTokenService(site.Url), site.Url);
+
+        var rows = await service.RefreshAsync(Id, "alice",
+            (offer, _) => Task.FromResult<(decimal?, decimal?)>((offer.ItemsToGive.Sum(i => i.Amount), null)), CancellationToken.None);
+
+        Assert.NotNull(rows);
+        var stored = (await _db.GetTradeOffersAsync()).OrderBy(r => r.OfferId).ToList();
+        Assert.Equal(["11", "22"], stored.Select(r => r.OfferId));
+        var sent = stored[0];
+        Assert.Equal((TradeOfferDirection.Sent, "76561197960265733", 2, "for you", "alice"),
+            (sent.Direction, sent.PartnerSteamId64, sent.State, sent.Message, sent.AccountName));
+        Assert.Equal("2× Fracture Case → —", sent.ItemSummary);
+        Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20, DateTimeKind.Utc), sent.CreatedUtc);
+        Assert.Equal(DateTimeKind.Utc, sent.CreatedUtc!.Value.Kind);
+        Assert.Equal((2m, (decimal?)null), (sent.ValueGiveUsd, sent.ValueReceiveUsd));
+        var received = stored[1];
+        Assert.Equal(TradeOfferDirection.Received, received.Direction);
+        Assert.Equal("AK-47 | Redline (Field-Tested) → 3× Fracture Case", received.ItemSummary);
+        Assert.Null(received.UpdatedUtc);
+        Assert.Equal([(true, "AK-47 | Redline (Field-Tested)", 1), (false, "Fracture Case", 3)],
+            received.Items.Select(i => (i.ToGive, i.MarketHashName, i.Amount)));
+    }
+
+    [Fact]
+    public async Task Without_an_access_token_the_cached_offers_stay()
+    {
+        await _db.ReplaceTradeOffersAsync(Id, [new TradeOfferRow { OfferId = "old", FetchedAtUtc = DateTime.UtcNow }]);
+        await using var site = await LoopbackSite.StartAsync(new());
+        var service = new SteamTradeOffersService(_sessions, _db, new SteamCmWebTokenService(site.Url), site.Url);
+
+        Assert.Null(await service.RefreshAsync(Id, "alice", (_, _) => Task.FromResult<(decimal?, decimal?)>((null, null)), CancellationToken.None));
+        Assert.Equal("old", Assert.Single(await _db.GetTradeOffersAsync()).OfferId);
+    }
+
+    [Fact]
+    public async Task Auto_approve_rules_and_the_confirmation_log_round_trip()
+    {
+        var rule = new AutoApproveRule { AccountSteamId64 = Id, Kind = "Market", Pattern = "Case", Action = AutoApproveRule.DenyAction, Enabled = false };
+        await _db.AddAutoApproveRuleAsync(rule);
+        await _db.AddAutoApproveRuleAsync(new AutoApproveRule { Kind = "Trade" });
+        var at = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        await _db.AddConfAuditAsync(new ConfAuditEntry
+        {
+            AccountSteamId64 = Id, AccountName = "alice", ConfId = "9", TypeName = "Trade Offer", Detail = null,
+            Action = AutoApproveRule.AllowAction, Auto = true, Result = "Success", AtUtc = at
+        });
+        await _db.AddConfAuditAsync(new ConfAuditEntry { AccountSteamId64 = Id, ConfId = "10", Action = "Deny", Result = "NetworkError", AtUtc = at });
+
+        var rules = await _db.GetAutoApproveRulesAsync();
+        var audit = await _db.GetConfAuditAsync();
+
+        Assert.Equal([(rule.Id, Id, "Market", "Case", "Deny", false), (rule.Id + 1, "", "Trade", "", "Allow", true)],
+            rules.Select(r => (r.Id, r.AccountSteamId64, r.Kind, r.Pattern, r.Action, r.Enabled)));
+        Assert.Equal(["10", "9"], audit.Select(a => a.ConfId));
+        var first = audit[1];
+        Assert.Equal(("alice", "Trade Offer", (string?)null, "Allow", true, "Success", at),
+            (first.AccountName, first.TypeName, first.Detail, first.Action, first.Auto, first.Result, first.AtUtc));
+    }
+}
