@@ -87,6 +87,62 @@ public sealed class SteamTradeAndConfirmationTests : IDisposable
     }
 
     [Fact]
+    public async Task Inventory_pages_are_joined_to_their_descriptions_and_followed()
+    {
+        await using var site = await LoopbackSite.StartAsync(new()
+        {
+            [$"/inventory/{Id}/730/2?l=english&count=2000"] = """
+                {"success":1,"more_items":1,"last_assetid":"101",
+                 "assets":[{"assetid":"100","classid":"1","instanceid":"0","amount":"1"},
+                           {"assetid":"101","classid":"2","instanceid":"5","amount":"3"}],
+                 "descriptions":[{"classid":"1","instanceid":"0","market_hash_name":"AK-47 | Redline (Field-Tested)",
+                                  "name":"AK-47 | Redline","type":"Classified Rifle","icon_url":"small","icon_url_large":"large","marketable":1},
+                                 {"classid":"2","instanceid":"5","market_hash_name":"Service Medal","name":"Service Medal",
+                                  "type":"Collectible","icon_url":"medal","marketable":0}]}
+                """,
+            [$"/inventory/{Id}/730/2?l=english&count=1998&start_assetid=101"] = """
+                {"success":1,"assets":[{"assetid":"102","classid":"1","instanceid":"0","amount":"1"}],
+                 "descriptions":[{"classid":"1","instanceid":"0","market_hash_name":"AK-47 | Redline (Field-Tested)","name":"AK-47 | Redline","marketable":1}]}
+                """,
+        });
+
+        var (outcome, items) = await new SteamInventoryService(_sessions, site.Url).GetInventoryAsync(Id, 2000, CancellationToken.None);
+
+        Assert.Equal(SteamInventoryOutcome.Success, outcome);
+        Assert.Equal([100UL, 101UL, 102UL], items.Select(i => i.AssetId));
+        var rifle = items[0];
+        Assert.Equal(("AK-47 | Redline", "Classified Rifle", "AK-47 | Redline (Field-Tested)"), (rifle.DisplayName, rifle.Type, rifle.MarketHashName));
+        Assert.Equal("https://community.cloudflare.steamstatic.com/economy/image/large", rifle.IconUrlLarge);
+        Assert.Equal("https://steamcommunity.com/market/listings/730/AK-47%20%7C%20Redline%20%28Field-Tested%29", rifle.MarketUrl);
+        var medal = items[1];
+        Assert.False(medal.HasMarketUrl);
+        Assert.EndsWith("/medal", medal.IconUrlLarge);
+
+        var changed = new List<string?>();
+        medal.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        medal.UnitPriceUsd = 0.5m;
+        Assert.Equal(1.5m, medal.LineTotalUsd);
+        Assert.Contains(nameof(InventoryItem.LineTotalUsd), changed);
+        Assert.Equal(SteamInventoryOutcome.NoSession,
+            (await new SteamInventoryService(_sessions, site.Url).GetInventoryAsync("76561198000000009", 2000, CancellationToken.None)).Outcome);
+    }
+
+    [Theory]
+    [InlineData(403, SteamInventoryOutcome.PrivateInventory)]
+    [InlineData(429, SteamInventoryOutcome.RateLimited)]
+    [InlineData(500, SteamInventoryOutcome.NetworkError)]
+    [InlineData(200, SteamInventoryOutcome.BadResponse)]
+    public async Task Refused_inventory_answers_give_their_outcome(int status, SteamInventoryOutcome expected)
+    {
+        await using var site = await LoopbackSite.StartAsync(new() { [$"/inventory/{Id}/730/2"] = "null" }, status);
+
+        var (outcome, items) = await new SteamInventoryService(_sessions, site.Url).GetInventoryAsync(Id, 2000, CancellationToken.None);
+
+        Assert.Equal(expected, outcome);
+        Assert.Empty(items);
+    }
+
+    [Fact]
     public async Task Auto_approve_rules_and_the_confirmation_log_round_trip()
     {
         var rule = new AutoApproveRule { AccountSteamId64 = Id, Kind = "Market", Pattern = "Case", Action = AutoApproveRule.DenyAction, Enabled = false };
