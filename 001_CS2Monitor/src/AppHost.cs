@@ -40,12 +40,17 @@ public static class AppHost
             services.AddSingleton<Cs2LevelService>();
             services.AddSingleton<SteamMarketPriceService>();
             services.AddSingleton<SteamInventoryService>();
-            services.AddSingleton<SteamCmWebTokenService>();
             services.AddSingleton<SteamTradeOffersService>();
             services.AddSingleton<SteamCommunityProfileService>();
             services.AddSingleton<CsStatsService>();
             services.AddSingleton<LeetifyStatsService>();
             services.AddSingleton<AvatarCache>();
+            services.AddSingleton<SteamCredentialStore>();
+            services.AddSingleton<SteamWebLoginService>();
+            services.AddSingleton<SteamCmWebTokenService>();
+            services.AddSingleton<SteamAutoReloginService>();
+            services.AddSingleton<SteamAccountSwitcher>();
+            services.AddSingleton<SteamAccountService>();
             Services = services.BuildServiceProvider();
         }
     }
