@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using CS2Monitor.Data.Models;
 using CS2Monitor.Services;
 using CS2Monitor.Services.Steam;
@@ -13,6 +14,8 @@ namespace CS2Monitor.Tests;
 public sealed class SteamTradeAndConfirmationTests : IDisposable
 {
     private const string Id = "76561198000000001";
+    private const string Cookied = "76561198000000002";
+    private const string IdentitySecret = "c2VjcmV0LWlkZW50aXR5LWtleQ==";
 
     private readonly string _dir = Directory.CreateTempSubdirectory("cs2m-trade-").FullName;
     private readonly SteamSessionStore _sessions;
@@ -25,6 +28,8 @@ public sealed class SteamTradeAndConfirmationTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_dir, "sessions"));
         File.WriteAllText(Path.Combine(_dir, "sessions", Id + ".json"),
             $$"""{"steamId64":"{{Id}}","accountName":"alice","refreshToken":"refresh"}""");
+        File.WriteAllText(Path.Combine(_dir, "sessions", Cookied + ".json"),
+            $$"""{"steamId64":"{{Cookied}}","cookies":[{"name":"steamLoginSecure","value":"x"}]}""");
     }
 
     public void Dispose()
@@ -140,6 +145,91 @@ public sealed class SteamTradeAndConfirmationTests : IDisposable
 
         Assert.Equal(expected, outcome);
         Assert.Empty(items);
+    }
+
+    private const string ConfList = """
+        {"success":true,"conf":[
+          {"id":"1","nonce":"k1","type_name":"Trade Offer","headline":"bob","summary":["You will give Fracture Case"],"creator_id":"11"},
+          {"id":"2","nonce":"k2","type_name":"Market Listing","headline":"Sell AK-47 | Redline","summary":[],"creator_id":"22"},
+          {"id":"3","nonce":"k3","type_name":"Trade Offer","headline":"carol","summary":["You will give AWP | Asiimov"],"creator_id":"33"}]}
+        """;
+
+    /// <summary>The query values of the recorded request to <paramref name="path"/>, checked for a valid key.</summary>
+    private static Dictionary<string, string> SignedQuery(LoopbackSite site, string path, string tag)
+    {
+        var request = site.Requests.Single(r => r.StartsWith(path + "?", StringComparison.Ordinal) && r.Contains("tag=" + tag));
+        var query = request[(path.Length + 1)..].Split('&').Select(p => p.Split('=', 2))
+            .ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
+        var data = BitConverter.GetBytes(long.Parse(query["t"])).Reverse().Concat(System.Text.Encoding.ASCII.GetBytes(tag)).ToArray();
+        Assert.Equal(Convert.ToBase64String(HMACSHA1.HashData(Convert.FromBase64String(IdentitySecret), data)), query["k"]);
+        Assert.Equal(("device", Cookied, "react"), (query["p"], query["a"], query["m"]));
+        return query;
+    }
+
+    [Fact]
+    public async Task Confirmations_are_listed_and_answered_with_signed_requests()
+    {
+        await using var site = await LoopbackSite.StartAsync(new()
+        {
+            ["/mobileconf/getlist"] = ConfList,
+            ["/mobileconf/ajaxop"] = """{"success":true}""",
+        });
+        var service = new SteamConfirmationsService(_sessions, site.Url);
+
+        var (outcome, list) = await service.GetListAsync(Cookied, IdentitySecret, "device", CancellationToken.None);
+        var acted = await service.ActAsync(Cookied, IdentitySecret, "device", list[0].Id, list[0].Key, false, CancellationToken.None);
+
+        Assert.Equal((SteamConfirmationOutcome.Success, SteamConfirmationOutcome.Success), (outcome, acted));
+        Assert.Equal(3, list.Count);
+        Assert.Equal(("1", "k1", "Trade Offer", "bob · You will give Fracture Case", "11"),
+            (list[0].Id, list[0].Key, list[0].TypeName, list[0].Detail, list[0].Creator));
+        SignedQuery(site, "/mobileconf/getlist", "list");
+        var op = SignedQuery(site, "/mobileconf/ajaxop", "cancel");
+        Assert.Equal(("cancel", "1", "k1"), (op["op"], op["cid"], op["ck"]));
+        Assert.Equal(SteamConfirmationOutcome.NoSession, (await service.GetListAsync(Id, IdentitySecret, "device", CancellationToken.None)).Outcome);
+    }
+
+    [Theory]
+    [InlineData("""{"success":false,"needauth":true}""", 200, SteamConfirmationOutcome.SessionUnusable)]
+    [InlineData("""{"success":false}""", 200, SteamConfirmationOutcome.SteamRejected)]
+    [InlineData("<html>", 200, SteamConfirmationOutcome.BadResponse)]
+    [InlineData("", 403, SteamConfirmationOutcome.SessionUnusable)]
+    [InlineData("", 500, SteamConfirmationOutcome.NetworkError)]
+    public async Task Refused_confirmation_answers_give_their_outcome(string body, int status, SteamConfirmationOutcome expected)
+    {
+        await using var site = await LoopbackSite.StartAsync(new() { ["/mobileconf/getlist"] = body }, status);
+        var service = new SteamConfirmationsService(_sessions, site.Url);
+
+        Assert.Equal(expected, (await service.GetListAsync(Cookied, IdentitySecret, "device", CancellationToken.None)).Outcome);
+    }
+
+    [Fact]
+    public async Task The_automatic_pass_answers_exactly_what_the_rules_match()
+    {
+        await using var site = await LoopbackSite.StartAsync(new()
+        {
+            ["/mobileconf/getlist"] = ConfList,
+            ["/mobileconf/ajaxop"] = """{"success":true}""",
+        });
+        AutoApproveRule[] rules =
+        [
+            new() { Kind = "Trade", Pattern = "Fracture", Enabled = false },
+            new() { Kind = "Market", Pattern = "Redline", Action = AutoApproveRule.DenyAction },
+            new() { AccountSteamId64 = "76561198000000099", Kind = "Trade" },
+            new() { Kind = "trade offer", Pattern = "asiimov" },
+        ];
+
+        var (outcome, pending, answered) = await new SteamConfirmationsService(_sessions, site.Url)
+            .AutoTickAsync(Cookied, "carl", IdentitySecret, "device", rules, CancellationToken.None);
+
+        Assert.Equal(SteamConfirmationOutcome.Success, outcome);
+        Assert.Equal(["1"], pending.Select(c => c.Id));
+        Assert.Equal([("2", "Deny", "Success"), ("3", "Allow", "Success")], answered.Select(a => (a.ConfId, a.Action, a.Result)));
+        Assert.All(answered, a => Assert.True(a.Auto && a.AccountName == "carl"));
+        var ops = site.Requests.Where(r => r.StartsWith("/mobileconf/ajaxop", StringComparison.Ordinal)).ToList();
+        Assert.Equal(2, ops.Count);
+        Assert.Contains(ops, r => r.Contains("op=cancel") && r.Contains("cid=2&ck=k2"));
+        Assert.Contains(ops, r => r.Contains("op=allow") && r.Contains("cid=3&ck=k3"));
     }
 
     [Fact]

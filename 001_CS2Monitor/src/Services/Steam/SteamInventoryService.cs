@@ -25,7 +25,7 @@ public sealed class SteamInventoryService
     private const int PageSize = 2000;
     private const string IconBase = "https://community.cloudflare.steamstatic.com/economy/image/";
 
-    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private readonly HttpClient _http = new(new HttpClientHandler { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(20) };
     private readonly SteamSessionStore _sessions;
     private readonly string _baseUrl;
 
@@ -38,7 +38,7 @@ public sealed class SteamInventoryService
     public async Task<(SteamInventoryOutcome Outcome, IReadOnlyList<InventoryItem> Items)> GetInventoryAsync(
         string steamId64, int maxCount, CancellationToken ct)
     {
-        if (_sessions.TryLoad(steamId64) is null) return (SteamInventoryOutcome.NoSession, []);
+        if (_sessions.TryLoad(steamId64) is not { } session) return (SteamInventoryOutcome.NoSession, []);
 
         var items = new List<InventoryItem>();
         string? startAssetId = null;
@@ -48,7 +48,11 @@ public sealed class SteamInventoryService
             {
                 var url = $"{_baseUrl}/inventory/{Uri.EscapeDataString(steamId64)}/730/2?l=english&count={Math.Min(PageSize, maxCount - items.Count)}"
                           + (startAssetId is null ? string.Empty : "&start_assetid=" + startAssetId);
-                using var response = await _http.GetAsync(url, ct).ConfigureAwait(false);
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                // The owner's cookies also open an inventory that is private to others.
+                if (session.Cookies.Count > 0)
+                    request.Headers.Add("Cookie", string.Join("; ", session.Cookies.Select(c => c.Name + "=" + c.Value)));
+                using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
                 // Steam answers 403 for a private inventory and 429 once it limits this address.
                 if (response.StatusCode == HttpStatusCode.Forbidden) return (SteamInventoryOutcome.PrivateInventory, []);
                 if (response.StatusCode == HttpStatusCode.TooManyRequests) return (SteamInventoryOutcome.RateLimited, []);
