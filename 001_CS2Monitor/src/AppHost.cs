@@ -41,6 +41,7 @@ public static class AppHost
             services.AddSingleton<SteamMarketPriceService>();
             services.AddSingleton<SteamInventoryService>();
             services.AddSingleton<SteamTradeOffersService>();
+            services.AddSingleton<SteamPersonalGameDataService>();
             services.AddSingleton<SteamCommunityProfileService>();
             services.AddSingleton<CsStatsService>();
             services.AddSingleton<LeetifyStatsService>();
