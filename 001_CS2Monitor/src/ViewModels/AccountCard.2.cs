@@ -2,6 +2,7 @@
 using System.Collections.ObjectModel;
 using CS2Monitor.Data.Models;
 using CS2Monitor.Localization;
+using CS2Monitor.Services.Steam;
 using System;
 using System.Collections.Specialized;
 using System.Windows.Media;
