@@ -103,13 +103,14 @@ public sealed class SteamInventoryService
         [property: JsonPropertyName("more_items")] int MoreItems,
         [property: JsonPropertyName("last_assetid")] string? LastAssetId);
 
-    private sealed record Asset(
+    /// <summary>An asset and a description of Steam's economy JSON, as the inventory and the trade offer API both send them.</summary>
+    internal sealed record Asset(
         [property: JsonPropertyName("assetid")] string AssetId,
         [property: JsonPropertyName("classid")] string ClassId,
         [property: JsonPropertyName("instanceid")] string InstanceId,
         [property: JsonPropertyName("amount"), JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)] int Amount);
 
-    private sealed record Description(
+    internal sealed record Description(
         [property: JsonPropertyName("classid")] string ClassId,
         [property: JsonPropertyName("instanceid")] string InstanceId,
         [property: JsonPropertyName("market_hash_name")] string? MarketHashName,

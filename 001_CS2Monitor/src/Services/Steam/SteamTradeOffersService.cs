@@ -86,7 +86,7 @@ public sealed class SteamTradeOffersService
 
             var names = new Dictionary<(string, string), string>();
             foreach (var d in answer.Descriptions ?? []) names.TryAdd((d.ClassId, d.InstanceId), d.MarketHashName ?? string.Empty);
-            List<TradeOfferItem> Items(List<Asset>? assets, bool toGive) =>
+            List<TradeOfferItem> Items(List<SteamInventoryService.Asset>? assets, bool toGive) =>
                 (assets ?? []).Where(a => names.ContainsKey((a.ClassId, a.InstanceId)))
                     .Select(a => new TradeOfferItem { MarketHashName = names[(a.ClassId, a.InstanceId)], Amount = Math.Max(1, a.Amount), ToGive = toGive })
                     .ToList();
@@ -124,7 +124,7 @@ public sealed class SteamTradeOffersService
     private sealed record OffersAnswer(
         [property: JsonPropertyName("trade_offers_sent")] List<Offer>? Sent,
         [property: JsonPropertyName("trade_offers_received")] List<Offer>? Received,
-        [property: JsonPropertyName("descriptions")] List<Description>? Descriptions);
+        [property: JsonPropertyName("descriptions")] List<SteamInventoryService.Description>? Descriptions);
 
     private sealed record Offer(
         [property: JsonPropertyName("tradeofferid")] string OfferId,
@@ -135,16 +135,6 @@ public sealed class SteamTradeOffersService
         [property: JsonPropertyName("time_created")] long TimeCreated,
         [property: JsonPropertyName("time_updated")] long TimeUpdated,
         [property: JsonPropertyName("expiration_time")] long ExpirationTime,
-        [property: JsonPropertyName("items_to_give")] List<Asset>? ItemsToGive,
-        [property: JsonPropertyName("items_to_receive")] List<Asset>? ItemsToReceive);
-
-    private sealed record Asset(
-        [property: JsonPropertyName("classid")] string ClassId,
-        [property: JsonPropertyName("instanceid")] string InstanceId,
-        [property: JsonPropertyName("amount"), JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)] int Amount);
-
-    private sealed record Description(
-        [property: JsonPropertyName("classid")] string ClassId,
-        [property: JsonPropertyName("instanceid")] string InstanceId,
-        [property: JsonPropertyName("market_hash_name")] string? MarketHashName);
+        [property: JsonPropertyName("items_to_give")] List<SteamInventoryService.Asset>? ItemsToGive,
+        [property: JsonPropertyName("items_to_receive")] List<SteamInventoryService.Asset>? ItemsToReceive);
 }
