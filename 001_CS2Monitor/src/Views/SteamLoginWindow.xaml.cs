@@ -29,6 +29,8 @@ public partial class SteamLoginWindow : Window
         Loc.ApplyFlowDirection(this);
         StatusText.Text = Loc.Format("L10N_SteamLogin_Prompt", expectedSteamId64);
         Loaded += OnLoaded;
+        // The browser runs in processes of its own, which end only when the control is disposed.
+        Closed += (_, _) => Browser.Dispose();
     }
 
     /// <summary>
@@ -48,6 +50,7 @@ public partial class SteamLoginWindow : Window
             StatusText.Text = Loc.Get("L10N_SteamLogin_NoBrowser");
             return;
         }
+        if (!IsVisible) return;
         Browser.CoreWebView2.CookieManager.DeleteAllCookies();
         Browser.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
         Browser.CoreWebView2.Navigate(LoginUrl);
