@@ -53,7 +53,7 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         });
         var relogin = new SteamAutoReloginService(new SteamCredentialStore(Path.Combine(_dir, "logins")),
             new SteamWebLoginService(ServerStandIn.UnreachableUrl() + "/"), sessions);
-        _service = new SteamAccountService(_db, sessions, relogin, new SteamCmWebTokenService(), communityBase: _steam.Url);
+        _service = new SteamAccountService(_db, sessions, relogin, new SteamCmWebTokenService(ServerStandIn.UnreachableUrl()), communityBase: _steam.Url);
         _service.StateChanged += (account, outcome) => _states.Writer.TryWrite((account, outcome));
         _service.AlertsChanged += (_, flags) => { lock (_alerts) _alerts.Add(flags); };
     }
