@@ -1084,12 +1084,12 @@ public partial class MainWindow : Window
                 work.Left, work.Top, work.Right, work.Bottom,
                 MinWidth, MinHeight);
 
-            Width  = bounds.width;
-            Height = bounds.height;
+            Width  = bounds.Width;
+            Height = bounds.Height;
             if (hasSavedPosition)
             {
-                Left = bounds.left;
-                Top = bounds.top;
+                Left = bounds.Left;
+                Top = bounds.Top;
             }
             else
             {
@@ -1115,8 +1115,8 @@ public partial class MainWindow : Window
             wa.Left, wa.Top, wa.Right, wa.Bottom,
             MinWidth, MinHeight);
 
-        Width  = bounds.width;
-        Height = bounds.height;
+        Width  = bounds.Width;
+        Height = bounds.Height;
         Left   = wa.Left + (wa.Width  - Width)  / 2;
         Top    = wa.Top  + (wa.Height - Height) / 2;
     }
@@ -1310,12 +1310,12 @@ public partial class MainWindow : Window
             monitorInfo.Monitor.Right, monitorInfo.Monitor.Bottom,
             monitorInfo.Work.Left, monitorInfo.Work.Top,
             monitorInfo.Work.Right, monitorInfo.Work.Bottom);
-        if (bounds.width > 0 && bounds.height > 0)
+        if (bounds.Width > 0 && bounds.Height > 0)
         {
-            info.MaxPosition.X = bounds.x;
-            info.MaxPosition.Y = bounds.y;
-            info.MaxSize.X = bounds.width;
-            info.MaxSize.Y = bounds.height;
+            info.MaxPosition.X = bounds.Left;
+            info.MaxPosition.Y = bounds.Top;
+            info.MaxSize.X = bounds.Width;
+            info.MaxSize.Y = bounds.Height;
             Marshal.StructureToPtr(info, lParam, false);
             handled = true;
         }
