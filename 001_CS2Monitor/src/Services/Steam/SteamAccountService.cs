@@ -277,7 +277,7 @@ public sealed class SteamAccountService
     private async Task<bool> RenewAsync(SteamSession session, CancellationToken ct)
     {
         if (!session.HasRefreshToken) return false;
-        var minted = await _tokens.MintAsync(session.RefreshToken, ct);
+        var minted = await _tokens.MintAsync(session.RefreshToken, session.SteamId64, ct);
         if (!minted.Ok) return false;
         session.Cookies.RemoveAll(c => c.Name == "steamLoginSecure");
         session.Cookies.Add(new SteamCookie { Name = "steamLoginSecure", Value = session.SteamId64 + "%7C%7C" + minted.AccessToken });
