@@ -39,9 +39,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// The view's clock, run every RefreshIntervalSeconds and when the window is activated. While
     /// the window is active the cards' countdowns, Steam Guard codes and counters move on; the
-    /// background jobs (community profiles, CS2 levels, trade offers) run on their own intervals
-    /// either way. The opened accounts are checked on the first tick, after which their checks
-    /// follow the Steam refresh period.
+    /// background jobs (community profiles, CS2 levels, confirmations, trade offers) run on their
+    /// own intervals either way. The opened accounts are checked on the first tick, after which
+    /// their checks follow the Steam refresh period.
     /// </summary>
     public void Tick(DateTime now, bool windowActive, bool historyVisible)
     {
@@ -75,6 +75,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _lastCs2LevelPollUtc = nowUtc;
             _ = RefreshCs2LevelsAsync(notify: false, staleOnly: true);
         }
+        if (ConfirmationsPollEnabled && nowUtc - _lastConfirmationsPollUtc >= TimeSpan.FromMinutes(Math.Max(1, ConfirmationsPollMinutes)))
+            _ = PollConfirmationsAsync();
         if (TradeOffersPollEnabled && nowUtc - _lastTradePollUtc >= TimeSpan.FromMinutes(Math.Max(1, TradeOffersPollMinutes)))
             _ = PollTradeOffersAsync(announce: true);
     }

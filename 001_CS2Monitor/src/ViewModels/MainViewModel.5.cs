@@ -139,6 +139,101 @@ public partial class MainViewModel
     }
 
     /// <summary>
+    /// Page-open hook: shows the auto-approve rules and the confirmation log, refreshes the
+    /// confirmations of every account with a Steam Guard file and rebuilds the inbox.
+    /// </summary>
+    public async Task OpenConfirmationsPageAsync()
+    {
+        if (IsConfirmationInboxBusy) return;
+        IsConfirmationInboxBusy = true;
+        try
+        {
+            _rulesCache = await _db.GetAutoApproveRulesAsync();
+            AutoApproveRules.Clear();
+            foreach (var rule in _rulesCache) AutoApproveRules.Add(rule);
+            var audit = await _db.GetConfAuditAsync();
+            ConfirmationAudit.Clear();
+            foreach (var entry in audit) ConfirmationAudit.Add(entry);
+            foreach (var card in Accounts.Where(c => c.HasSteamGuard).ToList())
+                await RefreshSteamConfirmationsAsync(card);
+            await PublishConfirmationInboxAsync(await SnapshotCardsAsync(), announce: false);
+        }
+        catch (Exception ex)
+        {
+            ConfirmationInboxMessage = ex.Message;
+        }
+        finally
+        {
+            IsConfirmationInboxBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// Stores the rule typed on the confirmations page, for every account; a blank kind or pattern
+    /// matches any confirmation.
+    /// </summary>
+    [RelayCommand]
+    private async Task AddAutoApproveRuleAsync()
+    {
+        var rule = new AutoApproveRule
+        {
+            Kind = NewRuleKind.Trim(),
+            Pattern = NewRulePattern.Trim(),
+            Action = NewRuleDeny ? AutoApproveRule.DenyAction : AutoApproveRule.AllowAction,
+        };
+        await _db.AddAutoApproveRuleAsync(rule);
+        AutoApproveRules.Add(rule);
+        _rulesCache = [.. AutoApproveRules];
+        NewRuleKind = string.Empty;
+        NewRulePattern = string.Empty;
+    }
+
+    /// <summary>
+    /// The confirmation poll: for every account with a Steam Guard file, answers what the
+    /// auto-approve rules match, logs those answers and puts what still waits in the inbox. An
+    /// account whose list failed is left out for the back-off period.
+    /// </summary>
+    private async Task PollConfirmationsAsync()
+    {
+        if (_confirmationsPollRunning || Confirmations is not { } service) return;
+        _confirmationsPollRunning = true;
+        _lastConfirmationsPollUtc = DateTime.UtcNow;
+        try
+        {
+            _rulesCache ??= await _db.GetAutoApproveRulesAsync();
+            foreach (var card in (await SnapshotCardsAsync()).Where(c => c.HasSteamGuard && !c.IsSteamConfirmationsBusy))
+            {
+                var guard = _steamGuard.Get(card.SteamId);
+                if (guard is null || string.IsNullOrWhiteSpace(guard.IdentitySecret) || string.IsNullOrWhiteSpace(guard.DeviceId)) continue;
+                if (_confirmationsSkipUntil.TryGetValue(card.SteamId, out var until) && until > DateTime.UtcNow) continue;
+                var (outcome, pending, answered) = await service.AutoTickAsync(
+                    card.SteamId, card.Name, guard.IdentitySecret, guard.DeviceId, _rulesCache, CancellationToken.None);
+                if (outcome != SteamConfirmationOutcome.Success)
+                {
+                    _confirmationsSkipUntil[card.SteamId] = DateTime.UtcNow + PollFailureBackoff;
+                    continue;
+                }
+                _confirmationsSkipUntil.Remove(card.SteamId);
+                card.SetSteamConfirmations(pending);
+                foreach (var entry in answered)
+                {
+                    await _db.AddConfAuditAsync(entry);
+                    ConfirmationAudit.Insert(0, entry);
+                }
+            }
+            await PublishConfirmationInboxAsync(await SnapshotCardsAsync(), announce: true);
+        }
+        catch (Exception ex)
+        {
+            SteamLog.Write("Confirmations", $"Poll failed: {ex.Message}");
+        }
+        finally
+        {
+            _confirmationsPollRunning = false;
+        }
+    }
+
+    /// <summary>
     /// Rebuilds the shared inbox from the cards' confirmations and its badge. With
     /// <paramref name="announce"/>, confirmations not seen before are toasted; the first publish
     /// only learns what is already waiting, so old confirmations are not announced at start.
