@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             // A new end time is stored only while it is still in the future, so an expired ban
             // seen on refresh never re-arms a reminder. Clearing NotifiedEndUtc makes the new end
             // time eligible to fire once.
-            if (card.ActiveBanEndAt is { } active && active > now
+            if (card.ActiveBanEndAt is { } active && active.ToUniversalTime() > now
                 && (entry.EndUtc is not { } known || known != active.ToUniversalTime()))
             {
                 entry.EndUtc = active.ToUniversalTime();
