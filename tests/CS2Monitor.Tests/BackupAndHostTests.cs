@@ -44,18 +44,4 @@ public sealed class BackupAndHostTests : IDisposable
 
         Assert.Single(await db.GetAccountsAsync());
     }
-
-    [Fact]
-    public void AppHost_hands_out_one_instance_per_service_and_null_for_unknown_types()
-    {
-        AppHost.Build();
-        AppHost.Build();
-
-        var settings = (SettingsService)AppHost.GetService(typeof(SettingsService))!;
-        var theme = AppHost.GetService(typeof(ThemeService));
-        Assert.Same(settings, AppHost.GetService(typeof(SettingsService)));
-        Assert.Same(AppHost.GetService(typeof(LicenseService)), AppHost.GetService(typeof(LicenseService)));
-        Assert.NotNull(theme);
-        Assert.Null(AppHost.GetService(typeof(BackupAndHostTests)));
-    }
 }

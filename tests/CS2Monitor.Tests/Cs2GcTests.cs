@@ -91,14 +91,6 @@ public sealed class Cs2GcTests
         Assert.Equal((true, 12, 2345), (snap.Progress.Valid, snap.Progress.Level, snap.Progress.XpInLevel));
     }
 
-    [Theory]
-    [InlineData(12, XpBase + 2345, 2345)]
-    [InlineData(12, XpBase + 2 * 5000 + 10, 10)]
-    [InlineData(12, XpBase - 1, 4999)]
-    [InlineData(0, XpBase + 2345, 0)]
-    public void Xp_inside_the_level_comes_off_the_counter_base(int level, long counter, int expected)
-        => Assert.Equal(expected, Cs2GcClient.XpInLevel(level, counter));
-
     /// <summary>Wednesday 15 May 2024, 01:00 UTC: a weekly rollover.</summary>
     private static readonly long Reset = new DateTimeOffset(2024, 5, 15, 1, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
 

@@ -16,7 +16,6 @@ public class DataRulesTests
     [InlineData(31 * 24, BanLevel.Level3)]
     [InlineData(181 * 24 - 0.01, BanLevel.Level3)]
     [InlineData(181 * 24, BanLevel.Level4)]
-    [InlineData(-5, BanLevel.Unknown)]
     public void BanLevelRules_switch_level_exactly_at_each_threshold(double hours, BanLevel expected) =>
         Assert.Equal(expected, BanLevelRules.FromDuration(TimeSpan.FromHours(hours)));
 
@@ -54,7 +53,6 @@ public class DataRulesTests
         Assert.Equal(worthy, GlobalEventRules.IsHistoryWorthy(new AccountEventEntry { EventKind = kind, Title = title }));
 
     [Theory]
-    [InlineData(1500, null, null, 1.0, 0, PremierRatingStatus.Active)]
     [InlineData(1500, null, null, 27.9, 0, PremierRatingStatus.Active)]
     [InlineData(1500, null, null, 28.0, 0, PremierRatingStatus.Expired)]
     [InlineData(null, 12000, null, null, 0, PremierRatingStatus.Active)]

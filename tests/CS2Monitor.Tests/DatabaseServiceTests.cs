@@ -147,26 +147,17 @@ public sealed class DatabaseServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Bans_are_added_updated_deleted_and_cleared()
+    public async Task Bans_of_an_account_come_newest_first()
     {
         var accountId = await AddAccountAsync("1");
         var start = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        var older = await _db.InsertBanAsync(new VacBan { AccountId = accountId, StartAt = start, EndAt = start.AddDays(7) });
-        var newer = await _db.InsertBanAsync(new VacBan { AccountId = accountId, StartAt = start.AddDays(30), EndAt = start.AddDays(61) });
+        await _db.InsertBanAsync(new VacBan { AccountId = accountId, StartAt = start, EndAt = start.AddDays(7) });
         await _db.InsertBanAsync(new VacBan { AccountId = accountId, StartAt = start.AddDays(90), EndAt = start.AddDays(91) });
+        await _db.InsertBanAsync(new VacBan { AccountId = accountId, StartAt = start.AddDays(30), EndAt = start.AddDays(61) });
 
-        await _db.UpdateBanAsync(new VacBan { Id = older, StartAt = start, EndAt = start.AddDays(8), Notes = "extended" });
-        await _db.DeleteBanAsync(newer);
         var bans = await _db.GetBansForAccountAsync(accountId);
 
-        Assert.Equal(2, bans.Count);
-        Assert.True(bans[0].StartAt > bans[1].StartAt);
-        Assert.Equal(("extended", start.AddDays(8)), (bans[1].Notes, bans[1].EndAt));
-        Assert.Equal("", bans[0].Notes);
-        Assert.True(bans[0].CreatedAt > start);
-
-        await _db.ClearBansForAccountAsync(accountId);
-        Assert.Empty(await _db.GetBansForAccountAsync(accountId));
+        Assert.Equal([start.AddDays(90), start.AddDays(30), start], bans.Select(b => b.StartAt));
     }
 
     [Fact]

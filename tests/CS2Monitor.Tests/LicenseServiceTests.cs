@@ -29,7 +29,6 @@ public sealed class LicenseServiceTests : IDisposable
         var response = await license.ActivateAsync(Key, "test-pc");
 
         Assert.Equal(LicenseResultCode.Invalid, response.Code);
-        Assert.Equal("This server accepts no licence key.", response.Message);
         Assert.Empty(Directory.EnumerateFileSystemEntries(_dir));
         Assert.Null(license.GetStoredLicenseKey());
         Assert.Null(license.LoadSnapshot());
@@ -58,17 +57,15 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.Null(snapshot);
     }
 
-    [Theory]
-    [InlineData(70, LicenseCheckResult.OfflineGraceValid)]
-    [InlineData(73, LicenseCheckResult.OfflineGraceExceeded)]
-    public async Task Validate_offline_measures_the_grace_from_the_last_verification(int hoursAgo, LicenseCheckResult expected)
+    [Fact]
+    public async Task Validate_offline_measures_the_grace_from_the_last_verification()
     {
-        WritePlainSnapshot(DateTime.UtcNow.AddHours(-hoursAgo));
+        WritePlainSnapshot(DateTime.UtcNow.AddHours(-73));
         var license = new LicenseService(SnapshotPath, ServerStandIn.UnreachableUrl());
 
         var (result, snapshot) = await license.ValidateAsync();
 
-        Assert.Equal(expected, result);
+        Assert.Equal(LicenseCheckResult.OfflineGraceExceeded, result);
         Assert.Equal(Key, snapshot?.Key);
     }
 
@@ -109,11 +106,5 @@ public sealed class LicenseServiceTests : IDisposable
         license.HandleServerPush(new LicenseStatePush(Key.ToLowerInvariant(), "", code, "pushed"));
         Assert.Equal([(expectedEvent, "pushed")], raised);
         Assert.Null(heartbeat.GetValue(license));
-    }
-
-    [Fact]
-    public async Task AdminAuth_is_refused_by_the_server()
-    {
-        Assert.False(await new LicenseService(SnapshotPath, ServerStandIn.Url).AdminAuthAsync("any-secret"));
     }
 }

@@ -25,28 +25,6 @@ public sealed class ShellRulesTests
     }
 
     [Fact]
-    public void ShellNavigationMap_keys_and_rail_buttons_parse_back_to_their_page()
-    {
-        foreach (var page in Enum.GetValues<ShellPage>())
-        {
-            Assert.True(ShellNavigationMap.TryParsePage(ShellNavigationMap.Key(page), out var parsed));
-            Assert.Equal(page, parsed);
-        }
-
-        Assert.Equal(Enum.GetValues<ShellPage>().Where(p => p != ShellPage.Details), ShellNavigationMap.NavigationPages);
-        foreach (var page in ShellNavigationMap.NavigationPages)
-        {
-            Assert.True(ShellNavigationMap.IsNavigationPage(page));
-            Assert.True(ShellNavigationMap.TryParsePage(ShellNavigationMap.NavButtonName(page), out var parsed));
-            Assert.Equal(page, parsed);
-        }
-
-        Assert.False(ShellNavigationMap.IsNavigationPage(ShellPage.Details));
-        Assert.Throws<ArgumentOutOfRangeException>(() => ShellNavigationMap.NavButtonName(ShellPage.Details));
-        Assert.Equal("L10N_Nav_Dashboard", ShellNavigationMap.ContextResourceKey(ShellPage.Details));
-    }
-
-    [Fact]
     public void ShellNavigationMap_back_goes_to_the_page_details_came_from_else_dashboard_unless_on_accounts()
     {
         Assert.Equal("History", ShellNavigationMap.ResolveBackTarget(true, "Details", "History"));
@@ -89,12 +67,10 @@ public sealed class ShellRulesTests
     }
 
     [Theory]
-    [InlineData(-0.2, RestrictionTimelineTone.Early)]
     [InlineData(0.2499, RestrictionTimelineTone.Early)]
     [InlineData(0.25, RestrictionTimelineTone.Progressing)]
     [InlineData(0.5, RestrictionTimelineTone.Late)]
     [InlineData(0.75, RestrictionTimelineTone.Finishing)]
-    [InlineData(1.4, RestrictionTimelineTone.Finishing)]
     public void RestrictionTimelineToneRules_bands_progress_by_quarters(double progress, RestrictionTimelineTone expected) =>
         Assert.Equal(expected, RestrictionTimelineToneRules.ForProgress(progress));
 

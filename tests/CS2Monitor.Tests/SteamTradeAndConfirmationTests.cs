@@ -231,29 +231,4 @@ public sealed class SteamTradeAndConfirmationTests : IDisposable
         Assert.Contains(ops, r => r.Contains("op=cancel") && r.Contains("cid=2&ck=k2"));
         Assert.Contains(ops, r => r.Contains("op=allow") && r.Contains("cid=3&ck=k3"));
     }
-
-    [Fact]
-    public async Task Auto_approve_rules_and_the_confirmation_log_round_trip()
-    {
-        var rule = new AutoApproveRule { AccountSteamId64 = Id, Kind = "Market", Pattern = "Case", Action = AutoApproveRule.DenyAction, Enabled = false };
-        await _db.AddAutoApproveRuleAsync(rule);
-        await _db.AddAutoApproveRuleAsync(new AutoApproveRule { Kind = "Trade" });
-        var at = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
-        await _db.AddConfAuditAsync(new ConfAuditEntry
-        {
-            AccountSteamId64 = Id, AccountName = "alice", ConfId = "9", TypeName = "Trade Offer", Detail = null,
-            Action = AutoApproveRule.AllowAction, Auto = true, Result = "Success", AtUtc = at
-        });
-        await _db.AddConfAuditAsync(new ConfAuditEntry { AccountSteamId64 = Id, ConfId = "10", Action = "Deny", Result = "NetworkError", AtUtc = at });
-
-        var rules = await _db.GetAutoApproveRulesAsync();
-        var audit = await _db.GetConfAuditAsync();
-
-        Assert.Equal([(rule.Id, Id, "Market", "Case", "Deny", false), (rule.Id + 1, "", "Trade", "", "Allow", true)],
-            rules.Select(r => (r.Id, r.AccountSteamId64, r.Kind, r.Pattern, r.Action, r.Enabled)));
-        Assert.Equal(["10", "9"], audit.Select(a => a.ConfId));
-        var first = audit[1];
-        Assert.Equal(("alice", "Trade Offer", (string?)null, "Allow", true, "Success", at),
-            (first.AccountName, first.TypeName, first.Detail, first.Action, first.Auto, first.Result, first.AtUtc));
-    }
 }

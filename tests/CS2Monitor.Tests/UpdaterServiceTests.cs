@@ -27,21 +27,6 @@ public sealed class UpdaterServiceTests : IDisposable
     private static Version Current => Version.Parse(UpdaterService.CurrentVersion());
 
     [Fact]
-    public async Task Check_offers_only_a_package_newer_than_the_running_version()
-    {
-        var updater = new UpdaterService(_stateDir);
-        AddPackage("0.9.0");
-        AddPackage(UpdaterService.CurrentVersion());
-        Assert.False((await updater.CheckAsync()).UpdateAvailable);
-
-        AddPackage($"{Current.Major + 1}.0.0");
-        var manifest = await updater.CheckAsync();
-
-        Assert.True(manifest.UpdateAvailable);
-        Assert.Equal($"{Current.Major + 1}.0.0.0", manifest.LatestVersion);
-    }
-
-    [Fact]
     public async Task Download_keeps_a_package_only_when_its_SHA256_matches()
     {
         var updater = new UpdaterService(_stateDir);

@@ -73,7 +73,26 @@ LIMIT $limit;
         await using var conn = await OpenAsync();
         await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync();
 
-        await InsertEventAsync(conn, tx, "AccountEvents", entry, CancellationToken.None);
+        await using (var cmd = conn.CreateCommand())
+        {
+            cmd.Transaction = tx;
+            cmd.CommandText = @"
+INSERT OR IGNORE INTO AccountEvents
+(AccountSteamId64, EventKind, Title, Detail, WhenText, SortAtUtc,
+ IsUpcoming, DedupeKey, CreatedUtc)
+VALUES ($acc, $kind, $title, $detail, $when, $sort, $upcoming, $dedupe, $created);
+";
+            cmd.Parameters.AddWithValue("$acc", entry.AccountSteamId64);
+            cmd.Parameters.AddWithValue("$kind", entry.EventKind ?? string.Empty);
+            cmd.Parameters.AddWithValue("$title", entry.Title ?? string.Empty);
+            cmd.Parameters.AddWithValue("$detail", (object?)entry.Detail ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("$when", entry.WhenText ?? string.Empty);
+            cmd.Parameters.AddWithValue("$sort", entry.SortAtUtc.ToString("O"));
+            cmd.Parameters.AddWithValue("$upcoming", entry.IsUpcoming ? 1 : 0);
+            cmd.Parameters.AddWithValue("$dedupe", entry.DedupeKey);
+            cmd.Parameters.AddWithValue("$created", entry.CreatedUtc.ToString("O"));
+            await cmd.ExecuteNonQueryAsync();
+        }
 
         await using (var prune = conn.CreateCommand())
         {

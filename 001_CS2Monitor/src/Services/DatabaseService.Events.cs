@@ -37,7 +37,26 @@ WHERE AccountSteamId64 = $acc AND LOWER(Title) LIKE $title;
             await prune.ExecuteNonQueryAsync(cancellationToken);
         }
 
-        await InsertEventAsync(conn, tx, "GlobalEvents", entry, cancellationToken);
+        await using (var cmd = conn.CreateCommand())
+        {
+            cmd.Transaction = tx;
+            cmd.CommandText = @"
+INSERT OR IGNORE INTO GlobalEvents
+(AccountSteamId64, EventKind, Title, Detail, WhenText, SortAtUtc,
+ IsUpcoming, DedupeKey, CreatedUtc)
+VALUES ($acc, $kind, $title, $detail, $when, $sort, $upcoming, $dedupe, $created);
+";
+            cmd.Parameters.AddWithValue("$acc", entry.AccountSteamId64 ?? string.Empty);
+            cmd.Parameters.AddWithValue("$kind", entry.EventKind ?? string.Empty);
+            cmd.Parameters.AddWithValue("$title", entry.Title ?? string.Empty);
+            cmd.Parameters.AddWithValue("$detail", (object?)entry.Detail ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("$when", entry.WhenText ?? string.Empty);
+            cmd.Parameters.AddWithValue("$sort", entry.SortAtUtc.ToString("O"));
+            cmd.Parameters.AddWithValue("$upcoming", entry.IsUpcoming ? 1 : 0);
+            cmd.Parameters.AddWithValue("$dedupe", entry.DedupeKey);
+            cmd.Parameters.AddWithValue("$created", entry.CreatedUtc.ToString("O"));
+            await cmd.ExecuteNonQueryAsync(cancellationToken);
+        }
 
         // This cleanup runs on every insert, so routine rows written earlier or through other
         // paths are also removed.
@@ -61,35 +80,6 @@ WHERE Id NOT IN (
         }
 
         await tx.CommitAsync(cancellationToken);
-    }
-
-    /// <summary>
-    /// Inserts one event row into AccountEvents or GlobalEvents, whose columns are the same. A row
-    /// whose unique key is already there is skipped.
-    /// </summary>
-    private static async Task InsertEventAsync(
-        SqliteConnection conn, SqliteTransaction? tx, string table, AccountEventEntry entry, CancellationToken cancellationToken)
-    {
-        await using (var cmd = conn.CreateCommand())
-        {
-            cmd.Transaction = tx;
-            cmd.CommandText = @"
-INSERT OR IGNORE INTO " + table + @"
-(AccountSteamId64, EventKind, Title, Detail, WhenText, SortAtUtc,
- IsUpcoming, DedupeKey, CreatedUtc)
-VALUES ($acc, $kind, $title, $detail, $when, $sort, $upcoming, $dedupe, $created);
-";
-            cmd.Parameters.AddWithValue("$acc", entry.AccountSteamId64 ?? string.Empty);
-            cmd.Parameters.AddWithValue("$kind", entry.EventKind ?? string.Empty);
-            cmd.Parameters.AddWithValue("$title", entry.Title ?? string.Empty);
-            cmd.Parameters.AddWithValue("$detail", (object?)entry.Detail ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$when", entry.WhenText ?? string.Empty);
-            cmd.Parameters.AddWithValue("$sort", entry.SortAtUtc.ToString("O"));
-            cmd.Parameters.AddWithValue("$upcoming", entry.IsUpcoming ? 1 : 0);
-            cmd.Parameters.AddWithValue("$dedupe", entry.DedupeKey);
-            cmd.Parameters.AddWithValue("$created", entry.CreatedUtc.ToString("O"));
-            await cmd.ExecuteNonQueryAsync(cancellationToken);
-        }
     }
 
     public async Task<List<AccountEventEntry>> GetGlobalEventsAsync(

@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Text;
-using System.Text.Json;
 using CS2Monitor.Services.Steam;
 
 namespace CS2Monitor.Views;
@@ -36,15 +34,12 @@ public static class SteamLoginCapture
     /// </summary>
     public static string? SteamIdOfToken(string refreshToken)
     {
-        var parts = refreshToken.Split('.');
-        if (parts.Length != 3) return null;
-        var payload = parts[1].Replace('-', '+').Replace('_', '/');
+        using var claims = SteamAccountSwitcher.TokenClaims(refreshToken);
         try
         {
-            using var claims = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload + new string('=', (4 - payload.Length % 4) % 4))));
-            return claims.RootElement.TryGetProperty("sub", out var sub) ? sub.GetString() : null;
+            return claims is not null && claims.RootElement.TryGetProperty("sub", out var sub) ? sub.GetString() : null;
         }
-        catch (Exception ex) when (ex is FormatException or JsonException or InvalidOperationException)
+        catch (InvalidOperationException)
         {
             return null;
         }

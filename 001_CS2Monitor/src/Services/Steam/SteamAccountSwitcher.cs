@@ -102,20 +102,38 @@ public sealed class SteamAccountSwitcher
 
         // The refresh token is a JWT: its expiry and audience say whether the Steam client can
         // still sign in with it. A token that cannot be read is not one the client takes.
+        using var claims = TokenClaims(session.RefreshToken);
+        if (claims is null) return SteamSwitchError.TokenWrongAudience;
         try
         {
-            var payload = session.RefreshToken!.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            using var claims = JsonDocument.Parse(Convert.FromBase64String(payload.PadRight((payload.Length + 3) / 4 * 4, '=')));
             if (DateTimeOffset.FromUnixTimeSeconds(claims.RootElement.GetProperty("exp").GetInt64()) <= DateTimeOffset.UtcNow)
                 return SteamSwitchError.TokenExpired;
             return claims.RootElement.GetProperty("aud").EnumerateArray().Any(a => a.GetString() == "client")
                 ? SteamSwitchError.None
                 : SteamSwitchError.TokenWrongAudience;
         }
-        catch (Exception ex) when (ex is IndexOutOfRangeException or FormatException or JsonException
-                                       or KeyNotFoundException or InvalidOperationException or ArgumentException)
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or ArgumentException)
         {
             return SteamSwitchError.TokenWrongAudience;
+        }
+    }
+
+    /// <summary>
+    /// The claims of a Steam token, which is a JWT: the account it was issued to, its expiry and
+    /// audience. Null for a token that cannot be read.
+    /// </summary>
+    public static JsonDocument? TokenClaims(string? token)
+    {
+        var parts = token?.Split('.');
+        if (parts is not { Length: 3 }) return null;
+        var payload = parts[1].Replace('-', '+').Replace('_', '/');
+        try
+        {
+            return JsonDocument.Parse(Convert.FromBase64String(payload.PadRight((payload.Length + 3) / 4 * 4, '=')));
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException)
+        {
+            return null;
         }
     }
 
