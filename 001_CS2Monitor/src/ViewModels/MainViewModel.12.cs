@@ -296,7 +296,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             if (string.IsNullOrWhiteSpace(group.Key)) continue;
             if (await prices.GetPriceAsync(group.Key, ct).ConfigureAwait(false) is decimal price)
-                total = (total ?? 0m) + price * group.Count();
+                total = (total ?? 0m) + price * group.Sum(item => item.Amount);
         }
         return total;
     }
