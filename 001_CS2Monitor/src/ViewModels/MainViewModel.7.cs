@@ -65,7 +65,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // The switch runs off the UI thread so the window stays responsive. The finally below
             // resets IsSteamSwitching even if Switch throws.
             var result = await Task.Run(() => switcher.Switch(card.SteamId, card.Name,
-                restartSteamIfRunning: true, forceClose: false, attemptRepair: false));
+                restartSteamIfRunning: true, forceClose: false, attemptRepair: false, steamArguments: "-applaunch 730"));
             if (!result.Ok)
             {
                 card.SetSteamSwitchState(false, DescribeSteamSwitchError(result.Error));

@@ -54,7 +54,9 @@ public sealed class SteamAccountSwitcher
     /// <summary>What would stop a switch to this account right now, checked before anything is touched.</summary>
     public SteamSwitchError Assess(string steamId64) => Check(steamId64, out _, out _);
 
-    public SteamSwitchResult Switch(string steamId64, string name, bool restartSteamIfRunning, bool forceClose, bool attemptRepair)
+    /// <param name="steamArguments">What steam.exe is started with, such as an app to launch once signed in.</param>
+    public SteamSwitchResult Switch(string steamId64, string name, bool restartSteamIfRunning, bool forceClose, bool attemptRepair,
+        string steamArguments = "")
     {
         var error = Check(steamId64, out var paths, out var session);
         if (error != SteamSwitchError.None) return Fail(error);
@@ -79,7 +81,7 @@ public sealed class SteamAccountSwitcher
 
         try
         {
-            Process.Start(new ProcessStartInfo(paths!.SteamExe) { UseShellExecute = true, WorkingDirectory = paths.Root })?.Dispose();
+            Process.Start(new ProcessStartInfo(paths!.SteamExe, steamArguments) { UseShellExecute = true, WorkingDirectory = paths.Root })?.Dispose();
         }
         catch (Exception ex)
         {
