@@ -71,7 +71,7 @@ public sealed class SteamAccountSwitcher
                 return Fail(SteamSwitchError.WriteFailed);
             SteamLocalWriter.StoreClientToken(SteamLocalPaths.MachineConfigVdf, accountName, session.RefreshToken!);
             Microsoft.Win32.Registry.SetValue(SteamLocalPaths.SteamRegistryKey, "AutoLoginUser", accountName);
-            Microsoft.Win32.Registry.SetValue(SteamLocalPaths.SteamRegistryKey, "RememberPassword", 1);
+            Microsoft.Win32.Registry.SetValue(SteamLocalPaths.SteamRegistryKey, "RememberPassword", settings.LoginRememberPassword ? 1 : 0);
         }
         catch (Exception ex)
         {
