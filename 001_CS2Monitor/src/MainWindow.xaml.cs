@@ -2060,6 +2060,7 @@ public partial class MainWindow : Window
                 return;
             }
             await backupService.ImportAsync(dialog.FileName);
+            await Vm.LoadAsync();
             Vm.StatusMessage = Loc.Format("L10N_Main_RestoreDone", dialog.FileName);
         }
         catch (Exception ex)

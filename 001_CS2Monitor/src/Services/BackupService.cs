@@ -13,8 +13,13 @@ public sealed class BackupService
 {
     private const string DatabaseEntry = "cs2monitor.db";
     private readonly DatabaseService _database;
+    private readonly SettingsService _settings;
 
-    public BackupService(DatabaseService database) => _database = database;
+    public BackupService(DatabaseService database, SettingsService settings)
+    {
+        _database = database;
+        _settings = settings;
+    }
 
     /// <summary>
     /// Writes a consistent copy of the database taken through SQLite itself, so a write in progress
@@ -46,7 +51,8 @@ public sealed class BackupService
     /// <summary>
     /// Replaces the database file with the one in the archive. Pooled connections still point at the
     /// old file, so they are dropped first, and the schema pass runs again on the next open to migrate
-    /// a backup made by an older version.
+    /// a backup made by an older version. The settings are read again from the restored file, so the
+    /// next save does not write the replaced ones back.
     /// </summary>
     public async Task ImportAsync(string zipPath)
     {
@@ -63,5 +69,6 @@ public sealed class BackupService
         }
 
         await _database.InvalidateSchemaAsync();
+        await _settings.LoadAsync();
     }
 }
