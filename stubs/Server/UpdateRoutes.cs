@@ -19,7 +19,7 @@ internal static partial class UpdateRoutes
         app.MapGet("/api/update/check", (HttpRequest request, string? version, string? channel) =>
         {
             if (!Version.TryParse(version, out var asked)) return Results.BadRequest();
-            var newest = Packages(folder).MaxBy(p => p.Version);
+            var newest = Packages(folder).DefaultIfEmpty().MaxBy(p => p.Version);
             channel ??= "release";
             if (newest.File is null || newest.Version <= FourParts(asked))
                 return Results.Json(new UpdateManifest(false, version!, version!, "", "", "", "", false, null, channel));
