@@ -467,7 +467,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
         card.BanEndAt = null;
         card.RefreshFromBan(DateTime.Now);
 
-        await _apiService.DeleteBanAsync(row.Id);
+        // The cloud keeps its own ids, so its copy is found by the same start and end, compared as
+        // instants: the local row holds local time, the cloud may answer in UTC.
+        var cloudBan = (await _apiService.GetBansAsync(card.SteamId))?.Bans.FirstOrDefault(b =>
+            b.StartAt.ToUniversalTime() == row.StartAt.ToUniversalTime() && b.EndAt.ToUniversalTime() == row.EndAt.ToUniversalTime());
+        if (cloudBan is not null)
+            await _apiService.DeleteBanAsync(cloudBan.Id);
         StatusMessage = Loc.Format("L10N_Main_BanRemoved", card.Name);
     }
 
@@ -493,7 +498,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             card.BanEndAt = null;
             card.RefreshFromBan(DateTime.Now);
 
-            await _apiService.DeleteBanAsync(0);
+            foreach (var cloudBan in (await _apiService.GetBansAsync(card.SteamId))?.Bans ?? [])
+                await _apiService.DeleteBanAsync(cloudBan.Id);
             StatusMessage = Loc.Format("L10N_Main_HistoryCleared", card.Name);
         }
         catch (Exception ex)
