@@ -115,6 +115,7 @@ public static partial class LocalizationCatalog
         ["L10N_Main_UnparseableUrl"] = "تعذّرت قراءة هذا الرابط كملف Steam شخصي.",
         ["L10N_Main_UnreadableLink"] = "رابط غير مقروء.",
         ["L10N_Main_Viewing"] = "عرض: {0}",
+        ["L10N_Card_Acknowledged"] = "تم الإقرار",
         ["L10N_Card_AddCooldown"] = "إضافة تهدئة",
         ["L10N_Card_AllGames"] = "كل الألعاب ({0})",
         ["L10N_Card_AnEarlierSession"] = "جلسة سابقة",

@@ -116,6 +116,7 @@ public static partial class LocalizationCatalog
         ["L10N_Main_UnparseableUrl"] = "This link could not be read as a Steam profile.",
         ["L10N_Main_UnreadableLink"] = "Unreadable link.",
         ["L10N_Main_Viewing"] = "Viewing {0}",
+        ["L10N_Card_Acknowledged"] = "Acknowledged",
         ["L10N_Card_AddCooldown"] = "Add cooldown",
         ["L10N_Card_AllGames"] = "All games ({0})",
         ["L10N_Card_AnEarlierSession"] = "an earlier session",

@@ -115,6 +115,7 @@ public static partial class LocalizationCatalog
         ["L10N_Main_UnparseableUrl"] = "Este enlace no se pudo leer como perfil de Steam.",
         ["L10N_Main_UnreadableLink"] = "Enlace ilegible.",
         ["L10N_Main_Viewing"] = "Viendo {0}",
+        ["L10N_Card_Acknowledged"] = "Reconocido",
         ["L10N_Card_AddCooldown"] = "Añadir cooldown",
         ["L10N_Card_AllGames"] = "Todos los juegos ({0})",
         ["L10N_Card_AnEarlierSession"] = "una sesión anterior",

@@ -115,6 +115,7 @@ public static partial class LocalizationCatalog
         ["L10N_Main_UnparseableUrl"] = "Ce lien n'a pas pu être lu comme un profil Steam.",
         ["L10N_Main_UnreadableLink"] = "Lien illisible.",
         ["L10N_Main_Viewing"] = "Affichage : {0}",
+        ["L10N_Card_Acknowledged"] = "Pris en compte",
         ["L10N_Card_AddCooldown"] = "Ajouter un cooldown",
         ["L10N_Card_AllGames"] = "Tous les jeux ({0})",
         ["L10N_Card_AnEarlierSession"] = "une session précédente",

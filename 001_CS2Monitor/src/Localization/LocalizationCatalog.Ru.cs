@@ -115,6 +115,7 @@ public static partial class LocalizationCatalog
         ["L10N_Main_UnparseableUrl"] = "Не удалось распознать ссылку как профиль Steam.",
         ["L10N_Main_UnreadableLink"] = "Нечитаемая ссылка.",
         ["L10N_Main_Viewing"] = "Просмотр: {0}",
+        ["L10N_Card_Acknowledged"] = "Подтверждено",
         ["L10N_Card_AddCooldown"] = "Добавить кулдаун",
         ["L10N_Card_AllGames"] = "Все игры ({0})",
         ["L10N_Card_AnEarlierSession"] = "в прошлой сессии",

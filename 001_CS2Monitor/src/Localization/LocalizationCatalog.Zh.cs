@@ -115,6 +115,7 @@ public static partial class LocalizationCatalog
         ["L10N_Main_UnparseableUrl"] = "无法将此链接识别为 Steam 个人资料。",
         ["L10N_Main_UnreadableLink"] = "链接无法识别。",
         ["L10N_Main_Viewing"] = "正在查看：{0}",
+        ["L10N_Card_Acknowledged"] = "已确认",
         ["L10N_Card_AddCooldown"] = "添加冷却",
         ["L10N_Card_AllGames"] = "全部游戏（{0}）",
         ["L10N_Card_AnEarlierSession"] = "之前的会话",
