@@ -509,6 +509,7 @@ public partial class AccountCard : ObservableObject
         OnPropertyChanged(nameof(HasBanInfo));
         OnPropertyChanged(nameof(HasRestrictionInfo));
         OnPropertyChanged(nameof(TimelineStartText));
+        OnPropertyChanged(nameof(PublicBanCheckedAtUtc));
     }
 
     /// <summary>
