@@ -319,6 +319,16 @@ public partial class AccountCard : ObservableObject
         OnPropertyChanged(nameof(AcknowledgedChipVisible));
     }
 
+    partial void OnSteamPremierColumnVisibleChanged(bool value)
+    {
+        OnPropertyChanged(nameof(PremierColumnVisibleGated));
+    }
+
+    partial void OnHasSteamFriendCodeChanged(bool value)
+    {
+        OnPropertyChanged(nameof(FriendCodeSectionVisible));
+    }
+
     /// <summary>
     /// Generated hook that runs after RecentKdMatches changes, so the K/D caption is refreshed for
     /// each new count, including a change to null.
