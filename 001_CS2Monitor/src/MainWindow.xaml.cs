@@ -276,6 +276,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Answers one confirmation of the open account by hand; the button's Tag says whether it
+    /// allows or denies it.
+    /// </summary>
+    private async void DetailsConfirmation_Click(object sender, RoutedEventArgs e)
+    {
+        if (DetailsView.DataContext is not AccountCard card
+            || sender is not FrameworkElement { DataContext: SteamConfirmation conf, Tag: string answer }) return;
+        await Vm.SteamConfirmationActAsync(card, conf, answer == "Allow");
+    }
+
+    /// <summary>
     /// Turning notifications on or off while a ban is active re-arms the reminder for the current
     /// end time. A later tick then fires it if that time has already passed.
     /// </summary>
