@@ -531,13 +531,7 @@ public partial class MainViewModel
         {
             return;
         }
-        dispatcher.Invoke(() =>
-        {
-            MessageDialog.ShowInfo(
-                Loc.Get("L10N_Update_Changelog_Title"),
-                _pendingManifest.Changelog ?? Loc.Get("L10N_About_Description"),
-                Window.GetWindow(System.Windows.Application.Current.MainWindow!));
-        });
+        dispatcher.Invoke(ShowChangelog);
     }
 
     /// <summary>
