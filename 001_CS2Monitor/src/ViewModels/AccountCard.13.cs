@@ -222,6 +222,7 @@ public partial class AccountCard : ObservableObject
         // The friend code is derived from the new id. An empty result hides the friend code row.
         SteamFriendCodeText = SteamFriendCode.Generate(value);
         HasSteamFriendCode = SteamFriendCodeText.Length > 0;
+        Sid64 = ulong.TryParse(value, out var sid64) ? sid64 : 0;
         OnPropertyChanged(nameof(Cs2PickerLabel));
         OnPropertyChanged(nameof(PickerLabel));
     }
