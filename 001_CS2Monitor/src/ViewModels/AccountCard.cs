@@ -214,9 +214,15 @@ public partial class AccountCard : ObservableObject
             ? new[] { account.LastMatch, account.PremierLastMatch, account.WingmanLastMatch }.Max()
             : null;
         DateTime? since = lastLocalMatch is null ? null : lastLocalMatch.Value.ToUniversalTime();
-        var latest = await service.FetchLatestScoreboardAsync(steamId, since);
-        // Returning here leaves the gate at MaxValue, so the old account's reservation does not
-        // time out by itself.
+        PublicMatchSummary? latest;
+        try { latest = await service.FetchLatestScoreboardAsync(steamId, since); }
+        catch
+        {
+            // A failed fetch releases the gate as an empty one does, so the card tries again.
+            if (SteamId == steamId) _nextSteamScoreboardLoad = DateTimeOffset.UtcNow.AddMinutes(2);
+            throw;
+        }
+        // The account switch already reset the gate for the new account, so it is left alone here.
         if (SteamId != steamId) return;
         // Retry sooner when nothing new came back (2 minutes) than after a successful fetch (15
         // minutes), so a finished match shows up quickly while a loaded card is not polled often.
