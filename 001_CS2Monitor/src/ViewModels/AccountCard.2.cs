@@ -134,6 +134,8 @@ public partial class AccountCard : ObservableObject
             {
                 earliest = start;
                 latest = cooldownEnd;
+                // A start guessed from the end is an estimate.
+                estimated = BanStartAt is null;
             }
         }
         else if (ActiveBanEndAt is { } banEnd && banEnd > DateTime.UtcNow)
@@ -144,8 +146,8 @@ public partial class AccountCard : ObservableObject
             {
                 earliest = banStart;
                 latest = banEnd;
-                // Only this branch can mark the result as estimated; history entries and cooldowns
-                // always reset the flag to false.
+                // History entries never mark the result as estimated; a cooldown does only when
+                // its start was guessed.
                 estimated = _activeBanStartEstimated;
             }
         }

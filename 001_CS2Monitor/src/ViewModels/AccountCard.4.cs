@@ -111,7 +111,7 @@ public partial class AccountCard : ObservableObject
         xp is null or < 0 ? string.Empty :
         xp.Value < 1_000_000L
             ? xp.Value.ToString("N0", CultureInfo.InvariantCulture) + " XP"
-            : $"{xp.Value / 1_000_000.0:0.00}M XP";
+            : (xp.Value / 1_000_000.0).ToString("0.00", CultureInfo.InvariantCulture) + "M XP";
 
     public void ApplyOwnedGames(Account account)
     {
