@@ -57,13 +57,22 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // the loop, so each iteration sends the same values even after earlier claims
                 // succeed.
                 var result = await client.RedeemAsync(card.SteamId, session.AccountName, session.RefreshToken, _cs2GcSchema, row.Id, reward.GenerationTime, reward.RedeemableBalance, aid, CancellationToken.None);
-                // Returning on a stale selection skips persisting, so items already claimed in
-                // this loop are not written to the database.
-                if (!IsCs2SelectionStillCurrent(generation, card.SteamId)) return;
+                // A stale selection shows nothing, but items already claimed in this loop are
+                // still written to the database.
+                if (!IsCs2SelectionStillCurrent(generation, card.SteamId))
+                {
+                    if (claimedIds.Count > 0) await PersistClaimAsync(card.SteamId, claimedIds, claimedNames, reward);
+                    return;
+                }
                 if (!result.Ok || result.Snapshot is null)
                 {
-                    // A failure stops the loop; items redeemed before it are neither applied to
-                    // the display nor persisted.
+                    // A failure stops the loop; items redeemed before it are still shown and
+                    // persisted.
+                    if (claimedIds.Count > 0)
+                    {
+                        ApplySnapshot(_cs2GcSnapshot!);
+                        await PersistClaimAsync(card.SteamId, claimedIds, claimedNames, reward);
+                    }
                     Cs2Status = Loc.Format("L10N_Cs2_ClaimFailed", result.Error ?? string.Empty);
                     return;
                 }
@@ -220,9 +229,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (client is null || session is null || !session.HasRefreshToken || string.IsNullOrWhiteSpace(session.AccountName))
         {
             Cs2Status = Loc.Get("L10N_Cs2_NoSession");
-            // Ok is false with no Error, so callers fall back to their own generic message after
-            // this status is set.
-            return new Cs2GcActionResult { Ok = false };
+            // The same text goes out as the Error, so callers that set their own message keep
+            // the cause.
+            return new Cs2GcActionResult { Ok = false, Error = Cs2Status };
         }
         var result = await action(client, session.AccountName, session.RefreshToken);
         if (!IsCs2SelectionStillCurrent(generation, card.SteamId)) { return Cs2GcActionResult.Stale(); }
