@@ -224,6 +224,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 RebuildVisibleInventory();
                 UpdateInventoryTotals();
                 InventoryMessage     = Loc.Get("L10N_Inv_NoAccount");
+                IsInventoryBusy      = false;
             }).ConfigureAwait(false);
             return;
         }
@@ -283,8 +284,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     IsInventoryBusy = false;
             }).ConfigureAwait(false);
             // The field is cleared only if it still points at this request's source. A newer load
-            // may already have stored its own source there, and that one must stay.
-            if (ReferenceEquals(_inventoryFetchCts, fetchCts)) _inventoryFetchCts = null;
+            // may already have stored its own source there, and that one must stay; the compare
+            // and the clear are one atomic step for that reason.
+            Interlocked.CompareExchange(ref _inventoryFetchCts, null, fetchCts);
             fetchCts.Dispose();
         }
     }
