@@ -175,7 +175,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 var accNew = new Account
                 {
                     SteamId64 = lookup.SteamId64,
-                    Name = lookup.DisplayName,
+                    Name = string.IsNullOrWhiteSpace(lookup.DisplayName) ? Loc.Format("L10N_Account_SteamAccount", lookup.SteamId64) : lookup.DisplayName,
                     ProfileUrl = lookup.ProfileUrl,
                     AvatarUrl = lookup.AvatarUrl,
                 };
@@ -247,9 +247,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         try
         {
-            // After an exception, the last preview is still written locally, so the user keeps the
-            // account. Any second failure falls back to a plain error message.
-            if (Preview is not null)
+            // After an exception, the last preview is still written locally, unless it already
+            // was, so the user keeps the account. Any second failure falls back to a plain error
+            // message.
+            if (Preview is not null && await _db.GetAccountBySteamIdAsync(Preview.SteamId64) is null)
             {
                 var acc = new Account
                 {
@@ -703,6 +704,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (announce)
                 StatusMessage = Loc.Format("L10N_Main_ProfileUpdated", card.Name);
         }
-        catch { /* best-effort, не роняем UI */ }
+        catch
+        {
+            /* best-effort, не роняем UI */
+            if (announce) StatusMessage = Loc.Get("L10N_Main_ProfileRefreshFailed");
+        }
     }
 }
