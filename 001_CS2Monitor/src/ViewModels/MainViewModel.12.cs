@@ -138,8 +138,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 _steamAccountService.RefreshAllNow(rows);
             }
-            catch
+            catch (Exception ex)
             {
+                // A run that could not start ends the wait at once, with the error logged.
+                SteamLog.Write("RefreshAll", $"Start failed: {ex.Message}");
+                done.TrySetResult(false);
             }
 
             ForceCs2LevelPassAsync();

@@ -378,9 +378,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             var entries = await _db.GetGlobalEventsAsync(50).ConfigureAwait(false);
             var names = new Dictionary<string, string>(StringComparer.Ordinal);
-            // The card list is copied with ToArray because this runs after ConfigureAwait(false)
-            // and may be off the UI thread while the collection is being changed.
-            foreach (var card in Accounts.ToArray())
+            // The card list is copied on the UI thread because this runs after ConfigureAwait(false)
+            // and may be off it while the collection is being changed.
+            foreach (var card in await SnapshotCardsAsync().ConfigureAwait(false))
             {
                 if (!string.IsNullOrWhiteSpace(card.SteamId))
                     names[card.SteamId] = string.IsNullOrWhiteSpace(card.NicknameText) ? card.Name : card.NicknameText;
