@@ -123,7 +123,7 @@ public partial class AccountCard : ObservableObject
         }
 
         // 如果 CooldownEnd 还活着（最近一次 ban 还在 cooldown 中），优先用它来补充/确认数据
-        if (BanEndAt is { } cooldownEnd && cooldownEnd > DateTime.UtcNow)
+        if (BanEndAt is { } cooldownEnd && cooldownEnd.ToUniversalTime() > DateTime.UtcNow)
         {
             // Without a known start, the start is assumed to be seven days before the cooldown
             // end. For example, an end of 10 March 12:00 gives a start of 3 March 12:00.
@@ -138,7 +138,7 @@ public partial class AccountCard : ObservableObject
                 estimated = BanStartAt is null;
             }
         }
-        else if (ActiveBanEndAt is { } banEnd && banEnd > DateTime.UtcNow)
+        else if (ActiveBanEndAt is { } banEnd && banEnd.ToUniversalTime() > DateTime.UtcNow)
         {
             // This branch runs only when there is no live cooldown, and it is used only when the
             // active-ban start is known; otherwise the history result stands.
