@@ -25,5 +25,11 @@ public sealed class CloudflareApiServiceTests
 
         Assert.True((await api.DeleteAccountAsync(steamId))?.Data);
         Assert.Null(await api.GetAccountAsync(steamId));
+
+        // Signing out while a write is in flight leaves no token behind for later requests.
+        var pending = api.DeleteBanAsync(ban.Id);
+        api.SetJwtToken("");
+        await pending;
+        Assert.Null(await api.GetAccountsAsync());
     }
 }

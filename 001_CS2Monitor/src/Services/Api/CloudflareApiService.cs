@@ -215,35 +215,23 @@ namespace CS2Monitor.Services.Api
                 var json = JsonSerializer.Serialize(data);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
+                using var request = new HttpRequestMessage(HttpMethod.Post, "/api/accounts") { Content = content };
+                // As in the GET methods, the header is set on this request alone, so concurrent
+                // calls and a sign-out mid-request cannot leave or clear it on the shared client.
                 if (!string.IsNullOrEmpty(_jwtToken))
                 {
-                    // Unlike the GET methods, this sets the header on the shared client's
-                    // defaults. A concurrent request on the same instance can pick it up, or have
-                    // it cleared by another call's finally block.
-                    _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
                 }
                 
-                try
-                {
-                    using var response = await _httpClient.PostAsync("/api/accounts", content, cancellationToken);
+                using var response = await _httpClient.SendAsync(request, cancellationToken);
 
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        return null;
-                    }
-
-                    var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
-                    return JsonSerializer.Deserialize<ApiResponse<AccountDto>>(responseJson, JsonOptions);
-                }
-                finally
+                if (!response.IsSuccessStatusCode)
                 {
-                    // The header is cleared only when a token was set, and only after the response
-                    // body has been read.
-                    if (!string.IsNullOrEmpty(_jwtToken))
-                    {
-                        _httpClient.DefaultRequestHeaders.Authorization = null;
-                    }
+                    return null;
                 }
+
+                var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
+                return JsonSerializer.Deserialize<ApiResponse<AccountDto>>(responseJson, JsonOptions);
             }
             catch
             {
@@ -273,32 +261,23 @@ namespace CS2Monitor.Services.Api
                 var json = JsonSerializer.Serialize(data);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
+                using var request = new HttpRequestMessage(HttpMethod.Post, "/api/accounts/delete") { Content = content };
                 if (!string.IsNullOrEmpty(_jwtToken))
                 {
-                    _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
                 }
                 
-                try
-                {
-                    // A success status with a body that fails to parse still ends in the outer
-                    // catch and returns null.
-                    using var response = await _httpClient.PostAsync("/api/accounts/delete", content, cancellationToken);
+                // A success status with a body that fails to parse still ends in the catch and
+                // returns null.
+                using var response = await _httpClient.SendAsync(request, cancellationToken);
 
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        return null;
-                    }
-
-                    var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
-                    return JsonSerializer.Deserialize<ApiResponse<bool>>(responseJson, JsonOptions);
-                }
-                finally
+                if (!response.IsSuccessStatusCode)
                 {
-                    if (!string.IsNullOrEmpty(_jwtToken))
-                    {
-                        _httpClient.DefaultRequestHeaders.Authorization = null;
-                    }
+                    return null;
                 }
+
+                var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
+                return JsonSerializer.Deserialize<ApiResponse<bool>>(responseJson, JsonOptions);
             }
             catch
             {
@@ -341,32 +320,23 @@ namespace CS2Monitor.Services.Api
                 var json = JsonSerializer.Serialize(data);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
+                using var request = new HttpRequestMessage(HttpMethod.Post, "/api/accounts/bans") { Content = content };
                 if (!string.IsNullOrEmpty(_jwtToken))
                 {
-                    _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
                 }
                 
-                try
-                {
-                    using var response = await _httpClient.PostAsync("/api/accounts/bans", content, cancellationToken);
+                using var response = await _httpClient.SendAsync(request, cancellationToken);
 
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        return null;
-                    }
-
-                    var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
-                    // The payload is read as ApiResponse wrapping a BansResponse, so the ban list
-                    // is nested one level under Data.
-                    return JsonSerializer.Deserialize<ApiResponse<BansResponse>>(responseJson, JsonOptions);
-                }
-                finally
+                if (!response.IsSuccessStatusCode)
                 {
-                    if (!string.IsNullOrEmpty(_jwtToken))
-                    {
-                        _httpClient.DefaultRequestHeaders.Authorization = null;
-                    }
+                    return null;
                 }
+
+                var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
+                // The payload is read as ApiResponse wrapping a BansResponse, so the ban list
+                // is nested one level under Data.
+                return JsonSerializer.Deserialize<ApiResponse<BansResponse>>(responseJson, JsonOptions);
             }
             catch
             {
@@ -381,33 +351,22 @@ namespace CS2Monitor.Services.Api
         {
             try
             {
+                // banId is a long, so it goes into the path without escaping.
+                using var request = new HttpRequestMessage(HttpMethod.Delete, $"/api/accounts/bans/{banId}");
                 if (!string.IsNullOrEmpty(_jwtToken))
                 {
-                    // This takes the same approach of setting and then clearing the shared default
-                    // header as AddAccountAsync, and so shares its exposure to concurrent calls.
-                    _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _jwtToken);
                 }
 
-                try
+                using var response = await _httpClient.SendAsync(request, cancellationToken);
+
+                if (!response.IsSuccessStatusCode)
                 {
-                    // banId is a long, so it goes into the path without escaping.
-                    using var response = await _httpClient.DeleteAsync($"/api/accounts/bans/{banId}", cancellationToken);
-
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        return null;
-                    }
-
-                    var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
-                    return JsonSerializer.Deserialize<ApiResponse<bool>>(responseJson, JsonOptions);
+                    return null;
                 }
-                finally
-                {
-                    if (!string.IsNullOrEmpty(_jwtToken))
-                    {
-                        _httpClient.DefaultRequestHeaders.Authorization = null;
-                    }
-                }
+
+                var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
+                return JsonSerializer.Deserialize<ApiResponse<bool>>(responseJson, JsonOptions);
             }
             catch
             {
