@@ -1046,6 +1046,8 @@ public partial class MainWindow : Window
         _recreatingUi = true;
         try
         {
+            // The hotkey is released first, so the new window can register it when it is shown.
+            UnregisterSteamGuardHotkey();
             var app = (App)Application.Current;
             var newWindow = new MainWindow();
             app.MainWindow = newWindow;
