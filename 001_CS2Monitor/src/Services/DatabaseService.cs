@@ -111,22 +111,31 @@ public sealed partial class DatabaseService
     {
         var connection = new SqliteConnection($"Data Source={_databasePath}");
 
-        // With the default open mode, Microsoft.Data.Sqlite creates the file if it does not exist.
-        // The directory, however, must already exist, which is why the constructor creates it.
-        await connection.OpenAsync();
-
-        await using (var foreignKeys = connection.CreateCommand())
+        try
         {
-            // SQLite keeps foreign-key enforcement per connection, and it is off by default. It is
-            // switched on for every connection before use so that ON DELETE CASCADE on VacBans
-            // removes an account's bans.
-            foreignKeys.CommandText = "PRAGMA foreign_keys = ON;";
-            await foreignKeys.ExecuteNonQueryAsync();
+            // With the default open mode, Microsoft.Data.Sqlite creates the file if it does not exist.
+            // The directory, however, must already exist, which is why the constructor creates it.
+            await connection.OpenAsync();
+
+            await using (var foreignKeys = connection.CreateCommand())
+            {
+                // SQLite keeps foreign-key enforcement per connection, and it is off by default. It is
+                // switched on for every connection before use so that ON DELETE CASCADE on VacBans
+                // removes an account's bans.
+                foreignKeys.CommandText = "PRAGMA foreign_keys = ON;";
+                await foreignKeys.ExecuteNonQueryAsync();
+            }
+
+            await EnsureSchemaOnceAsync(connection);
+
+            return connection;
         }
-
-        await EnsureSchemaOnceAsync(connection);
-
-        return connection;
+        catch
+        {
+            // No caller receives the connection when the open or schema pass fails, so it is released here.
+            await connection.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>
