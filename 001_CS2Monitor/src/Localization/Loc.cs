@@ -104,7 +104,8 @@ namespace CS2Monitor.Localization
                 1 => PluralCategory.One,
                 2 => PluralCategory.Two,
                 <= 10 => PluralCategory.Few,
-                <= 99 => PluralCategory.Many,
+                _ when n % 100 >= 11 => PluralCategory.Many,
+                _ when n % 100 >= 3 => PluralCategory.Few,
                 _ => PluralCategory.Other,
             };
         }
