@@ -115,7 +115,8 @@ public sealed class UpdaterService
     public void LaunchUpdate(string stagedDir, string toVersion, string fromVersion, string sha)
     {
         var binDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        var appExe = Process.GetCurrentProcess().ProcessName + ".exe";
+        using var current = Process.GetCurrentProcess();
+        var appExe = current.ProcessName + ".exe";
         var rollback = Path.Combine(_stateDir, "rollback");
         var updaterPath = Path.Combine(binDir, UpdaterExe);
         if (!File.Exists(updaterPath))
@@ -129,7 +130,7 @@ public sealed class UpdaterService
             AppliedAt = DateTime.UtcNow,
         }));
 
-        var procName = Process.GetCurrentProcess().ProcessName;
+        var procName = current.ProcessName;
         var args = $"apply \"{stagedDir}\" \"{binDir}\" \"{appExe}\" \"{rollback}\" \"{StatusFile}\" --wait \"{procName}\" --restart";
         try
         {
@@ -260,7 +261,8 @@ public sealed class UpdaterService
         var binDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         var rollback = Path.Combine(_stateDir, "rollback");
         var updaterPath = Path.Combine(binDir, UpdaterExe);
-        var appExe = Process.GetCurrentProcess().ProcessName + ".exe";
+        using var current = Process.GetCurrentProcess();
+        var appExe = current.ProcessName + ".exe";
         if (!Directory.Exists(rollback) || !File.Exists(updaterPath)) return;
         var args = $"rollback \"{binDir}\" \"{rollback}\" \"{StatusFile}\" --restart \"{appExe}\"";
         var psi = new ProcessStartInfo(updaterPath, args) { UseShellExecute = true };
