@@ -140,7 +140,7 @@ public sealed class UpdaterService
                 psi.Verb = "runas";
                 WriteLog("install dir is protected; requesting elevation for updater");
             }
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
             WriteLog("launched updater: " + updaterPath + " " + args);
         }
         catch (Exception ex)
@@ -267,7 +267,7 @@ public sealed class UpdaterService
         var args = $"rollback \"{binDir}\" \"{rollback}\" \"{StatusFile}\" --restart \"{appExe}\"";
         var psi = new ProcessStartInfo(updaterPath, args) { UseShellExecute = true };
         if (RequiresElevation(binDir)) psi.Verb = "runas";
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
         Environment.ExitCode = 0;
         await Task.CompletedTask;
     }
