@@ -6,6 +6,7 @@ namespace SteamKit2;
 public enum EResult
 {
     OK = 1,
+    NoConnection = 3,
 }
 
 /// <summary>Steam's CM message types.</summary>

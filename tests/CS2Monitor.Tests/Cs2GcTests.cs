@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using CS2Monitor.Services.Steam;
 using CS2Monitor.Services.Steam.Cs2Gc;
 using ProtoBuf;
+using SteamKit2;
 using SteamKit2.GC;
 using SteamKit2.GC.CSGO.Internal;
 
@@ -89,6 +92,21 @@ public sealed class Cs2GcTests
         Assert.Equal("Competitive - Dust II - Round Wins", snap.Mission.Name);
         Assert.Equal((2u, 5u, 500u), (snap.Mission.Progress, snap.Mission.Target, snap.Mission.Xp));
         Assert.Equal((true, 12, 2345), (snap.Progress.Valid, snap.Progress.Level, snap.Progress.XpInLevel));
+    }
+
+    [Fact]
+    public async Task A_connection_that_drops_before_logon_ends_the_handshake_with_an_error()
+    {
+        using var session = new Cs2GcClient.Session(SteamId64, "name", "token");
+        var client = (SteamClient)typeof(Cs2GcClient.Session).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(session)!;
+        // The connection opens, then the stand-in's connect reports its drop before any logon answer.
+        var queue = (BlockingCollection<CallbackMsg>)typeof(SteamClient).GetProperty("Callbacks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!;
+        queue.Add(new SteamClient.ConnectedCallback());
+
+        var (ok, error) = await session.ConnectAndHandshakeAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.False(ok);
+        Assert.NotNull(error);
     }
 
     /// <summary>Wednesday 15 May 2024, 01:00 UTC: a weekly rollover.</summary>

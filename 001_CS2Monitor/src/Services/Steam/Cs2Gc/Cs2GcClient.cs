@@ -307,8 +307,14 @@ public sealed class Cs2GcClient
                 ?? throw new InvalidOperationException("The Steam Game Coordinator handler is unavailable.");
 
             _manager.Subscribe<SteamClient.ConnectedCallback>(_ => _tcsConnected.TrySetResult(true));
-            // A connection that fails or closes before it is up ends the connect wait at once.
-            _manager.Subscribe<SteamClient.DisconnectedCallback>(_ => _tcsConnected.TrySetResult(false));
+            // A connection that fails or closes before it is up ends the connect wait at once, and
+            // one that closes before the logon answer ends the logon wait with an error.
+            _manager.Subscribe<SteamClient.DisconnectedCallback>(_ =>
+            {
+                _tcsConnected.TrySetResult(false);
+                _logonError ??= EResult.NoConnection;
+                _tcsLoggedOn.TrySetResult();
+            });
             _manager.Subscribe<SteamUser.LoggedOnCallback>(cb =>
             {
                 if (cb.Result != EResult.OK)
