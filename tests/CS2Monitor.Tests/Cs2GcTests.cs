@@ -109,6 +109,20 @@ public sealed class Cs2GcTests
         Assert.NotNull(error);
     }
 
+    [Fact]
+    public void An_extracted_item_counts_as_out_only_once_the_GC_reports_it_without_a_casket()
+    {
+        using var session = new Cs2GcClient.Session(SteamId64, "name", "token");
+        Assert.False(session.ItemMovedOutOf(30));
+
+        session.OnGcMessage(22, Framed<CMsgSOSingleObject>(22, m =>
+        {
+            m.type_id = 1;
+            m.object_data = Objects(1, new CSOEconItem { id = 30, def_index = 4001 }).object_data[0];
+        }));
+        Assert.True(session.ItemMovedOutOf(30));
+    }
+
     /// <summary>Wednesday 15 May 2024, 01:00 UTC: a weekly rollover.</summary>
     private static readonly long Reset = new DateTimeOffset(2024, 5, 15, 1, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
 

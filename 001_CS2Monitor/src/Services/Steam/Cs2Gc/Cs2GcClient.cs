@@ -720,7 +720,7 @@ public sealed class Cs2GcClient
         public bool ItemMovedOutOf(ulong itemId)
         {
             lock (_gate)
-                return !_inventory.TryGetValue(itemId, out var it) || it.CasketId == 0;
+                return _inventory.TryGetValue(itemId, out var it) && it.CasketId == 0;
         }
 
         public List<Cs2EconItemData> TakeInventorySnapshot()
