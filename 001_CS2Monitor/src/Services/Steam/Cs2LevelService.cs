@@ -477,9 +477,9 @@ namespace CS2Monitor.Services.Steam
             {
                 SteamLog.Check($"CS2 level fetch via {sessionSteamId64} cancelled mid-flight.");
                 client.Disconnect();
-                // Cancellation by the caller returns the answers collected so far. Hitting the
-                // batch deadline throws instead, so the caller records an error.
-                if (!ct.IsCancellationRequested)
+                // Cancellation by the caller returns the answers collected so far, and so does the
+                // batch deadline; a deadline hit with no answer throws, so the caller records an error.
+                if (!ct.IsCancellationRequested && results.Count == 0)
                     throw new InvalidOperationException("CM session timed out without a response");
             }
             finally
@@ -491,7 +491,7 @@ namespace CS2Monitor.Services.Steam
         }
 
         private static TimeSpan BatchDeadline(int accountCount)
-            => TimeSpan.FromSeconds(Math.Min(600, 60 + 20.0 * Math.Max(1, accountCount)));
+            => TimeSpan.FromSeconds(Math.Min(600, 60 + (PerAccountTimeout + PerAccountGap).TotalSeconds * Math.Max(1, accountCount)));
         private static uint SteamIdToAccountId(string steamId64) => SteamId.ToAccountId32(steamId64);
 
         private static string AccountIdToSteamId64(uint accountId) => SteamId.ToSteamId64(accountId);
