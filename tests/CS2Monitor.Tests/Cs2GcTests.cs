@@ -123,6 +123,17 @@ public sealed class Cs2GcTests
         Assert.True(session.ItemMovedOutOf(30));
     }
 
+    [Fact]
+    public void A_mission_reads_no_field_from_a_later_mission_in_the_week()
+    {
+        const string week = "\07\0\u0001gamemode\0competitive\0\u0001expression\0act_win_round\0\u00011_target\05\0\u00011_xp\0500\0"
+            + "\08\0\u0001gamemode\0casual\0\u0001map\0de_dust2\0\u0001points\01,30\0\u00011_xp\0900\0";
+
+        var mission = Cs2GcClient.Session.ParseMission(week, 7, 2);
+
+        Assert.Equal(("Competitive - Round Wins", 5u, 500u), (mission.Name, mission.Target, mission.Xp));
+    }
+
     /// <summary>Wednesday 15 May 2024, 01:00 UTC: a weekly rollover.</summary>
     private static readonly long Reset = new DateTimeOffset(2024, 5, 15, 1, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
 

@@ -910,6 +910,15 @@ public sealed class Cs2GcClient
                 section = blob.IndexOf('\0', 1);
                 section = section >= 0 ? section + 1 : 0;
             }
+            // The section's fields are the run of \x01 fields from its first one; the blob is cut
+            // where that run ends, so a key this mission lacks is not read from a later mission.
+            int sectionEnd = blob.IndexOf('\u0001', section);
+            while (sectionEnd > 0 && sectionEnd < blob.Length && blob[sectionEnd] == '\u0001')
+            {
+                int keyEnd = blob.IndexOf('\0', sectionEnd);
+                sectionEnd = keyEnd < 0 ? -1 : blob.IndexOf('\0', keyEnd + 1) + 1;
+            }
+            if (sectionEnd > 0) blob = blob[..sectionEnd];
 
             string? gamemode = BlobField(blob, section, "gamemode");
             string? map = BlobField(blob, section, "map");
