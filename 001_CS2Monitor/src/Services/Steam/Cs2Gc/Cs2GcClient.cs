@@ -295,6 +295,7 @@ public sealed class Cs2GcClient
         private readonly TaskCompletionSource<bool> _tcsConnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly TaskCompletionSource _tcsLoggedOn = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private EResult? _logonError;
+        private volatile bool _disposed;
 
         public Session(string steamId64, string accountName, string refreshToken)
         {
@@ -339,11 +340,10 @@ public sealed class Cs2GcClient
 
         public async System.Threading.Tasks.Task<(bool Ok, string? Error)> ConnectAndHandshakeAsync(CancellationToken ct)
         {
-            // A background thread pumps the Steam callback queue for up to 90 seconds.
+            // A background thread pumps the Steam callback queue until the session is disposed.
             _ = System.Threading.Tasks.Task.Run(() =>
             {
-                var stopAt = DateTime.UtcNow + TimeSpan.FromSeconds(90);
-                while (DateTime.UtcNow < stopAt && !ct.IsCancellationRequested)
+                while (!_disposed && !ct.IsCancellationRequested)
                     _manager.RunWaitCallbacks(TimeSpan.FromMilliseconds(250));
             }, CancellationToken.None);
 
@@ -1126,6 +1126,7 @@ public sealed class Cs2GcClient
 
         public void Dispose()
         {
+            _disposed = true;
             // Disconnect errors are ignored so disposal never throws.
             try { _client.Disconnect(); } catch { }
         }
