@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using CS2Monitor.Services.Steam;
 using CS2Monitor.Services.Steam.Cs2Gc;
 using ProtoBuf;
+using SteamKit2;
 using SteamKit2.GC;
 using SteamKit2.GC.CSGO.Internal;
 
@@ -89,6 +92,46 @@ public sealed class Cs2GcTests
         Assert.Equal("Competitive - Dust II - Round Wins", snap.Mission.Name);
         Assert.Equal((2u, 5u, 500u), (snap.Mission.Progress, snap.Mission.Target, snap.Mission.Xp));
         Assert.Equal((true, 12, 2345), (snap.Progress.Valid, snap.Progress.Level, snap.Progress.XpInLevel));
+    }
+
+    [Fact]
+    public async Task A_connection_that_drops_before_logon_ends_the_handshake_with_an_error()
+    {
+        using var session = new Cs2GcClient.Session(SteamId64, "name", "token");
+        var client = (SteamClient)typeof(Cs2GcClient.Session).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(session)!;
+        // The connection opens, then the stand-in's connect reports its drop before any logon answer.
+        var queue = (BlockingCollection<CallbackMsg>)typeof(SteamClient).GetProperty("Callbacks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!;
+        queue.Add(new SteamClient.ConnectedCallback());
+
+        var (ok, error) = await session.ConnectAndHandshakeAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.False(ok);
+        Assert.NotNull(error);
+    }
+
+    [Fact]
+    public void An_extracted_item_counts_as_out_only_once_the_GC_reports_it_without_a_casket()
+    {
+        using var session = new Cs2GcClient.Session(SteamId64, "name", "token");
+        Assert.False(session.ItemMovedOutOf(30));
+
+        session.OnGcMessage(22, Framed<CMsgSOSingleObject>(22, m =>
+        {
+            m.type_id = 1;
+            m.object_data = Objects(1, new CSOEconItem { id = 30, def_index = 4001 }).object_data[0];
+        }));
+        Assert.True(session.ItemMovedOutOf(30));
+    }
+
+    [Fact]
+    public void A_mission_reads_no_field_from_a_later_mission_in_the_week()
+    {
+        const string week = "\07\0\u0001gamemode\0competitive\0\u0001expression\0act_win_round\0\u00011_target\05\0\u00011_xp\0500\0"
+            + "\08\0\u0001gamemode\0casual\0\u0001map\0de_dust2\0\u0001points\01,30\0\u00011_xp\0900\0";
+
+        var mission = Cs2GcClient.Session.ParseMission(week, 7, 2);
+
+        Assert.Equal(("Competitive - Round Wins", 5u, 500u), (mission.Name, mission.Target, mission.Xp));
     }
 
     /// <summary>Wednesday 15 May 2024, 01:00 UTC: a weekly rollover.</summary>

@@ -295,6 +295,7 @@ public sealed class Cs2GcClient
         private readonly TaskCompletionSource<bool> _tcsConnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly TaskCompletionSource _tcsLoggedOn = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private EResult? _logonError;
+        private volatile bool _disposed;
 
         public Session(string steamId64, string accountName, string refreshToken)
         {
@@ -307,8 +308,14 @@ public sealed class Cs2GcClient
                 ?? throw new InvalidOperationException("The Steam Game Coordinator handler is unavailable.");
 
             _manager.Subscribe<SteamClient.ConnectedCallback>(_ => _tcsConnected.TrySetResult(true));
-            // A connection that fails or closes before it is up ends the connect wait at once.
-            _manager.Subscribe<SteamClient.DisconnectedCallback>(_ => _tcsConnected.TrySetResult(false));
+            // A connection that fails or closes before it is up ends the connect wait at once, and
+            // one that closes before the logon answer ends the logon wait with an error.
+            _manager.Subscribe<SteamClient.DisconnectedCallback>(_ =>
+            {
+                _tcsConnected.TrySetResult(false);
+                _logonError ??= EResult.NoConnection;
+                _tcsLoggedOn.TrySetResult();
+            });
             _manager.Subscribe<SteamUser.LoggedOnCallback>(cb =>
             {
                 if (cb.Result != EResult.OK)
@@ -333,11 +340,10 @@ public sealed class Cs2GcClient
 
         public async System.Threading.Tasks.Task<(bool Ok, string? Error)> ConnectAndHandshakeAsync(CancellationToken ct)
         {
-            // A background thread pumps the Steam callback queue for up to 90 seconds.
+            // A background thread pumps the Steam callback queue until the session is disposed.
             _ = System.Threading.Tasks.Task.Run(() =>
             {
-                var stopAt = DateTime.UtcNow + TimeSpan.FromSeconds(90);
-                while (DateTime.UtcNow < stopAt && !ct.IsCancellationRequested)
+                while (!_disposed && !ct.IsCancellationRequested)
                     _manager.RunWaitCallbacks(TimeSpan.FromMilliseconds(250));
             }, CancellationToken.None);
 
@@ -714,7 +720,7 @@ public sealed class Cs2GcClient
         public bool ItemMovedOutOf(ulong itemId)
         {
             lock (_gate)
-                return !_inventory.TryGetValue(itemId, out var it) || it.CasketId == 0;
+                return _inventory.TryGetValue(itemId, out var it) && it.CasketId == 0;
         }
 
         public List<Cs2EconItemData> TakeInventorySnapshot()
@@ -904,6 +910,15 @@ public sealed class Cs2GcClient
                 section = blob.IndexOf('\0', 1);
                 section = section >= 0 ? section + 1 : 0;
             }
+            // The section's fields are the run of \x01 fields from its first one; the blob is cut
+            // where that run ends, so a key this mission lacks is not read from a later mission.
+            int sectionEnd = blob.IndexOf('\u0001', section);
+            while (sectionEnd > 0 && sectionEnd < blob.Length && blob[sectionEnd] == '\u0001')
+            {
+                int keyEnd = blob.IndexOf('\0', sectionEnd);
+                sectionEnd = keyEnd < 0 ? -1 : blob.IndexOf('\0', keyEnd + 1) + 1;
+            }
+            if (sectionEnd > 0) blob = blob[..sectionEnd];
 
             string? gamemode = BlobField(blob, section, "gamemode");
             string? map = BlobField(blob, section, "map");
@@ -1111,6 +1126,7 @@ public sealed class Cs2GcClient
 
         public void Dispose()
         {
+            _disposed = true;
             // Disconnect errors are ignored so disposal never throws.
             try { _client.Disconnect(); } catch { }
         }
