@@ -79,7 +79,9 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         $"<tr><td>Competitive</td><td>Mirage</td><td>5</td><td>1</td><td>3</td><td>12</td><td>{Day(-1)}</td></tr></table>" +
         $"<h2>Wingman</h2><table><tr><td>Skill Group</td><td>7</td></tr><tr><td>Last Match</td><td>{Day(-2)}</td></tr></table></html>";
 
-    private static readonly string UnrankedPage = "<html><body>" + Cooldown(Day(-1)) + "</body></html>";
+    // A table whose header has two blank cells leaves the cooldown table readable.
+    private static readonly string UnrankedPage = "<html><body>" + Cooldown(Day(-1)) +
+        $"<table><tr><th>Date</th><th></th><th></th></tr><tr><td>{Day(-5)}</td><td>1</td><td>2</td></tr></table></body></html>";
 
     /// <summary>Runs whatever check is due and waits for the account state it produced.</summary>
     private async Task<(Account Account, SteamCheckOutcome? Outcome)> CheckAsync()

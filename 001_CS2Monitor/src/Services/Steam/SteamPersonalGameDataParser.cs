@@ -225,11 +225,12 @@ public static class SteamPersonalGameDataParser
             }
 
             var headerCells = rows[0];
-            // ToDictionary throws ArgumentException when two header cells normalize to the same
-            // text.
+            // Two header cells that normalize to the same text, blank ones included, keep the
+            // first one's column.
             var headerIndex = headerCells
                 .Select((text, i) => new { text, i })
-                .ToDictionary(x => NormalizeName(x.text), x => x.i);
+                .GroupBy(x => NormalizeName(x.text))
+                .ToDictionary(g => g.Key, g => g.First().i);
             var modeColumnIndex = headerIndex.TryGetValue("matchmaking mode", out var modeCol) ? modeCol : -1;
 
             if (headerIndex.ContainsKey("map"))
