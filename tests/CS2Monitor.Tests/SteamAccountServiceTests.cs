@@ -142,6 +142,13 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         (account, _) = await CheckAsync();
         Assert.Equal(RankStatus.Active, account.CompetitiveRankStatus);
         Assert.Equal(PremierRatingStatus.Active, account.PremierRatingStatus);
+
+        // The map comes back with a blank skill group, the same counts and no time of its own: no new match.
+        _page = "<html><h2>Matchmaking</h2><table><tr><th>Matchmaking Mode</th><th>Map</th><th>Wins</th><th>Ties</th><th>Losses</th><th>Skill Group</th></tr>" +
+            "<tr><td>Competitive</td><td>Mirage</td><td>5</td><td>1</td><td>3</td><td></td></tr></table></html>";
+        _service.RequestRefresh(account);
+        (account, _) = await CheckAsync();
+        Assert.True(Assert.Single(account.CompetitiveMapRanks).LastMatchUtc < DateTime.UtcNow.AddHours(-12));
     }
 
     [Fact]

@@ -112,8 +112,9 @@ public static partial class SteamStateReducer
             var incomingLosses = map.Losses ?? existing.Losses;
             // Detects a played match when no per-map timestamp is given: any change in skill group
             // or counters means activity, so the timestamp moves to the global last match or to
-            // now.
-            var countersChanged = !(string.Equals(TrimValue(existing.SkillGroup), TrimValue(map.SkillGroup), StringComparison.OrdinalIgnoreCase)
+            // now. A blank incoming skill group, like a null counter, was not sent and is no change.
+            var countersChanged = !((string.IsNullOrWhiteSpace(map.SkillGroup)
+                    || string.Equals(TrimValue(existing.SkillGroup), TrimValue(map.SkillGroup), StringComparison.OrdinalIgnoreCase))
                 && existing.Wins == incomingWins
                 && existing.Ties == incomingTies
                 && existing.Losses == incomingLosses);
