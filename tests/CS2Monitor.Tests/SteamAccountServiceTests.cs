@@ -186,4 +186,18 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         Assert.Equal(2, _pageHits);
         Assert.False(_service.RequestRefresh(new Account { SteamId64 = SteamId, IsConnected = false }));
     }
+
+    [Fact]
+    public async Task The_checker_keeps_every_account_due_after_a_throwing_check_and_a_restart()
+    {
+        static Task<SteamCheckOutcome> Done(string id) => Task.FromResult(new SteamCheckOutcome { SteamId64 = id, Status = SteamCheckStatus.Success });
+
+        // A check that throws leaves the later accounts of its pass free for the next one.
+        var calls = 0;
+        using var checker = new SteamBackgroundChecker((id, _) => Interlocked.Increment(ref calls) == 1 ? throw new InvalidOperationException() : Done(id));
+        checker.Track("1");
+        checker.Track("2");
+        await Assert.ThrowsAsync<InvalidOperationException>(checker.ProcessDueAsync);
+        Assert.Equal(2, await checker.ProcessDueAsync());
+    }
 }

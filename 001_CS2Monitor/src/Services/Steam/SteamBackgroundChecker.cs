@@ -316,7 +316,17 @@ public sealed class SteamBackgroundChecker : IDisposable
             started++;
             // Runs are awaited one by one, so a slow account delays later ones in the same pass
             // but never runs beside them.
-            await RunCheckAsync(scheduled).ConfigureAwait(false);
+            try
+            {
+                await RunCheckAsync(scheduled).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A throwing check ends the pass; the later runs it holds are freed for the next one.
+                foreach (var left in runsStarted.Skip(runsStarted.IndexOf(scheduled) + 1))
+                    ReleaseRun(left.Running);
+                throw;
+            }
         }
 
         return started;
