@@ -199,5 +199,24 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         checker.Track("2");
         await Assert.ThrowsAsync<InvalidOperationException>(checker.ProcessDueAsync);
         Assert.Equal(2, await checker.ProcessDueAsync());
+
+        // Stop then Start while a check runs: a new loop checks the account tracked meanwhile.
+        var running = new TaskCompletionSource();
+        var slow = new TaskCompletionSource<SteamCheckOutcome>();
+        var second = new TaskCompletionSource();
+        using var looping = new SteamBackgroundChecker((id, _) =>
+        {
+            if (id == "1") { running.TrySetResult(); return slow.Task; }
+            second.TrySetResult();
+            return Done(id);
+        });
+        looping.Track("1");
+        looping.Start();
+        await running.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        looping.Track("2");
+        looping.Stop();
+        looping.Start();
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        slow.SetResult(await Done("1"));
     }
 }

@@ -192,9 +192,9 @@ public sealed class SteamBackgroundChecker : IDisposable
         CancellationTokenSource cts;
         lock (_lock)
         {
-            // A loop still running is reused; a stopped loop whose finally has not yet run is
-            // replaced with a new one.
-            if (_loop is not null && !_loop.IsCompleted) return;
+            // A loop still running is reused; a stopped loop (its source detached by Stop) whose
+            // finally has not yet run is replaced with a new one.
+            if (_cts is not null && _loop is not null && !_loop.IsCompleted) return;
             cts = new CancellationTokenSource();
             _cts = cts;
             ct = cts.Token;
