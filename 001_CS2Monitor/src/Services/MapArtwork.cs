@@ -69,7 +69,8 @@ public static class MapArtwork
     {
         // Aliases are rewritten before punctuation is stripped, so "Dust II" becomes "dust2" and
         // not "dustii"; the "dustii" key still covers names that arrive already squashed.
-        var key = new string(map.Trim().ToLowerInvariant()
+        // Only the last path segment names the map, so "workshop/3070376344/" is cut off first.
+        var key = new string(map[(map.LastIndexOf('/') + 1)..].Trim().ToLowerInvariant()
             .Replace("dust ii", "dust2").Replace("dust 2", "dust2").Replace("cobblestone", "cbble")
             .Where(char.IsLetterOrDigit).ToArray());
         // The "mgde" prefix is tested first so it is cut whole; otherwise "de" would not match and
