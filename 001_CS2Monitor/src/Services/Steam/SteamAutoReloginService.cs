@@ -175,10 +175,10 @@ public sealed class SteamAutoReloginService
                 // RegisterBadPassword reports whether this failure crossed the lockout threshold,
                 // so one rejection can return LockedOut directly.
                 var lockedOut = _credentials.RegisterBadPassword(steamId64);
-                // The count comes from the copy loaded before this failure was registered, so the
-                // figure is one higher than what the store now holds.
+                // The count comes from the copy loaded before this failure was registered, so this
+                // failure is taken off as well.
                 SteamLog.Auth($"Saved login rejected for {steamId64} " +
-                              $"({3 - saved.BadPasswordCount} tries left before lockout)");
+                              $"({3 - saved.BadPasswordCount - 1} tries left before lockout)");
                 return lockedOut ? SteamReloginOutcome.LockedOut : SteamReloginOutcome.BadCredentials;
 
             case SteamWebLoginStatus.WrongAccount:
