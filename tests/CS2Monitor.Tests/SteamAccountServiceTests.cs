@@ -79,7 +79,9 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         $"<tr><td>Competitive</td><td>Mirage</td><td>5</td><td>1</td><td>3</td><td>12</td><td>{Day(-1)}</td></tr></table>" +
         $"<h2>Wingman</h2><table><tr><td>Skill Group</td><td>7</td></tr><tr><td>Last Match</td><td>{Day(-2)}</td></tr></table></html>";
 
-    private static readonly string UnrankedPage = "<html><body>" + Cooldown(Day(-1)) + "</body></html>";
+    // A table whose header has two blank cells leaves the cooldown table readable.
+    private static readonly string UnrankedPage = "<html><body>" + Cooldown(Day(-1)) +
+        $"<table><tr><th>Date</th><th></th><th></th></tr><tr><td>{Day(-5)}</td><td>1</td><td>2</td></tr></table></body></html>";
 
     /// <summary>Runs whatever check is due and waits for the account state it produced.</summary>
     private async Task<(Account Account, SteamCheckOutcome? Outcome)> CheckAsync()
@@ -140,6 +142,13 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         (account, _) = await CheckAsync();
         Assert.Equal(RankStatus.Active, account.CompetitiveRankStatus);
         Assert.Equal(PremierRatingStatus.Active, account.PremierRatingStatus);
+
+        // The map comes back with a blank skill group, the same counts and no time of its own: no new match.
+        _page = "<html><h2>Matchmaking</h2><table><tr><th>Matchmaking Mode</th><th>Map</th><th>Wins</th><th>Ties</th><th>Losses</th><th>Skill Group</th></tr>" +
+            "<tr><td>Competitive</td><td>Mirage</td><td>5</td><td>1</td><td>3</td><td></td></tr></table></html>";
+        _service.RequestRefresh(account);
+        (account, _) = await CheckAsync();
+        Assert.True(Assert.Single(account.CompetitiveMapRanks).LastMatchUtc < DateTime.UtcNow.AddHours(-12));
     }
 
     [Fact]
@@ -176,5 +185,38 @@ public sealed class SteamAccountServiceTests : IAsyncLifetime
         Assert.Equal(SteamCheckStatus.Success, outcome!.Status);
         Assert.Equal(2, _pageHits);
         Assert.False(_service.RequestRefresh(new Account { SteamId64 = SteamId, IsConnected = false }));
+    }
+
+    [Fact]
+    public async Task The_checker_keeps_every_account_due_after_a_throwing_check_and_a_restart()
+    {
+        static Task<SteamCheckOutcome> Done(string id) => Task.FromResult(new SteamCheckOutcome { SteamId64 = id, Status = SteamCheckStatus.Success });
+
+        // A check that throws leaves the later accounts of its pass free for the next one.
+        var calls = 0;
+        using var checker = new SteamBackgroundChecker((id, _) => Interlocked.Increment(ref calls) == 1 ? throw new InvalidOperationException() : Done(id));
+        checker.Track("1");
+        checker.Track("2");
+        await Assert.ThrowsAsync<InvalidOperationException>(checker.ProcessDueAsync);
+        Assert.Equal(2, await checker.ProcessDueAsync());
+
+        // Stop then Start while a check runs: a new loop checks the account tracked meanwhile.
+        var running = new TaskCompletionSource();
+        var slow = new TaskCompletionSource<SteamCheckOutcome>();
+        var second = new TaskCompletionSource();
+        using var looping = new SteamBackgroundChecker((id, _) =>
+        {
+            if (id == "1") { running.TrySetResult(); return slow.Task; }
+            second.TrySetResult();
+            return Done(id);
+        });
+        looping.Track("1");
+        looping.Start();
+        await running.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        looping.Track("2");
+        looping.Stop();
+        looping.Start();
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        slow.SetResult(await Done("1"));
     }
 }
