@@ -3,7 +3,7 @@ using CS2Monitor.Contracts.Models;
 
 namespace CS2Monitor.Contracts.Dtos;
 
-/// <summary>Manifest des mises à jour.</summary>
+/// <summary>Update manifest.</summary>
 public sealed record UpdateManifest(
     bool UpdateAvailable,
     string CurrentVersion,
