@@ -3,18 +3,18 @@ using CS2Monitor.ViewModels;
 
 namespace CS2Monitor.ViewModels;
 
-/// <summary>Сборка плоского списка строк для списка аккаунтов: вместо вложенных
-/// <c>CollectionViewGroup/ListCollectionView/GroupItem/Expander</c> — одна плоская последовательность
-/// <see cref="AccountListRow"/>, где каждая группа — строка-заголовок и карточки, принадлежащие ей
-/// (у свёрнутой группы <see cref="AccountListRow.IsExpanded"/> — <c>false</c>, и её карточки просто не входят
-/// в список). Сворачивание/сортировка/фильтрация — это пересборка этого же плоского списка из тех же
-/// <see cref="AccountCard"/>. Без WPF — покрывается unit-тестами без поднятия UI.</summary>
+/// <summary>Builds the flat list of rows for the account list: instead of nested
+/// <c>CollectionViewGroup/ListCollectionView/GroupItem/Expander</c>, one flat sequence of
+/// <see cref="AccountListRow"/>, where each group is a header row and the cards that belong to it
+/// (a collapsed group has <see cref="AccountListRow.IsExpanded"/> <c>false</c>, and its cards are simply left
+/// out of the list). Collapsing, sorting and filtering rebuild this same flat list from the same
+/// <see cref="AccountCard"/>s. It uses no WPF, so unit tests cover it without starting the UI.</summary>
 public static class AccountListBuilder
 {
-    /// <summary>Ключ группы карточек без пользовательской группы.</summary>
+    /// <summary>The group key of the cards the user has put in no group.</summary>
     public const string UngroupedKey = "\0ungrouped";
 
-    // Значения фильтра — ViewModel и тесты берут только эти константы.
+    // Filter values: the view model and the tests use only these constants.
     public const int FilterAll = 0;
     /// <summary>
     /// These values are matched in MatchesDashboardFilter, so renumbering them changes which filter
@@ -25,16 +25,16 @@ public static class AccountListBuilder
     public const int FilterCooldown = 3;
     public const int FilterSafe = 4;
 
-    /// <summary>VAC и другие баны.</summary>
+    /// <summary>VAC and other bans.</summary>
     public const int FilterVac = 5;
 
-    /// <summary>Истёкшие ограничения (<see cref="AccountStatusKind.Expired"/>).</summary>
+    /// <summary>Expired restrictions (<see cref="AccountStatusKind.Expired"/>).</summary>
     public const int FilterExpired = 6;
 
-    /// <summary>Попадает ли карточка <paramref name="card"/> в выбранный <paramref name="filter"/>
+    /// <summary>Whether the card <paramref name="card"/> passes the selected <paramref name="filter"/>
     /// (<see cref="FilterAll"/>/<see cref="FilterPrime"/>/<see cref="FilterNonPrime"/>/<see cref="FilterCooldown"/>/<see cref="FilterSafe"/>/<see cref="FilterVac"/>/<see cref="FilterExpired"/>).
-    /// Прайм ≡ <see cref="AccountCard.SteamPrimeActive"/>. <see cref="FilterSafe"/> — карточки без активного VAC.
-    /// <see cref="FilterVac"/> — VAC и другие баны. <see cref="FilterExpired"/> — истёкшие.</summary>
+    /// Prime means <see cref="AccountCard.SteamPrimeActive"/>. <see cref="FilterSafe"/>: cards without an active VAC.
+    /// <see cref="FilterVac"/>: VAC and other bans. <see cref="FilterExpired"/>: expired ones.</summary>
     public static bool MatchesDashboardFilter(AccountCard card, int filter)
     {
         // A null card throws; any filter value not listed below, including FilterAll, lets every
@@ -53,11 +53,11 @@ public static class AccountListBuilder
         };
     }
 
-    /// <summary>Собрать плоский список строк (заголовки групп вперемешку с карточками) из <paramref name="source"/>:
-    /// сначала фильтры (<paramref name="onlyBanned"/>, <paramref name="onlyCooldown"/>) и сортировка, затем группы
-    /// (в порядке <paramref name="groupOrder"/>, остальные — по алфавиту), и последними — карточки без группы
-    /// (под <paramref name="ungroupedLabel"/>). Внутри каждой группы карточки сохраняют порядок сортировки.
-    /// Свёрнутая группа — только строка-заголовок (<see cref="AccountListRow.IsExpanded"/>=<c>false</c>), без карточек.</summary>
+    /// <summary>Builds the flat list of rows (group headers mixed with cards) from <paramref name="source"/>:
+    /// first the filters (<paramref name="onlyBanned"/>, <paramref name="onlyCooldown"/>) and the sort, then the groups
+    /// (in the order of <paramref name="groupOrder"/>, the others alphabetically), and last the cards without a group
+    /// (under <paramref name="ungroupedLabel"/>). Inside each group the cards keep the sort order.
+    /// A collapsed group is only its header row (<see cref="AccountListRow.IsExpanded"/>=<c>false</c>), without cards.</summary>
     public static System.Collections.Generic.List<AccountListRow> Build(
         System.Collections.Generic.IEnumerable<AccountCard> source,
         int sort,
@@ -123,7 +123,7 @@ public static class AccountListBuilder
         foreach (var c in cards) rows.Add(new AccountListRow { Card = c });
     }
 
-    /// <summary>Имя аккаунта для сортировки: ник, если задан, иначе <see cref="AccountCard.Name"/>.</summary>
+    /// <summary>The account's name for sorting: the nickname if one is set, otherwise <see cref="AccountCard.Name"/>.</summary>
     private static string DisplaySortName(AccountCard card)
         => !string.IsNullOrWhiteSpace(card.NicknameText) ? card.NicknameText.Trim() : card.Name ?? string.Empty;
 
@@ -137,14 +137,14 @@ public static class AccountListBuilder
     private static string SteamIdSortKey(AccountCard card)
         => card.SteamId ?? string.Empty;
 
-    /// <summary>Упорядочить карточки по выбранному режиму <paramref name="sort"/>.</summary>
+    /// <summary>Orders the cards by the selected mode <paramref name="sort"/>.</summary>
     internal static System.Collections.Generic.IEnumerable<AccountCard> Sort(
         System.Collections.Generic.IEnumerable<AccountCard> cards, int sort)
         => sort switch
         {
-            // Имена могут совпадать → без вторичного ключа порядок зависел бы от порядка
-            // итерации. Поэтому SteamID ВСЕГДА последний ключ — сортировка полная, и список
-            // не «прыгает» при каждом обновлении.
+            // Names can be equal, so without a secondary key the order would depend on the order of
+            // iteration. That is why SteamID is ALWAYS the last key: the sort is total, and the list
+            // does not "jump" on every refresh.
             1 => cards.OrderByDescending(DisplaySortName, StringComparer.OrdinalIgnoreCase)
                       .ThenBy(SteamIdSortKey, StringComparer.OrdinalIgnoreCase),
             2 => cards.OrderBy(LoginSortName, StringComparer.OrdinalIgnoreCase)

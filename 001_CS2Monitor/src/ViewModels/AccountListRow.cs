@@ -1,8 +1,8 @@
 namespace CS2Monitor.ViewModels;
 
-/// <summary>Строка списка карточек: или строка-заголовок группы (<see cref="IsHeader"/>), или карточка
-/// (<see cref="Card"/>) — плоский список строк заменяет WPF <c>CollectionViewGroup</c>; переключение
-/// свёрнутости — просто пересборка этого же плоского списка из тех же <see cref="AccountCard"/>.</summary>
+/// <summary>A row of the card list: either a group's header row (<see cref="IsHeader"/>) or a card
+/// (<see cref="Card"/>). The flat list of rows replaces WPF's <c>CollectionViewGroup</c>; collapsing or
+/// expanding a group just rebuilds this same flat list from the same <see cref="AccountCard"/>s.</summary>
 public sealed class AccountListRow
 {
     /// <summary>
@@ -11,22 +11,22 @@ public sealed class AccountListRow
     /// </summary>
     public bool IsHeader { get; init; }
 
-    /// <summary>Название группы; для карточек без группы — переданная подпись.</summary>
+    /// <summary>The group's name; for the cards without a group, the label passed in.</summary>
     public string Header { get; init; } = string.Empty;
 
-    /// <summary>Ключ группы (<see cref="AccountListBuilder.UngroupedKey"/> для карточек без группы) — сверяется со свёрнутыми группами.</summary>
+    /// <summary>The group's key (<see cref="AccountListBuilder.UngroupedKey"/> for the cards without a group), matched against the collapsed groups.</summary>
     public string GroupKey { get; init; } = string.Empty;
 
-    /// <summary>Число карточек в группе (заголовок «... (N)») — только для <see cref="IsHeader"/>.</summary>
+    /// <summary>The number of cards in the group (the header reads "... (N)"); only for <see cref="IsHeader"/>.</summary>
     public int Count { get; init; }
 
-    /// <summary>Цвет группы (hex); пустое — цвет по умолчанию.</summary>
+    /// <summary>The group's colour (hex); empty means the default colour.</summary>
     public string GroupColorHex { get; init; } = string.Empty;
 
-    /// <summary>Группа раскрыта (карточки видны) — только для <see cref="IsHeader"/>.</summary>
+    /// <summary>The group is expanded (its cards show); only for <see cref="IsHeader"/>.</summary>
     public bool IsExpanded { get; init; } = true;
 
-    /// <summary>Карточка аккаунта — только для строки-карточки.</summary>
+    /// <summary>The account card; only for a card row.</summary>
     public AccountCard? Card { get; init; }
 
     /// <summary>

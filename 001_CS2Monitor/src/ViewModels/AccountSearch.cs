@@ -3,11 +3,11 @@ using CS2Monitor.ViewModels;
 namespace CS2Monitor.ViewModels;
 
 /// <summary>
-/// Чистая логика сопоставления карточки с запросом поиска (без WPF — для быстрых тестов).
-/// Пустой запрос считается «совпадением для всех».</summary>
+/// Plain logic that matches a card against a search query (no WPF, so tests run fast).
+/// An empty query counts as "matches every card".</summary>
 public static class AccountSearch
 {
-    /// <summary>Совпадает ли строка с запросом по имени, <c>SteamID</c> или профилю (пустой запрос — всегда истина).</summary>
+    /// <summary>Whether the card matches the query by name, <c>SteamID</c> or profile (an empty query is always true).</summary>
     public static bool Matches(AccountCard card, string query)
     {
         // A blank or whitespace-only query matches every card; otherwise the query is trimmed
@@ -19,7 +19,7 @@ public static class AccountSearch
         return Contains(card.Name, q) || Contains(card.SteamId, q) || Contains(card.ProfileUrl, q);
     }
 
-    /// <summary>Сравнение <see cref="StringComparison.OrdinalIgnoreCase"/> (корректное сравнение без учёта регистра).</summary>
+    /// <summary>A <see cref="StringComparison.OrdinalIgnoreCase"/> comparison (a correct case-insensitive comparison).</summary>
     public static bool Contains(string? haystack, string needle)
         => haystack is not null && haystack.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0;
 }
