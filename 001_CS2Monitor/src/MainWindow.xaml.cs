@@ -252,9 +252,9 @@ public partial class MainWindow : Window
                 Icon = new TextBlock
                 {
                     Text = glyph,
-                    FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
+                    FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = 11,
-                    Foreground = TryFindResource("MutedTextBrush") as System.Windows.Media.Brush,
+                    Foreground = TryFindResource("MutedTextBrush") as Brush,
                 },
             };
             item.Click += (_, _) => action();
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
     private void DetailsAddCalendar_Click(object sender, RoutedEventArgs e)
     {
         if (DetailsView.DataContext is not AccountCard card || card.ActiveBanEndAt is not { } end) return;
-        var dialog = new Microsoft.Win32.SaveFileDialog
+        var dialog = new SaveFileDialog
         {
             Title = Loc.Get("L10N_Detail_SaveCooldownReminder"),
             FileName = $"CS2Monitor-cooldown-{card.SteamId}.ics",
@@ -414,9 +414,9 @@ public partial class MainWindow : Window
                 _detailsRankOriginalColumns[child] = Math.Clamp(Grid.GetColumn(child), 0, 2);
         }
 
-        var oneColumn = ViewModels.DetailsRankLayout.IsOneColumn(DetailsBody.ActualWidth);
-        var columns = ViewModels.DetailsRankLayout.ColumnCount(oneColumn);
-        var rowCount = ViewModels.DetailsRankLayout.RowCount(oneColumn);
+        var oneColumn = DetailsRankLayout.IsOneColumn(DetailsBody.ActualWidth);
+        var columns = DetailsRankLayout.ColumnCount(oneColumn);
+        var rowCount = DetailsRankLayout.RowCount(oneColumn);
 
         // The definitions are rebuilt only when the count changes, which avoids extra layout
         // passes on every resize.
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
         foreach (UIElement child in DetailsRankGrid.Children)
         {
             var originalColumn = _detailsRankOriginalColumns.TryGetValue(child, out var column) ? column : 0;
-            var placement = ViewModels.DetailsRankLayout.PositionFor(originalColumn, oneColumn);
+            var placement = DetailsRankLayout.PositionFor(originalColumn, oneColumn);
             Grid.SetRow(child, placement.Item1);
             Grid.SetColumn(child, placement.Item2);
         }
@@ -468,11 +468,11 @@ public partial class MainWindow : Window
 
     private string _currentPage = "Dashboard";
     private string _detailsReturnPage = "Dashboard";
-    private CS2Monitor.Services.TrayIconService? _tray;
+    private TrayIconService? _tray;
 
     private const int WmGetMinMaxInfo = 0x0024;
     private const int MonitorDefaultToNearest = 0x00000002;
-    private System.Windows.Interop.HwndSource? _maximizeClampSource;
+    private HwndSource? _maximizeClampSource;
 
     // Global Ctrl+Shift+G copies the Steam Guard code of the account shown on
     // the details page.
@@ -728,7 +728,7 @@ public partial class MainWindow : Window
 
     private void SetupTray()
     {
-        _tray = new CS2Monitor.Services.TrayIconService { Visible = true };
+        _tray = new TrayIconService { Visible = true };
         _tray.OpenRequested += () =>
         {
             Show();
@@ -1519,9 +1519,9 @@ public partial class MainWindow : Window
         for (DependencyObject? current = source; current is not null; current = VisualTreeHelper.GetParent(current))
         {
             if (current is System.Windows.Controls.Primitives.ButtonBase
-                or System.Windows.Controls.TextBox
-                or System.Windows.Controls.ComboBox
-                or System.Windows.Documents.Hyperlink) return true;
+                or TextBox
+                or ComboBox
+                or Hyperlink) return true;
         }
 
         return false;
@@ -1557,7 +1557,7 @@ public partial class MainWindow : Window
     {
         if (CardFrom(sender) is not { } card) return;
         var menu = new ContextMenu { PlacementTarget = sender as UIElement, Placement = System.Windows.Controls.Primitives.PlacementMode.Top };
-        var glyphBrush = TryFindResource("MutedTextBrush") as System.Windows.Media.Brush;
+        var glyphBrush = TryFindResource("MutedTextBrush") as Brush;
         void Add(string key, string glyph, Action action)
         {
             var item = new MenuItem
@@ -1566,7 +1566,7 @@ public partial class MainWindow : Window
                 Icon = new TextBlock
                 {
                     Text = glyph,
-                    FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
+                    FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = 11,
                     Foreground = glyphBrush,
                 },
@@ -1696,7 +1696,7 @@ public partial class MainWindow : Window
         var card = CardFrom(sender);
         if (card == null) return;
 
-        var dialog = new Microsoft.Win32.OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Title = Loc.Get("L10N_Guard_ImportTitle"),
             Filter = "Steam Guard maFile (*.maFile;*.json)|*.maFile;*.json|All files|*.*",
@@ -1795,9 +1795,9 @@ public partial class MainWindow : Window
     private async void ImportPreview_Click(object sender, RoutedEventArgs e)
         => await Vm.PreviewProfileCommand.ExecuteAsync(null);
 
-    private async void UrlInput_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private async void UrlInput_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter)
+        if (e.Key == Key.Enter)
         {
             await Vm.PreviewProfileCommand.ExecuteAsync(null);
             e.Handled = true;
