@@ -722,7 +722,7 @@ public partial class MainWindow : Window
     {
         if (sender is FrameworkElement fe && fe.RenderTransform is Transform t && t.IsFrozen)
         {
-            fe.RenderTransform = (Transform)t.Clone();
+            fe.RenderTransform = t.Clone();
         }
     }
 
