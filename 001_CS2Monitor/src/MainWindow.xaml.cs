@@ -438,8 +438,8 @@ public partial class MainWindow : Window
         {
             var originalColumn = _detailsRankOriginalColumns.TryGetValue(child, out var column) ? column : 0;
             var placement = DetailsRankLayout.PositionFor(originalColumn, oneColumn);
-            Grid.SetRow(child, placement.Item1);
-            Grid.SetColumn(child, placement.Item2);
+            Grid.SetRow(child, placement.Row);
+            Grid.SetColumn(child, placement.Column);
         }
     }
 
