@@ -466,8 +466,8 @@ public partial class MainWindow : Window
         Vm.ShowBalloon?.Invoke(title, message);
     }
 
-    private string _currentPage = "Dashboard";
-    private string _detailsReturnPage = "Dashboard";
+    private string _currentPage = ShellNavigationMap.DashboardKey;
+    private string _detailsReturnPage = ShellNavigationMap.DashboardKey;
     private TrayIconService? _tray;
 
     private const int WmGetMinMaxInfo = 0x0024;
@@ -914,7 +914,7 @@ public partial class MainWindow : Window
             {
                 button.SetResourceReference(
                     System.Windows.Automation.AutomationProperties.ItemStatusProperty,
-                    "L10N_Nav_CurrentPage");
+                    ShellNavigationMap.CurrentPageStatusKey);
             }
             else
             {
