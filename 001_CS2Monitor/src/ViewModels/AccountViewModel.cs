@@ -136,7 +136,7 @@ public partial class AccountViewModel : ObservableObject
         // Time until the next level is that level's threshold minus the time left, e.g. Level1
         // with 30h left against 7 days gives 138h. It is clamped at zero so it never shows as
         // negative.
-        var toNext = nextThreshold.Value.Hours - remaining;
+        var toNext = nextThreshold.Value.Duration - remaining;
         if (toNext < TimeSpan.Zero) toNext = TimeSpan.Zero;
         NextLevelText = Loc.Format("L10N_Ban_NextLevelIn", (int)nextThreshold.Value.Level, FormatRemaining(toNext));
     }
@@ -145,7 +145,7 @@ public partial class AccountViewModel : ObservableObject
     /// Maps each level to the next level and the duration that reaches it. Level4 and any other
     /// value return null.
     /// </summary>
-    private static (BanLevel Level, TimeSpan Hours)? NextThresholdFor(BanLevel current) => current switch
+    private static (BanLevel Level, TimeSpan Duration)? NextThresholdFor(BanLevel current) => current switch
     {
         BanLevel.Unknown => (BanLevel.Level1, TimeSpan.FromHours(24)),
         BanLevel.Level1 => (BanLevel.Level2, TimeSpan.FromDays(7)),
