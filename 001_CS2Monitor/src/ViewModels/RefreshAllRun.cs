@@ -1,32 +1,4 @@
-using CS2Monitor.Data.Models;
-
 namespace CS2Monitor.ViewModels;
-
-/// <summary>
-/// Input for the existing-VAC overlay; only the remaining day count is derived, from EndAt against
-/// local now.
-/// </summary>
-public sealed record ExistingVacInput(AccountCard Card, TimeSpan Duration, DateTime EndAt)
-{
-    /// <summary>
-    /// The "N days remaining" text; the day count shapes plural agreement.
-    /// </summary>
-    public string RemainingText => Localization.Loc.Quantity("L10N_Dur_DayRemaining", Math.Max(0, (int)(EndAt - DateTime.Now).TotalDays));
-}
-
-/// <summary>
-/// Picks the status resource key for a Steam import depending on whether the account was already
-/// tracked.
-/// </summary>
-public static class SteamImportStatus
-{
-    public const string AddedKey = "L10N_Steam_ImportAdded";
-
-    public const string ReimportedKey = "L10N_Steam_ImportReimported";
-
-    public static string KeyFor(bool alreadyTracked)
-        => alreadyTracked ? ReimportedKey : AddedKey;
-}
 
 /// <summary>
 /// Tracks one refresh-all pass so the counter reads Finished/Total and completion fires once, when
