@@ -206,8 +206,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ApplyDisplayOptions();
     }
 
-    // Yalnız account kartlarının görünürlüğünü etkileyen property’ler —
-    // sidebars, nav states artık etkilenmiyor.
+    // Properties that affect only the visibility of the account cards;
+    // the sidebars and navigation states are not affected.
     partial void OnIsLoadingAccountsChanged(bool value)
     {
         OnPropertyChanged(nameof(IsEmptyStateVisible));

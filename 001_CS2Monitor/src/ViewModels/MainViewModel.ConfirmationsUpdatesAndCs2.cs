@@ -42,8 +42,9 @@ public partial class MainViewModel
         }
     }
 
-    /// <summary>手动刷新这一个号的交易确认。手动按钮不经 <see cref="SteamConfirmationsService.AutoTickAsync"/>
-    /// 状态机，自己顾并发：<see cref="AccountCard.IsSteamConfirmationsBusy"/>。</summary>
+    /// <summary>Manually refreshes the trade confirmations of this one account. The manual button does not go through the
+    /// <see cref="SteamConfirmationsService.AutoTickAsync"/> state machine and guards its own concurrency with
+    /// <see cref="AccountCard.IsSteamConfirmationsBusy"/>.</summary>
     public async Task RefreshSteamConfirmationsAsync(AccountCard card)
     {
         // A single busy flag per card covers both refresh and approve/deny, so a click during a
@@ -73,7 +74,7 @@ public partial class MainViewModel
                 // not show this card as still busy; the finally block clears it again harmlessly.
                 card.IsSteamConfirmationsBusy = false;
                 StatusMessage = Loc.Format("L10N_Main_ConfRefreshed", card.Name, list.Count);
-                // 哪怕队列为空也推送最新状态
+                // The latest state is published even when the queue is empty
                 _ = PublishConfirmationInboxAsync(await SnapshotCardsAsync(), announce: false);
             }
             else
@@ -87,7 +88,7 @@ public partial class MainViewModel
         }
     }
 
-    /// <summary>通过/拒绝一条交易确认；成功就从卡片本地队列摘掉，不再请求 Steam。</summary>
+    /// <summary>Approves or denies one trade confirmation; on success it is taken off the card's local queue without asking Steam again.</summary>
     public async Task SteamConfirmationActAsync(AccountCard card, SteamConfirmation conf, bool allow)
     {
         if (card.IsSteamConfirmationsBusy)
@@ -432,9 +433,9 @@ public partial class MainViewModel
         _pendingToasts.Clear();
     }
 
-    /// <summary>检查更新。发现可用更新返回 true；无更新或失败返回 false。</summary>
-    /// <param name="force">置 true 时即使该版本已提示过也重新提示。</param>
-    /// <param name="autoApplyMandatory">检查到强制更新则自动应用。</param>
+    /// <summary>Checks for an update. Returns true when an update is available; false when there is none or the check fails.</summary>
+    /// <param name="force">When true, the update is announced again even if this version was already announced.</param>
+    /// <param name="autoApplyMandatory">A mandatory update that is found is applied automatically.</param>
     public async Task<bool> CheckForUpdateAsync(bool force = false, bool autoApplyMandatory = false)
     {
         try
@@ -535,7 +536,7 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// 社区头像加载进 <see cref="AccountCard.Avatar"/>。
+    /// Loads the community avatar into <see cref="AccountCard.Avatar"/>.
     /// </summary>
     private async Task LoadAvatarAsync(AccountCard card)
     {
@@ -574,17 +575,17 @@ public partial class MainViewModel
 
     private SteamSessionStore? Sessions => this.Resolve<SteamSessionStore>();
 
-    /// <summary>CM 会话：有本地导入器就取其修复后的会话；没有导入器或它没有会话时从会话存储读取。</summary>
+    /// <summary>CM session: the local importer's repaired session when there is an importer; read from the session store when there is no importer or it has no session.</summary>
     private SteamSession? LoadCmSession(string steamId64)
     {
         var importer = this.Resolve<SteamLocalSessionImporter>();
         return importer?.LoadRepaired(steamId64) ?? Sessions?.TryLoad(steamId64);
     }
 
-    /// <summary>周卡页面显示与否：GC 开关与显示选项都开启时才显示。</summary>
+    /// <summary>Whether the weekly drop page is shown: only when both the GC toggle and the display option are on.</summary>
     public bool WeeklyDropPageVisible => GcShowWeeklyDrop && DisplayOptions.ShowWeeklyDrop;
 
-    /// <summary>周卡/周常/储物箱/库存开关从 _settings 恢复。</summary>
+    /// <summary>Restores the weekly drop, weekly mission, storage unit and inventory toggles from _settings.</summary>
     private void ApplyPersistedGcSettings()
     {
         GcShowWeeklyDrop = _settings.Current.GcShowWeeklyDrop;
@@ -596,14 +597,14 @@ public partial class MainViewModel
 
     public bool HasSelectedCs2Account => SelectedCs2Account != null;
 
-    /// <summary>真有奖励才显示。</summary>
+    /// <summary>Shown only when there really are reward items.</summary>
     public bool Cs2HasRewardItems => Cs2RewardItems.Count > 0;
 
     public bool Cs2HasInventory => Cs2Inventory.Count > 0;
 
     public bool Cs2HasStorageUnits => Cs2StorageUnits.Count > 0;
 
-    /// <summary>CS2 页面账号列表只含当前 Prime 已开启的账号。</summary>
+    /// <summary>The CS2 page's account list holds only the accounts whose Prime is currently active.</summary>
     private void RebuildCs2Accounts()
     {
         var selectedId = SelectedCs2Account?.SteamId;
@@ -643,7 +644,7 @@ public partial class MainViewModel
         SelectedCs2Account = keep ?? Cs2Accounts.FirstOrDefault();
     }
 
-    /// <summary>进页面时尽量免提示恢复上次成功读取的结果；不是实时数据。</summary>
+    /// <summary>On opening the page, restores the last successful read without a prompt where it can; this is not live data.</summary>
     public void OpenCs2Page()
     {
         RebuildCs2Accounts();
@@ -747,7 +748,7 @@ public partial class MainViewModel
                 return;
             }
 
-            // 首次使用时先按默认版本加载物品表
+            // On first use, the item table is loaded for the default version first
             if (_cs2GcSchema is null)
             {
                 // Schema version 0 loads the default item table with no HTTP client, so the first
@@ -778,7 +779,7 @@ public partial class MainViewModel
                 return;
             }
 
-            // GC 报告的物品表版本与当前不同 → 按新版本重载物品表并重拉一次
+            // The GC reports an item table version other than the current one → reload the table for the new version and fetch once more
             if (result.SchemaVersion != 0
                 && (_cs2GcSchema is null || _cs2GcSchema.SchemaVersion != result.SchemaVersion))
             {
@@ -821,7 +822,7 @@ public partial class MainViewModel
             {
                 return;
             }
-            // 缺图的条目用按资产 ID 取到的图标补上
+            // Rows without an image get the icon fetched by asset id
             foreach (var row in Cs2Inventory.Concat(Cs2RewardItems).Concat(Cs2StorageUnits))
             {
                 if (string.IsNullOrEmpty(row.ImageUrl) && _cs2IconByAssetId.TryGetValue(row.Id, out var url))

@@ -58,7 +58,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
         card.IsSteamSwitching = true;
-        // Liecia ka atidaro jo pacio account, kai kelios atidaromos is eiles.
+        // Shows on the card itself which account is being opened when several are opened one after another.
         card.SteamSwitchStatusText = Loc.Get("L10N_Launch_Working");
         try
         {
@@ -174,7 +174,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public bool HasVisibleInventory => VisibleInventoryItems.Count > 0;
     public bool HasInventoryAccounts => InventoryAccounts.Count > 0;
 
-    // Matoma, kai inventory ir yra, bet dabartine paieska/filtras nieko neatitinka.
+    // Visible when there is an inventory but the current search or filter matches nothing.
     public bool ShowInventoryNoMatch => InventoryItems.Count > 0 && VisibleInventoryItems.Count == 0;
     public string InventoryAccountUrl
     {
@@ -211,7 +211,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _inventoryPriceCts?.Dispose();
         _inventoryPriceCts = new CancellationTokenSource();
 
-        // Sena uzklausa tyliai nutraukiam, ja vartotojas tuo tarpu spustelejo i kita account.
+        // The old request is cancelled quietly, in case the user has meanwhile clicked another account.
         _inventoryFetchCts?.Cancel();
 
         var service = InventoryService;
@@ -480,7 +480,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         SteamInventoryOutcome.NetworkError => Loc.Get("L10N_Inv_Network"),
         _ => string.Empty,
     };
-    // true, kai aktyvus saraso rezimas.
+    // true when the list mode is active.
     public bool IsListView => AccountsViewMode == 1;
 
     /// <summary>

@@ -46,8 +46,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 PersistPublicBansAsync(card, profile);
                 if (profile is not null && profile.Available && !string.IsNullOrWhiteSpace(profile.DisplayName))
                 {
-                    // Перетаскиваем имя/аватар Steam в БД и в CF worker, чтобы карточка
-                    // не возвращалась к заглушке «Аккаунт …» после перезагрузки.
+                    // The Steam name and avatar are carried into the database and the CF worker,
+                    // so the card does not go back to the "Account …" placeholder after a reload.
                     bool nameDiffers = !string.Equals(card.Name, profile.DisplayName, StringComparison.Ordinal);
                     // Avatar URLs compare case-insensitively, and a blank avatar from the profile
                     // never counts as a change, so a missing image doesn't wipe the stored one.
@@ -545,7 +545,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Публичный VAC/бан — ленивый фоновый бэкфилл для уже сохранённых аккаунтов.</summary>
+    /// <summary>Public VAC/ban status: a lazy background backfill for accounts already saved.</summary>
     public async Task EnsureCommunityProfileAsync(AccountCard card)
     {
         if (card is null || string.IsNullOrWhiteSpace(card.SteamId)) return;
@@ -556,7 +556,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         finally { _communityProfilePending.Remove(card.SteamId); }
     }
 
-    /// <summary>«Обновить аккаунт» — ручная принудительная актуализация ника/аватара/VAC/бана из Steam.</summary>
+    /// <summary>"Refresh account": a manual, forced update of the nickname, avatar, VAC and ban status from Steam.</summary>
     public async Task RefreshAccountProfileAsync(AccountCard card)
     {
         if (card is null) return;
@@ -577,7 +577,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // The loading state is set on the UI thread before the slow fetches start.
         await RunOnDispatcherAsync(card.BeginCommunityProfileLoad);
 
-        // Имя из локального клиента Steam; Steam профиль — обогащение (ник/аватар/бан).
+        // The name comes from the local Steam client; the Steam profile adds to it (nickname, avatar, bans).
         var importer = Resolve<SteamLocalSessionImporter>();
         // The local persona name is resolved in parallel with the web fetch. A null importer
         // yields a null name.
@@ -594,7 +594,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             card.ApplyCommunityProfile(profile);
             PersistPublicBansAsync(card, profile);
 
-            // Имя из Steam: приоритет — живой профиль, иначе локальный кэш клиента.
+            // Name from Steam: the live profile comes first, otherwise the local client's cache.
             var fromProfile = ImportIdentity.NameFromProfile(profile?.DisplayName, card.SteamId);
             bool renamed = false;
             // Automatic renames only replace a placeholder name, never a name the card already
@@ -612,7 +612,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 }
             }
 
-            // Ручное обновление: всегда подтягиваем актуальный ник/аватар из профиля и пишем в БД/CF.
+            // Manual refresh: always pulls the current nickname and avatar from the profile and writes them to the database and CF.
             if (force && profile is not null && profile.Available && fromProfile is not null)
             {
                 // A rename just done counts as a change, so the patch below is announced.
@@ -682,7 +682,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (!string.IsNullOrWhiteSpace(customUrl) && customUrl != "0") card.ProfileUrl = $"https://steamcommunity.com/id/{customUrl}";
 
             var bmp = await LoadAvatarBitmapAsync(avatarUrl);
-            if (bmp is not null) card.Avatar = bmp; // аватар грузим синхронно — прямоугольник не всплывает на следующий тик
+            if (bmp is not null) card.Avatar = bmp; // the avatar is loaded right here, so no empty rectangle pops up on the next tick
 
             // Cards without a positive database id are not written locally, but they are still
             // sent to the cloud.
@@ -706,7 +706,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
         catch
         {
-            /* best-effort, не роняем UI */
+            /* best-effort, the UI is not brought down */
             if (announce) StatusMessage = Loc.Get("L10N_Main_ProfileRefreshFailed");
         }
     }
