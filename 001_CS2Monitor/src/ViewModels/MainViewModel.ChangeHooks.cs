@@ -240,9 +240,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     partial void OnSelectedCs2AccountChanged(AccountCard? value)
     {
-        // Invalidate any in-flight RefreshCs2Internal: otherwise its await
-        // resume could write the previous account's data into LastGcInfo /
-        // WeeklyDropText after the user has moved on to another account.
+        // Invalidate any in-flight RefreshCs2GcAsync: otherwise its await
+        // resume could write the previous account's data into the CS2 page
+        // after the user has moved on to another account.
         Interlocked.Increment(ref _cs2GcSelectionGeneration);
 
         // Clear the loading flag — the previous account's loader

@@ -292,7 +292,7 @@ public partial class MainViewModel
             if (card != null)
             {
                 card.ClearSteamCheckRunning();
-                // Connection and Prime state are read before ApplySnapshot is replaced by new
+                // Connection and Prime state are read before ApplySteamState replaces them with new
                 // state, so only a real change rebuilds the CS2 list or reloads the scoreboard.
                 var wasSteamConnected = card.IsSteamConnected;
                 var wasCs2Prime = card.SteamPrimeActive;
