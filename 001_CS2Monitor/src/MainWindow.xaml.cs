@@ -1856,7 +1856,7 @@ public partial class MainWindow : Window
         switch ((sender as Button)?.Tag as string)
         {
             case "24h": await Vm.AddLevel1BanCommand.ExecuteAsync(card); break;
-            case "7d":  await Vm.AddVacBanCommand.ExecuteAsync(card);    break;
+            case "7d":  await Vm.AddLevel2BanCommand.ExecuteAsync(card); break;
             case "31d": await Vm.AddLevel3BanCommand.ExecuteAsync(card); break;
             case "181d": await Vm.AddLevel4BanCommand.ExecuteAsync(card); break;
         }

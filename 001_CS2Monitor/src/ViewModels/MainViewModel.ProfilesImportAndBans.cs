@@ -284,7 +284,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    public async Task AddVacBanAsync(AccountCard? card)
+    public async Task AddLevel2BanAsync(AccountCard? card)
         => await ApplyBanAsync(card, TimeSpan.FromDays(7), Loc.Get("L10N_Main_Note7Day"));
 
     [RelayCommand]
