@@ -523,7 +523,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RebuildListRows();
 
         // The ungrouped bucket is toggled only in memory. It has no stored group row to persist.
-        if (string.Equals(key, "\0ungrouped", StringComparison.Ordinal)) return;
+        if (string.Equals(key, AccountListBuilder.UngroupedKey, StringComparison.Ordinal)) return;
         var groupName = group?.Name ?? key;
         _ = PersistGroupCollapseAsync(groupName, collapsed);
     }

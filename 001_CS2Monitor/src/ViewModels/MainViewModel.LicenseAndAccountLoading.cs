@@ -318,7 +318,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 // At most 50 events are read per account. A failure for one id is logged and the
                 // loop moves on to the rest.
-                var entries = await _db.GetAccountEventsAsync(id, 50).ConfigureAwait(false);
+                var entries = await _db.GetAccountEventsAsync(id, DatabaseService.MaxAccountEvents).ConfigureAwait(false);
                 AccountCard.MergePersistedEvents(id, entries);
             }
             catch (Exception ex)
