@@ -4,7 +4,6 @@ using CS2Monitor.Data.Models;
 using CS2Monitor.Localization;
 using CS2Monitor.Services;
 using CS2Monitor.Services.Steam;
-using SteamLogService = CS2Monitor.Services.Steam.SteamLog;
 using UiApp = System.Windows.Application;
 
 namespace CS2Monitor.ViewModels;
@@ -293,7 +292,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            SteamLogService.Write("Organization", $"Load failed: {ex.Message}");
+            SteamLog.Write("Organization", $"Load failed: {ex.Message}");
         }
     }
 
@@ -323,7 +322,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             }
             catch (Exception ex)
             {
-                SteamLogService.Write("AccountEvents", $"Load failed for {id}: {ex.Message}");
+                SteamLog.Write("AccountEvents", $"Load failed for {id}: {ex.Message}");
             }
         }
 
