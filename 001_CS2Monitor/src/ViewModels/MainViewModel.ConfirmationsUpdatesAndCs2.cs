@@ -497,7 +497,7 @@ public partial class MainViewModel
             await Task.Run(() => updater.ApplyUpdateAsync(_pendingManifest));
             // Shutdown is called only after ApplyUpdateAsync finishes; on failure the app stays
             // open, shows the error, and applying can be tried again.
-            System.Windows.Application.Current.Dispatcher.Invoke(() => ((App)System.Windows.Application.Current).Shutdown());
+            System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
         }
         catch (Exception ex)
         {
