@@ -275,7 +275,7 @@ public partial class MainViewModel
 
     private void OnSteamStateChanged(Account account, SteamCheckOutcome? outcome)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
         {
             return;
@@ -350,7 +350,7 @@ public partial class MainViewModel
     }
     private void OnSteamAlertsChanged(Account account, SteamAlertFlags flags)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
         {
             return;
@@ -390,7 +390,7 @@ public partial class MainViewModel
             return;
         }
         _pendingToasts.Add((title, body));
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
         {
             // With no dispatcher there is no timer to use, so the toast is flushed right away.
@@ -497,7 +497,7 @@ public partial class MainViewModel
             await Task.Run(() => updater.ApplyUpdateAsync(_pendingManifest));
             // Shutdown is called only after ApplyUpdateAsync finishes; on failure the app stays
             // open, shows the error, and applying can be tried again.
-            System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
+            Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
         }
         catch (Exception ex)
         {
@@ -527,7 +527,7 @@ public partial class MainViewModel
             return;
         }
 
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
         {
             return;
@@ -570,8 +570,8 @@ public partial class MainViewModel
         return null;
     }
 
-    private CS2Monitor.Services.Steam.Cs2Gc.Cs2GcClient? Client =>
-        this.Resolve<CS2Monitor.Services.Steam.Cs2Gc.Cs2GcClient>();
+    private Cs2GcClient? Client =>
+        this.Resolve<Cs2GcClient>();
 
     private SteamSessionStore? Sessions => this.Resolve<SteamSessionStore>();
 

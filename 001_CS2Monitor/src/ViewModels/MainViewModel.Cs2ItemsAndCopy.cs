@@ -360,7 +360,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     internal static uint AccountId32(string steamId64)
-        => CS2Monitor.Services.Steam.SteamId.ToAccountId32(steamId64);
+        => SteamId.ToAccountId32(steamId64);
 
     private void ApplyPersistedIdentitySettings()
     {

@@ -455,7 +455,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // leaves the status unchanged.
         try
         {
-            System.Windows.Clipboard.SetText(url);
+            Clipboard.SetText(url);
             StatusMessage = Loc.Get("L10N_Inv_UrlCopied");
         }
         catch
@@ -682,7 +682,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // Accounts is changed only on the UI thread. The call is marshalled when it arrives from a
         // background continuation.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher != null && !dispatcher.CheckAccess())
         {
             dispatcher.Invoke(() => Accounts.Add(card));

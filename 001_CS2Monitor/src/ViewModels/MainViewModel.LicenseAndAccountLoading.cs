@@ -420,7 +420,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (AppHost.GetService(typeof(Services.Steam.Cs2LevelService)) is not Services.Steam.Cs2LevelService level)
+        if (AppHost.GetService(typeof(Cs2LevelService)) is not Cs2LevelService level)
         {
             return;
         }

@@ -240,7 +240,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public ObservableCollection<Cs2ItemRow> Cs2UnitContents { get; } = new();
     public ObservableCollection<AccountCard> Cs2Accounts { get; } = new();
 
-    private IReadOnlyList<Services.Steam.Cs2Gc.Cs2EconItemData> _cs2GcInventory = Array.Empty<Services.Steam.Cs2Gc.Cs2EconItemData>();
+    private IReadOnlyList<Cs2EconItemData> _cs2GcInventory = Array.Empty<Cs2EconItemData>();
     private readonly Dictionary<ulong, string> _cs2IconByAssetId = new();
 
     [ObservableProperty]
@@ -483,8 +483,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RebuildListRows();
     }
 
-    public string VersionLabel => "v" + Services.UpdaterService.CurrentVersion();
-    public string ChannelLabel => Services.UpdaterService.GetChannel() == "beta" ? "BETA" : "LIVE";
+    public string VersionLabel => "v" + UpdaterService.CurrentVersion();
+    public string ChannelLabel => UpdaterService.GetChannel() == "beta" ? "BETA" : "LIVE";
     public string AppIdentity => $"{ChannelLabel} • {VersionLabel}";
     public string FooterLabel => $"CS2 Monitor · {VersionLabel} · {ChannelLabel}";
 

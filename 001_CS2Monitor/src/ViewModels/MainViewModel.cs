@@ -52,15 +52,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private RefreshAllRun? _refreshAllRun;
     private TaskCompletionSource<bool>? _refreshAllDone;
 
-    private CS2Monitor.Services.Steam.SteamConfirmationsService? _confirmations;
+    private SteamConfirmationsService? _confirmations;
     private System.Windows.Threading.DispatcherTimer? _toastFlushTimer;
 
-    private CS2Monitor.Services.Steam.Cs2Gc.Cs2Snapshot? _cs2GcSnapshot;
+    private Cs2Snapshot? _cs2GcSnapshot;
     private ulong _cs2GcOpenUnitId;
     private string? _cs2GcLoadedSteamId;
     private int _cs2GcSelectionGeneration;
 
-    private CS2Monitor.Services.Steam.Cs2Gc.Cs2ItemSchema? _cs2GcSchema;
+    private Cs2ItemSchema? _cs2GcSchema;
 
     private const int MaxInventoryCount = 2000;
     private const int MaxPricedNames = 300;
@@ -86,11 +86,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool newRuleDeny;
 
-    public CS2Monitor.Services.Steam.SteamLoginPresenter? SteamLoginPresenter { get; set; }
+    public SteamLoginPresenter? SteamLoginPresenter { get; set; }
 
-    public CS2Monitor.Services.Steam.SteamQrLoginPresenter? SteamQrLoginPresenter { get; set; }
+    public SteamQrLoginPresenter? SteamQrLoginPresenter { get; set; }
 
-    public CS2Monitor.Services.Steam.SteamCredentialsPresenter? SteamCredentialsPresenter { get; set; }
+    public SteamCredentialsPresenter? SteamCredentialsPresenter { get; set; }
 
     /// <summary>
     /// Caches each resolved service by type on first use, including a null result, so a service the
