@@ -4,7 +4,6 @@ using CS2Monitor.Data.Models;
 using CS2Monitor.Localization;
 using CS2Monitor.Services;
 using CS2Monitor.Services.Steam;
-using SteamLogService = CS2Monitor.Services.Steam.SteamLog;
 using UiApp = System.Windows.Application;
 
 namespace CS2Monitor.ViewModels;
@@ -293,7 +292,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            SteamLogService.Write("Organization", $"Load failed: {ex.Message}");
+            SteamLog.Write("Organization", $"Load failed: {ex.Message}");
         }
     }
 
@@ -318,12 +317,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 // At most 50 events are read per account. A failure for one id is logged and the
                 // loop moves on to the rest.
-                var entries = await _db.GetAccountEventsAsync(id, 50).ConfigureAwait(false);
+                var entries = await _db.GetAccountEventsAsync(id, DatabaseService.MaxAccountEvents).ConfigureAwait(false);
                 AccountCard.MergePersistedEvents(id, entries);
             }
             catch (Exception ex)
             {
-                SteamLogService.Write("AccountEvents", $"Load failed for {id}: {ex.Message}");
+                SteamLog.Write("AccountEvents", $"Load failed for {id}: {ex.Message}");
             }
         }
 
@@ -421,7 +420,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (AppHost.GetService(typeof(Services.Steam.Cs2LevelService)) is not Services.Steam.Cs2LevelService level)
+        if (AppHost.GetService(typeof(Cs2LevelService)) is not Cs2LevelService level)
         {
             return;
         }

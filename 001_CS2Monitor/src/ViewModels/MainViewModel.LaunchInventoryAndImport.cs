@@ -58,7 +58,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
         card.IsSteamSwitching = true;
-        // Liecia ka atidaro jo pacio account, kai kelios atidaromos is eiles.
+        // Shows on the card itself which account is being opened when several are opened one after another.
         card.SteamSwitchStatusText = Loc.Get("L10N_Launch_Working");
         try
         {
@@ -174,7 +174,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public bool HasVisibleInventory => VisibleInventoryItems.Count > 0;
     public bool HasInventoryAccounts => InventoryAccounts.Count > 0;
 
-    // Matoma, kai inventory ir yra, bet dabartine paieska/filtras nieko neatitinka.
+    // Visible when there is an inventory but the current search or filter matches nothing.
     public bool ShowInventoryNoMatch => InventoryItems.Count > 0 && VisibleInventoryItems.Count == 0;
     public string InventoryAccountUrl
     {
@@ -211,7 +211,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _inventoryPriceCts?.Dispose();
         _inventoryPriceCts = new CancellationTokenSource();
 
-        // Sena uzklausa tyliai nutraukiam, ja vartotojas tuo tarpu spustelejo i kita account.
+        // The old request is cancelled quietly, in case the user has meanwhile clicked another account.
         _inventoryFetchCts?.Cancel();
 
         var service = InventoryService;
@@ -455,7 +455,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // leaves the status unchanged.
         try
         {
-            System.Windows.Clipboard.SetText(url);
+            Clipboard.SetText(url);
             StatusMessage = Loc.Get("L10N_Inv_UrlCopied");
         }
         catch
@@ -480,7 +480,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         SteamInventoryOutcome.NetworkError => Loc.Get("L10N_Inv_Network"),
         _ => string.Empty,
     };
-    // true, kai aktyvus saraso rezimas.
+    // true when the list mode is active.
     public bool IsListView => AccountsViewMode == 1;
 
     /// <summary>
@@ -523,7 +523,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         RebuildListRows();
 
         // The ungrouped bucket is toggled only in memory. It has no stored group row to persist.
-        if (string.Equals(key, "\0ungrouped", StringComparison.Ordinal)) return;
+        if (string.Equals(key, AccountListBuilder.UngroupedKey, StringComparison.Ordinal)) return;
         var groupName = group?.Name ?? key;
         _ = PersistGroupCollapseAsync(groupName, collapsed);
     }
@@ -682,7 +682,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // Accounts is changed only on the UI thread. The call is marshalled when it arrives from a
         // background continuation.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher != null && !dispatcher.CheckAccess())
         {
             dispatcher.Invoke(() => Accounts.Add(card));
