@@ -178,7 +178,7 @@ public sealed class SteamAutoReloginService
                 // The count comes from the copy loaded before this failure was registered, so this
                 // failure is taken off as well.
                 SteamLog.Auth($"Saved login rejected for {steamId64} " +
-                              $"({3 - saved.BadPasswordCount - 1} tries left before lockout)");
+                              $"({SteamCredentialStore.LockOutThreshold - saved.BadPasswordCount - 1} tries left before lockout)");
                 return lockedOut ? SteamReloginOutcome.LockedOut : SteamReloginOutcome.BadCredentials;
 
             case SteamWebLoginStatus.WrongAccount:
@@ -259,7 +259,7 @@ public sealed class SteamAutoReloginService
     {
         // Three registrations match the three tries the log message counts down from, pushing the
         // account past the lockout threshold whatever its current count.
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < SteamCredentialStore.LockOutThreshold; i++)
         {
             _credentials.RegisterBadPassword(steamId64);
         }

@@ -37,11 +37,11 @@ public static class SteamDisplay
 
     // 28 days since the last Wingman match.
     public static DateTime? WingmanExpiresAtUtc(DateTime? wingmanLastMatchUtc)
-        => wingmanLastMatchUtc is { } dt ? dt.ToUniversalTime().AddDays(28) : null;
+        => wingmanLastMatchUtc is { } dt ? dt.ToUniversalTime().AddDays(SteamStateReducer.WingmanInactivityDays) : null;
 
     // Competitive has the same 28-day cutoff as Wingman.
     public static DateTime? CompetitiveExpiresAtUtc(DateTime? competitiveLastMatchUtc)
-        => competitiveLastMatchUtc is { } dt ? dt.ToUniversalTime().AddDays(28) : null;
+        => competitiveLastMatchUtc is { } dt ? dt.ToUniversalTime().AddDays(SteamStateReducer.CompetitiveInactivityDays) : null;
 
     /// <summary>
     /// Remaining time of an expiration date, or null when it has already expired

@@ -76,7 +76,7 @@ public static partial class SteamStateReducer
         // A value of exactly 28 days counts as inactive, because the comparison is strictly less
         // than.
         if (map.LastMatchUtc is not { } dt) return true; // no per-map timestamp → keep (server said it's ranked)
-        return (nowUtc - dt).TotalDays < 28d;
+        return (nowUtc - dt).TotalDays < CompetitiveInactivityDays;
     }
 
     private static void MergeCompetitiveMaps(

@@ -514,7 +514,7 @@ public sealed class Cs2GcClient
                         {
                             var l = msg.missions[i];
                             if (l.period <= now
-                                && (long)now < (long)(l.period + 604800UL)
+                                && now < l.period + Cs2WeeklyReset.Week
                                 && l.mission_templates.Count > 0)
                             {
                                 _currentPeriod = l.period;
