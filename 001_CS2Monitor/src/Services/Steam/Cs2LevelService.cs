@@ -295,7 +295,7 @@ namespace CS2Monitor.Services.Steam
         {
             var results = new List<Cs2LevelResult>();
             var resultLock = new object();
-            var logonError = (EResult?)null;
+            EResult? logonError = null;
 
             using var deathFuse = new CancellationTokenSource(BatchDeadline(querySteamIds.Count));
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, deathFuse.Token);
@@ -369,8 +369,7 @@ namespace CS2Monitor.Services.Steam
                 // they signal no waiter.
                 if (wanted == 0 || signal is null)
                     return;
-                var wantedSid = wanted;
-                if (!page.Any(r => SteamIdToAccountId(r.SteamId64) == wantedSid))
+                if (!page.Any(r => SteamIdToAccountId(r.SteamId64) == wanted))
                     return;
                 signal.TrySetResult();
             });
@@ -398,7 +397,7 @@ namespace CS2Monitor.Services.Steam
                 // bits, and a zero is replaced with a fixed non-zero value.
                 var safeName = string.Concat(accountName.Where(c => char.IsLetterOrDigit(c) || c is '-' or '_' or '.'));
                 safeName = safeName.Substring(0, Math.Min(32, safeName.Length));
-                var nonce = (uint)(BitConverter.ToUInt32(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4), 0) & 0x7FFFFFFF);
+                var nonce = BitConverter.ToUInt32(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4), 0) & 0x7FFFFFFF;
                 if (nonce == 0)
                     nonce = 0x5A17C0EE;
                 var obfedName = $"CS2Monitor_{safeName}_{nonce:X8}";

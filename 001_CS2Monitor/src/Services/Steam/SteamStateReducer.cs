@@ -154,8 +154,7 @@ public static partial class SteamStateReducer
         if (string.IsNullOrWhiteSpace(skillGroup)) return null;
         // Accepts either a bare numeric id or a label that CompetitiveMapEntry can map to an id.
         if (int.TryParse(skillGroup.Trim(), out var direct)) return direct;
-        var temp = new CompetitiveMapEntry { SkillGroup = skillGroup };
-        return temp.SkillGroupId;
+        return new CompetitiveMapEntry { SkillGroup = skillGroup }.SkillGroupId;
     }
 
     private static void ApplyRankPresence(bool reported, bool previouslyPresent, ref int missCount, ref bool expired)

@@ -113,7 +113,7 @@ public sealed class Cs2GcClient
     /// </summary>
     public async System.Threading.Tasks.Task<Cs2GcFetchResult> FetchSnapshotAsync(
         string steamId64, string accountName, string refreshToken,
-        Cs2ItemSchema? schema, System.Threading.CancellationToken ct)
+        Cs2ItemSchema? schema, CancellationToken ct)
     {
         using var s = new Session(steamId64, accountName, refreshToken);
         var handshake = await s.ConnectAndHandshakeAsync(ct);
@@ -144,7 +144,7 @@ public sealed class Cs2GcClient
     public async System.Threading.Tasks.Task<Cs2GcActionResult> RedeemAsync(
         string steamId64, string accountName, string refreshToken,
         Cs2ItemSchema? schema, ulong itemId, uint generationTime, uint redeemableBalance,
-        uint accountId, System.Threading.CancellationToken ct)
+        uint accountId, CancellationToken ct)
     {
         using var s = new Session(steamId64, accountName, refreshToken);
         var handshake = await s.ConnectAndHandshakeAsync(ct);
@@ -177,7 +177,7 @@ public sealed class Cs2GcClient
     /// </summary>
     public async System.Threading.Tasks.Task<Cs2GcActionResult> LoadUnitAsync(
         string steamId64, string accountName, string refreshToken,
-        Cs2ItemSchema? schema, ulong casketId, System.Threading.CancellationToken ct)
+        Cs2ItemSchema? schema, ulong casketId, CancellationToken ct)
     {
         using var s = new Session(steamId64, accountName, refreshToken);
         var handshake = await s.ConnectAndHandshakeAsync(ct);
@@ -201,7 +201,7 @@ public sealed class Cs2GcClient
     /// </summary>
     public async System.Threading.Tasks.Task<Cs2GcActionResult> MoveIntoUnitAsync(
         string steamId64, string accountName, string refreshToken,
-        Cs2ItemSchema? schema, ulong casketId, ulong itemId, System.Threading.CancellationToken ct)
+        Cs2ItemSchema? schema, ulong casketId, ulong itemId, CancellationToken ct)
     {
         using var s = new Session(steamId64, accountName, refreshToken);
         var handshake = await s.ConnectAndHandshakeAsync(ct);
@@ -229,7 +229,7 @@ public sealed class Cs2GcClient
     /// </summary>
     public async System.Threading.Tasks.Task<Cs2GcActionResult> MoveOutOfUnitAsync(
         string steamId64, string accountName, string refreshToken,
-        Cs2ItemSchema? schema, ulong casketId, ulong itemId, System.Threading.CancellationToken ct)
+        Cs2ItemSchema? schema, ulong casketId, ulong itemId, CancellationToken ct)
     {
         using var s = new Session(steamId64, accountName, refreshToken);
         var handshake = await s.ConnectAndHandshakeAsync(ct);
@@ -417,8 +417,7 @@ public sealed class Cs2GcClient
         {
             // Any GC message with an empty body can reuse this type, since an empty body is the
             // same whatever CMsg it names.
-            var m = new ClientGCMsgProtobuf<CMsgRequestRecurringMissionSchedule>(gcEmsg);
-            Send(m);
+            Send(new ClientGCMsgProtobuf<CMsgRequestRecurringMissionSchedule>(gcEmsg));
         }
 
         internal void Send<T>(ClientGCMsgProtobuf<T> m) where T : class, IExtensible, new()
@@ -672,14 +671,14 @@ public sealed class Cs2GcClient
         /// </summary>
         internal static byte[] RedeemBody(uint generationTime, uint redeemableBalance, ulong itemId)
         {
-            using var ms = new System.IO.MemoryStream();
+            using var ms = new MemoryStream();
             WriteVarintField(ms, 1, generationTime);
             WriteVarintField(ms, 2, redeemableBalance);
             WriteVarintField(ms, 3, itemId);
             return ms.ToArray();
         }
 
-        private static void WriteVarintField(System.IO.Stream s, uint fieldNumber, ulong value)
+        private static void WriteVarintField(Stream s, uint fieldNumber, ulong value)
         {
             // Wire type 0 (varint) sits in the low three bits under the field number, so field 3
             // gives the tag byte 0x18.
@@ -945,9 +944,8 @@ public sealed class Cs2GcClient
             if (target == 0 && xp == 0 && gamemode == null)
                 return mission;
 
-            string name = BuildMissionName(gamemode, map, expression);
             mission.Valid = true;
-            mission.Name = name;
+            mission.Name = BuildMissionName(gamemode, map, expression);
             // Progress is shown only for this account's own mission and only while it is within
             // the target; a higher value is reported as 0.
             mission.Progress = missionFound && progress > 0 && (target == 0 || progress <= target)
