@@ -140,7 +140,7 @@ namespace CS2Monitor.Services.Steam
                 return Result(Cs2LevelFetchStatus.UpToDate,
                     $"CS2 level refresh backing off until {_nextStaleAttemptUtc:HH:mm} UTC after the last failed attempt.");
 
-            var sessions = new List<(string SessionS, string Account, string Token)>();
+            var sessions = new List<(string SteamId64, string Account, string Token)>();
             var skippedNoName = 0;
             // Tokens are gathered from every connected account, not just the stale ones, so a
             // fresh account's token can still answer for stale ones.
@@ -178,7 +178,7 @@ namespace CS2Monitor.Services.Steam
                     break;
                 try
                 {
-                    var withToken = await FetchWithTokenAsync(session.SessionS, session.Account, session.Token, queryIds, ct);
+                    var withToken = await FetchWithTokenAsync(session.SteamId64, session.Account, session.Token, queryIds, ct);
                     foreach (var r in withToken)
                     {
                         if (!IsPlausibleLevel(r))
@@ -202,8 +202,8 @@ namespace CS2Monitor.Services.Steam
                 }
                 catch (Exception ex)
                 {
-                    SteamLog.Check($"CS2 level fetch via session {session.SessionS} failed: {ex.GetType().Name} {ex}");
-                    errors.Add($"{session.SessionS}: {Loc.Get("L10N_Steam_UnexpectedPage")}");
+                    SteamLog.Check($"CS2 level fetch via session {session.SteamId64} failed: {ex.GetType().Name} {ex}");
+                    errors.Add($"{session.SteamId64}: {Loc.Get("L10N_Steam_UnexpectedPage")}");
                 }
             }
 
@@ -400,14 +400,14 @@ namespace CS2Monitor.Services.Steam
                 var nonce = BitConverter.ToUInt32(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4), 0) & 0x7FFFFFFF;
                 if (nonce == 0)
                     nonce = 0x5A17C0EE;
-                var obfedName = $"CS2Monitor_{safeName}_{nonce:X8}";
+                var machineName = $"CS2Monitor_{safeName}_{nonce:X8}";
                 var user = client.GetHandler<SteamUser>()
                     ?? throw new InvalidOperationException("SteamUser handler missing");
                 user.LogOn(new SteamUser.LogOnDetails
                 {
                     Username = accountName,
                     AccessToken = refreshToken,
-                    MachineName = obfedName
+                    MachineName = machineName
                 });
                 await tcsLoggedOn.Task.WaitAsync(TimeSpan.FromSeconds(15), linked.Token);
                 if (logonError is not null)

@@ -358,7 +358,7 @@ public static class SteamPersonalGameDataParser
                     var map = mapCol < row.Count ? row[mapCol] : string.Empty;
                     if (map.Length > 0)
                     {
-                        var skillGroupText = skillGroupCol >= 0 && skillGroupCol < row.Count
+                        var skillGroupId = skillGroupCol >= 0 && skillGroupCol < row.Count
                             ? ParseCellInt(row, skillGroupCol)
                             : null;
                         var lastMatchUtc = lastMatchCol >= 0 && lastMatchCol < row.Count
@@ -368,7 +368,7 @@ public static class SteamPersonalGameDataParser
                         parsed.Data.CompetitiveMaps.Add(new CompetitiveMapEntry
                         {
                             Map = map,
-                            SkillGroup = skillGroupText is > 0 ? skillGroupText.Value.ToString(CultureInfo.InvariantCulture) : null,
+                            SkillGroup = skillGroupId is > 0 ? skillGroupId.Value.ToString(CultureInfo.InvariantCulture) : null,
                             Wins = ParseCellInt(row, winsCol),
                             Ties = ParseCellInt(row, tiesCol),
                             Losses = ParseCellInt(row, lossesCol),

@@ -74,7 +74,7 @@ public static partial class SteamStateReducer
         var rankedMaps = account.CompetitiveMapRanks.Where(m => m.SkillGroupId is > 0).ToList();
         var inactive = rankedMaps.Count > 0
             ? !rankedMaps.Any(m => IsMapActive(m, now))
-            : lastMatchExpired(account.LastMatch, CompetitiveInactivityDays);
+            : LastMatchExpired(account.LastMatch, CompetitiveInactivityDays);
         SetRankStatus(
             skillExpired || (skillReported && inactive) ? RankStatus.Expired
                 : !string.IsNullOrWhiteSpace(account.SkillGroup) ? RankStatus.Active : RankStatus.NoRating,
@@ -99,7 +99,7 @@ public static partial class SteamStateReducer
         ApplyRankPresence(wingmanReported, hadWingman, ref wingmanMisses, ref wingmanExpired);
         expiry.WingmanMisses = wingmanMisses;
         SetRankStatus(
-            wingmanExpired || (wingmanReported && lastMatchExpired(account.WingmanLastMatch, WingmanInactivityDays)) ? RankStatus.Expired
+            wingmanExpired || (wingmanReported && LastMatchExpired(account.WingmanLastMatch, WingmanInactivityDays)) ? RankStatus.Expired
                 : !string.IsNullOrWhiteSpace(account.WingmanSkillGroup) ? RankStatus.Active : RankStatus.NoRating,
             account.WingmanRankStatus, now,
             (status, expiredAt) => { account.WingmanRankStatus = status; account.WingmanRankExpiredAt = expiredAt; account.WingmanRankUpdatedAt = now; });

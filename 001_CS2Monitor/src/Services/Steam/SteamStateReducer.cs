@@ -68,7 +68,7 @@ public static partial class SteamStateReducer
         }
     }
 
-    private static bool lastMatchExpired(DateTime? lastMatch, double days)
+    private static bool LastMatchExpired(DateTime? lastMatch, double days)
         => lastMatch is { } dt && (DateTime.UtcNow - dt).TotalDays >= days;
 
     private static bool IsMapActive(CompetitiveMapEntry map, DateTime nowUtc)

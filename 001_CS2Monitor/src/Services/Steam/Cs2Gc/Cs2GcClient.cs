@@ -608,9 +608,9 @@ public sealed class Cs2GcClient
                 data = data with { CustomName = Encoding.UTF8.GetString(nameBytes, 2, nameBytes.Length - 2) };
             // Paint index and seed are stored as float bits, so they are read as a float and
             // truncated to int.
-            if (TryAttr(attr, AttrPaintIndex, out var piBytes)) data = data with { PaintIndex = (int)BitConverter.ToSingle(piBytes) };
-            if (TryAttr(attr, AttrPaintSeed, out var seBytes)) data = data with { PaintSeed = (int)BitConverter.ToSingle(seBytes) };
-            if (TryAttr(attr, AttrPaintWear, out var paBytes)) data = data with { PaintWear = BitConverter.ToSingle(paBytes) };
+            if (TryAttr(attr, AttrPaintIndex, out var paintIndexBytes)) data = data with { PaintIndex = (int)BitConverter.ToSingle(paintIndexBytes) };
+            if (TryAttr(attr, AttrPaintSeed, out var paintSeedBytes)) data = data with { PaintSeed = (int)BitConverter.ToSingle(paintSeedBytes) };
+            if (TryAttr(attr, AttrPaintWear, out var paintWearBytes)) data = data with { PaintWear = BitConverter.ToSingle(paintWearBytes) };
             // The kill-eater attribute only needs to be present to mark StatTrak; its value is not
             // read.
             if (attr.ContainsKey(AttrKillEaterValue)) data = data with { StatTrak = true };
