@@ -766,7 +766,7 @@ public static class SteamPersonalGameDataParser
         foreach (var format in formats)
         {
             if (DateTime.TryParseExact(
-                cleaned.Replace(" GMT", " GMT").Trim(),
+                cleaned,
                 format,
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,

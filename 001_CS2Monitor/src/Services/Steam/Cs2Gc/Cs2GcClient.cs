@@ -1059,7 +1059,7 @@ public sealed class Cs2GcClient
                 if (p.Length > 0)
                     parts[i] = char.ToUpperInvariant(p[0]) + p[1..];
             }
-            return string.Join(parts.Length > 1 ? " " : " ", parts);
+            return string.Join(" ", parts);
         }
 
         private static readonly Dictionary<string, string> MapLabels = new(StringComparer.Ordinal)
