@@ -68,7 +68,7 @@ public static partial class SteamStateReducer
         }
     }
 
-    private static bool lastMatchExpired(DateTime? lastMatch, double days)
+    private static bool LastMatchExpired(DateTime? lastMatch, double days)
         => lastMatch is { } dt && (DateTime.UtcNow - dt).TotalDays >= days;
 
     private static bool IsMapActive(CompetitiveMapEntry map, DateTime nowUtc)
@@ -76,7 +76,7 @@ public static partial class SteamStateReducer
         // A value of exactly 28 days counts as inactive, because the comparison is strictly less
         // than.
         if (map.LastMatchUtc is not { } dt) return true; // no per-map timestamp → keep (server said it's ranked)
-        return (nowUtc - dt).TotalDays < 28d;
+        return (nowUtc - dt).TotalDays < CompetitiveInactivityDays;
     }
 
     private static void MergeCompetitiveMaps(
@@ -154,8 +154,7 @@ public static partial class SteamStateReducer
         if (string.IsNullOrWhiteSpace(skillGroup)) return null;
         // Accepts either a bare numeric id or a label that CompetitiveMapEntry can map to an id.
         if (int.TryParse(skillGroup.Trim(), out var direct)) return direct;
-        var temp = new CompetitiveMapEntry { SkillGroup = skillGroup };
-        return temp.SkillGroupId;
+        return new CompetitiveMapEntry { SkillGroup = skillGroup }.SkillGroupId;
     }
 
     private static void ApplyRankPresence(bool reported, bool previouslyPresent, ref int missCount, ref bool expired)
