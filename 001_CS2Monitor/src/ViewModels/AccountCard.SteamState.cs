@@ -16,7 +16,7 @@ namespace CS2Monitor.ViewModels
 {
     public partial class AccountCard : ObservableObject
     {
-            // B104 (continuação): Set* atualizam o TEXTO do botão + a flag, para
+            // Set* atualizam o TEXTO do botão + a flag, para
             // o refresh se manter certo mesmo quando o comando nem é chamado.
             public void SetSavedLoginState(bool saved)
             {
@@ -145,7 +145,7 @@ namespace CS2Monitor.ViewModels
         }
 
         /// <summary>
-        /// B103: atualiza o grupo exibido (nome + cor) a partir de um <see cref="AccountGroupRow"/>.
+        /// Atualiza o grupo exibido (nome + cor) a partir de um <see cref="AccountGroupRow"/>.
         /// Null = sem grupo: só zera a cor.
         /// </summary>
         public void SetGroupState(AccountGroupRow group)
