@@ -78,7 +78,7 @@ public partial class AccountCard : ObservableObject
 
     public AccountCard()
     {
-        // 监听集合变化,自动刷新依赖它的派生属性。
+        // Listens for changes to the collection and refreshes the derived properties that depend on it.
         BanHistory = new ObservableCollection<BanHistoryEntry>();
         // Ban history drives HasHistory, BanCount, HasBanInfo and the last-ban texts, so every
         // add, remove or reset must recompute them; without this handler the card would keep stale
@@ -122,7 +122,8 @@ public partial class AccountCard : ObservableObject
             }
         }
 
-        // 如果 CooldownEnd 还活着（最近一次 ban 还在 cooldown 中），优先用它来补充/确认数据
+        // If CooldownEnd is still live (the most recent ban is still in cooldown), prefer it to fill in or
+        // confirm the data.
         if (BanEndAt is { } cooldownEnd && cooldownEnd.ToUniversalTime() > DateTime.UtcNow)
         {
             // Without a known start, the start is assumed to be seven days before the cooldown
@@ -167,22 +168,22 @@ public partial class AccountCard : ObservableObject
     }
 
     /// <summary>
-    /// 最近一次 ban 的开始时间，用于"上次 VAC"卡面显示
+    /// Start time of the most recent ban, shown on the card as "last VAC".
     /// </summary>
     public DateTime? AuthorizedLastBanStart { get; private set; }
 
     /// <summary>
-    /// 最近一次 ban 的结束时间，用于"上次 VAC"卡面显示
+    /// End time of the most recent ban, shown on the card as "last VAC".
     /// </summary>
     public DateTime? AuthorizedLastBanEnd { get; private set; }
 
     /// <summary>
-    /// 净 ban 次数（含当前活跃 ban）——卡面和 Details 共享
+    /// Net number of bans (including the current active ban), shared by the card and Details.
     /// </summary>
     public int BanCount => ComputeBanCount();
 
     /// <summary>
-    /// 是否有ban信息（历史记录或当前活跃 ban）
+    /// Whether there is any ban information (history entries or a current active ban).
     /// </summary>
     public bool HasBanInfo => BanHistory.Count > 0 ||
         (BanEndAt is { } end && end > DateTime.UtcNow);
@@ -238,8 +239,8 @@ public partial class AccountCard : ObservableObject
     }
 
     /// <summary>
-    /// 从外部调用以刷新随时间变化的派生属性
-    /// （卡片在没有重新拉取 Steam 时也能更新）。
+    /// Called from outside to refresh the derived properties that change with time
+    /// (so the card updates even when Steam has not been fetched again).
     /// </summary>
     public void NotifyHistoryClock()
     {
@@ -254,7 +255,7 @@ public partial class AccountCard : ObservableObject
         OnPropertyChanged(nameof(BanCount));
     }
 
-    /// <summary>粗略估算冷却开始时间</summary>
+    /// <summary>Rough estimate of the cooldown start time.</summary>
     private static DateTime EstimateCooldownStart(DateTime end) =>
         CS2Monitor.Services.AccountStatusSelector.EstimateStart(end, DateTime.UtcNow);
 
@@ -266,7 +267,7 @@ public partial class AccountCard : ObservableObject
     {
         var count = BanHistory.Count;
 
-        // + active ban(如果存在且尚未被 HistoryBans 记录)
+        // + active ban (if there is one and BanHistory does not record it yet)
         bool isActiveBanLive = BanEndAt is { } end && end > DateTime.UtcNow;
 
         if (isActiveBanLive)

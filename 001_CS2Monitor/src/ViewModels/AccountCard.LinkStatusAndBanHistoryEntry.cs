@@ -11,7 +11,7 @@ namespace CS2Monitor.ViewModels;
 
 public partial class AccountCard : ObservableObject
 {
-    /// <summary>Состояние связи аккаунта со Steam.</summary>
+    /// <summary>State of the account's link with Steam.</summary>
     public enum SteamLinkStatus
     {
         /// <summary>
@@ -25,7 +25,7 @@ public partial class AccountCard : ObservableObject
     }
 }
 
-/// <summary>Одна запись в хронологии бана.</summary>
+/// <summary>One entry in the ban timeline.</summary>
 public sealed class BanHistoryEntry
 {
     /// <summary>
@@ -33,15 +33,15 @@ public sealed class BanHistoryEntry
     /// </summary>
     public string Range { get; set; } = string.Empty;
     public string Level { get; set; } = string.Empty;
-    /// <summary>Когда это наказание началось.</summary>
+    /// <summary>When this penalty started.</summary>
     public DateTime StartAt { get; set; }
-    /// <summary>Когда это наказание закончилось.</summary>
+    /// <summary>When this penalty ended.</summary>
     public DateTime EndAt { get; set; }
-    /// <summary>Длительность наказания = EndAt − StartAt, человекочитаемо («3ч 5м», «1д 2ч»);
-    /// «—», если StartAt не задан или EndAt не позже StartAt.</summary>
+    /// <summary>Penalty duration = EndAt − StartAt, in readable form ("3h 5m", "1d 2h");
+    /// "—" if StartAt is not set or EndAt is not later than StartAt.</summary>
     public string DurationText
         => StartAt != default && EndAt > StartAt ? AccountCard.FormatDuration(EndAt - StartAt) : "—";
-    /// <summary>Сколько прошло с начала бана («3ч назад», «2д назад»). «—», если StartAt не задан.</summary>
+    /// <summary>How long ago the ban started ("3h ago", "2d ago"). "—" if StartAt is not set.</summary>
     public string AgeText
     {
         get
@@ -64,8 +64,8 @@ public sealed class BanHistoryEntry
             return StartAt.ToLocalTime().ToString("dd MMM yyyy");
         }
     }
-    /// <summary>Заметки/описание.</summary>
+    /// <summary>Notes/description.</summary>
     public string Notes { get; set; } = string.Empty;
-    /// <summary>Заметки для колонки «ОПИСАНИЕ»; «—», если заметок нет.</summary>
+    /// <summary>Notes for the "DESCRIPTION" column; "—" if there are no notes.</summary>
     public string NotesText => !string.IsNullOrWhiteSpace(Notes) ? Notes : "—";
 }

@@ -79,7 +79,7 @@ public partial class AccountCard : ObservableObject
             : Loc.Format("L10N_Card_LevelReadAt", account.Cs2Level!.Value, readAt);
     }
 
-    // Показ причины невалидности уровня и повтор представления.
+    // Shows why the level is invalid and renders the level again.
     public void ApplyCs2LevelBlock(Cs2LevelBlockReason reason)
     {
         // Re-applying the same reason is a no-op. A change has no visible effect until some

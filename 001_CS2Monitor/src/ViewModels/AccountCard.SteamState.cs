@@ -16,8 +16,8 @@ namespace CS2Monitor.ViewModels
 {
     public partial class AccountCard : ObservableObject
     {
-            // Set* atualizam o TEXTO do botão + a flag, para
-            // o refresh se manter certo mesmo quando o comando nem é chamado.
+            // The Set* methods update the button TEXT as well as the flag, so the
+            // refresh stays right even when the command is never called.
             public void SetSavedLoginState(bool saved)
             {
                 SteamLoginSaved = saved;
@@ -145,8 +145,8 @@ namespace CS2Monitor.ViewModels
         }
 
         /// <summary>
-        /// Atualiza o grupo exibido (nome + cor) a partir de um <see cref="AccountGroupRow"/>.
-        /// Null = sem grupo: só zera a cor.
+        /// Updates the displayed group (name + colour) from an <see cref="AccountGroupRow"/>.
+        /// Null = no group: only the colour is cleared.
         /// </summary>
         public void SetGroupState(AccountGroupRow group)
         {
@@ -700,7 +700,7 @@ namespace CS2Monitor.ViewModels
             try
             {
                 var bitmap = new BitmapImage(new Uri($"pack://application:,,,{path}", UriKind.Absolute));
-                // DecodePixelHeight (não Width) preserva a proporção.
+                // DecodePixelHeight (not Width) keeps the aspect ratio.
                 bitmap.DecodePixelHeight = RankIconDecodePixelHeight;
                 bitmap.Freeze();
                 return bitmap;
