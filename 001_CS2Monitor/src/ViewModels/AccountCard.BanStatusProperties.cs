@@ -23,7 +23,7 @@ public partial class AccountCard : ObservableObject
     private string _statusColor = "#63C38B";
 
     [ObservableProperty]
-    private bool _isVaccActive;
+    private bool _isBanActive;
 
     [ObservableProperty]
     private bool _hasActiveVacBan;

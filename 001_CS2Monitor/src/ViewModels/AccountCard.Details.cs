@@ -101,7 +101,7 @@ public partial class AccountCard : ObservableObject
     public string DaysLeftText => Loc.Format("L10N_Details_DaysLeft", CooldownDaysText);
 
     // The countdown is VAC-only and needs a known ban end.
-    public bool HasCountdown => IsVaccActive && ActiveBanEndAt.HasValue;
+    public bool HasCountdown => IsBanActive && ActiveBanEndAt.HasValue;
     public string DetailsEndText => ActiveBanEndAt is { } d ? Loc.Format("L10N_Details_Ends", d) : string.Empty;
 
     // The restriction start, shown only when it is not an estimate.

@@ -331,7 +331,7 @@ public partial class AccountCard : ObservableObject
             : (DateTime?)null;
         var status = AccountStatusSelector.Select(BanStartAt, BanEndAt, effectiveCooldownExpiration, _steamCooldownLevel, now, _publicVacBanCount, _publicGameBanCount);
         StatusKind = status.Kind;
-        IsVaccActive = status.HasActiveBan;
+        IsBanActive = status.HasActiveBan;
         HasActiveVacBan = status.IsVac;
         HasPublicBan = status.IsPublicBan;
         HasPublicGameBan = status.IsPublicGameBan;

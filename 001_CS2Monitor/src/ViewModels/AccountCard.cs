@@ -112,7 +112,7 @@ public partial class AccountCard : ObservableObject
         get
         {
             // When no ban is active the result is empty text, not null.
-            if (!IsVaccActive) return string.Empty;
+            if (!IsBanActive) return string.Empty;
             // An estimated start shows a fixed caption instead of a time, because the stored time
             // would be a guess.
             if (_activeBanStartEstimated) return Loc.Get("L10N_Dash_TimelineEstimated");

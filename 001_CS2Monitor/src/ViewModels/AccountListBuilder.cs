@@ -45,7 +45,7 @@ public static class AccountListBuilder
             FilterPrime => card.SteamPrimeActive,
             FilterNonPrime => !card.SteamPrimeActive,
             FilterCooldown => card.StatusKind == AccountStatusKind.Cooldown,
-            FilterSafe => !card.IsVaccActive,
+            FilterSafe => !card.IsBanActive,
             FilterVac => card.StatusKind is AccountStatusKind.Vac or AccountStatusKind.PublicVac or AccountStatusKind.PublicGameBan
                 or AccountStatusKind.GameBan or AccountStatusKind.OverwatchBan,
             FilterExpired => card.StatusKind == AccountStatusKind.Expired,

@@ -18,7 +18,7 @@ public sealed record HistorySummary(int TotalRestrictions, int AccountsWithHisto
         {
             total += card.BanCount;
             if (card.HasBanInfo) withHistory++;
-            if (card.IsVaccActive && !(card.ActiveBanEndAt is { } end && end <= now)) active++;
+            if (card.IsBanActive && !(card.ActiveBanEndAt is { } end && end <= now)) active++;
             if (card.IsCooldownActive) cooldowns++;
             if (card.AuthorizedLastBanStart is { } start && (newest is null || start > newest)) newest = start;
         }

@@ -479,7 +479,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 needsLogin++;
             }
 
-            if (a.IsVaccActive)
+            if (a.IsBanActive)
             {
                 active++;
                 // Only the earliest future end among active bans counts; bans without an end or
