@@ -97,8 +97,8 @@ public partial class AccountCard : ObservableObject
 
     /// <summary>
     /// Picks the most recent ban from the history, then lets a still-running cooldown or active ban
-    /// override it when it started later, and publishes the result as AuthorizedLastBanStart and
-    /// AuthorizedLastBanEnd.
+    /// override it when it started later, and publishes the result as LastBanStart and
+    /// LastBanEnd.
     /// </summary>
     private void RefreshLastBanText()
     {
@@ -153,8 +153,8 @@ public partial class AccountCard : ObservableObject
             }
         }
 
-        AuthorizedLastBanStart = earliest;
-        AuthorizedLastBanEnd = latest;
+        LastBanStart = earliest;
+        LastBanEnd = latest;
         _lastBanEstimated = estimated;
 
         // This absolute date is shown in local time, while all comparisons above are made in UTC.
@@ -170,12 +170,12 @@ public partial class AccountCard : ObservableObject
     /// <summary>
     /// Start time of the most recent ban, shown on the card as "last VAC".
     /// </summary>
-    public DateTime? AuthorizedLastBanStart { get; private set; }
+    public DateTime? LastBanStart { get; private set; }
 
     /// <summary>
     /// End time of the most recent ban, shown on the card as "last VAC".
     /// </summary>
-    public DateTime? AuthorizedLastBanEnd { get; private set; }
+    public DateTime? LastBanEnd { get; private set; }
 
     /// <summary>
     /// Net number of bans (including the current active ban), shared by the card and Details.
@@ -198,7 +198,7 @@ public partial class AccountCard : ObservableObject
     {
         get
         {
-            if (AuthorizedLastBanStart is not { } start) return "—";
+            if (LastBanStart is not { } start) return "—";
 
             // A start time in the future, for example from clock skew, is clamped to zero and
             // reads as "just now" rather than a negative age.
@@ -223,7 +223,7 @@ public partial class AccountCard : ObservableObject
         get
         {
             // A duration is shown only when both ends are known, so an open-ended ban shows "—".
-            if (AuthorizedLastBanStart is not { } start || AuthorizedLastBanEnd is not { } end) return "—";
+            if (LastBanStart is not { } start || LastBanEnd is not { } end) return "—";
 
             var span = end - start;
             if (span < TimeSpan.Zero) span = TimeSpan.Zero;

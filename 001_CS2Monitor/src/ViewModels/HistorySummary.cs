@@ -20,7 +20,7 @@ public sealed record HistorySummary(int TotalRestrictions, int AccountsWithHisto
             if (card.HasBanInfo) withHistory++;
             if (card.IsBanActive && !(card.ActiveBanEndAt is { } end && end <= now)) active++;
             if (card.IsCooldownActive) cooldowns++;
-            if (card.AuthorizedLastBanStart is { } start && (newest is null || start > newest)) newest = start;
+            if (card.LastBanStart is { } start && (newest is null || start > newest)) newest = start;
         }
 
         return new HistorySummary(total, withHistory, active, cooldowns, newest?.ToLocalTime());
