@@ -246,7 +246,7 @@ public partial class AccountCard : ObservableObject
         // skill group has not expired.
         var byRank = ranks.OrderByDescending(m => m.SkillGroupId ?? 0).ToList();
         // The current-map marker is left off entirely when the skill group has expired.
-        var now = _skillGroupExpired ? null : CurrentMapFor(account!.SkillGroup, byRank);
+        var currentMap = _skillGroupExpired ? null : CurrentMapFor(account!.SkillGroup, byRank);
         foreach (var m in byRank)
         {
             // If no display name resolves, the raw skill-group text is used, or "unranked" when
@@ -263,7 +263,7 @@ public partial class AccountCard : ObservableObject
                 MapImage = Services.MapArtwork.For(m.Map),
                 RankIcon = RankIconFor(m.SkillGroup, account!.IsConnected, out _),
                 IsHidden = hidden,
-                IsCurrent = now is not null && SameMap(m.Map, now)
+                IsCurrent = currentMap is not null && SameMap(m.Map, currentMap)
             });
         }
         RebuildVisibleMaps();

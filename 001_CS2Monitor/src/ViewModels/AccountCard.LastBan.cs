@@ -102,8 +102,8 @@ public partial class AccountCard : ObservableObject
     /// </summary>
     private void RefreshLastBanText()
     {
-        DateTime? earliest = null;
-        DateTime? latest = null;
+        DateTime? newestStart = null;
+        DateTime? newestEnd = null;
         bool estimated = false;
 
         foreach (var entry in BanHistory)
@@ -111,14 +111,13 @@ public partial class AccountCard : ObservableObject
             // Entries with no start time cannot be ordered and are ignored; an entry with a start
             // but no end still counts, with an open end.
             if (entry.StartAt == default) continue;
-            // The name "earliest" holds the newest start seen so far, because the comparison keeps
-            // the larger value.
-            if (earliest == null || entry.StartAt > earliest)
+            // The comparison keeps the larger value, so this holds the newest start seen so far.
+            if (newestStart == null || entry.StartAt > newestStart)
             {
-                earliest = entry.StartAt;
+                newestStart = entry.StartAt;
                 // The end is taken from the same entry as the start, so the start and end pair
                 // always describe one ban.
-                latest = entry.EndAt == default ? (DateTime?)null : entry.EndAt;
+                newestEnd = entry.EndAt == default ? (DateTime?)null : entry.EndAt;
             }
         }
 
@@ -131,10 +130,10 @@ public partial class AccountCard : ObservableObject
             var start = BanStartAt ?? cooldownEnd.AddDays(-7);
             // A live cooldown wins only when it starts later than the newest history entry, so an
             // older history entry never displaces it and a newer one is kept.
-            if (earliest == null || start > earliest)
+            if (newestStart == null || start > newestStart)
             {
-                earliest = start;
-                latest = cooldownEnd;
+                newestStart = start;
+                newestEnd = cooldownEnd;
                 // A start guessed from the end is an estimate.
                 estimated = BanStartAt is null;
             }
@@ -143,22 +142,22 @@ public partial class AccountCard : ObservableObject
         {
             // This branch runs only when there is no live cooldown, and it is used only when the
             // active-ban start is known; otherwise the history result stands.
-            if (_activeBanStart is { } banStart && (earliest == null || banStart > earliest))
+            if (_activeBanStart is { } banStart && (newestStart == null || banStart > newestStart))
             {
-                earliest = banStart;
-                latest = banEnd;
+                newestStart = banStart;
+                newestEnd = banEnd;
                 // History entries never mark the result as estimated; a cooldown does only when
                 // its start was guessed.
                 estimated = _activeBanStartEstimated;
             }
         }
 
-        LastBanStart = earliest;
-        LastBanEnd = latest;
+        LastBanStart = newestStart;
+        LastBanEnd = newestEnd;
         _lastBanEstimated = estimated;
 
         // This absolute date is shown in local time, while all comparisons above are made in UTC.
-        LastBanText = earliest is { } e ? e.ToLocalTime().ToString("dd MMM yyyy · HH:mm") : "—";
+        LastBanText = newestStart is { } e ? e.ToLocalTime().ToString("dd MMM yyyy · HH:mm") : "—";
         // These properties are computed on read, so they must be raised by hand for bindings to
         // refresh.
         OnPropertyChanged(nameof(BanCount));
