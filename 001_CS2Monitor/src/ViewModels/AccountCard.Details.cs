@@ -255,7 +255,7 @@ public partial class AccountCard : ObservableObject
             if (string.IsNullOrEmpty(rank))
                 rank = string.IsNullOrWhiteSpace(m.SkillGroup) ? Loc.Get("L10N_Dash_Unranked") : m.SkillGroup!.Trim();
             // A map last played 28 days ago or more is marked as hidden.
-            var hidden = m.LastMatchUtc is { } last && (DateTime.UtcNow - last).TotalDays >= 28;
+            var hidden = m.LastMatchUtc is { } last && (DateTime.UtcNow - last).TotalDays >= CompetitiveInactivityDays;
             CompMapTiles.Add(new DetailsMapTile
             {
                 Map = m.Map,

@@ -66,7 +66,7 @@ public partial class AccountCard : ObservableObject
     [ObservableProperty] private SolidColorBrush _steamPrimeBrush = MutedBrush;
     private string _personaNameSeed = string.Empty;
 
-    [ObservableProperty] private string _favoriteGlyph = "\uE734";
+    [ObservableProperty] private string _favoriteGlyph = FavoriteOffGlyph;
     public ObservableCollection<SteamConfirmation> SteamConfirmations { get; } = new();
     private SolidColorBrush _heroAccentBrush = DetailsFrozen(Color.FromRgb(0x22, 0xD3, 0x7A));
     private SolidColorBrush _heroBorderBrush = DetailsFrozen(Color.FromArgb(0xA6, 0x22, 0xD3, 0x7A));

@@ -314,7 +314,7 @@ public partial class AccountCard : ObservableObject
         if (maps is { Count: > 0 })
         {
             // Pick the current visible map instead of catalog-first zero-match row.
-            var entry = maps.Where(m => m.LastMatchUtc is not { } lm || (nowUtc - lm.ToUniversalTime()).TotalDays < 28)
+            var entry = maps.Where(m => m.LastMatchUtc is not { } lm || (nowUtc - lm.ToUniversalTime()).TotalDays < CompetitiveInactivityDays)
                            .OrderByDescending(m => m.SkillGroupId)
                            .FirstOrDefault()
                      ?? maps.OrderByDescending(m => m.SkillGroupId).FirstOrDefault();
@@ -430,7 +430,7 @@ public partial class AccountCard : ObservableObject
             }
             // Unlike CompetitiveLastMatchUtc, LastMatchUtc is not converted to UTC here before the
             // 28-day check.
-            var stale = m.LastMatchUtc is { } lm && (nowUtc - lm).TotalDays >= 28;
+            var stale = m.LastMatchUtc is { } lm && (nowUtc - lm).TotalDays >= CompetitiveInactivityDays;
             var isCurrent = currentMap is not null && SameMap(m.Map, currentMap);
             var line = m.Map + ": " + rank;
             // The current tag wins over the hidden tag when a map is both.

@@ -123,7 +123,7 @@ namespace CS2Monitor.ViewModels
             ColorBrush = ParseColor(account.Color);
             IsFavorite = account.IsFavorite;
             // Glyph pair for the filled and empty favourite star.
-            FavoriteGlyph = account.IsFavorite ? "\uE735" : "\uE734";
+            FavoriteGlyph = account.IsFavorite ? FavoriteOnGlyph : FavoriteOffGlyph;
             HasSteamGuard = account.HasSteamGuard;
             GroupNameText = account.Group ?? string.Empty;
             GroupEditorText = GroupNameText;
