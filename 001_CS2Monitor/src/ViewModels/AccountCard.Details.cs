@@ -410,8 +410,7 @@ public partial class AccountCard : ObservableObject
             }
             // The sort runs over the whole list, whatever the insertion order. For example, 60
             // merged rows keep the 50 with the latest SortAtUtc.
-            var trimmed = list.OrderByDescending(e => e.SortAtUtc).Take(50).ToList();
-            EventStore[steamId64] = trimmed;
+            EventStore[steamId64] = list.OrderByDescending(e => e.SortAtUtc).Take(50).ToList();
         }
     }
 

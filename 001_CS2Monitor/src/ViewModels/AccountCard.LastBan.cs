@@ -117,7 +117,7 @@ public partial class AccountCard : ObservableObject
                 newestStart = entry.StartAt;
                 // The end is taken from the same entry as the start, so the start and end pair
                 // always describe one ban.
-                newestEnd = entry.EndAt == default ? (DateTime?)null : entry.EndAt;
+                newestEnd = entry.EndAt == default ? null : entry.EndAt;
             }
         }
 

@@ -352,7 +352,6 @@ public partial class AccountCard : ObservableObject
         EndDateText = status.HasActiveBan && status.End is { } e
             ? Loc.Format("L10N_Ban_Ends", e.ToString("dd MMM yyyy HH:mm"))
             : string.Empty;
-        var cooldownExpiration = effectiveCooldownExpiration;
         // Level 5 is excluded from cooldown info even when an expiration is known, so no cooldown
         // panel, title or end text is shown for it.
         var hasCooldownInfo = _steamCooldownExpiration is not null && _steamCooldownLevel != 5;
@@ -367,7 +366,7 @@ public partial class AccountCard : ObservableObject
         CooldownTitleText = status.IsCooldown
             ? Loc.Get("L10N_History_CooldownActive")
             : ShowCooldownPanel ? Loc.Get("L10N_History_CooldownEnded") : string.Empty;
-        CooldownEndText = hasCooldownInfo && cooldownExpiration is DateTime cooldownEnd
+        CooldownEndText = hasCooldownInfo && effectiveCooldownExpiration is DateTime cooldownEnd
             ? Loc.Format(status.IsCooldown ? "L10N_Ban_Ends" : "L10N_History_Ended", cooldownEnd.ToString("dd MMM yyyy · HH:mm"))
             : string.Empty;
 
