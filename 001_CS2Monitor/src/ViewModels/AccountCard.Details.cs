@@ -557,7 +557,7 @@ public partial class AccountCard : ObservableObject
         if (writer is not null)
         {
             try { await writer(entry).ConfigureAwait(false); }
-            catch (Exception ex) { Services.Steam.SteamLog.Write("AccountEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
+            catch (Exception ex) { SteamLog.Write("AccountEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
         }
 
         var globalWriter = GlobalEventWriter;
@@ -566,7 +566,7 @@ public partial class AccountCard : ObservableObject
         if (globalWriter is not null && Services.GlobalEventRules.IsHistoryWorthy(entry))
         {
             try { await globalWriter(entry).ConfigureAwait(false); }
-            catch (Exception ex) { Services.Steam.SteamLog.Write("GlobalEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
+            catch (Exception ex) { SteamLog.Write("GlobalEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
         }
     }
 }

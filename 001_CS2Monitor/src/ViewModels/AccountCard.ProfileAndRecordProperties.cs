@@ -91,7 +91,7 @@ public partial class AccountCard : ObservableObject
     private bool _dashboardRankVisible;
 
     [ObservableProperty]
-    private System.Windows.Media.ImageSource? _dashboardWingmanIcon;
+    private ImageSource? _dashboardWingmanIcon;
 
     [ObservableProperty]
     private bool _dashboardWingmanIconVisible;

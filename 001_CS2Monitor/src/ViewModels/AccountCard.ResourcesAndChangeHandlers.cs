@@ -179,7 +179,7 @@ public partial class AccountCard : ObservableObject
     /// object exists because the List values inside the concurrent dictionary are not thread-safe
     /// themselves.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, List<DetailsEventItem>> EventStore = new(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, List<DetailsEventItem>> EventStore = new(StringComparer.Ordinal);
     private static readonly object EventStoreGate = new();
 
     private void ApplyDashboardFromRoot(PublicMatchSummary candidate, string steamId)

@@ -187,7 +187,7 @@ public partial class AccountCard : ObservableObject
     /// the panel. Repeated calls are ignored while a request has been made; a failed
     /// request allows a later retry.
     /// </summary>
-    public async System.Threading.Tasks.Task LoadStatsAsync(LeetifyStatsService service)
+    public async Task LoadStatsAsync(LeetifyStatsService service)
     {
         // _statsRequested is set before the await, so a second call made while the first is still
         // in flight returns at once instead of issuing a duplicate request.
@@ -203,12 +203,12 @@ public partial class AccountCard : ObservableObject
             // The fetch runs on the thread pool, and results are marshalled back through the
             // dispatcher because the bound properties and RecentMatches must be changed on the UI
             // thread.
-            var overview = await System.Threading.Tasks.Task.Run(() => service.GetOverviewAsync(SteamId, false));
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => ApplyStats(overview));
+            var overview = await Task.Run(() => service.GetOverviewAsync(SteamId, false));
+            await Application.Current.Dispatcher.InvokeAsync(() => ApplyStats(overview));
         }
         catch
         {
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+            await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 IsStatsLoading = false;
                 HasStats = false;
@@ -268,25 +268,25 @@ public partial class AccountCard : ObservableObject
     private static string FormatPercent(double? value) =>
         value is double v ? $"{v:0}%" : "—";
 
-    private static System.Windows.Media.SolidColorBrush BrushFromHex(string hex)
+    private static SolidColorBrush BrushFromHex(string hex)
     {
         try
         {
             // ConvertFromString throws on malformed input instead of returning null, so the catch
             // is what makes the fallback reachable.
-            if (System.Windows.Media.ColorConverter.ConvertFromString(hex) is System.Windows.Media.Color color)
-                return new System.Windows.Media.SolidColorBrush(color);
+            if (ColorConverter.ConvertFromString(hex) is Color color)
+                return new SolidColorBrush(color);
         }
         catch { }
         return MutedBrush;
     }
 
-    private static System.Windows.Media.SolidColorBrush TierSoftBrushFromHex(string hex)
+    private static SolidColorBrush TierSoftBrushFromHex(string hex)
     {
         try
         {
-            if (System.Windows.Media.ColorConverter.ConvertFromString(hex) is System.Windows.Media.Color color)
-                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x26, color.R, color.G, color.B));
+            if (ColorConverter.ConvertFromString(hex) is Color color)
+                return new SolidColorBrush(Color.FromArgb(0x26, color.R, color.G, color.B));
         }
         catch { }
         return MutedSoftBrush;

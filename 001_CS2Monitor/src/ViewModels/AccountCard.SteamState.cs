@@ -189,7 +189,7 @@ namespace CS2Monitor.ViewModels
 
             try
             {
-                var brush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+                var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
                 brush.Freeze();
                 return brush;
             }

@@ -21,7 +21,7 @@ public partial class AccountCard : ObservableObject
     private const string FavoriteOffGlyph = "\uE734";
     private bool _statsRequested;
     private int? _ownedGamesCount;
-    private System.DateTime? _ownedGamesFetchedAt;
+    private DateTime? _ownedGamesFetchedAt;
     private int? _communityGamesCount;
 
     [ObservableProperty] private string _avatarUrl = "";
