@@ -252,7 +252,8 @@ public partial class AccountCard : ObservableObject
         KdText = overview.RecentKd is double k ? k.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "—";
         RecentKdMatches = overview.RecentKdMatches;
         ReactionText = overview.ReactionTimeMs is int r ? $"{r} ms" : "—";
-        LeetifyText = overview.LeetifyRating is double lr ? lr.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) : "—";         AimText = FormatPercent(overview.Aim);
+        LeetifyText = overview.LeetifyRating is double lr ? lr.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) : "—";
+        AimText = FormatPercent(overview.Aim);
         PositioningText = FormatPercent(overview.Positioning);
         UtilityText = FormatPercent(overview.Utility);
         ClutchText = FormatPercent(overview.Clutch);
