@@ -66,7 +66,7 @@ public partial class AccountCard : ObservableObject
     [ObservableProperty] private SolidColorBrush _steamPrimeBrush = MutedBrush;
     private string _personaNameSeed = string.Empty;
 
-    [ObservableProperty] private string _favoriteGlyph = "\uE734";
+    [ObservableProperty] private string _favoriteGlyph = FavoriteOffGlyph;
     public ObservableCollection<SteamConfirmation> SteamConfirmations { get; } = new();
     private SolidColorBrush _heroAccentBrush = DetailsFrozen(Color.FromRgb(0x22, 0xD3, 0x7A));
     private SolidColorBrush _heroBorderBrush = DetailsFrozen(Color.FromArgb(0xA6, 0x22, 0xD3, 0x7A));
@@ -78,7 +78,7 @@ public partial class AccountCard : ObservableObject
 
     public AccountCard()
     {
-        // 监听集合变化,自动刷新依赖它的派生属性。
+        // Listens for changes to the collection and refreshes the derived properties that depend on it.
         BanHistory = new ObservableCollection<BanHistoryEntry>();
         // Ban history drives HasHistory, BanCount, HasBanInfo and the last-ban texts, so every
         // add, remove or reset must recompute them; without this handler the card would keep stale
@@ -97,13 +97,13 @@ public partial class AccountCard : ObservableObject
 
     /// <summary>
     /// Picks the most recent ban from the history, then lets a still-running cooldown or active ban
-    /// override it when it started later, and publishes the result as AuthorizedLastBanStart and
-    /// AuthorizedLastBanEnd.
+    /// override it when it started later, and publishes the result as LastBanStart and
+    /// LastBanEnd.
     /// </summary>
     private void RefreshLastBanText()
     {
-        DateTime? earliest = null;
-        DateTime? latest = null;
+        DateTime? newestStart = null;
+        DateTime? newestEnd = null;
         bool estimated = false;
 
         foreach (var entry in BanHistory)
@@ -111,18 +111,18 @@ public partial class AccountCard : ObservableObject
             // Entries with no start time cannot be ordered and are ignored; an entry with a start
             // but no end still counts, with an open end.
             if (entry.StartAt == default) continue;
-            // The name "earliest" holds the newest start seen so far, because the comparison keeps
-            // the larger value.
-            if (earliest == null || entry.StartAt > earliest)
+            // The comparison keeps the larger value, so this holds the newest start seen so far.
+            if (newestStart == null || entry.StartAt > newestStart)
             {
-                earliest = entry.StartAt;
+                newestStart = entry.StartAt;
                 // The end is taken from the same entry as the start, so the start and end pair
                 // always describe one ban.
-                latest = entry.EndAt == default ? (DateTime?)null : entry.EndAt;
+                newestEnd = entry.EndAt == default ? null : entry.EndAt;
             }
         }
 
-        // 如果 CooldownEnd 还活着（最近一次 ban 还在 cooldown 中），优先用它来补充/确认数据
+        // If CooldownEnd is still live (the most recent ban is still in cooldown), prefer it to fill in or
+        // confirm the data.
         if (BanEndAt is { } cooldownEnd && cooldownEnd.ToUniversalTime() > DateTime.UtcNow)
         {
             // Without a known start, the start is assumed to be seven days before the cooldown
@@ -130,10 +130,10 @@ public partial class AccountCard : ObservableObject
             var start = BanStartAt ?? cooldownEnd.AddDays(-7);
             // A live cooldown wins only when it starts later than the newest history entry, so an
             // older history entry never displaces it and a newer one is kept.
-            if (earliest == null || start > earliest)
+            if (newestStart == null || start > newestStart)
             {
-                earliest = start;
-                latest = cooldownEnd;
+                newestStart = start;
+                newestEnd = cooldownEnd;
                 // A start guessed from the end is an estimate.
                 estimated = BanStartAt is null;
             }
@@ -142,22 +142,22 @@ public partial class AccountCard : ObservableObject
         {
             // This branch runs only when there is no live cooldown, and it is used only when the
             // active-ban start is known; otherwise the history result stands.
-            if (_activeBanStart is { } banStart && (earliest == null || banStart > earliest))
+            if (_activeBanStart is { } banStart && (newestStart == null || banStart > newestStart))
             {
-                earliest = banStart;
-                latest = banEnd;
+                newestStart = banStart;
+                newestEnd = banEnd;
                 // History entries never mark the result as estimated; a cooldown does only when
                 // its start was guessed.
                 estimated = _activeBanStartEstimated;
             }
         }
 
-        AuthorizedLastBanStart = earliest;
-        AuthorizedLastBanEnd = latest;
+        LastBanStart = newestStart;
+        LastBanEnd = newestEnd;
         _lastBanEstimated = estimated;
 
         // This absolute date is shown in local time, while all comparisons above are made in UTC.
-        LastBanText = earliest is { } e ? e.ToLocalTime().ToString("dd MMM yyyy · HH:mm") : "—";
+        LastBanText = newestStart is { } e ? e.ToLocalTime().ToString("dd MMM yyyy · HH:mm") : "—";
         // These properties are computed on read, so they must be raised by hand for bindings to
         // refresh.
         OnPropertyChanged(nameof(BanCount));
@@ -167,22 +167,22 @@ public partial class AccountCard : ObservableObject
     }
 
     /// <summary>
-    /// 最近一次 ban 的开始时间，用于"上次 VAC"卡面显示
+    /// Start time of the most recent ban, shown on the card as "last VAC".
     /// </summary>
-    public DateTime? AuthorizedLastBanStart { get; private set; }
+    public DateTime? LastBanStart { get; private set; }
 
     /// <summary>
-    /// 最近一次 ban 的结束时间，用于"上次 VAC"卡面显示
+    /// End time of the most recent ban, shown on the card as "last VAC".
     /// </summary>
-    public DateTime? AuthorizedLastBanEnd { get; private set; }
+    public DateTime? LastBanEnd { get; private set; }
 
     /// <summary>
-    /// 净 ban 次数（含当前活跃 ban）——卡面和 Details 共享
+    /// Net number of bans (including the current active ban), shared by the card and Details.
     /// </summary>
     public int BanCount => ComputeBanCount();
 
     /// <summary>
-    /// 是否有ban信息（历史记录或当前活跃 ban）
+    /// Whether there is any ban information (history entries or a current active ban).
     /// </summary>
     public bool HasBanInfo => BanHistory.Count > 0 ||
         (BanEndAt is { } end && end > DateTime.UtcNow);
@@ -197,7 +197,7 @@ public partial class AccountCard : ObservableObject
     {
         get
         {
-            if (AuthorizedLastBanStart is not { } start) return "—";
+            if (LastBanStart is not { } start) return "—";
 
             // A start time in the future, for example from clock skew, is clamped to zero and
             // reads as "just now" rather than a negative age.
@@ -222,7 +222,7 @@ public partial class AccountCard : ObservableObject
         get
         {
             // A duration is shown only when both ends are known, so an open-ended ban shows "—".
-            if (AuthorizedLastBanStart is not { } start || AuthorizedLastBanEnd is not { } end) return "—";
+            if (LastBanStart is not { } start || LastBanEnd is not { } end) return "—";
 
             var span = end - start;
             if (span < TimeSpan.Zero) span = TimeSpan.Zero;
@@ -238,8 +238,8 @@ public partial class AccountCard : ObservableObject
     }
 
     /// <summary>
-    /// 从外部调用以刷新随时间变化的派生属性
-    /// （卡片在没有重新拉取 Steam 时也能更新）。
+    /// Called from outside to refresh the derived properties that change with time
+    /// (so the card updates even when Steam has not been fetched again).
     /// </summary>
     public void NotifyHistoryClock()
     {
@@ -254,7 +254,7 @@ public partial class AccountCard : ObservableObject
         OnPropertyChanged(nameof(BanCount));
     }
 
-    /// <summary>粗略估算冷却开始时间</summary>
+    /// <summary>Rough estimate of the cooldown start time.</summary>
     private static DateTime EstimateCooldownStart(DateTime end) =>
         CS2Monitor.Services.AccountStatusSelector.EstimateStart(end, DateTime.UtcNow);
 
@@ -266,7 +266,7 @@ public partial class AccountCard : ObservableObject
     {
         var count = BanHistory.Count;
 
-        // + active ban(如果存在且尚未被 HistoryBans 记录)
+        // + active ban (if there is one and BanHistory does not record it yet)
         bool isActiveBanLive = BanEndAt is { } end && end > DateTime.UtcNow;
 
         if (isActiveBanLive)

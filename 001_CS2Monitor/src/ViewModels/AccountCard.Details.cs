@@ -101,7 +101,7 @@ public partial class AccountCard : ObservableObject
     public string DaysLeftText => Loc.Format("L10N_Details_DaysLeft", CooldownDaysText);
 
     // The countdown is VAC-only and needs a known ban end.
-    public bool HasCountdown => IsVaccActive && ActiveBanEndAt.HasValue;
+    public bool HasCountdown => IsBanActive && ActiveBanEndAt.HasValue;
     public string DetailsEndText => ActiveBanEndAt is { } d ? Loc.Format("L10N_Details_Ends", d) : string.Empty;
 
     // The restriction start, shown only when it is not an estimate.
@@ -246,7 +246,7 @@ public partial class AccountCard : ObservableObject
         // skill group has not expired.
         var byRank = ranks.OrderByDescending(m => m.SkillGroupId ?? 0).ToList();
         // The current-map marker is left off entirely when the skill group has expired.
-        var now = _skillGroupExpired ? null : CurrentMapFor(account!.SkillGroup, byRank);
+        var currentMap = _skillGroupExpired ? null : CurrentMapFor(account!.SkillGroup, byRank);
         foreach (var m in byRank)
         {
             // If no display name resolves, the raw skill-group text is used, or "unranked" when
@@ -255,7 +255,7 @@ public partial class AccountCard : ObservableObject
             if (string.IsNullOrEmpty(rank))
                 rank = string.IsNullOrWhiteSpace(m.SkillGroup) ? Loc.Get("L10N_Dash_Unranked") : m.SkillGroup!.Trim();
             // A map last played 28 days ago or more is marked as hidden.
-            var hidden = m.LastMatchUtc is { } last && (DateTime.UtcNow - last).TotalDays >= 28;
+            var hidden = m.LastMatchUtc is { } last && (DateTime.UtcNow - last).TotalDays >= CompetitiveInactivityDays;
             CompMapTiles.Add(new DetailsMapTile
             {
                 Map = m.Map,
@@ -263,7 +263,7 @@ public partial class AccountCard : ObservableObject
                 MapImage = Services.MapArtwork.For(m.Map),
                 RankIcon = RankIconFor(m.SkillGroup, account!.IsConnected, out _),
                 IsHidden = hidden,
-                IsCurrent = now is not null && SameMap(m.Map, now)
+                IsCurrent = currentMap is not null && SameMap(m.Map, currentMap)
             });
         }
         RebuildVisibleMaps();
@@ -410,8 +410,7 @@ public partial class AccountCard : ObservableObject
             }
             // The sort runs over the whole list, whatever the insertion order. For example, 60
             // merged rows keep the 50 with the latest SortAtUtc.
-            var trimmed = list.OrderByDescending(e => e.SortAtUtc).Take(50).ToList();
-            EventStore[steamId64] = trimmed;
+            EventStore[steamId64] = list.OrderByDescending(e => e.SortAtUtc).Take(50).ToList();
         }
     }
 
@@ -558,7 +557,7 @@ public partial class AccountCard : ObservableObject
         if (writer is not null)
         {
             try { await writer(entry).ConfigureAwait(false); }
-            catch (Exception ex) { Services.Steam.SteamLog.Write("AccountEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
+            catch (Exception ex) { SteamLog.Write("AccountEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
         }
 
         var globalWriter = GlobalEventWriter;
@@ -567,7 +566,7 @@ public partial class AccountCard : ObservableObject
         if (globalWriter is not null && Services.GlobalEventRules.IsHistoryWorthy(entry))
         {
             try { await globalWriter(entry).ConfigureAwait(false); }
-            catch (Exception ex) { Services.Steam.SteamLog.Write("GlobalEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
+            catch (Exception ex) { SteamLog.Write("GlobalEvents", "Persist failed for " + entry.AccountSteamId64 + ": " + ex.Message); }
         }
     }
 }

@@ -187,7 +187,7 @@ public partial class AccountCard : ObservableObject
     /// the panel. Repeated calls are ignored while a request has been made; a failed
     /// request allows a later retry.
     /// </summary>
-    public async System.Threading.Tasks.Task LoadStatsAsync(LeetifyStatsService service)
+    public async Task LoadStatsAsync(LeetifyStatsService service)
     {
         // _statsRequested is set before the await, so a second call made while the first is still
         // in flight returns at once instead of issuing a duplicate request.
@@ -203,12 +203,12 @@ public partial class AccountCard : ObservableObject
             // The fetch runs on the thread pool, and results are marshalled back through the
             // dispatcher because the bound properties and RecentMatches must be changed on the UI
             // thread.
-            var overview = await System.Threading.Tasks.Task.Run(() => service.GetOverviewAsync(SteamId, false));
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => ApplyStats(overview));
+            var overview = await Task.Run(() => service.GetOverviewAsync(SteamId, false));
+            await Application.Current.Dispatcher.InvokeAsync(() => ApplyStats(overview));
         }
         catch
         {
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+            await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 IsStatsLoading = false;
                 HasStats = false;
@@ -252,7 +252,8 @@ public partial class AccountCard : ObservableObject
         KdText = overview.RecentKd is double k ? k.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "—";
         RecentKdMatches = overview.RecentKdMatches;
         ReactionText = overview.ReactionTimeMs is int r ? $"{r} ms" : "—";
-        LeetifyText = overview.LeetifyRating is double lr ? lr.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) : "—";         AimText = FormatPercent(overview.Aim);
+        LeetifyText = overview.LeetifyRating is double lr ? lr.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) : "—";
+        AimText = FormatPercent(overview.Aim);
         PositioningText = FormatPercent(overview.Positioning);
         UtilityText = FormatPercent(overview.Utility);
         ClutchText = FormatPercent(overview.Clutch);
@@ -268,25 +269,25 @@ public partial class AccountCard : ObservableObject
     private static string FormatPercent(double? value) =>
         value is double v ? $"{v:0}%" : "—";
 
-    private static System.Windows.Media.SolidColorBrush BrushFromHex(string hex)
+    private static SolidColorBrush BrushFromHex(string hex)
     {
         try
         {
             // ConvertFromString throws on malformed input instead of returning null, so the catch
             // is what makes the fallback reachable.
-            if (System.Windows.Media.ColorConverter.ConvertFromString(hex) is System.Windows.Media.Color color)
-                return new System.Windows.Media.SolidColorBrush(color);
+            if (ColorConverter.ConvertFromString(hex) is Color color)
+                return new SolidColorBrush(color);
         }
         catch { }
         return MutedBrush;
     }
 
-    private static System.Windows.Media.SolidColorBrush TierSoftBrushFromHex(string hex)
+    private static SolidColorBrush TierSoftBrushFromHex(string hex)
     {
         try
         {
-            if (System.Windows.Media.ColorConverter.ConvertFromString(hex) is System.Windows.Media.Color color)
-                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x26, color.R, color.G, color.B));
+            if (ColorConverter.ConvertFromString(hex) is Color color)
+                return new SolidColorBrush(Color.FromArgb(0x26, color.R, color.G, color.B));
         }
         catch { }
         return MutedSoftBrush;
@@ -331,7 +332,7 @@ public partial class AccountCard : ObservableObject
             : (DateTime?)null;
         var status = AccountStatusSelector.Select(BanStartAt, BanEndAt, effectiveCooldownExpiration, _steamCooldownLevel, now, _publicVacBanCount, _publicGameBanCount);
         StatusKind = status.Kind;
-        IsVaccActive = status.HasActiveBan;
+        IsBanActive = status.HasActiveBan;
         HasActiveVacBan = status.IsVac;
         HasPublicBan = status.IsPublicBan;
         HasPublicGameBan = status.IsPublicGameBan;
@@ -352,7 +353,6 @@ public partial class AccountCard : ObservableObject
         EndDateText = status.HasActiveBan && status.End is { } e
             ? Loc.Format("L10N_Ban_Ends", e.ToString("dd MMM yyyy HH:mm"))
             : string.Empty;
-        var cooldownExpiration = effectiveCooldownExpiration;
         // Level 5 is excluded from cooldown info even when an expiration is known, so no cooldown
         // panel, title or end text is shown for it.
         var hasCooldownInfo = _steamCooldownExpiration is not null && _steamCooldownLevel != 5;
@@ -367,7 +367,7 @@ public partial class AccountCard : ObservableObject
         CooldownTitleText = status.IsCooldown
             ? Loc.Get("L10N_History_CooldownActive")
             : ShowCooldownPanel ? Loc.Get("L10N_History_CooldownEnded") : string.Empty;
-        CooldownEndText = hasCooldownInfo && cooldownExpiration is DateTime cooldownEnd
+        CooldownEndText = hasCooldownInfo && effectiveCooldownExpiration is DateTime cooldownEnd
             ? Loc.Format(status.IsCooldown ? "L10N_Ban_Ends" : "L10N_History_Ended", cooldownEnd.ToString("dd MMM yyyy · HH:mm"))
             : string.Empty;
 
