@@ -8,7 +8,7 @@ namespace CS2Monitor.Services;
 public sealed partial class DatabaseService
 {
     /// <summary>Partial update of the owned-games metadata.</summary>
-    public async System.Threading.Tasks.Task UpdateAccountOwnedGamesAsync(string steamId64, int? ownedGamesCount, DateTime? fetchedAtUtc)
+    public async Task UpdateAccountOwnedGamesAsync(string steamId64, int? ownedGamesCount, DateTime? fetchedAtUtc)
     {
         // A blank id would match no row anyway, so returning early just skips opening a
         // connection.
@@ -30,7 +30,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Partial update of CS2 GC state.</summary>
-    public async System.Threading.Tasks.Task UpdateAccountCs2GcStateAsync(Account account)
+    public async Task UpdateAccountCs2GcStateAsync(Account account)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -53,7 +53,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Partial update of the profile fields from Steam API refresh.</summary>
-    public async System.Threading.Tasks.Task UpdateAccountProfileAsync(Account account)
+    public async Task UpdateAccountProfileAsync(Account account)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -72,7 +72,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Partial update of public ban counts from Steam Web API.</summary>
-    public async System.Threading.Tasks.Task UpdateAccountPublicBansAsync(string steamId64, int? publicVacBans, int? publicGameBans, DateTime? checkedAtUtc)
+    public async Task UpdateAccountPublicBansAsync(string steamId64, int? publicVacBans, int? publicGameBans, DateTime? checkedAtUtc)
     {
         // A blank id would match no row anyway, so returning early just skips opening a
         // connection.
@@ -102,7 +102,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Update account's metadata (notes, color, trust, tags, privacy).</summary>
-    public async System.Threading.Tasks.Task UpdateAccountMetadataAsync(Account account)
+    public async Task UpdateAccountMetadataAsync(Account account)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -151,7 +151,7 @@ public sealed partial class DatabaseService
 
 
     /// <summary>Read all bans for one account, sorted desc by start date.</summary>
-    public async System.Threading.Tasks.Task<List<VacBan>> GetBansForAccountAsync(long accountId)
+    public async Task<List<VacBan>> GetBansForAccountAsync(long accountId)
     {
         var list = new List<VacBan>();
         await using var conn = await OpenAsync();
@@ -182,7 +182,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Insert a new ban window. Returns the generated ID.</summary>
-    public async System.Threading.Tasks.Task<long> InsertBanAsync(VacBan ban)
+    public async Task<long> InsertBanAsync(VacBan ban)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -208,7 +208,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Update an existing ban window.</summary>
-    public async System.Threading.Tasks.Task UpdateBanAsync(VacBan ban)
+    public async Task UpdateBanAsync(VacBan ban)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -229,7 +229,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Delete one ban by id.</summary>
-    public async System.Threading.Tasks.Task DeleteBanAsync(long banId)
+    public async Task DeleteBanAsync(long banId)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -239,7 +239,7 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Delete all bans for an account.</summary>
-    public async System.Threading.Tasks.Task ClearBansForAccountAsync(long accountId)
+    public async Task ClearBansForAccountAsync(long accountId)
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -253,7 +253,7 @@ public sealed partial class DatabaseService
 
 
     /// <summary>Load app settings (single row). Inserts defaults if missing.</summary>
-    public async System.Threading.Tasks.Task<AppSettings> GetSettingsAsync()
+    public async Task<AppSettings> GetSettingsAsync()
     {
         await using var conn = await OpenAsync();
         await using var cmd = conn.CreateCommand();
@@ -401,14 +401,14 @@ public sealed partial class DatabaseService
     }
 
     /// <summary>Save app settings without an already open connection.</summary>
-    public System.Threading.Tasks.Task SaveSettingsAsync(AppSettings settings) =>
+    public Task SaveSettingsAsync(AppSettings settings) =>
         SaveSettingsAsync(settings, (SqliteConnection?)null);
 
     /// <summary>
     /// Writes the single settings row (Id = 1) with every column GetSettingsAsync reads, on the
     /// given connection or on one of its own.
     /// </summary>
-    private async System.Threading.Tasks.Task SaveSettingsAsync(AppSettings settings, SqliteConnection? connection)
+    private async Task SaveSettingsAsync(AppSettings settings, SqliteConnection? connection)
     {
         var values = new (string Column, object? Value)[]
         {

@@ -18,7 +18,7 @@ namespace CS2Monitor.Services
             // A NULL column or text that names no RankStatus member both fall back to NoRating, so
             // an unknown stored name never throws. The match ignores case.
             if (reader.IsDBNull(ordinal)) return RankStatus.NoRating;
-            else if (System.Enum.TryParse<RankStatus>(reader.GetString(ordinal), true, out RankStatus status)) return status;
+            else if (Enum.TryParse<RankStatus>(reader.GetString(ordinal), true, out RankStatus status)) return status;
             else return RankStatus.NoRating;
         }
 
@@ -30,7 +30,7 @@ namespace CS2Monitor.Services
             // NULL or an unrecognised name reads as Unknown, matching how Unknown is written as
             // NULL.
             if (reader.IsDBNull(ordinal)) return NfaTokenStatus.Unknown;
-            else if (System.Enum.TryParse<NfaTokenStatus>(reader.GetString(ordinal), true, out NfaTokenStatus status)) return status;
+            else if (Enum.TryParse<NfaTokenStatus>(reader.GetString(ordinal), true, out NfaTokenStatus status)) return status;
             else return NfaTokenStatus.Unknown;
         }
 
@@ -41,7 +41,7 @@ namespace CS2Monitor.Services
         {
             // NULL or an unrecognised name reads as None; the match ignores case.
             if (reader.IsDBNull(ordinal)) return TrustLevel.None;
-            else if (System.Enum.TryParse<TrustLevel>(reader.GetString(ordinal), true, out TrustLevel level)) return level;
+            else if (Enum.TryParse<TrustLevel>(reader.GetString(ordinal), true, out TrustLevel level)) return level;
             else return TrustLevel.None;
         }
 
@@ -52,7 +52,7 @@ namespace CS2Monitor.Services
         {
             // NULL or an unrecognised name reads as None; the match ignores case.
             if (reader.IsDBNull(ordinal)) return PrivacyMode.None;
-            else if (System.Enum.TryParse<PrivacyMode>(reader.GetString(ordinal), true, out PrivacyMode mode)) return mode;
+            else if (Enum.TryParse<PrivacyMode>(reader.GetString(ordinal), true, out PrivacyMode mode)) return mode;
             return PrivacyMode.None;
         }
 
@@ -213,7 +213,7 @@ RETURNING Id;
             // RETURNING yields the row Id for both the insert and the conflict update, so callers
             // get the existing Id when the account already exists; 0 is returned only if no row
             // comes back.
-            return result is null or DBNull ? 0 : System.Convert.ToInt64(result);
+            return result is null or DBNull ? 0 : Convert.ToInt64(result);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ public sealed partial class DatabaseService
     /// Serializes schema creation so concurrent <see cref="OpenAsync"/> calls during startup
     /// cannot race on <c>CREATE TABLE IF NOT EXISTS</c> / <c>ALTER TABLE</c> statements.
     /// </summary>
-    private readonly System.Threading.SemaphoreSlim _schemaGate = new(1, 1);
+    private readonly SemaphoreSlim _schemaGate = new(1, 1);
 
     public DatabaseService(string? databasePath = null)
     {
