@@ -75,7 +75,7 @@ WHERE Id NOT IN (
     ORDER BY SortAtUtc DESC, Id DESC
     LIMIT 1000);
 ";
-            prune.Parameters.AddWithValue("$routine", "Steam check complete");
+            prune.Parameters.AddWithValue("$routine", GlobalEventRules.RoutineCheckTitle);
             await prune.ExecuteNonQueryAsync(cancellationToken);
         }
 
@@ -109,8 +109,8 @@ ORDER BY SortAtUtc DESC, Id DESC
 LIMIT $limit;
 ";
         // The limit is clamped to 1..1000, and collapsing after LIMIT can return fewer rows.
-        cmd.Parameters.AddWithValue("$limit", Math.Max(1, Math.Min(limit, 1000)));
-        cmd.Parameters.AddWithValue("$routine", "Steam check complete");
+        cmd.Parameters.AddWithValue("$limit", Math.Max(1, Math.Min(limit, MaxGlobalEvents)));
+        cmd.Parameters.AddWithValue("$routine", GlobalEventRules.RoutineCheckTitle);
         if (!string.IsNullOrWhiteSpace(steamId64))
             cmd.Parameters.AddWithValue("$acc", steamId64);
         var seenCollapsible = new HashSet<string>(StringComparer.Ordinal);

@@ -416,7 +416,7 @@ public sealed partial class DatabaseService
         // equals this text, ignoring case, are never copied into GlobalEvents, and any already
         // there are deleted. Changing the text changes which rows the DELETE removes on every
         // schema pass.
-        cmd.Parameters.AddWithValue("$routine", "Steam check complete");
+        cmd.Parameters.AddWithValue("$routine", GlobalEventRules.RoutineCheckTitle);
         await cmd.ExecuteNonQueryAsync();
 
         // CREATE TABLE IF NOT EXISTS never adds columns to a table that already exists. The CREATE

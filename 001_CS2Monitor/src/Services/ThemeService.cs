@@ -108,10 +108,10 @@ public sealed class ThemeService
     public static string Effective(string? theme)
     {
         // Unknown, null or empty theme strings fall back to Dark.
-        if (string.Equals(theme, "Light", StringComparison.OrdinalIgnoreCase)) return "Light";
-        if (string.Equals(theme, "System", StringComparison.OrdinalIgnoreCase))
-            return SystemPrefersLight() ? "Light" : "Dark";
-        return "Dark";
+        if (string.Equals(theme, Light, StringComparison.OrdinalIgnoreCase)) return Light;
+        if (string.Equals(theme, System, StringComparison.OrdinalIgnoreCase))
+            return SystemPrefersLight() ? Light : Dark;
+        return Dark;
     }
 
     private static bool SystemPrefersLight()
