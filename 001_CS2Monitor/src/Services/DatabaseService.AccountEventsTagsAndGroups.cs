@@ -212,7 +212,7 @@ VALUES ($acc, $name, NULL, $created);
             // The list is joined with ", ". For example, "a" and "b" are stored as "a, b". An
             // empty list stores NULL, not an empty string.
             upd.Parameters.AddWithValue(
-                "$tags", normalized.Count > 0 ? string.Join(", ", normalized) : (object)DBNull.Value);
+                "$tags", normalized.Count > 0 ? string.Join(", ", normalized) : DBNull.Value);
             upd.Parameters.AddWithValue("$acc", steamId64);
             await upd.ExecuteNonQueryAsync(cancellationToken);
         }

@@ -334,7 +334,8 @@ public sealed partial class DatabaseService
         }
 
         // Language is normalized to a supported code on every load.
-        var loaded = new AppSettings
+        // UpdatedAt is read with GetString, so the saved row must always hold a value there.
+        return new AppSettings
         {
             Theme = reader.GetString(0),
             Language = CS2Monitor.Localization.Loc.Normalize(reader.GetString(1)),
@@ -396,13 +397,11 @@ public sealed partial class DatabaseService
             LoginRememberPassword = reader.GetInt32(56) == 1,
             UpdatedAt = ParseRoundtrip(reader.GetString(57))
         };
-        // UpdatedAt is read with GetString, so the saved row must always hold a value there.
-        return loaded;
     }
 
     /// <summary>Save app settings without an already open connection.</summary>
     public Task SaveSettingsAsync(AppSettings settings) =>
-        SaveSettingsAsync(settings, (SqliteConnection?)null);
+        SaveSettingsAsync(settings, null);
 
     /// <summary>
     /// Writes the single settings row (Id = 1) with every column GetSettingsAsync reads, on the
