@@ -41,10 +41,10 @@ public sealed partial class DatabaseService
             // where adding SteamId64 and dropping SteamId would lose them.
             if (!columns.Contains("SteamId64") && columns.Contains("SteamId"))
             {
-                await using var pragma = connection.CreateCommand();
-                pragma.Transaction = tx;
-                pragma.CommandText = "ALTER TABLE Accounts RENAME COLUMN SteamId TO SteamId64;";
-                await pragma.ExecuteNonQueryAsync();
+                await using var rename = connection.CreateCommand();
+                rename.Transaction = tx;
+                rename.CommandText = "ALTER TABLE Accounts RENAME COLUMN SteamId TO SteamId64;";
+                await rename.ExecuteNonQueryAsync();
                 // The set is kept in step with the table so later checks, including the unique
                 // index below, see the renamed column.
                 columns.Add("SteamId64");
@@ -78,19 +78,19 @@ public sealed partial class DatabaseService
                 await AddColumnIfMissingAsync(connection, tx, columns, "PremierRatingStatus", "TEXT NULL");
                 // Backfill for existing accounts -- promote any non-zero
                 // rating into LastKnownRating.
-                await using var pragma = connection.CreateCommand();
-                pragma.Transaction = tx;
+                await using var promote = connection.CreateCommand();
+                promote.Transaction = tx;
                 // Only positive ratings are promoted. A stored 0 leaves PremierLastKnownRating
                 // NULL, so the next statement marks that row NoRating. For example, rating 1500
                 // gives LastKnown 1500 and Active, while rating 0 gives NoRating.
-                pragma.CommandText = """
+                promote.CommandText = """
                     UPDATE Accounts
                     SET PremierLastKnownRating = PremierRating
                     WHERE PremierLastKnownRating IS NULL
                       AND PremierRating IS NOT NULL
                       AND PremierRating > 0;
                     """;
-                await pragma.ExecuteNonQueryAsync();
+                await promote.ExecuteNonQueryAsync();
 
                 // This must run after the promotion above, because the CASE reads
                 // PremierLastKnownRating.
@@ -124,17 +124,17 @@ public sealed partial class DatabaseService
             if (!columns.Contains("LastKnownSkillGroup"))
             {
                 await AddColumnIfMissingAsync(connection, tx, columns, "LastKnownSkillGroup", "TEXT NULL");
-                await using var backfillStatus = connection.CreateCommand();
-                backfillStatus.Transaction = tx;
+                await using var backfillSkillGroup = connection.CreateCommand();
+                backfillSkillGroup.Transaction = tx;
                 // Backfill LastKnownSkillGroup from the live SkillGroup
                 // for existing accounts that already have one.
-                backfillStatus.CommandText = """
+                backfillSkillGroup.CommandText = """
                     UPDATE Accounts
                     SET LastKnownSkillGroup = SkillGroup
                     WHERE LastKnownSkillGroup IS NULL
                       AND SkillGroup IS NOT NULL;
                     """;
-                await backfillStatus.ExecuteNonQueryAsync();
+                await backfillSkillGroup.ExecuteNonQueryAsync();
             }
             // If this block ran before the LastKnownSkillGroup backfill, every existing row would
             // be marked NoRating.
@@ -159,15 +159,15 @@ public sealed partial class DatabaseService
             if (!columns.Contains("LastKnownWingmanSkillGroup"))
             {
                 await AddColumnIfMissingAsync(connection, tx, columns, "LastKnownWingmanSkillGroup", "TEXT NULL");
-                await using var backfillStatus = connection.CreateCommand();
-                backfillStatus.Transaction = tx;
-                backfillStatus.CommandText = """
+                await using var backfillSkillGroup = connection.CreateCommand();
+                backfillSkillGroup.Transaction = tx;
+                backfillSkillGroup.CommandText = """
                     UPDATE Accounts
                     SET LastKnownWingmanSkillGroup = WingmanSkillGroup
                     WHERE LastKnownWingmanSkillGroup IS NULL
                       AND WingmanSkillGroup IS NOT NULL;
                     """;
-                await backfillStatus.ExecuteNonQueryAsync();
+                await backfillSkillGroup.ExecuteNonQueryAsync();
             }
             // A row is Active only when a Wingman skill group was known at migration time.
             // Otherwise it is NoRating.
@@ -226,31 +226,31 @@ public sealed partial class DatabaseService
             await AddColumnIfMissingAsync(connection, tx, columns, "PublicBanCheckedAt", "TEXT NULL");
 
             // Clear stored errors that only carry a raw HTTP status message.
-            await using (var backfillStatus = connection.CreateCommand())
+            await using (var clearErrors = connection.CreateCommand())
             {
-                backfillStatus.Transaction = tx;
+                clearErrors.Transaction = tx;
                 // This runs on every migration, not just once. SQLite LIKE is case-insensitive for
                 // ASCII, so differently cased messages match too.
-                backfillStatus.CommandText = """
+                clearErrors.CommandText = """
                     UPDATE Accounts
                     SET LastCheckError = NULL
                     WHERE LastCheckError LIKE 'Steam returned HTTP %';
                     """;
-                await backfillStatus.ExecuteNonQueryAsync();
+                await clearErrors.ExecuteNonQueryAsync();
             }
 
             // Creating the index fails if two rows share a SteamId64. That exception rolls back
             // the whole migration, including the columns added above.
             if (columns.Contains("SteamId64"))
             {
-                await using var backfillStatus = connection.CreateCommand();
-                backfillStatus.Transaction = tx;
-                backfillStatus.CommandText = """
+                await using var createIndex = connection.CreateCommand();
+                createIndex.Transaction = tx;
+                createIndex.CommandText = """
                     CREATE UNIQUE INDEX IF NOT EXISTS
                     idx_accounts_steamid64_unique
                     ON Accounts(SteamId64);
                     """;
-                await backfillStatus.ExecuteNonQueryAsync();
+                await createIndex.ExecuteNonQueryAsync();
             }
 
             await tx.CommitAsync();
