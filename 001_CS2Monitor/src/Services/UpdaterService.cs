@@ -101,7 +101,7 @@ public sealed class UpdaterService
         return zipPath;
     }
 
-    public string StageAsync(string zipPath, string version)
+    public string Stage(string zipPath, string version)
     {
         var stagedRoot = Path.Combine(_stateDir, "staged");
         var staged = EnsureUnder(stagedRoot, Path.Combine(stagedRoot, version));
@@ -161,7 +161,7 @@ public sealed class UpdaterService
                 return false;
 
             var zip = await DownloadAndVerifyAsync(manifest).ConfigureAwait(false);
-            var staged = StageAsync(zip, manifest.LatestVersion);
+            var staged = Stage(zip, manifest.LatestVersion);
             if (!PayloadLooksAppLike(staged))
             {
                 WriteLog("refused stale/non-app payload for " + manifest.LatestVersion);
@@ -177,13 +177,13 @@ public sealed class UpdaterService
         }
     }
 
-    public string ApplyUpdateAsync(UpdateManifest manifest)
+    public string ApplyUpdate(UpdateManifest manifest)
     {
         if (string.IsNullOrWhiteSpace(manifest.DownloadUrl) || string.IsNullOrWhiteSpace(manifest.Sha256))
             throw new InvalidOperationException("Manifest has no download URL or checksum.");
 
         var zip = DownloadAndVerifyAsync(manifest).GetAwaiter().GetResult();
-        var staged = StageAsync(zip, manifest.LatestVersion);
+        var staged = Stage(zip, manifest.LatestVersion);
         if (!PayloadLooksAppLike(staged))
         {
             WriteLog("refused non-app payload for " + manifest.LatestVersion);

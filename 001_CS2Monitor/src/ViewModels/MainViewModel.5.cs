@@ -493,8 +493,8 @@ public partial class MainViewModel
         try
         {
             var updater = (UpdaterService)AppHost.GetService(typeof(UpdaterService))!;
-            await Task.Run(() => updater.ApplyUpdateAsync(_pendingManifest));
-            // Shutdown is called only after ApplyUpdateAsync finishes; on failure the app stays
+            await Task.Run(() => updater.ApplyUpdate(_pendingManifest));
+            // Shutdown is called only after ApplyUpdate finishes; on failure the app stays
             // open, shows the error, and applying can be tried again.
             System.Windows.Application.Current.Dispatcher.Invoke(() => ((App)System.Windows.Application.Current).Shutdown());
         }
