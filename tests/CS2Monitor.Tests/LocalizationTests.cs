@@ -32,7 +32,7 @@ public sealed class LocalizationTests
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "CS2Monitor.sln")))
             dir = dir.Parent;
         Assert.NotNull(dir);
-        var src = Path.Combine(dir.FullName, "001_CS2Monitor", "src");
+        var src = Path.Combine(dir.FullName, "CS2Monitor", "src");
         // The tables themselves name every key; only the code that reads them counts.
         var tables = Path.Combine(src, "Localization") + Path.DirectorySeparatorChar;
         return Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories)
